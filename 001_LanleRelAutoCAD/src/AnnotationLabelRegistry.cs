@@ -38,7 +38,7 @@ internal static class AnnotationLabelRegistry
 
         // Background masks are cleared only for labels on rectangular ducts, so the duct outline
         // under the label stays visible.
-        if (Metadata.TryRead(source, out Metadata.DuctMetadata metadata) && metadata.Shape == Core.Ducts.DuctShape.Rectangle &&
+        if (Metadata.TryRead(source, out Metadata.DuctMetadata metadata) && metadata.Shape == Core.Ducts.DuctShape.Rectangular &&
             transaction.GetObject(labelId, OpenMode.ForRead) is MText label && (label.BackgroundFill || label.UseBackgroundColor))
         {
             label.UpgradeOpen();

@@ -19,7 +19,7 @@ static class BranchDimensionEditor
             throw new InvalidOperationException("This branch contour cannot be resized safely; nothing was changed.");
         int vertices = outline.NumberOfVertices;
         A.Vector3d axis = (metadata.End - metadata.Start).GetNormal();
-        double scale = DrawingUnitConverter.Scale(database), radius = (size.Shape == DuctShape.RectangularDuct ? size.Width : size.Diameter) * scale / 2;
+        double scale = DrawingUnitConverter.Scale(database), radius = (size.Shape == DuctShape.Rectangular ? size.Width : size.Diameter) * scale / 2;
         // Four or five vertices is a neck; closed eight or nine vertex outlines are Tees; every
         // other shape is refused.
         if (vertices == 4 || vertices == 5)
@@ -50,7 +50,7 @@ static class BranchDimensionEditor
                 // be rebuilt here.
                 if (Mid(outline.GetPoint3dAt(4), outline.GetPoint3dAt(5)).DistanceTo(metadata.End) <= .001)
                 {
-                    double trunkRadius = (metadata.Shape == DuctShape.RectangularDuct ? metadata.Width : metadata.Diameter) * scale / 2;
+                    double trunkRadius = (metadata.Shape == DuctShape.Rectangular ? metadata.Width : metadata.Diameter) * scale / 2;
                     // Vertices 0 and 1 lie on the trunk wall, so shifting them half a trunk width
                     // along the axis gives the old downstream and pressure connection points.
                     Point3d oldDownstream = outline.GetPoint3dAt(0) + axis * trunkRadius, oldPressure = outline.GetPoint3dAt(1) + axis * trunkRadius;
@@ -73,7 +73,7 @@ static class BranchDimensionEditor
                     MoveStraightConnection(transaction, database, outline.OwnerId, outline.ObjectId, metadata.Service, oldPressure, pressureTip);
                     MoveCenterline(transaction, outline.OwnerId, oldDownstream, oldPressure, branchTip, pressureTip);
                     oldDownstream = branchTip; oldPressure = pressureTip;
-                    using var rebuilt = metadata.Shape == DuctShape.RectangularDuct
+                    using var rebuilt = metadata.Shape == DuctShape.Rectangular
                         ? DuctEntityWriter.CreateRectangularTBranchOutline(oldDownstream, oldPressure, metadata.Start - axis * trunkRadius, metadata.Start, metadata.End, trunkRadius, radius, axis, via)
                         : DuctEntityWriter.CreateTBranchOutline(oldDownstream, oldPressure, metadata.Start - axis * trunkRadius, metadata.Start, metadata.End, trunkRadius, radius, axis, via);
                     outline.UpgradeOpen();

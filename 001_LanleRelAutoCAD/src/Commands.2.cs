@@ -31,7 +31,7 @@ namespace LanleRel.AutoCAD
         [Runtime.CommandMethod("2DCLEANFLOWLABELS", Runtime.CommandFlags.UsePickSet)]
         public void ClearFlowLabels()
         {
-            if (!LicenseRuntime.Require(LicenseEntitlement.Audit))
+            if (!LicenseRuntime.Require(LicenseEntitlement.UseAdvancedTools))
             {
                 return;
             }
@@ -58,7 +58,7 @@ namespace LanleRel.AutoCAD
         /// </summary>
         private static void ClearLabelLayer(string layerName, string labelType)
         {
-            if (!LicenseRuntime.Require(LicenseEntitlement.Audit))
+            if (!LicenseRuntime.Require(LicenseEntitlement.UseAdvancedTools))
             {
                 return;
             }
@@ -80,7 +80,7 @@ namespace LanleRel.AutoCAD
         [Runtime.CommandMethod("2DCLEANALLLABELS", Runtime.CommandFlags.UsePickSet)]
         public void ClearAllLabels()
         {
-            if (!LicenseRuntime.Require(LicenseEntitlement.Audit))
+            if (!LicenseRuntime.Require(LicenseEntitlement.UseAdvancedTools))
             {
                 return;
             }
@@ -124,7 +124,7 @@ namespace LanleRel.AutoCAD
         [Runtime.CommandMethod("2DCONTINUE")]
         public void ContinueDuct()
         {
-            if (!LicenseRuntime.Require(LicenseEntitlement.Base))
+            if (!LicenseRuntime.Require(LicenseEntitlement.DrawDucts))
             {
                 return;
             }
@@ -178,7 +178,7 @@ namespace LanleRel.AutoCAD
         [Runtime.CommandMethod("2DCONTINUETO")]
         public void ContinueDuctToPoint()
         {
-            if (!LicenseRuntime.Require(LicenseEntitlement.Base))
+            if (!LicenseRuntime.Require(LicenseEntitlement.DrawDucts))
             {
                 return;
             }
@@ -252,7 +252,7 @@ namespace LanleRel.AutoCAD
         [Runtime.CommandMethod("2DLABELDUCT", Runtime.CommandFlags.UsePickSet)]
         public void LabelDuct()
         {
-            if (!LicenseRuntime.Require(LicenseEntitlement.Audit))
+            if (!LicenseRuntime.Require(LicenseEntitlement.UseAdvancedTools))
             {
                 return;
             }
@@ -287,16 +287,16 @@ namespace LanleRel.AutoCAD
                 return;
             }
 
-            // A single picked duct gets a label with a tail; the batch path above leaves that
-            // choice to WriteLabels.
-            DuctEntityWriter.WriteLabel(document.Database, existing.ObjectId, metadata.Value, addTail: true);
+            // A single picked duct or fitting is labelled even where CanLabel would reject it; the
+            // batch path above leaves that choice to WriteLabels.
+            DuctEntityWriter.WriteLabel(document.Database, existing.ObjectId, metadata.Value, allowFittings: true);
             CadConsole.WriteLine("Duct/fitting label created.");
         }
 
         [Runtime.CommandMethod("2DLABELALL", Runtime.CommandFlags.UsePickSet)]
         public void LabelAllDucts()
         {
-            if (!LicenseRuntime.Require(LicenseEntitlement.Audit))
+            if (!LicenseRuntime.Require(LicenseEntitlement.UseAdvancedTools))
             {
                 return;
             }
@@ -318,7 +318,7 @@ namespace LanleRel.AutoCAD
         [Runtime.CommandMethod("2DLABELCOMPONENT", Runtime.CommandFlags.UsePickSet)]
         public void LabelComponent()
         {
-            if (!LicenseRuntime.Require(LicenseEntitlement.AutomaticLabels))
+            if (!LicenseRuntime.Require(LicenseEntitlement.UseComponents))
             {
                 return;
             }
@@ -413,7 +413,7 @@ namespace LanleRel.AutoCAD
         [Runtime.CommandMethod("2DCOMPONENTLEGEND", Runtime.CommandFlags.UsePickSet)]
         public void ComponentLegend()
         {
-            if (!LicenseRuntime.Require(LicenseEntitlement.AutomaticLabels))
+            if (!LicenseRuntime.Require(LicenseEntitlement.UseComponents))
             {
                 return;
             }
@@ -459,7 +459,7 @@ namespace LanleRel.AutoCAD
         [Runtime.CommandMethod("2DSELECTDUCTS", Runtime.CommandFlags.UsePickSet | Runtime.CommandFlags.Redraw)]
         public void SelectDucts()
         {
-            if (!LicenseRuntime.Require(LicenseEntitlement.Audit))
+            if (!LicenseRuntime.Require(LicenseEntitlement.UseAdvancedTools))
             {
                 return;
             }
@@ -524,7 +524,7 @@ namespace LanleRel.AutoCAD
         [Runtime.CommandMethod("2DLISTDUCTS")]
         public void ListDucts()
         {
-            if (!LicenseRuntime.Require(LicenseEntitlement.Audit))
+            if (!LicenseRuntime.Require(LicenseEntitlement.UseAdvancedTools))
             {
                 return;
             }
@@ -543,7 +543,7 @@ namespace LanleRel.AutoCAD
         [Runtime.CommandMethod("2DEXPORTCSV")]
         public void ExportCsv()
         {
-            if (!LicenseRuntime.Require(LicenseEntitlement.DetailedReports))
+            if (!LicenseRuntime.Require(LicenseEntitlement.Export))
             {
                 return;
             }
@@ -580,7 +580,7 @@ namespace LanleRel.AutoCAD
         [Runtime.CommandMethod("2DSCHEDULE")]
         public void Schedule()
         {
-            if (!LicenseRuntime.Require(LicenseEntitlement.Quantities))
+            if (!LicenseRuntime.Require(LicenseEntitlement.GenerateBoq))
             {
                 return;
             }
@@ -617,7 +617,7 @@ namespace LanleRel.AutoCAD
         [Runtime.CommandMethod("2DSCHEDULECSV")]
         public void ScheduleCsv()
         {
-            if (!LicenseRuntime.Require(LicenseEntitlement.DetailedReports))
+            if (!LicenseRuntime.Require(LicenseEntitlement.Export))
             {
                 return;
             }
@@ -653,7 +653,7 @@ namespace LanleRel.AutoCAD
         [Runtime.CommandMethod("2DBOQ")]
         public void BoqReport()
         {
-            if (!LicenseRuntime.Require(LicenseEntitlement.Quantities))
+            if (!LicenseRuntime.Require(LicenseEntitlement.GenerateBoq))
             {
                 return;
             }
@@ -709,7 +709,7 @@ namespace LanleRel.AutoCAD
         [Runtime.CommandMethod("2DBOQCSV")]
         public void BoqCsv()
         {
-            if (!LicenseRuntime.Require(LicenseEntitlement.DetailedReports))
+            if (!LicenseRuntime.Require(LicenseEntitlement.Export))
             {
                 return;
             }

@@ -19,7 +19,7 @@ public sealed partial class Commands
     [CommandMethod("2DBOQXLSX", CommandFlags.UsePickSet)]
     public void BoqXlsx()
     {
-        if (!LicenseRuntime.Require(LicenseEntitlement.EditBill)) return;
+        if (!LicenseRuntime.Require(LicenseEntitlement.Export)) return;
         Document? document = Application.DocumentManager.MdiActiveDocument;
         if (document is null) return;
         PromptSelectionResult selection = document.Editor.SelectImplied();
@@ -165,7 +165,7 @@ public sealed partial class Commands
     [CommandMethod("2DCOMPONENTS", CommandFlags.UsePickSet)]
     public void Components()
     {
-        if (!LicenseRuntime.Require(LicenseEntitlement.Components)) return;
+        if (!LicenseRuntime.Require(LicenseEntitlement.UseComponents)) return;
         Document? document = Application.DocumentManager.MdiActiveDocument;
         if (document is null) return;
         DrawingSettingsStore.LoadIntoDefaults(document.Database);
@@ -216,7 +216,7 @@ public sealed partial class Commands
     [CommandMethod("2DEDITCOMPONENT")]
     public void EditComponent()
     {
-        if (!LicenseRuntime.Require(LicenseEntitlement.Components)) return;
+        if (!LicenseRuntime.Require(LicenseEntitlement.UseComponents)) return;
         Document? document = Application.DocumentManager.MdiActiveDocument;
         if (document is null)
         {
@@ -358,7 +358,7 @@ public sealed partial class Commands
     [CommandMethod("2DDUCTINFO")]
     public void DuctInfo()
     {
-        if (!LicenseRuntime.Require(LicenseEntitlement.Duct)) return;
+        if (!LicenseRuntime.Require(LicenseEntitlement.DrawDucts)) return;
         Document? document = Application.DocumentManager.MdiActiveDocument;
         if (document is null) return;
         var promptOptions =new PromptEntityOptions("\nSelect welriNex duct: ");
@@ -478,8 +478,8 @@ public sealed partial class Commands
 
     private static bool PromptQuickDimensions(Editor editor, Autodesk.AutoCAD.DatabaseServices.Database database, DuctShape shape)
     {
-        // Flat ducts use the circular diameter default, the same as circular ducts.
-        if (shape is DuctShape.Circular or DuctShape.Flat)
+        // Flexible ducts use the circular diameter default, the same as circular ducts.
+        if (shape is DuctShape.Circular or DuctShape.Flexible)
         {
             double? diameter = PromptDistance(editor, "Diameter", DuctDefaults.CircularDiameter);
             if (diameter is null) return false;
@@ -516,7 +516,7 @@ public sealed partial class Commands
                 shape = DuctShape.Rectangular;
                 break;
             case "F":
-                shape = DuctShape.Flat;
+                shape = DuctShape.Flexible;
                 break;
             default:
                 return false;

@@ -34,7 +34,7 @@ public sealed partial class Commands
             // AutoBranchStart? is a nullable struct, so Value returns a copy. The copy is changed
             // and then assigned back, because setting BranchType on Value directly would be lost.
             var autoBranchValue = autoBranchStart.Value;
-            autoBranchValue.BranchType = branchType.Value;
+            autoBranchValue = autoBranchValue with { BranchType = branchType.Value };
             autoBranchStart = autoBranchValue;
         }
 
@@ -568,7 +568,7 @@ public sealed partial class Commands
                         // been drawn yet, so there is nothing to keep.
                         if (changedShape != DuctShape.Flexible)
                         {
-                            return PromptLiveRoute(editor, database);
+                            return PromptLiveRoute(editor, database, null);
                         }
 
                         dimensions = DuctDimensions.Flexible(DuctDefaults.CircularDiameter, 1.0);

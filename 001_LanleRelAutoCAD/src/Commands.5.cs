@@ -130,7 +130,7 @@ public sealed partial class Commands
                 if (TryResolveDrawStart(editor, database, start.Value, out var resolution))
                 {
                     start = resolution.Start;
-                    if (resolution.Kind == DrawStartKind.Continuation)
+                    if (resolution.Kind == DrawStartKind.Continue)
                     {
                         directionFromPreviousLeg = ContinuationDirection(resolution.Metadata, resolution.Start);
                         // A branch outlet locks the first leg to its outlet direction. Later
@@ -138,13 +138,13 @@ public sealed partial class Commands
                         // from it.
                         if (resolution.Metadata.ComponentKind == "BranchOutlet")
                             lockedLegDirection = directionFromPreviousLeg;
-                        var continuationDimensions = EndpointDimensions(resolution.Metadata, resolution.Start);
+                        var continuationDimensions = EndpointDimensions(resolution.Metadata, resolution.Start, 1.0);
                         // A matching size continues the existing duct directly and restores its
                         // layer and service defaults. Only a Straight end is recorded so it can be
                         // stretched or elbowed in place.
                         if (SameDuctSize(currentDimensions, continuationDimensions))
                         {
-                            ApplyMetadataDefaults(database, resolution.Metadata, resolution.Start, restoreLayer: true);
+                            ApplyMetadataDefaults(database, resolution.Metadata, resolution.Start, includeSize: true);
                             dimensions = continuationDimensions;
                             if (string.Equals(resolution.Metadata.ComponentKind, "Straight", StringComparison.OrdinalIgnoreCase))
                                 existingStart = new ExistingStraightContinuation(

@@ -512,7 +512,7 @@ public sealed partial class Commands
         bool found = false;
         double bestDistance = double.MaxValue;
 
-        foreach (ObjectId id in DuctQuery.Candidates(database, transaction, includeCenterlines: false))
+        foreach (ObjectId id in DuctQuery.Candidates(database, transaction, annotations: false))
         {
             if (id.IsErased
                 || transaction.GetObject(id, OpenMode.ForRead, openErased: false) is not Entity entity
@@ -720,10 +720,10 @@ public sealed partial class Commands
 
     private static bool CanFitBranchConnection(Metadata.DuctMetadata parent, DuctDimensions branch, out string message)
     {
-        // Oval counts as circular. For a circular parent the largest stored dimension is its size,
+        // Flexible counts as circular. For a circular parent the largest stored dimension is its size,
         // and a rectangular branch is checked on its height only.
-        bool parentCircular = parent.Shape is DuctShape.Circular or DuctShape.Oval;
-        bool branchCircular = branch.Shape is DuctShape.Circular or DuctShape.Oval;
+        bool parentCircular = parent.Shape is DuctShape.Circular or DuctShape.Flexible;
+        bool branchCircular = branch.Shape is DuctShape.Circular or DuctShape.Flexible;
 
         if (parentCircular)
         {

@@ -443,12 +443,14 @@ public sealed partial class Commands
         // Builds a BranchOutlet whose End is the port centre and whose Start lies one mainWidth
         // behind it, against the outward direction. TryClassifyDrawStart then snaps continuation
         // to that End.
-        DuctMetadata result = source;
-        result.ComponentKind = "BranchOutlet";
-        result.Width = (result.EndWidth = widthMilli);
-        result.Start = targetCenter - outward * mainWidth;
-        result.End = targetCenter;
-        result.Length = mainWidth;
+        DuctMetadata result = source with
+        {
+            ComponentKind = "BranchOutlet",
+            Width = widthMilli, EndWidth = widthMilli,
+            Start = targetCenter - outward * mainWidth,
+            End = targetCenter,
+            Length = mainWidth
+        };
         port = result;
         return true;
     }

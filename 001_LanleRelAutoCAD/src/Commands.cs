@@ -68,7 +68,7 @@ public sealed partial class Commands
     {
         // The licence check runs before the active document is read, so an unlicensed user gets no
         // prompts at all.
-        if (!LicenseRuntime.Require(LicenseEntitlement.Draw))
+        if (!LicenseRuntime.Require(LicenseEntitlement.DrawDucts))
         {
             return;
         }
@@ -125,7 +125,7 @@ public sealed partial class Commands
     [CommandMethod("2DRECTSTRAIGHT")]
     public void RectangularStraight()
     {
-        if (!LicenseRuntime.Require(LicenseEntitlement.Draw))
+        if (!LicenseRuntime.Require(LicenseEntitlement.DrawDucts))
         {
             return;
         }
@@ -178,7 +178,7 @@ public sealed partial class Commands
     [CommandMethod("2DCIRCROUTE")]
     public void CircularRoute()
     {
-        if (!LicenseRuntime.Require(LicenseEntitlement.Draw))
+        if (!LicenseRuntime.Require(LicenseEntitlement.DrawDucts))
         {
             return;
         }
@@ -209,7 +209,7 @@ public sealed partial class Commands
     [CommandMethod("2DROUTE")]
     public void Route()
     {
-        if (!LicenseRuntime.Require(LicenseEntitlement.Draw))
+        if (!LicenseRuntime.Require(LicenseEntitlement.DrawDucts))
         {
             return;
         }
@@ -223,7 +223,7 @@ public sealed partial class Commands
 
         // The stored shape chooses between the flexible-duct route and the live rigid route. Both
         // start with no start point, connector or fixed direction.
-        var created = DuctDefaults.Shape == DuctShape.Flex
+        var created = DuctDefaults.Shape == DuctShape.Flexible
             ? RunRouteSafely(document, () => PromptFlexibleRoute(document.Editor, document.Database, null, true, null))
             : RunRouteSafely(document, () => PromptLiveRoute(document.Editor, document.Database, null, null, null));
         CadConsole.WriteLine(created == 0 ? "No route components created." : $"Created {created} route component(s).");
@@ -232,7 +232,7 @@ public sealed partial class Commands
     [CommandMethod("2DBRANCH")]
     public void Branch()
     {
-        if (!LicenseRuntime.Require(LicenseEntitlement.Draw))
+        if (!LicenseRuntime.Require(LicenseEntitlement.DrawDucts))
         {
             return;
         }
@@ -302,7 +302,7 @@ public sealed partial class Commands
     [CommandMethod("2DYPSILON")]
     public void Ypsilon()
     {
-        if (!LicenseRuntime.Require(LicenseEntitlement.Draw))
+        if (!LicenseRuntime.Require(LicenseEntitlement.DrawDucts))
         {
             return;
         }
@@ -334,7 +334,7 @@ public sealed partial class Commands
     [CommandMethod("2DLBRANCH")]
     public void LBranch()
     {
-        if (!LicenseRuntime.Require(LicenseEntitlement.Draw))
+        if (!LicenseRuntime.Require(LicenseEntitlement.DrawDucts))
         {
             return;
         }
@@ -431,7 +431,7 @@ public sealed partial class Commands
     [CommandMethod("2DRECTROUTE")]
     public void RectangularRoute()
     {
-        if (!LicenseRuntime.Require(LicenseEntitlement.Draw))
+        if (!LicenseRuntime.Require(LicenseEntitlement.DrawDucts))
         {
             return;
         }
@@ -465,7 +465,7 @@ public sealed partial class Commands
     [CommandMethod("2DCIRCELBOW")]
     public void CircularElbow()
     {
-        if (!LicenseRuntime.Require(LicenseEntitlement.Draw))
+        if (!LicenseRuntime.Require(LicenseEntitlement.DrawDucts))
         {
             return;
         }
@@ -505,7 +505,7 @@ public sealed partial class Commands
     [CommandMethod("2DRECTELBOW")]
     public void RectangularElbow()
     {
-        if (!LicenseRuntime.Require(LicenseEntitlement.Draw))
+        if (!LicenseRuntime.Require(LicenseEntitlement.DrawDucts))
         {
             return;
         }
@@ -549,7 +549,7 @@ public sealed partial class Commands
     [CommandMethod("2DCIRCREDUCER")]
     public void CircularReducer()
     {
-        if (!LicenseRuntime.Require(LicenseEntitlement.Draw))
+        if (!LicenseRuntime.Require(LicenseEntitlement.DrawDucts))
         {
             return;
         }
@@ -605,7 +605,7 @@ public sealed partial class Commands
     [CommandMethod("2DRECTTRANSITION")]
     public void RectangularTransition()
     {
-        if (!LicenseRuntime.Require(LicenseEntitlement.Draw))
+        if (!LicenseRuntime.Require(LicenseEntitlement.DrawDucts))
         {
             return;
         }
@@ -682,7 +682,7 @@ public sealed partial class Commands
     [CommandMethod("2DSHOWCONNS")]
     public void ShowConnectors()
     {
-        if (!LicenseRuntime.Require(LicenseEntitlement.Annotate))
+        if (!LicenseRuntime.Require(LicenseEntitlement.UseAdvancedTools))
         {
             return;
         }
@@ -709,7 +709,7 @@ public sealed partial class Commands
     [CommandMethod("2DSHOWALLCONNS")]
     public void ShowAllConnectors()
     {
-        if (!LicenseRuntime.Require(LicenseEntitlement.Annotate))
+        if (!LicenseRuntime.Require(LicenseEntitlement.UseAdvancedTools))
         {
             return;
         }
@@ -728,7 +728,7 @@ public sealed partial class Commands
     [CommandMethod("2DTOGGLECONNS")]
     public void ToggleAllConnectors()
     {
-        if (!LicenseRuntime.Require(LicenseEntitlement.Annotate))
+        if (!LicenseRuntime.Require(LicenseEntitlement.UseAdvancedTools))
         {
             return;
         }
@@ -758,7 +758,7 @@ public sealed partial class Commands
     [CommandMethod("2DLABELFLOWDATA", CommandFlags.UsePickSet)]
     public void LabelFlowData()
     {
-        if (!LicenseRuntime.Require(LicenseEntitlement.Annotate))
+        if (!LicenseRuntime.Require(LicenseEntitlement.UseAdvancedTools))
         {
             return;
         }
@@ -794,7 +794,7 @@ public sealed partial class Commands
     [CommandMethod("2DCLEARMARKERS")]
     public void ClearMarkers()
     {
-        if (!LicenseRuntime.Require(LicenseEntitlement.Annotate))
+        if (!LicenseRuntime.Require(LicenseEntitlement.UseAdvancedTools))
         {
             return;
         }

@@ -303,7 +303,7 @@ internal static class ComponentLibrary
         }
 
         return NormalizeShape(properties.Shape) == CircularShape
-            ? ductShape == DuctShape.Round
+            ? ductShape == DuctShape.Circular
             : ductShape == DuctShape.Rectangular;
     }
 
@@ -1007,7 +1007,7 @@ internal static class ComponentLibrary
     {
         // Component, arrow and flap strokes use the chosen component colour; that colour is also
         // in the variant name, so changing it yields a new block.
-        if (style is ComponentSketchStyle.Component or ComponentSketchStyle.Arrow or ComponentSketchStyle.Flap)
+        if (style is ComponentSketchStyle.Primary or ComponentSketchStyle.Airflow or ComponentSketchStyle.Flap)
         {
             entity.Color = ComponentStyle.ToAcadColor(componentColorRgb);
             return;
@@ -1016,7 +1016,7 @@ internal static class ComponentLibrary
         switch (style)
         {
             case ComponentSketchStyle.RedWall:
-            case ComponentSketchStyle.YellowConnection:
+            case ComponentSketchStyle.Connection:
                 // Index 256 is ByLayer, so these strokes follow the service layer of the
                 // reference.
                 entity.ColorIndex = 256;

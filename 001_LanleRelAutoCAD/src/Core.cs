@@ -25,7 +25,11 @@ internal enum ComponentSketchStyle
     Plenum = 1,
     Connection = 2,
     Airflow = 3,
-    Auxiliary = 4
+    Auxiliary = 4,
+    Body = 5,
+    Flap = 6,
+    RedWall = 7,
+    PlenumNotAvailable = 8
 }
 
 internal enum ComponentSketchKind

@@ -877,8 +877,8 @@ namespace LanleRel.AutoCAD
                     service = DuctLayerStyle.NormalizeName(storedLayer);
                 }
 
-                var shape = DuctShape.Round;
-                // Shape and reducer type match with case. A missing or unknown value keeps Round
+                var shape = DuctShape.Circular;
+                // Shape and reducer type match with case. A missing or unknown value keeps Circular
                 // or Symmetric.
                 if (data.Length > 6 &&
                     data[6].Value is string storedShape &&

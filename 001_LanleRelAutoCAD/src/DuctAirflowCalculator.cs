@@ -395,7 +395,7 @@ internal static class DuctAirflowCalculator
         Point3d onAxis = ClosestPoint(duct.Start, duct.End, neck);
         double radius = (duct.Shape switch
         {
-            DuctShape.Square => duct.Width,
+            DuctShape.Rectangular => duct.Width,
             _ => duct.Diameter
         }) / 2;
         // The neck counts as on the duct when it is at either end, or when its distance from the
@@ -438,7 +438,7 @@ internal static class DuctAirflowCalculator
         double parameter = Parameter(straight.Start, straight.End, projection);
         if (parameter < -0.0001 || parameter > 1.0001)
             return false;
-        double radius = straight.Shape == DuctShape.Square
+        double radius = straight.Shape == DuctShape.Rectangular
             ? straight.Width / 2
             : straight.Diameter / 2;
         double offset = projection.DistanceTo(port);

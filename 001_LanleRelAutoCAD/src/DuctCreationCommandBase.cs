@@ -223,7 +223,7 @@ internal sealed class DuctPreviewJig : DrawJig
     /// its width.
     /// </summary>
     private static double PreviewHalfWidth(BaseDuctDimensions dimensions) =>
-        (dimensions.Shape != DuctShape.Circular && dimensions.Shape != DuctShape.FlangedCircular)
+        (dimensions.Shape != DuctShape.Circular && dimensions.Shape != DuctShape.Flexible)
             ? dimensions.Width / 2
             : dimensions.Diameter / 2;
 
@@ -304,7 +304,7 @@ internal readonly record struct DuctPreviewResult(PromptStatus Status, Point3d V
 
 internal static class DuctQuery
 {
-    public static IEnumerable<ObjectId> Candidates(Database database, Transaction transaction, bool annotations) =>
+    public static IEnumerable<ObjectId> Candidates(Database database, Transaction transaction, bool annotations = false) =>
         Find(database, transaction, annotations, flanges: false);
 
     internal static IEnumerable<ObjectId> WithFlanges(Database database, Transaction transaction) =>

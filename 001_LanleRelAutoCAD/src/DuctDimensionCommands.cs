@@ -193,7 +193,7 @@ public sealed class DuctDimensionCommands
         doubleClickId = ObjectId.Null;
         if (document is null || !ReferenceEquals(document, sourceDocument) ||
             id.IsNull || !id.IsValid || id.IsErased ||
-            !Licensing.LicenseRuntime.Require(LanleRel.Licensing.LicenseEntitlement.DuctDesign))
+            !Licensing.LicenseRuntime.Require(LanleRel.Licensing.LicenseEntitlement.DrawDucts))
             return;
         Metadata.DuctMetadata? metadata = DuctEntityWriter.ReadMetadata(document.Database, id);
         if (!metadata.HasValue || !CanEdit(metadata.Value))
@@ -206,7 +206,7 @@ public sealed class DuctDimensionCommands
     public void ResizeFromEditPanel()
     {
         Document? document = Application.DocumentManager.MdiActiveDocument;
-        if (document is null || !Licensing.LicenseRuntime.Require(LanleRel.Licensing.LicenseEntitlement.DuctDesign))
+        if (document is null || !Licensing.LicenseRuntime.Require(LanleRel.Licensing.LicenseEntitlement.DrawDucts))
             return;
         if (!TrySelected(document, out ObjectId id, out Metadata.DuctMetadata metadata))
         {
@@ -353,7 +353,7 @@ public sealed class DuctDimensionCommands
     public void EditDimensions()
     {
         Document? document = Application.DocumentManager.MdiActiveDocument;
-        if (document is null || !Licensing.LicenseRuntime.Require(LanleRel.Licensing.LicenseEntitlement.DuctDesign))
+        if (document is null || !Licensing.LicenseRuntime.Require(LanleRel.Licensing.LicenseEntitlement.DrawDucts))
             return;
 
         if (!TrySelected(document, out ObjectId id, out Metadata.DuctMetadata metadata))
@@ -425,7 +425,7 @@ public sealed class DuctDimensionCommands
 
     private static void Apply(Document document, ObjectId id, DuctDimensions size)
     {
-        if (!Licensing.LicenseRuntime.Require(LanleRel.Licensing.LicenseEntitlement.DuctDesign))
+        if (!Licensing.LicenseRuntime.Require(LanleRel.Licensing.LicenseEntitlement.DrawDucts))
             return;
         try
         {

@@ -30,7 +30,7 @@ public sealed class DuctEditCommands
     [CommandMethod("2DDELETEDOWNSTREAM")]
     public void DeleteDownstream()
     {
-        if (!Licensing.LicenseRuntime.Require(LanleRel.Licensing.LicenseEntitlement.CoordinateCollision))
+        if (!Licensing.LicenseRuntime.Require(LanleRel.Licensing.LicenseEntitlement.UseAdvancedTools))
             return;
 
         Document? doc = Application.DocumentManager.MdiActiveDocument;
@@ -80,7 +80,7 @@ public sealed class DuctEditCommands
     [CommandMethod("2DSLICE")]
     public void Slice()
     {
-        if (!Licensing.LicenseRuntime.Require(LanleRel.Licensing.LicenseEntitlement.CoordinateCollision))
+        if (!Licensing.LicenseRuntime.Require(LanleRel.Licensing.LicenseEntitlement.UseAdvancedTools))
             return;
         Document? doc = Application.DocumentManager.MdiActiveDocument;
         if (doc is null) return;
@@ -101,7 +101,7 @@ public sealed class DuctEditCommands
         if (metadata is null
             || !string.Equals(metadata.Value.ComponentKind, "Straight",
                 System.StringComparison.OrdinalIgnoreCase)
-            || metadata.Value.Shape == LanleRel.Core.Ducts.DuctShape.Oval)
+            || metadata.Value.Shape == LanleRel.Core.Ducts.DuctShape.Flexible)
         {
             doc.Editor.WriteMessage(
                 "\nSelect a straight rectangular or circular welriNex duct.");

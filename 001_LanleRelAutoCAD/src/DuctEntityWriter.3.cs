@@ -64,7 +64,7 @@ internal static partial class DuctEntityWriter
         using var transaction = database.TransactionManager.StartTransaction();
         var scope = selected is null ? null : LabelSelectionScope.Handles(database, transaction, selected);
         var erased = 0;
-        foreach (var objectId in DuctQuery.Candidates(database, transaction, includeTextAndMLeaders: true))
+        foreach (var objectId in DuctQuery.Candidates(database, transaction, annotations: true))
         {
             // Checking the DXF class name before opening skips every other candidate type without
             // the cost of opening it.
@@ -106,7 +106,7 @@ internal static partial class DuctEntityWriter
         using var transaction = database.TransactionManager.StartTransaction();
         var modelSpace = OpenModelSpace(database, transaction);
         var textStyleId = EnsureAnnotationSupport(database, transaction, fontName);
-        var candidates = DuctQuery.Candidates(database, transaction, includeTextAndMLeaders: true).ToArray();
+        var candidates = DuctQuery.Candidates(database, transaction, annotations: true).ToArray();
         var routeLabels = new DuctRouteLabels(database, transaction, candidates);
         // Consolidation runs before Get, so the group reflects merged route segments. The label
         // then attaches to the group owner, which may differ from the duct passed in.
@@ -165,7 +165,7 @@ internal static partial class DuctEntityWriter
         using var transaction = database.TransactionManager.StartTransaction();
         var modelSpace = OpenModelSpace(database, transaction);
         var textStyleId = EnsureAnnotationSupport(database, transaction, fontName);
-        var candidates = DuctQuery.Candidates(database, transaction, includeTextAndMLeaders: true).ToArray();
+        var candidates = DuctQuery.Candidates(database, transaction, annotations: true).ToArray();
         var routeLabels = new DuctRouteLabels(database, transaction, candidates);
         var targets = selected?.Where(id => !id.IsNull && !id.IsErased).Select(id => id.Handle.ToString()).ToHashSet();
         routeLabels.Consolidate(database, transaction, candidates, targets);
@@ -175,7 +175,7 @@ internal static partial class DuctEntityWriter
         var registry = new AnnotationLabelRegistry.Index(database, transaction);
         var components = DuctLabelPlacement.ReadComponents(database, transaction);
         var count = 0;
-        foreach (var objectId in DuctQuery.Candidates(database, transaction, includeTextAndMLeaders: false))
+        foreach (var objectId in DuctQuery.Candidates(database, transaction, annotations: false))
         {
             if (objectId.IsErased ||
                 transaction.GetObject(objectId, OpenMode.ForRead) is not Entity entity ||
@@ -640,7 +640,7 @@ internal static partial class DuctEntityWriter
             drawingDimensions,
             newStart,
             newEnd);
-        if (drawingDimensions.Shape == DuctShape.Round)
+        if (drawingDimensions.Shape == DuctShape.Circular)
         {
             // This uses the old endpoints from the metadata to find the matching centreline, so it
             // must read metadata before Attach overwrites it.

@@ -39,7 +39,7 @@ internal static partial class DuctEntityWriter
 
     private static bool IsRound(DuctShape shape)
     {
-        return shape is DuctShape.Circular or DuctShape.Oval;
+        return shape is DuctShape.Circular or DuctShape.Flexible;
     }
 
     private static BlockTableRecord OpenModelSpace(Database database, Transaction transaction)

@@ -45,7 +45,7 @@ internal sealed class DuctSchedule
     /// </summary>
     private static string GetKey(DuctMetadata duct)
     {
-        if (duct.Shape is Core.Ducts.DuctShape.Round or Core.Ducts.DuctShape.Oval)
+        if (duct.Shape is Core.Ducts.DuctShape.Circular or Core.Ducts.DuctShape.Flexible)
         {
             return $"{duct.Shape}|{duct.Diameter:0.###}";
         }

@@ -26,7 +26,7 @@ internal sealed class DuctScheduleRow
     /// Label shows two decimals while grouping uses three, so distinct rows can print the same
     /// size.
     /// </summary>
-    public string SizeText => Shape is Core.Ducts.DuctShape.Round or Core.Ducts.DuctShape.Oval
+    public string SizeText => Shape is Core.Ducts.DuctShape.Circular or Core.Ducts.DuctShape.Flexible
         ? $"DIA {Diameter:0.##}"
         : $"{Width:0.##}x{Height:0.##}";
 

@@ -68,7 +68,7 @@ internal static class DuctStretchEditor
                 bool atEnd = Same(meta.End, source.Start) || Same(meta.End, source.End);
                 if (!atStart && !atEnd) continue;
                 if (item is not Polyline line || line.NumberOfVertices != 4 || meta.ComponentKind != "Straight" ||
-                    meta.Shape == DuctShape.ConcentricOval)
+                    meta.Shape == DuctShape.Flexible)
                 {
                     CadConsole.WriteLine("The transition can only slide between straight ducts."); return;
                 }
@@ -136,7 +136,7 @@ internal static class DuctStretchEditor
                 bool atStart = Same(meta.Start, oldEnd), atEnd = Same(meta.End, oldEnd);
                 if (!atStart && !atEnd) continue;
                 if (item is not Polyline line || line.NumberOfVertices != 4 || meta.ComponentKind != "Straight" ||
-                    meta.Shape == DuctShape.ConcentricOval)
+                    meta.Shape == DuctShape.Flexible)
                 {
                     CadConsole.WriteLine("A transition end can only be adjusted next to a straight duct."); return;
                 }

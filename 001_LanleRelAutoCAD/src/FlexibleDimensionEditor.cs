@@ -105,7 +105,7 @@ internal static class FlexibleDimensionEditor
         if (transaction.GetObject(id, OpenMode.ForRead) is not BlockReference block
             || !Metadata.TryRead(block, out Metadata.DuctMetadata metadata)
             || metadata.ComponentKind != "Flexible"
-            || metadata.Shape != DuctShape.Round
+            || metadata.Shape != DuctShape.Flexible
             || metadata.Diameter <= 0)
         {
             throw new InvalidOperationException("Select a 2Duct flexible duct.");
@@ -224,7 +224,7 @@ internal static class FlexibleDimensionEditor
             if (transaction.GetObject(id, OpenMode.ForRead) is not Entity entity
                 || !Metadata.TryRead(entity, out Metadata.DuctMetadata neckMetadata)
                 || neckMetadata.ComponentKind != "Branch"
-                || neckMetadata.Shape != DuctShape.Rectangular
+                || neckMetadata.Shape != DuctShape.Circular
                 || !string.Equals(neckMetadata.Service, service, StringComparison.OrdinalIgnoreCase)
                 || neckMetadata.End.DistanceTo(flexStart) > Tolerance
                     && neckMetadata.End.DistanceTo(flexEnd) > Tolerance)

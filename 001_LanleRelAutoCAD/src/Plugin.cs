@@ -43,7 +43,7 @@ public sealed class Plugin : IExtensionApplication
             // The lockout dialog is shown only when enforcement is on and the snapshot denies use.
             if (LicenseRuntime.Manager.IsEnforcementEnabled && !snapshot.AllowsUse)
             {
-                using var licenseForm = new LicenseForm(startupLockout: true);
+                using var licenseForm = new LicenseForm(startupRequired: true);
                 Autodesk.AutoCAD.ApplicationServices.Application.ShowModalDialog(licenseForm);
             }
         }

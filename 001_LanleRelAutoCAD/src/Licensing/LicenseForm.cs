@@ -302,11 +302,11 @@ internal sealed class LicenseForm : Form
         bool enforced = LicenseRuntime.Manager.IsEnforcementEnabled;
         // During either grace state activation inputs are disabled; only refresh, deactivate, buy
         // and copy remain depending on state.
-        bool finalGrace = snapshot.State is LicenseState.GraceOffline or LicenseState.GracePeriodEnded;
+        bool finalGrace = snapshot.State is LicenseState.OfflineGrace or LicenseState.ValidationRequired;
         emailBox.Enabled = enforced && !finalGrace;
         licenseKeyBox.Enabled = enforced && !finalGrace;
         activateButton.Enabled = enforced && !finalGrace;
-        refreshButton.Enabled = enforced && snapshot.State != LicenseState.Revoked;
+        refreshButton.Enabled = enforced && snapshot.State != LicenseState.Disabled;
         // Deactivate is offered only when a key is stored, shown by a masked key being present.
         deactivateButton.Enabled = enforced && !string.IsNullOrWhiteSpace(snapshot.MaskedLicenseKey);
         buyButton.Enabled = true;

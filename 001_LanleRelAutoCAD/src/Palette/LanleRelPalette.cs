@@ -223,7 +223,7 @@ internal sealed class LanleRelPaletteControl : UserControl
     {
         Width = 260,
         DropDownStyle = ComboBoxStyle.DropDownList,
-        Items = { DuctShape.Rectangular.ToString(), DuctShape.Circular.ToString(), DuctShape.Flat.ToString() },
+        Items = { DuctShape.Rectangular.ToString(), DuctShape.Circular.ToString(), DuctShape.Flexible.ToString() },
         SelectedItem = DuctDefaults.Shape.ToString()
     };
 

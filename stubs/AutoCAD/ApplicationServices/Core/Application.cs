@@ -1,0 +1,35 @@
+// Stand-in for AutoCAD's Autodesk.AutoCAD.ApplicationServices.Core.Application: the same state as
+// Autodesk.AutoCAD.ApplicationServices.Application, under the core name.
+using System.Windows.Forms;
+using Shared = Autodesk.AutoCAD.ApplicationServices.Application;
+
+namespace Autodesk.AutoCAD.ApplicationServices.Core;
+
+public static partial class Application
+{
+    public static DocumentCollection DocumentManager => Shared.DocumentManager;
+
+    public static Version Version => Shared.Version;
+
+    public static event EventHandler? Idle
+    {
+        add => Shared.Idle += value;
+        remove => Shared.Idle -= value;
+    }
+
+    public static event BeginDoubleClickEventHandler? BeginDoubleClick
+    {
+        add => Shared.BeginDoubleClick += value;
+        remove => Shared.BeginDoubleClick -= value;
+    }
+
+    public static DialogResult ShowModalDialog(Form formToShow) => Shared.ShowModalDialog(formToShow);
+
+    public static void ShowAlertDialog(string message) => Shared.ShowAlertDialog(message);
+
+    public static object GetSystemVariable(string name) => Shared.GetSystemVariable(name);
+
+    public static void SetSystemVariable(string name, object value) => Shared.SetSystemVariable(name, value);
+
+    public static void UpdateScreen() => Shared.UpdateScreen();
+}

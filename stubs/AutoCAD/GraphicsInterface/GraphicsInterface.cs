@@ -1,0 +1,49 @@
+// Stand-in for AutoCAD's Autodesk.AutoCAD.GraphicsInterface (WorldDraw, WorldGeometry, SubEntityTraits,
+// FontDescriptor): the jig preview drawing context of the host keeps what is drawn, nothing is rendered.
+using Autodesk.AutoCAD.Colors;
+using Autodesk.AutoCAD.Geometry;
+
+namespace Autodesk.AutoCAD.GraphicsInterface;
+
+public partial class WorldDraw
+{
+    public WorldGeometry Geometry { get; } = new();
+    public SubEntityTraits SubEntityTraits { get; } = new();
+}
+
+public partial class WorldGeometry
+{
+    /// <summary>Lines drawn since the context was made, in world coordinates.</summary>
+    internal List<(Point3d Start, Point3d End)> Lines { get; } = new();
+
+    /// <summary>Returns true when drawing was aborted, which never happens here.</summary>
+    public bool WorldLine(Point3d startPoint, Point3d endPoint)
+    {
+        Lines.Add((startPoint, endPoint));
+        return false;
+    }
+}
+
+public partial class SubEntityTraits
+{
+    public short Color { get; set; } = 256;
+    public EntityColor TrueColor { get; set; }
+}
+
+public readonly partial struct FontDescriptor
+{
+    public FontDescriptor(string typeface, bool bold, bool italic, int characterSet, int pitchAndFamily)
+    {
+        TypeFace = typeface;
+        Bold = bold;
+        Italic = italic;
+        CharacterSet = characterSet;
+        PitchAndFamily = pitchAndFamily;
+    }
+
+    public string TypeFace { get; }
+    public bool Bold { get; }
+    public bool Italic { get; }
+    public int CharacterSet { get; }
+    public int PitchAndFamily { get; }
+}
