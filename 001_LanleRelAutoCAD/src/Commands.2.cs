@@ -119,6 +119,7 @@ namespace LanleRel.AutoCAD
             return removed;
         }
 
+        [Runtime.CommandMethod("2D_ShowConns")]
         public void ShowConnectorsAlias() => ShowConnectors();
 
         [Runtime.CommandMethod("2DCONTINUE")]
@@ -173,6 +174,7 @@ namespace LanleRel.AutoCAD
             CadConsole.WriteLine("Duct continued.");
         }
 
+        [Runtime.CommandMethod("2D_Continue")]
         public void ContinueDuctAlias() => ContinueDuct();
 
         [Runtime.CommandMethod("2DCONTINUETO")]

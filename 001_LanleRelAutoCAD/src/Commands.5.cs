@@ -39,7 +39,7 @@ public sealed partial class Commands
         Vector3d? lockedLegDirection = null;
         var componentId = ObjectId.Null;
 
-        DuctDimensions dimensions;
+        DuctDimensions dimensions = null!;
         if (!start.HasValue)
         {
             // Loops until a usable start point is picked. Shape, dimension and hint keywords

@@ -774,7 +774,7 @@ public sealed partial class Commands
             if (ComponentLibrary.IsWallMountedDamper(properties))
             {
                 ComponentSketchEntity? body = sketch.Entities.FirstOrDefault(entity =>
-                    entity.Style == ComponentSketchStyle.Body
+                    entity.Style == ComponentSketchStyle.Primary
                     && entity.Kind == ComponentSketchKind.Rectangle);
                 if (body is not null)
                 {

@@ -7,7 +7,7 @@ using System;
 using System.Linq;
 using System.Text;
 using LanleRel.Core.Ducts;
-using LanleRel.AutoCAD.Metadata;
+using static LanleRel.AutoCAD.Metadata;
 
 namespace LanleRel.AutoCAD;
 
@@ -756,6 +756,16 @@ public sealed partial class Commands
         public override int GetHashCode()
         {
             return ((EqualityComparer<DrawStartKind>.Default.GetHashCode(Kind) * -1521134295 + EqualityComparer<ObjectId>.Default.GetHashCode(ParentObjectId)) * -1521134295 + EqualityComparer<DuctMetadata>.Default.GetHashCode(Metadata)) * -1521134295 + EqualityComparer<Point3d>.Default.GetHashCode(Start);
+        }
+
+        public override bool Equals(object? obj)
+        {
+            return obj is DrawStartResolution other && Equals(other);
+        }
+
+        public bool Equals(DrawStartResolution other)
+        {
+            return EqualityComparer<DrawStartKind>.Default.Equals(Kind, other.Kind) && EqualityComparer<ObjectId>.Default.Equals(ParentObjectId, other.ParentObjectId) && EqualityComparer<DuctMetadata>.Default.Equals(Metadata, other.Metadata) && EqualityComparer<Point3d>.Default.Equals(Start, other.Start);
         }
     }
 

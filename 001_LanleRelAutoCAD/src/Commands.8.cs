@@ -3,9 +3,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
-using LanleRel.AutoCAD.Properties;
 using LanleRel.Core.Ducts;
-using LanleRel.Core.Registry;
 using LanleRel.Core;
 using LanleRel.Licensing;
 
@@ -22,8 +20,6 @@ namespace LanleRel.AutoCAD;
 /// </summary>
 public sealed partial class Commands
 {
-    private readonly partial record struct DrawStartResolution;
-
     /// <summary>
     /// PickedLocalPoint is in the component's local frame, and Transform maps that frame into the
     /// drawing.

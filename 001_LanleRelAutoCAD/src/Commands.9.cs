@@ -1,6 +1,5 @@
 using System.Drawing;
 using System.Net.Http;
-using System.Text.Json;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.DatabaseServices;

@@ -4,7 +4,7 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using LanleRel.AutoCAD.Licensing;
-using LanleRel.AutoCAD.Metadata;
+using static LanleRel.AutoCAD.Metadata;
 using LanleRel.Core.Ducts;
 using LanleRel.Licensing;
 

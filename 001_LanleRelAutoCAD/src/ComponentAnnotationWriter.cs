@@ -1,5 +1,4 @@
 using LanleRel.Core.Ducts;
-using LanleRel.Core.Metadata;
 
 namespace LanleRel.AutoCAD;
 

@@ -4,7 +4,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
-using LanleRel.AutoCAD.Metadata;
+using static LanleRel.AutoCAD.Metadata;
 
 namespace LanleRel.AutoCAD
 {
@@ -22,7 +22,7 @@ namespace LanleRel.AutoCAD
         private ComponentCopyMagnet()
         {
             // Only block references carrying this XData application name reach TransformBy.
-            SetXDataFilter("WELRINEX_COMPONENT");
+            SetXDataFilter("2DUCT_COMPONENT");
         }
 
         internal static void Register()
@@ -61,7 +61,7 @@ namespace LanleRel.AutoCAD
                 if (id.IsErased)
                     continue;
                 if (transaction.GetObject(id, OpenMode.ForRead, false) is Entity entity &&
-                    DuctMetadata.TryRead(entity, out _))
+                    Metadata.TryRead(entity, out _))
                 {
                     // One duct in the selection turns snapping off for the whole command, so a
                     // moved network keeps its components where they are.

@@ -1,11 +1,6 @@
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
-using LanleRel.AutoCAD.ArrowLine;
-using LanleRel.AutoCAD.Domain;
-using LanleRel.AutoCAD.Models;
-using LanleRel.AutoCAD.Styles;
-using LanleRel.AutoCAD.Utilities;
 
 namespace LanleRel.AutoCAD;
 

@@ -387,9 +387,9 @@ internal sealed class ComponentInsertJig : EntityJig
         double tolerance = ModelPickTolerance(editor);
         // Searches all attachment ducts, including those of other air systems, so a pick on a
         // foreign-service duct can be reported instead of silently ignored.
-        DuctMetadata duct = attachmentDucts.Where(item => IsPointNearDuct(cursorPoint, item, tolerance))
-            .OrderBy(item => DistanceToDuctAxis(cursorPoint, item)).FirstOrDefault();
-        if (duct is null)
+        DuctMetadata? nearest = attachmentDucts.Where(item => IsPointNearDuct(cursorPoint, item, tolerance))
+            .OrderBy(item => DistanceToDuctAxis(cursorPoint, item)).Select(item => (DuctMetadata?)item).FirstOrDefault();
+        if (nearest is not DuctMetadata duct)
         {
             return false;
         }

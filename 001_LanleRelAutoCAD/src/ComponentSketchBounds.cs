@@ -1,8 +1,6 @@
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using AcGeometry = Autodesk.AutoCAD.Geometry;
-using CoreComponentSketchRoute = LanleRel.Core.ComponentSketchRoute;
-using CoreSketchProfile = LanleRel.Core.SketchProfile;
 
 namespace LanleRel.AutoCAD;
 

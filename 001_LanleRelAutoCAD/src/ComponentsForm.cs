@@ -8,7 +8,6 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using AcadException = Autodesk.AutoCAD.Runtime.Exception;
-using LanleRel.CoreFunction;
 using DrawingSystemFonts = System.Drawing.SystemFonts;
 
 namespace LanleRel.AutoCAD;
@@ -1244,10 +1243,10 @@ internal sealed class ComponentsForm : System.Windows.Forms.Form
                         // Corners can come in any order and flip once Y is inverted, and
                         // DrawRectangle needs a top-left corner with positive sizes.
                         graphics.DrawRectangle(pen,
-                            MathF.Min(corner1.X, corner2.X),
-                            MathF.Min(corner1.Y, corner2.Y),
-                            MathF.Abs(corner2.X - corner1.X),
-                            MathF.Abs(corner2.Y - corner1.Y));
+                            Math.Min(corner1.X, corner2.X),
+                            Math.Min(corner1.Y, corner2.Y),
+                            Math.Abs(corner2.X - corner1.X),
+                            Math.Abs(corner2.Y - corner1.Y));
                         break;
                     case ComponentSketchKind.Circle:
                         var center = ToPoint(entity.X1, entity.Y1);

@@ -26,10 +26,9 @@ internal enum ComponentSketchStyle
     Connection = 2,
     Airflow = 3,
     Auxiliary = 4,
-    Body = 5,
-    Flap = 6,
-    RedWall = 7,
-    PlenumNotAvailable = 8
+    Flap = 5,
+    RedWall = 6,
+    PlenumNotAvailable = 7
 }
 
 internal enum ComponentSketchKind

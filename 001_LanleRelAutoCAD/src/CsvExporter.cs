@@ -1,6 +1,6 @@
 using System.Globalization;
 using System.Text;
-using LanleRel.AutoCAD.Metadata;
+using static LanleRel.AutoCAD.Metadata;
 
 namespace LanleRel.AutoCAD;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using LanleRel.AutoCAD.Metadata;
+using static LanleRel.AutoCAD.Metadata;
 using LanleRel.Core.Ducts;
 
 namespace LanleRel.AutoCAD;

@@ -55,6 +55,8 @@ internal static class DuctDefaults
         ReducerType = values.ReducerType;
     }
 
+    public static DuctDimensions CurrentDimensions() => CurrentDimensions(Length);
+
     public static DuctDimensions CurrentDimensions(double length)
     {
         // Flexible reuses the circular diameter; any shape other than circular or flexible yields

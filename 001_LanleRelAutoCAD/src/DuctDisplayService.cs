@@ -5,26 +5,24 @@ using System.Linq;
 using System.Text;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using global::LanleRel.Core.Commands;
-using global::LanleRel.Core.Elements;
 using global::LanleRel.Core.Ducts;
 
 namespace LanleRel.AutoCAD;
 
 internal static class DuctDisplayService
 {
-    internal const string FlangeApp = "WELRINEX_FLANGE";
+    internal const string FlangeApp = "2DUCT_FLANGE";
     internal const string FlangeLayer = "WELRINEX_FLANGES";
 
     internal static void ApplyCenterlineVisibility(Database database, Transaction transaction, bool visible)
     {
         var layers = (LayerTable)transaction.GetObject(database.LayerTableId, OpenMode.ForRead);
-        if (!layers.Has("WELRINEX_CENTERLINE"))
+        if (!layers.Has("2DUCT_CENTERLINE"))
         {
             return;
         }
         var layer = (LayerTableRecord)transaction.GetObject(
-            layers["WELRINEX_CENTERLINE"],
+            layers["2DUCT_CENTERLINE"],
             OpenMode.ForRead);
         if (layer.IsOff == !visible)
         {

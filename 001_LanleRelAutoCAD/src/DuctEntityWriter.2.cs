@@ -527,4 +527,14 @@ internal static partial class DuctEntityWriter
 
         transaction.Commit();
     }
+
+    /// <summary>
+    /// The point the given distance from <paramref name="from"/> toward <paramref name="toward"/>;
+    /// coincident points give <paramref name="from"/> back.
+    /// </summary>
+    private static Point3d MoveToward(Point3d from, Point3d toward, double distance)
+    {
+        Vector3d direction = toward - from;
+        return direction.Length <= 0.001 ? from : from + direction.GetNormal() * distance;
+    }
 }

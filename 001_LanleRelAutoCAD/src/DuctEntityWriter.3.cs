@@ -5,7 +5,7 @@ using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
-using LanleRel.AutoCAD.Metadata;
+using static LanleRel.AutoCAD.Metadata;
 using LanleRel.Core.Ducts;
 
 namespace LanleRel.AutoCAD;
@@ -110,7 +110,7 @@ internal static partial class DuctEntityWriter
         var routeLabels = new DuctRouteLabels(database, transaction, candidates);
         // Consolidation runs before Get, so the group reflects merged route segments. The label
         // then attaches to the group owner, which may differ from the duct passed in.
-        routeLabels.Consolidate(database, transaction, candidates, [ductId.Handle.ToString()]);
+        routeLabels.Consolidate(database, transaction, candidates, new HashSet<string> { ductId.Handle.ToString() });
         var routeGroup = routeLabels.Get(ductId, metadata);
         ductId = routeGroup.Owner;
         metadata = routeGroup.Metadata;
@@ -179,7 +179,7 @@ internal static partial class DuctEntityWriter
         {
             if (objectId.IsErased ||
                 transaction.GetObject(objectId, OpenMode.ForRead) is not Entity entity ||
-                !Metadata.DuctMetadata.TryRead(entity, out var metadata) ||
+                !Metadata.TryRead(entity, out var metadata) ||
                 IsMetadataCarrier(metadata))
             {
                 continue;
@@ -559,7 +559,7 @@ internal static partial class DuctEntityWriter
         foreach (var objectId in DuctQuery.Candidates(database, transaction))
         {
             if (transaction.GetObject(objectId, OpenMode.ForRead) is not Entity entity ||
-                !DuctMetadata.TryRead(entity, out var metadata) ||
+                !Metadata.TryRead(entity, out var metadata) ||
                 IsMetadataCarrier(metadata) ||
                 !seen.Add(MetadataKey(metadata)))
             {
@@ -581,7 +581,7 @@ internal static partial class DuctEntityWriter
         foreach (var objectId in DuctQuery.Candidates(database, transaction))
         {
             if (transaction.GetObject(objectId, OpenMode.ForRead) is not Entity entity ||
-                !DuctMetadata.TryRead(entity, out var metadata) ||
+                !Metadata.TryRead(entity, out var metadata) ||
                 IsMetadataCarrier(metadata))
             {
                 continue;
@@ -632,7 +632,7 @@ internal static partial class DuctEntityWriter
         entity.Layer = DuctLayerStyle.LayerName(metadata.Service);
         entity.Color = Color.FromColorIndex(ColorMethod.ByLayer, 256);
         entity.LineWeight = LineWeight.ByLayer;
-        DuctMetadata.Attach(
+        Metadata.Attach(
             entity,
             metadata.Service,
             "Straight",

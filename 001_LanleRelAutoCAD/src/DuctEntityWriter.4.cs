@@ -549,4 +549,61 @@ internal static partial class DuctEntityWriter
 
         return [outlineId];
     }
+
+    /// <summary>
+    /// Draws the elbow's centreline arc from Start to End about Center on the centreline layer,
+    /// as <paramref name="segments"/> arc pieces of equal sweep obtained by turning the start
+    /// radius about the bend normal.
+    /// </summary>
+    private static ObjectId AppendCenterlineArc(BlockTableRecord modelSpace, Transaction transaction, ElbowGeometry elbow, int segments)
+    {
+        int count = Math.Max(1, segments);
+        using Polyline polyline = new()
+        {
+            Layer = CenterlineLayerName,
+            Color = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByLayer, 256),
+        };
+        Point3d previous = elbow.Start;
+        for (int i = 1; i <= count; i++)
+        {
+            Point3d point = i == count
+                ? elbow.End
+                : elbow.Center + elbow.StartRadius.RotateBy(elbow.SignedAngle * i / count, elbow.BendNormal);
+            AddVertex(polyline, i - 1, previous, BulgeThrough(elbow.Center, previous, point));
+            previous = point;
+        }
+
+        AddVertex(polyline, count, elbow.End, 0);
+        ApplyCenterlineLinetype(polyline);
+        ObjectId lineId = modelSpace.AppendEntity(polyline);
+        transaction.AddNewlyCreatedDBObject(polyline, true);
+        return lineId;
+    }
+
+    /// <summary>
+    /// Gives an entity the dash-dot centreline linetype at the centreline scale. The entity is
+    /// usually not yet in the drawing, so the linetype is looked up in the working database; when
+    /// no linetype file supplied it, the entity keeps its linetype and only takes the scale.
+    /// </summary>
+    private static void ApplyCenterlineLinetype(Entity entity)
+    {
+        Database? database = entity.Database ?? HostApplicationServices.WorkingDatabase;
+        Transaction? transaction = database?.TransactionManager.TopTransaction;
+        if (transaction != null
+            && ((LinetypeTable)transaction.GetObject(database!.LinetypeTableId, OpenMode.ForRead)).Has(CenterlineLinetypeName))
+        {
+            entity.Linetype = CenterlineLinetypeName;
+        }
+
+        entity.LinetypeScale = CenterlineLinetypeScale;
+    }
+
+    /// <summary>
+    /// Keeps no construction history on a modelled solid, so only its final shape is shown.
+    /// </summary>
+    private static void CleanSolidDisplay(Solid3d solid)
+    {
+        solid.RecordHistory = false;
+        solid.ShowHistory = false;
+    }
 }

@@ -49,7 +49,7 @@ internal static partial class DuctEntityWriter
             Entity? newParent = null;
             // One label can carry both app entries, and each entry is rewritten to the same
             // nearest piece.
-            foreach (string appName in new[] { "WELRINEX_DUCT_LABEL", "WELRINEX_FLOW_LABEL" })
+            foreach (string appName in new[] { "2DUCT_DUCT_LABEL", "2DUCT_FLOW_LABEL" })
             {
                 if (!string.Equals(
                     AnnotationLabelRegistry.ReadHandle(label, appName),

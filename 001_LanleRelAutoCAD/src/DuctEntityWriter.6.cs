@@ -635,4 +635,101 @@ internal static partial class DuctEntityWriter
         Point3d next,
         out ElbowGeometry elbow)
         => TryCreateElbowGeometry(DrawingUnitConverter.ToDrawing(database, dimensions), previous, corner, next, out elbow);
+
+    /// <summary>
+    /// Junction (outlet centre) and outlet points of a rectangular Y branch, with the fillet
+    /// radius used between the outlets.
+    /// </summary>
+    private readonly record struct RectangularYBranchLayout(
+        Point3d OutletCenter,
+        Point3d FirstOutletPoint,
+        Point3d SecondOutletPoint,
+        double InnerFilletRadius);
+
+    /// <summary>
+    /// A tangent arc fitted to the corner Previous-Corner-Next. The arc runs from Start to End
+    /// about Center with the given Radius, turning SignedAngle about BendNormal; StartRadius points
+    /// from Center to Start, and TrimDistance is how far Start and End lie back from the corner.
+    /// </summary>
+    public readonly partial struct ElbowGeometry : IEquatable<ElbowGeometry>
+    {
+        public ElbowGeometry(
+            Point3d previous,
+            Point3d corner,
+            Point3d next,
+            Point3d start,
+            Point3d end,
+            Point3d center,
+            Vector3d bendNormal,
+            Vector3d startRadius,
+            double signedAngle,
+            double radius,
+            double trimDistance)
+        {
+            Previous = previous;
+            Corner = corner;
+            Next = next;
+            Start = start;
+            End = end;
+            Center = center;
+            BendNormal = bendNormal;
+            StartRadius = startRadius;
+            SignedAngle = signedAngle;
+            Radius = radius;
+            TrimDistance = trimDistance;
+        }
+
+        public Point3d Previous { get; }
+        public Point3d Corner { get; }
+        public Point3d Next { get; }
+        public Point3d Start { get; }
+        public Point3d End { get; }
+        public Point3d Center { get; }
+        public Vector3d BendNormal { get; }
+        public Vector3d StartRadius { get; }
+        public double SignedAngle { get; }
+        public double Radius { get; }
+        public double TrimDistance { get; }
+
+        /// <summary>
+        /// Length along the centreline arc, in the units of the points.
+        /// </summary>
+        public double ArcLength => Math.Abs(SignedAngle) * Radius;
+
+        public bool Equals(ElbowGeometry other) =>
+            Previous.Equals(other.Previous)
+            && Corner.Equals(other.Corner)
+            && Next.Equals(other.Next)
+            && Start.Equals(other.Start)
+            && End.Equals(other.End)
+            && Center.Equals(other.Center)
+            && BendNormal.Equals(other.BendNormal)
+            && StartRadius.Equals(other.StartRadius)
+            && SignedAngle.Equals(other.SignedAngle)
+            && Radius.Equals(other.Radius)
+            && TrimDistance.Equals(other.TrimDistance);
+
+        public override bool Equals(object? obj) => obj is ElbowGeometry other && Equals(other);
+
+        public override int GetHashCode()
+        {
+            unchecked
+            {
+                int hash = Previous.GetHashCode();
+                hash = hash * 31 + Corner.GetHashCode();
+                hash = hash * 31 + Next.GetHashCode();
+                hash = hash * 31 + Start.GetHashCode();
+                hash = hash * 31 + End.GetHashCode();
+                hash = hash * 31 + Center.GetHashCode();
+                hash = hash * 31 + BendNormal.GetHashCode();
+                hash = hash * 31 + StartRadius.GetHashCode();
+                hash = hash * 31 + SignedAngle.GetHashCode();
+                hash = hash * 31 + Radius.GetHashCode();
+                return hash * 31 + TrimDistance.GetHashCode();
+            }
+        }
+    }
+
+    private static double Clamp(double value, double minimum, double maximum) =>
+        Math.Max(minimum, Math.Min(maximum, value));
 }

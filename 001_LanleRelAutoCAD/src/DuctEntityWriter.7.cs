@@ -4,7 +4,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using LanleRel.Core;
-using LanleRel.Core.AbstractAlgorithm;
 using LanleRel.Core.Ducts;
 
 namespace LanleRel.AutoCAD;

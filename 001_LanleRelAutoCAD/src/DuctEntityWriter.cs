@@ -11,9 +11,9 @@ namespace LanleRel.AutoCAD;
 internal static partial class DuctEntityWriter
 {
     private const string ConnectorLayerName = "WELRINEX_CONNECTOR";
-    internal const string TextLayerName = "WELRINEX_TEXT";
-    internal const string ComponentLegendLayerName = "WELRINEX_COMPONENT_LEGEND";
-    internal const string CenterlineLayerName = "WELRINEX_CENTERLINE";
+    internal const string TextLayerName = "2DUCT_TEXT";
+    internal const string ComponentLegendLayerName = "2DUCT_COMPONENT_LEGEND";
+    internal const string CenterlineLayerName = "2DUCT_CENTERLINE";
     private const string CenterlineLinetypeName = "DASHDOTX2";
     private const string AnnotationTextStyleName = "WELRINEX_ANNOTATION";
     private const double CenterlineLinetypeScale = 200.0;

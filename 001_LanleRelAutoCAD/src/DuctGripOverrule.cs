@@ -45,7 +45,7 @@ internal sealed class DuctGripOverrule : GripOverrule
     /// <summary>
     /// Restricts the overrule to entities carrying this XData application name.
     /// </summary>
-    private DuctGripOverrule() => SetXDataFilter("WELRINEX_DUCT");
+    private DuctGripOverrule() => SetXDataFilter("2DUCT_DUCT");
 
     /// <summary>
     /// Registration is guarded so repeated calls do not add the overrule twice.

@@ -7,8 +7,6 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
-using LanleRel.Computation;
-using LanleRel.Metadata;
 
 namespace LanleRel.AutoCAD;
 
@@ -76,12 +74,12 @@ internal static class DuctLabelPlacement
     }
 
     internal static void AvoidRoute(Transaction transaction, ObjectId labelId, ObjectId sourceId,
-        IReadOnlyList<Extents3d> components, DuctMetadata? route = null, IReadOnlyList<Point3d>? sectionCenters = null)
+        IReadOnlyList<Extents3d> components, Metadata.DuctMetadata? route = null, IReadOnlyList<Point3d>? sectionCenters = null)
     {
         // Without obstacles, an existing label and readable source metadata there is nothing to
         // avoid.
         if (components.Count == 0 || labelId.IsNull || labelId.IsErased || transaction.GetObject(sourceId, OpenMode.ForRead) is not Entity source
-            || !Metadata.Metadata.TryRead(source, out var metadata)) return;
+            || !Metadata.TryRead(source, out var metadata)) return;
         // Route metadata, when given, overrides the source's own start and end.
         metadata = route ?? metadata;
 

@@ -31,6 +31,7 @@ internal static partial class DuctRibbon
     private static RibbonTextBox? circularDiameterBox;
     private static RibbonTextBox? rectangularWidthBox;
     private static RibbonTextBox? rectangularHeightBox;
+    private static RibbonToggleButton? connectionsButton;
 
     public static void Create()
     {
@@ -333,6 +334,7 @@ internal static partial class DuctRibbon
         RibbonButton legend = CommandButton("Legend", "2DCOMPONENTLEGEND", RibbonItemSize.Standard, RibbonIcon.Legend, showText: true);
         source.Items.Add(Stack(labelDuct, labelComponent, labelAll));
         source.Items.Add(Stack(labelFlow, legend, clean));
+        source.Items.Add(Stack(connectionsButton = ToggleButton("Connections", "2DTOGGLECONNS", RibbonIcon.Connectors, false)));
         source.DialogLauncher = SettingsLauncher("Annotation Settings", "Set one font and text height for duct and component annotations.",
             "2DANNOTATIONSETTINGS");
         return source;
@@ -793,6 +795,7 @@ internal static partial class DuctRibbon
 
     public static void SetConnectionsVisible(bool visible)
     {
+        if (connectionsButton is not null) connectionsButton.IsChecked = visible;
     }
 
     private static string ServiceText(string service) => "Duct Layer\n" + DuctLayerStyle.NormalizeName(service);
@@ -1190,6 +1193,19 @@ internal static partial class DuctRibbon
         _ = dispatcher.BeginInvoke(
             DispatcherPriority.Loaded,
             new Action(ApplyFittingPopupStyling));
+    }
+
+    /// <summary>
+    /// A menu's drop-down opens in its own popup window, outside the ribbon's visual tree, so the
+    /// fitting items are styled by walking every open presentation source.
+    /// </summary>
+    private static void ApplyFittingPopupStyling()
+    {
+        foreach (PresentationSource source in PresentationSource.CurrentSources)
+        {
+            if (source.RootVisual is DependencyObject root)
+                StyleDimensionVisuals(root);
+        }
     }
 
     private static void ApplyRibbonStyling()

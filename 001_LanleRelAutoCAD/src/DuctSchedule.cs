@@ -1,4 +1,4 @@
-using LanleRel.AutoCAD.Metadata;
+using static LanleRel.AutoCAD.Metadata;
 
 namespace LanleRel.AutoCAD;
 

@@ -6,7 +6,6 @@ using Autodesk.AutoCAD.Geometry;
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
-using LanleRel.Metadata;
 
 namespace LanleRel.AutoCAD;
 
@@ -36,9 +35,9 @@ internal static class FlowCombinedLabelWriter
             ? null
             : DuctAirflowCalculator.CalculateFromCandidates(database, targets);
         var modelSpace = OpenModelSpace(database, transaction, OpenMode.ForWrite);
-	        DuctEntityWriter.EnsureAnnotationLayer(database, transaction, "WELRINEX_COMPONENT_TEXT");
-	        EnsureRegApp(database, transaction, "WELRINEX_FLOW_LABEL");
-        EnsureRegApp(database, transaction, "WELRINEX_COMPONENT_FLOW_LABEL");
+	        DuctEntityWriter.EnsureAnnotationLayer(database, transaction, "2DUCT_COMPONENT_TEXT");
+	        EnsureRegApp(database, transaction, "2DUCT_FLOW_LABEL");
+        EnsureRegApp(database, transaction, "2DUCT_COMPONENT_FLOW_LABEL");
         // Old label groups are removed first so they do not keep references to labels that are
         // replaced below.
         RemoveLegacyGroups(database, transaction);
@@ -76,13 +75,13 @@ internal static class FlowCombinedLabelWriter
                     double searchRadius = Math.Max(
                         DrawingUnitConverter.MillimetersToDrawing(database, metadata.PrimarySize) * 2, baseHeight * 8);
                     ObjectId existing = labels.Find(
-                        candidate, "WELRINEX_DUCT_LABEL", "WELRINEX_FLOW_LABEL",
-                        metadata.Label, metadata.Midpoint, searchRadius, ["WELRINEX_TEXT"]);
+                        candidate, "2DUCT_DUCT_LABEL", "2DUCT_FLOW_LABEL",
+                        metadata.Label, metadata.Midpoint, searchRadius, ["2DUCT_TEXT"]);
                     count += Upsert(database, modelSpace, transaction, existing, candidate,
                         metadata.Label, FormatFlow(flow),
                         velocity is null ? string.Empty : $"{velocity.Value:0.00} m/s",
                         route.Anchor, rotation, baseHeight, flowHeight, spacing, placement,
-                        "WELRINEX_TEXT", style, "WELRINEX_FLOW_LABEL", font, components, route);
+                        "2DUCT_TEXT", style, "2DUCT_FLOW_LABEL", font, components, route);
                 }
                 else if (componentHandles.Contains(handle)
                     && entity is BlockReference reference
@@ -91,11 +90,11 @@ internal static class FlowCombinedLabelWriter
                 {
                     string text = ComponentAnnotationWriter.LabelText(component);
                     ObjectId existing = labels.Find(
-                        candidate, "WELRINEX_COMPONENT_LABEL", "WELRINEX_COMPONENT_FLOW_LABEL",
+                        candidate, "2DUCT_COMPONENT_LABEL", "2DUCT_COMPONENT_FLOW_LABEL",
                         text, reference.Position,
                         Math.Max(DrawingUnitConverter.MillimetersToDrawing(
                             database, Math.Max(component.Width, component.Height)) * 2, baseHeight * 8),
-                        ["WELRINEX_COMPONENT_TEXT", "WELRINEX_TEXT"]);
+                        ["2DUCT_COMPONENT_TEXT", "2DUCT_TEXT"]);
                     ComponentAnnotationWriter.GetLabelAnchor(
                         reference, baseHeight, out Point3d position, out double rotation);
                     // Smart placement runs only for new labels, so existing labels keep their
@@ -112,7 +111,7 @@ internal static class FlowCombinedLabelWriter
                     count += Upsert(database, modelSpace, transaction, existing, candidate,
                         text, FormatFlow(component.AirflowCubicMetersPerHour), string.Empty,
                         position, rotation, baseHeight, flowHeight, spacing, FlowLabelPlacement.Below,
-                        "WELRINEX_COMPONENT_TEXT", style, "WELRINEX_COMPONENT_FLOW_LABEL", font, null, null);
+                        "2DUCT_COMPONENT_TEXT", style, "2DUCT_COMPONENT_FLOW_LABEL", font, null, null);
                 }
             }
         }
@@ -203,7 +202,7 @@ internal static class FlowCombinedLabelWriter
             }
             AnnotationLabelRegistry.Attach(
                 database, transaction, target, targetId,
-                flowApp == "WELRINEX_FLOW_LABEL" ? "WELRINEX_DUCT_LABEL" : "WELRINEX_COMPONENT_LABEL");
+                flowApp == "2DUCT_FLOW_LABEL" ? "2DUCT_DUCT_LABEL" : "2DUCT_COMPONENT_LABEL");
             // Stores the flow data in this order: app name, target handle, then the signature and
             // content hash. The reuse check reads the signature and hash at positions 2 and 3.
             target.XData = new ResultBuffer(
@@ -441,16 +440,16 @@ internal static class FlowCombinedLabelWriter
                 || !LabelSelectionScope.Matches(entity, handles))
                 continue;
             // Entities on the separate flow text layer are erased outright rather than trimmed.
-            if (string.Equals(entity.Layer, "WELRINEX_FLOW_TEXT", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(entity.Layer, "2DUCT_FLOW_TEXT", StringComparison.OrdinalIgnoreCase))
             {
                 transaction.GetObject(id, OpenMode.ForWrite, false, true).Erase();
                 count++;
                 continue;
             }
-            string? tag = AnnotationLabelRegistry.ReadHandle(entity, "WELRINEX_FLOW_LABEL")
-                is not null ? "WELRINEX_FLOW_LABEL"
-                : AnnotationLabelRegistry.ReadHandle(entity, "WELRINEX_COMPONENT_FLOW_LABEL")
-                    is not null ? "WELRINEX_COMPONENT_FLOW_LABEL" : null;
+            string? tag = AnnotationLabelRegistry.ReadHandle(entity, "2DUCT_FLOW_LABEL")
+                is not null ? "2DUCT_FLOW_LABEL"
+                : AnnotationLabelRegistry.ReadHandle(entity, "2DUCT_COMPONENT_FLOW_LABEL")
+                    is not null ? "2DUCT_COMPONENT_FLOW_LABEL" : null;
             if (tag is null) continue;
             if (entity is not MText existing) continue;
             Point3d dimensionCenter = DimensionCenter(existing);
@@ -492,8 +491,8 @@ internal static class FlowCombinedLabelWriter
         // enumerated.
         var keys = new List<string>();
         foreach (DBDictionaryEntry item in groups)
-            if (item.Key.StartsWith("WELRINEX_DUCT_LABEL_", StringComparison.OrdinalIgnoreCase)
-                || item.Key.StartsWith("WELRINEX_COMP_LABEL_", StringComparison.OrdinalIgnoreCase))
+            if (item.Key.StartsWith("2DUCT_DUCT_LABEL_", StringComparison.OrdinalIgnoreCase)
+                || item.Key.StartsWith("2DUCT_COMP_LABEL_", StringComparison.OrdinalIgnoreCase))
                 keys.Add(item.Key);
         if (keys.Count == 0) return;
         groups.UpgradeOpen();

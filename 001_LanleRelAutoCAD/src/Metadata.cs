@@ -196,6 +196,8 @@ internal static class Metadata
         Point3d Start,
         Point3d End)
     {
+        public DuctDimensions ToDimensions() => ToDimensions(Math.Max(Length, 0.001));
+
         public DuctDimensions ToDimensions(double length)
         {
             return Shape switch

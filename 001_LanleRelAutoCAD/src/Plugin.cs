@@ -47,7 +47,7 @@ public sealed class Plugin : IExtensionApplication
                 Autodesk.AutoCAD.ApplicationServices.Application.ShowModalDialog(licenseForm);
             }
         }
-        catch (Exception)
+        catch (System.Exception)
         {
             CadConsole.WriteLine("2Duct could not initialize license validation.");
         }

@@ -218,7 +218,7 @@ internal static class SelectionServiceUpdater
         {
             // The refresh runs only when something changed, to avoid redrawing the display for a
             // selection with no ducts.
-            DuctDisplayService.Refresh(database, includeSections: false);
+            DuctDisplayService.Refresh(database, force: false);
         }
 
         return updatedCount;

@@ -1,7 +1,6 @@
 // Stand-in for AutoCAD's Autodesk.AutoCAD.ApplicationServices.Application and .Core.Application: one
 // shared state (documents, system variables, Idle/BeginDoubleClick events, modal dialogs) for both names.
 using System.Windows.Forms;
-using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.AutoCAD.ApplicationServices;
@@ -16,8 +15,6 @@ public static partial class Application
 
     public static DocumentCollection DocumentManager { get; } = new();
 
-    public static Version Version { get; } = new(25, 0);
-
     public static event EventHandler? Idle;
 
     public static event BeginDoubleClickEventHandler? BeginDoubleClick;
@@ -25,13 +22,8 @@ public static partial class Application
     /// <summary>Test hook: when set, modal dialogs are handed to it instead of being shown.</summary>
     public static Func<Form, DialogResult>? ModalDialogHandler { get; set; }
 
-    public static DialogResult ShowModalDialog(Form formToShow) => ShowModalDialog(null, formToShow, true);
-
-    public static DialogResult ShowModalDialog(IWin32Window? owner, Form formToShow, bool persistSizeAndPosition) =>
-        ModalDialogHandler is { } handler ? handler(formToShow)
-        : owner is null ? formToShow.ShowDialog() : formToShow.ShowDialog(owner);
-
-    public static void ShowAlertDialog(string message) => CommandLine.Write("\n" + message);
+    public static DialogResult ShowModalDialog(Form formToShow) =>
+        ModalDialogHandler is { } handler ? handler(formToShow) : formToShow.ShowDialog();
 
     public static object GetSystemVariable(string name) =>
         SystemVariables.TryGetValue(name, out object? value) ? value

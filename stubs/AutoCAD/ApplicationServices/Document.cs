@@ -18,8 +18,6 @@ public sealed partial class Document
     public Database Database { get; }
     public Editor Editor { get; }
     public string Name { get; }
-    public Hashtable UserData { get; } = new();
-    public TransactionManager TransactionManager => Database.TransactionManager;
 
     /// <summary>Global name of the running command, empty at the Command: prompt.</summary>
     public string CommandInProgress { get; private set; } = string.Empty;
@@ -80,10 +78,8 @@ public sealed partial class DocumentCollection : IEnumerable
     private readonly List<Document> documents = new();
 
     public Document? MdiActiveDocument { get; private set; }
-    public int Count => documents.Count;
 
     public event DocumentCollectionEventHandler? DocumentCreated;
-    public event DocumentCollectionEventHandler? DocumentToBeDestroyed;
 
     public IEnumerator GetEnumerator() => documents.ToList().GetEnumerator();
 
@@ -100,12 +96,10 @@ public sealed partial class DocumentCollection : IEnumerable
 
     internal void Close(Document document)
     {
-        DocumentToBeDestroyed?.Invoke(this, new DocumentCollectionEventArgs(document));
         documents.Remove(document);
         if (ReferenceEquals(MdiActiveDocument, document))
             MdiActiveDocument = documents.LastOrDefault();
         HostApplicationServices.WorkingDatabase = MdiActiveDocument?.Database;
-        document.Database.Dispose();
     }
 }
 

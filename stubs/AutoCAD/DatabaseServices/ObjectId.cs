@@ -13,7 +13,8 @@ public readonly partial struct ObjectId : IEquatable<ObjectId>, IComparable<Obje
 
     public static ObjectId Null => default;
     public bool IsNull => Object is null;
-    public bool IsErased => Object is { IsErased: true };
+    /// <summary>Also true for an object whose creation was undone by an aborted transaction.</summary>
+    public bool IsErased => Object is { IsErased: true } || Object is { IsResident: false, Handle.Value: > 0 };
     public bool IsEffectivelyErased => IsErased || Object is { OwnerId.IsEffectivelyErased: true };
     public bool IsValid => Object?.Database is not null;
     public bool IsResident => IsValid;

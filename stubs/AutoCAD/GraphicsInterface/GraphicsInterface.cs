@@ -1,5 +1,5 @@
 // Stand-in for AutoCAD's Autodesk.AutoCAD.GraphicsInterface (WorldDraw, WorldGeometry, SubEntityTraits,
-// FontDescriptor): the jig preview drawing context of the host keeps what is drawn, nothing is rendered.
+// FontDescriptor): the jig preview drawing context of the host; nothing is rendered.
 using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.Geometry;
 
@@ -13,15 +13,8 @@ public partial class WorldDraw
 
 public partial class WorldGeometry
 {
-    /// <summary>Lines drawn since the context was made, in world coordinates.</summary>
-    internal List<(Point3d Start, Point3d End)> Lines { get; } = new();
-
-    /// <summary>Returns true when drawing was aborted, which never happens here.</summary>
-    public bool WorldLine(Point3d startPoint, Point3d endPoint)
-    {
-        Lines.Add((startPoint, endPoint));
-        return false;
-    }
+    /// <summary>Returns true when drawing was aborted; nothing is rendered, so never.</summary>
+    public bool WorldLine(Point3d startPoint, Point3d endPoint) => false;
 }
 
 public partial class SubEntityTraits

@@ -34,11 +34,11 @@ public sealed partial class RXClass : RXObject
     {
         ["Line"] = "LINE", ["Polyline"] = "LWPOLYLINE", ["Arc"] = "ARC", ["Circle"] = "CIRCLE",
         ["DBText"] = "TEXT", ["MText"] = "MTEXT", ["BlockReference"] = "INSERT", ["MLeader"] = "MULTILEADER",
-        ["Solid3d"] = "3DSOLID", ["Hatch"] = "HATCH", ["Region"] = "REGION", ["Xrecord"] = "XRECORD",
+        ["Solid3d"] = "3DSOLID", ["PolyFaceMesh"] = "POLYLINE", ["Hatch"] = "HATCH", ["Xrecord"] = "XRECORD",
         ["DBDictionary"] = "DICTIONARY", ["Group"] = "GROUP", ["BlockTableRecord"] = "BLOCK_RECORD",
         ["LayerTableRecord"] = "LAYER", ["LinetypeTableRecord"] = "LTYPE", ["TextStyleTableRecord"] = "STYLE",
-        ["RegAppTableRecord"] = "APPID", ["DimStyleTableRecord"] = "DIMSTYLE", ["AttributeDefinition"] = "ATTDEF",
-        ["AttributeReference"] = "ATTRIB", ["Layout"] = "LAYOUT"
+        ["RegAppTableRecord"] = "APPID", ["DimStyleTableRecord"] = "DIMSTYLE",
+        ["Layout"] = "LAYOUT"
     };
 
     private RXClass(Type type)
@@ -94,5 +94,9 @@ public enum ErrorStatus
     BadDxfSequence,
     FilerError,
     WrongDatabase,
-    DegenerateGeometry
+    DegenerateGeometry,
+    UnknownHandle,
+    UndefinedLineType,
+    InvalidKey,
+    NotInBlock
 }

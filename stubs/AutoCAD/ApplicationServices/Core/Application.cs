@@ -9,8 +9,6 @@ public static partial class Application
 {
     public static DocumentCollection DocumentManager => Shared.DocumentManager;
 
-    public static Version Version => Shared.Version;
-
     public static event EventHandler? Idle
     {
         add => Shared.Idle += value;
@@ -24,8 +22,6 @@ public static partial class Application
     }
 
     public static DialogResult ShowModalDialog(Form formToShow) => Shared.ShowModalDialog(formToShow);
-
-    public static void ShowAlertDialog(string message) => Shared.ShowAlertDialog(message);
 
     public static object GetSystemVariable(string name) => Shared.GetSystemVariable(name);
 

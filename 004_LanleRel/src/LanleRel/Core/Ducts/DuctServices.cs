@@ -12,6 +12,9 @@ public sealed record DuctDimensions
     public static DuctDimensions Circular(double diameter,double length){Positive(diameter,nameof(diameter));Positive(length,nameof(length));return new(DuctShape.Circular,diameter,0,0,length);}
     public static DuctDimensions Flexible(double diameter,double length){Positive(diameter,nameof(diameter));Positive(length,nameof(length));return new(DuctShape.Flexible,diameter,0,0,length);}
     public static DuctDimensions Rectangular(double width,double height,double length){Positive(width,nameof(width));Positive(height,nameof(height));Positive(length,nameof(length));return new(DuctShape.Rectangular,0,width,height,length);}
+    public static DuctDimensions Circular(double diameter)=>Circular(diameter,1.0);
+    public static DuctDimensions Flexible(double diameter)=>Flexible(diameter,1.0);
+    public static DuctDimensions Rectangular(double width,double height)=>Rectangular(width,height,1.0);
     public DuctDimensions ToLength(double length)=>Shape==DuctShape.Circular?Circular(Diameter,length):Shape==DuctShape.Flexible?Flexible(Diameter,length):Rectangular(Width,Height,length);
     private static void Positive(double value,string name){ if(value <= 0) throw new ArgumentOutOfRangeException(name,value,"Value must be greater than zero.");}
 }
