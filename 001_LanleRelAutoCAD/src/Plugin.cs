@@ -10,12 +10,12 @@ public sealed class Plugin : IExtensionApplication
     public void Initialize()
     {
         // Registers the ribbon, overrules and event handlers; Terminate undoes each of them.
-        DuctRibbon.Create();
         DuctGripOverrule.Register();
         DuctDimensionCommands.InitializeSelectionSync();
         Application.BeginDoubleClick += DuctDimensionCommands.OnDoubleClick;
         FlowAnnotationRuntime.Initialize();
         Application.Idle += ValidateLicenseOnIdle;
+        DuctRibbon.Create();
         CadConsole.WriteLine("2Duct loaded. Run 2DNEWABOUT.");
     }
 

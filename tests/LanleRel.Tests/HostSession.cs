@@ -1,0 +1,65 @@
+using System.Reflection;
+using System.Windows.Forms;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Host;
+using LanleRel.Licensing;
+using Xunit;
+using AcApplication = Autodesk.AutoCAD.ApplicationServices.Application;
+
+namespace LanleRel.Tests;
+
+/// <summary>
+/// Drives the plug-in through the host's command line, as a user types. Tests begin behind the licence
+/// check: before each command the plug-in's licence manager is put into a state that allows use.
+/// </summary>
+internal static class HostSession
+{
+    /// <summary>Answers the dialogs a command shows; the startup licence dialog is cancelled.</summary>
+    public static Func<Form, DialogResult>? Dialogs { get; set; }
+
+    public static string Run(Database database, params string[] lines)
+    {
+        AcApplication.Idle += AllowUse;
+        AcApplication.ModalDialogHandler = form => form.GetType().Name == "LicenseForm" && Dialogs is null ? DialogResult.Cancel : Dialogs?.Invoke(form) ?? DialogResult.Cancel;
+        try
+        {
+            // The empty first line lets the plug-in's own startup check run on the first idle.
+            return HostRunner.Run(database, new[] { string.Empty }.Concat(lines).ToArray());
+        }
+        finally
+        {
+            AcApplication.Idle -= AllowUse;
+            AcApplication.ModalDialogHandler = null;
+            Dialogs = null;
+        }
+    }
+
+    public static string Run(params string[] lines) => Run(new Database(true, true), lines);
+
+    private static void AllowUse(object? sender, EventArgs e)
+    {
+        var runtime = Type.GetType("LanleRel.AutoCAD.Licensing.LicenseRuntime, LanleRel.AutoCAD", throwOnError: true)!;
+        var manager = runtime.GetProperty("Manager", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null);
+        typeof(LicenseManager).GetField("current", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(manager,
+            new LicenseSnapshot(LicenseState.Licensed, "Licensed for tests.", "TEST", LicensePlanType.Annual, 1, 1, null, null, null, "****", null));
+    }
+
+    /// <summary>Every entity of model space, read in a transaction of its own.</summary>
+    public static List<T> Entities<T>(Database database) where T : Entity
+    {
+        using var transaction = database.TransactionManager.StartTransaction();
+        var modelSpace = (BlockTableRecord)transaction.GetObject(database.CurrentSpaceId, OpenMode.ForRead);
+        var result = new List<T>();
+        foreach (ObjectId id in modelSpace)
+            if (transaction.GetObject(id, OpenMode.ForRead) is T entity)
+                result.Add(entity);
+        transaction.Commit();
+        return result;
+    }
+}
+
+/// <summary>The host keeps one application state, so the tests that drive it run one after another.</summary>
+[CollectionDefinition("Host", DisableParallelization = true)]
+public sealed class HostCollection
+{
+}
