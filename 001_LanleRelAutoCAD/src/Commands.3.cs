@@ -380,7 +380,7 @@ public sealed partial class Commands
         CadConsole.WriteLine($"Circular defaults set: DIA {diameter.Value:0.##}, length {length.Value:0.##}");
     }
 
-    [CommandMethod("2DSETSERVICE")]
+    [CommandMethod("2DSETSERVICE", CommandFlags.UsePickSet)]
     public void SetService()
     {
         Document? document = Application.DocumentManager.MdiActiveDocument;

@@ -212,7 +212,7 @@ public sealed partial class Commands
         }
 
         var unit = direction.GetNormal();
-        var end = startResult.Value + unit * length;
+        var end = startResult.Value + unit * DrawingUnitConverter.MillimetersToDrawing(editor.Document.Database, length);
 
         return new Placement(startResult.Value, end);
     }

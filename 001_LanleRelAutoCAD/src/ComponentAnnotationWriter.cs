@@ -639,7 +639,7 @@ internal static class ComponentAnnotationWriter
         }
         transaction.Commit();
         return [.. components
-            .GroupBy(component => component)
+            .GroupBy(component => component with { AirflowCubicMetersPerHour = null })
             .Select(group => new ComponentGroup(group.Key, group.Count()))];
     }
 

@@ -328,10 +328,10 @@ internal static class DuctQuery
                 {
                     markers.Add(new((int)DxfCode.ExtendedDataRegAppName, appName));
                 }
-                // Plain lines and text on 2DUCT_* layers are taken as annotations even when they
-                // carry no extended data.
+                // Plain lines, arcs and text on 2DUCT_* layers are taken as annotations even when
+                // they carry no extended data.
                 markers.Add(new(-4, "<AND"));
-                markers.Add(new((int)DxfCode.Start, "LINE,TEXT,MTEXT"));
+                markers.Add(new((int)DxfCode.Start, "LINE,ARC,TEXT,MTEXT"));
                 markers.Add(new((int)DxfCode.LayerName, "2DUCT_*"));
                 markers.Add(new(-4, "AND>"));
             }

@@ -551,32 +551,23 @@ internal static partial class DuctEntityWriter
     }
 
     /// <summary>
-    /// Draws the elbow's centreline arc from Start to End about Center on the centreline layer,
-    /// as <paramref name="segments"/> arc pieces of equal sweep obtained by turning the start
-    /// radius about the bend normal.
+    /// Draws the elbow's centreline arc from Start to End about Center on the centreline layer, as
+    /// one Arc (the kind the resize editor finds and scales with its elbow).
     /// </summary>
     private static ObjectId AppendCenterlineArc(BlockTableRecord modelSpace, Transaction transaction, ElbowGeometry elbow, int segments)
     {
-        int count = Math.Max(1, segments);
-        using Polyline polyline = new()
+        double from = Vector3d.XAxis.GetAngleTo(elbow.Start - elbow.Center, Vector3d.ZAxis);
+        double to = Vector3d.XAxis.GetAngleTo(elbow.End - elbow.Center, Vector3d.ZAxis);
+        // An arc runs counter-clockwise from its start angle, so a clockwise bend is drawn End to Start.
+        bool counterClockwise = elbow.SignedAngle * elbow.BendNormal.Z >= 0;
+        using Arc arc = new(elbow.Center, elbow.Center.DistanceTo(elbow.Start), counterClockwise ? from : to, counterClockwise ? to : from)
         {
             Layer = CenterlineLayerName,
             Color = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByLayer, 256),
         };
-        Point3d previous = elbow.Start;
-        for (int i = 1; i <= count; i++)
-        {
-            Point3d point = i == count
-                ? elbow.End
-                : elbow.Center + elbow.StartRadius.RotateBy(elbow.SignedAngle * i / count, elbow.BendNormal);
-            AddVertex(polyline, i - 1, previous, BulgeThrough(elbow.Center, previous, point));
-            previous = point;
-        }
-
-        AddVertex(polyline, count, elbow.End, 0);
-        ApplyCenterlineLinetype(polyline);
-        ObjectId lineId = modelSpace.AppendEntity(polyline);
-        transaction.AddNewlyCreatedDBObject(polyline, true);
+        ApplyCenterlineLinetype(arc);
+        ObjectId lineId = modelSpace.AppendEntity(arc);
+        transaction.AddNewlyCreatedDBObject(arc, true);
         return lineId;
     }
 

@@ -45,7 +45,7 @@ internal static partial class DuctEntityWriter
                 continue;
             }
 
-            Point3d position = label is MText mText ? mText.Location : ((DBText)label).Position;
+            Point3d position = label is MText mText ? FlowCombinedLabelWriter.DimensionCenter(mText) : ((DBText)label).AlignmentPoint;
             Entity? newParent = null;
             // One label can carry both app entries, and each entry is rewritten to the same
             // nearest piece.

@@ -78,6 +78,13 @@ internal static partial class DuctRibbon
 
     public static void Refresh()
     {
+        // As in SyncFromDefaults: with no tab built (no ribbon) the WPF members below are not reached.
+        if (serviceMenu is null) return;
+        RefreshRibbon();
+    }
+
+    private static void RefreshRibbon()
+    {
         if (ComponentManager.Ribbon is not RibbonControl ribbon) return;
         for (int i = ribbon.Tabs.Count - 1; i >= 0; i--)
         {
@@ -97,6 +104,14 @@ internal static partial class DuctRibbon
     }
 
     public static void SyncFromDefaults()
+    {
+        // Create builds the tab's controls together; before that (no ribbon) there is nothing to
+        // sync, and the WPF members below are not reached.
+        if (serviceMenu is null) return;
+        SyncRibbonFromDefaults();
+    }
+
+    private static void SyncRibbonFromDefaults()
     {
         RibbonControl? ribbon = ComponentManager.Ribbon;
         if (ribbon?.Dispatcher is { } dispatcher && !dispatcher.CheckAccess())

@@ -25,7 +25,7 @@ public sealed class HostRunner
     public static string Run(Database database, params string[] lines)
     {
         var output = new StringWriter();
-        Run(new StringReader(string.Join("\n", lines)), output, database);
+        Run(new StringReader(string.Join("\n", lines) + "\n"), output, database);
         return output.ToString();
     }
 
@@ -38,6 +38,7 @@ public sealed class HostRunner
         CommandLine.In = input;
         CommandLine.Out = output;
         CommandLine.Pending.Clear();
+        ModalDialogs.Start();
         Document document = Application.DocumentManager.Open(database ?? new Database(true, true), "Drawing1.dwg");
         var runner = new HostRunner(document);
         try
@@ -49,6 +50,7 @@ public sealed class HostRunner
         finally
         {
             Application.DocumentManager.Close(document);
+            ModalDialogs.Stop();
             output.WriteLine();
             output.Flush();
         }

@@ -17,10 +17,23 @@ internal static class HostSession
     /// <summary>Answers the dialogs a command shows; the startup licence dialog is cancelled.</summary>
     public static Func<Form, DialogResult>? Dialogs { get; set; }
 
+    /// <summary>
+    /// When set, answers the plain message boxes (MessageBox.Show) of the session, given each box's text;
+    /// the texts shown are kept in <see cref="Messages"/>.
+    /// </summary>
+    public static Func<string, DialogResult>? MessageBoxes { get; set; }
+
+    /// <summary>The texts of the message boxes the last session showed (when MessageBoxes was set).</summary>
+    public static List<string> Messages { get; } = new();
+
     public static string Run(Database database, params string[] lines)
     {
         AcApplication.Idle += AllowUse;
         AcApplication.ModalDialogHandler = form => form.GetType().Name == "LicenseForm" && Dialogs is null ? DialogResult.Cancel : Dialogs?.Invoke(form) ?? DialogResult.Cancel;
+        Messages.Clear();
+        // A message box runs a modal loop on this thread; this timer ticks inside it and answers the box.
+        using var boxes = new System.Windows.Forms.Timer { Interval = 50, Enabled = MessageBoxes is not null };
+        boxes.Tick += (_, _) => AnswerMessageBoxes();
         try
         {
             // The empty first line lets the plug-in's own startup check run on the first idle.
@@ -31,6 +44,18 @@ internal static class HostSession
             AcApplication.Idle -= AllowUse;
             AcApplication.ModalDialogHandler = null;
             Dialogs = null;
+            MessageBoxes = null;
+        }
+    }
+
+    private static void AnswerMessageBoxes()
+    {
+        // Mono's message box is a form keeping its text in the field msgbox_text.
+        foreach (Form box in Application.OpenForms.Cast<Form>().Where(form => form.GetType().Name == "MessageBoxForm" && form.DialogResult == DialogResult.None).ToList())
+        {
+            string text = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(box);
+            Messages.Add(text);
+            box.DialogResult = MessageBoxes!(text);
         }
     }
 

@@ -1,0 +1,187 @@
+using System.Windows.Forms;
+using Autodesk.AutoCAD.DatabaseServices;
+using LanleRel.AutoCAD;
+using Xunit;
+using AcApplication = Autodesk.AutoCAD.ApplicationServices.Application;
+
+namespace LanleRel.Tests;
+
+[Collection("Host")]
+public class SettingsTests : IDisposable
+{
+    private static readonly DuctDefaultValues Initial = DuctDefaults.Current;
+
+    /// <summary>The plug-in's defaults live for the process: they are left as these tests found them.</summary>
+    public void Dispose()
+    {
+        DuctDefaults.Apply(Initial);
+        FittingDefaults.Apply(new FittingSettings(1.0, 1.0, 150.0, 70.0));
+    }
+
+    [Fact]
+    public void DuctDefaultsAreKeptInTheDrawingForItsNextDucts()
+    {
+        var database = new Database(true, true);
+        HostSession.Run(database, "2DSETCIRC", "250", "", "2DSETRECT", "500", "300", "1500", "2DSETSERVICE", "Return");
+        // Another drawing with defaults of its own; the first drawing's are then read back from it.
+        HostSession.Run(new Database(true, true), "2DSETCIRC", "400", "800");
+        string output = HostSession.Run(database, "2DCIRCSTRAIGHT", "", "", "0,0", "10,0", "2DRECTSTRAIGHT", "", "", "", "0,1000", "10,1000");
+
+        Assert.Contains("Diameter (mm) <250>", output);
+        Metadata.DuctMetadata[] ducts = Ducts(database);
+        Assert.Equal(("Circular", 250.0, 1500.0, "Return"), (ducts[0].Shape.ToString(), ducts[0].Diameter, ducts[0].Length, ducts[0].Service));
+        Assert.Equal((500.0, 300.0), (ducts[1].Width, ducts[1].Height));
+        Assert.All(HostSession.Entities<Polyline>(database), duct => Assert.Equal("2DUCT_RETURN", duct.Layer));
+    }
+
+    [Fact]
+    public void SetServiceMovesThePickedDuctsConnectedNetworkToTheServiceLayer()
+    {
+        var database = new Database(true, true);
+        string output = HostSession.Run(database, "2DCIRCSTRAIGHT", "200", "1000", "0,0", "10,0", "2DCIRCSTRAIGHT", "", "", "1000,0", "2000,0",
+            "500,100", "2DSETSERVICE", "extract");
+
+        Assert.Contains("Updated 2 connected welriNex element(s) to 2DUCT_EXTRACT.", output);
+        Assert.All(HostSession.Entities<Polyline>(database), duct => Assert.Equal("2DUCT_EXTRACT", duct.Layer));
+        Assert.All(Ducts(database), duct => Assert.Equal("Extract", duct.Service));
+    }
+
+    [Fact]
+    public void GeneralSettingsDivideDuctsIntoFlangedSectionsAndAreReadBackNextSession()
+    {
+        var database = new Database(true, true);
+        HostSession.Dialogs = form => General(form, flanges: true, length: 500);
+        HostSession.Run(database, "2DRECTSTRAIGHT", "400", "200", "2000", "0,0", "10,0", "2DSETTINGS");
+        double[] divided = Ducts(database).Select(duct => duct.Length).ToArray();
+
+        (bool Flanges, decimal Length) shown = default;
+        HostSession.Dialogs = form =>
+        {
+            shown = (All(form).OfType<CheckBox>().Single(box => box.AccessibleName == "Flange").Checked, All(form).OfType<NumericUpDown>().Single().Value);
+            return General(form, flanges: true, length: 1000);
+        };
+        HostSession.Run(database, "2DSETTINGS");
+
+        Assert.Equal(new[] { 500.0, 500.0, 500.0, 500.0 }, divided);
+        Assert.Equal((true, 500m), shown);
+        // A new section length rejoins the sections cut at the old one before dividing again.
+        Assert.Equal(new[] { 1000.0, 1000.0 }, Ducts(database).Select(duct => duct.Length).OrderBy(length => length));
+    }
+
+    [Fact]
+    public void FittingSettingsSetTheNextElbowsBendRadius()
+    {
+        var database = new Database(true, true);
+        HostSession.Dialogs = form =>
+        {
+            if (form is not FittingSettingsForm)
+                return DialogResult.Cancel;
+            All(form).OfType<ComboBox>().Single(box => box.Parent.Controls[0].Text == "Circular bend ratio").SelectedIndex = 3;
+            return DialogResult.OK;
+        };
+        string output = HostSession.Run(database, "2DFITTINGSETTINGS", "2DCIRCELBOW", "200", "0,-2000", "0,0", "2000,0");
+
+        Assert.Contains("Fitting settings updated: rectangular 1.0, circular 1.5", output);
+        Assert.Equal(300, HostSession.Entities<Arc>(database).Single().Radius, 6);
+        Assert.Equal(1.5, DrawingSettingsStore.ReadFittingSettings(database).CircularElbowRatio);
+    }
+
+    [Fact]
+    public void DuctLayersDialogAddsALayerThatBecomesTheCurrentService()
+    {
+        var database = new Database(true, true);
+        HostSession.Dialogs = form =>
+        {
+            if (form is not DuctLayerManagerForm)
+                return DialogResult.Cancel;
+            form.Show();
+            List<Control> controls = All(form).ToList();
+            controls.OfType<Button>().Single(button => button.Text == "Add").PerformClick();
+            controls.OfType<TextBox>().Single(box => box.Parent is TableLayoutPanel).Text = "Kitchen";
+            controls.OfType<NumericUpDown>().Single().Value = 3;
+            controls.OfType<Button>().Single(button => button.Text == "Ok").PerformClick();
+            return form.DialogResult;
+        };
+        Assert.Contains("Duct layers updated.", HostSession.Run(database, "2DDUCTLAYERS"));
+        string output = HostSession.Run(database, "2DCIRCSTRAIGHT", "200", "1000", "0,0", "10,0", "2DSETSERVICE", "", "");
+
+        Assert.Contains("Duct layers: Supply, Return, Extract, Fresh, Existing, Kitchen", output);
+        Assert.Equal("2DUCT_KITCHEN", HostSession.Entities<Polyline>(database).Single().Layer);
+        using var transaction = database.TransactionManager.StartTransaction();
+        var layers = (LayerTable)transaction.GetObject(database.LayerTableId, OpenMode.ForRead);
+        Assert.Equal(3, ((LayerTableRecord)transaction.GetObject(layers["2DUCT_KITCHEN"], OpenMode.ForRead)).Color.ColorIndex);
+    }
+
+    [Fact]
+    public void PaletteDrawButtonSavesItsFieldsAndRunsTheRouteCommand()
+    {
+        var database = new Database(true, true);
+        bool clicked = false;
+        EventHandler click = (_, _) =>
+        {
+            // The palette is a window of its own; its button is clicked once it is open.
+            Form? palette = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.GetType().Name == "PaletteSet" && form.Visible);
+            if (palette is null || clicked)
+                return;
+            clicked = true;
+            Dictionary<string, Control> fields = All(palette).OfType<TableLayoutPanel>().ToDictionary(panel => panel.Controls[0].Text, panel => panel.Controls[1]);
+            fields["Circular diameter"].Text = "250";
+            ((ComboBox)fields["Shape"]).SelectedItem = "Circular";
+            ((ComboBox)fields["Duct Layer"]).SelectedItem = "Return";
+            All(palette).OfType<Button>().Single(button => button.Text == "Draw").PerformClick();
+        };
+        AcApplication.Idle += click;
+        string output;
+        try
+        {
+            output = HostSession.Run(database, "2DPANEL", "0,0", "2000,0", "", "");
+        }
+        finally
+        {
+            AcApplication.Idle -= click;
+        }
+
+        Assert.Contains("Command: 2DROUTE", output);
+        Metadata.DuctMetadata duct = Ducts(database).Single();
+        Assert.Equal(("Circular", 250.0, 2000.0, "Return"), (duct.Shape.ToString(), duct.Diameter, duct.Length, duct.Service));
+    }
+
+    [Fact]
+    public void PromptsUseTheWorkingUnitWhileGeometryKeepsTheDrawingsFirstUnit()
+    {
+        var database = new Database(true, true);
+        var units = new Queue<string>(new[] { "cm", "in" });
+        HostSession.Dialogs = form => form is GeneralSettingsForm ? General(form, unit: units.Dequeue()) : DialogResult.Cancel;
+        // Centimetres first: the drawing's geometry unit; then inches for prompts and display.
+        string output = HostSession.Run(database, "2DSETTINGS", "2DSETTINGS", "2DCIRCSTRAIGHT", "10", "100", "0,0", "1,0");
+
+        Assert.Contains("units: Inches (in).", output);
+        Assert.Contains("Diameter (in) <", output);
+        Metadata.DuctMetadata duct = Ducts(database).Single();
+        Assert.Equal((254.0, 2540.0), (Math.Round(duct.Diameter, 6), Math.Round(duct.Length, 6)));
+        Line centerline = HostSession.Entities<Line>(database).Single();
+        Assert.Equal(254.0, centerline.Length, 6);
+        Assert.Equal(2 * (254.0 + 25.4), HostSession.Entities<Polyline>(database).Single().Length, 6);
+        Assert.Equal(0.25, DrawingUnitConverter.Scale(DrawingUnit.Meters) * 250, 12);
+    }
+
+    private static DialogResult General(Form form, bool flanges = false, decimal length = 1200, string unit = "mm")
+    {
+        if (form is not GeneralSettingsForm)
+            return DialogResult.Cancel;
+        List<Control> controls = All(form).ToList();
+        ComboBox units = controls.OfType<ComboBox>().Single();
+        units.SelectedIndex = units.Items.Cast<object>().ToList().FindIndex(item => item.ToString()!.Contains($"({unit})"));
+        controls.OfType<CheckBox>().Single(box => box.AccessibleName == "Flange").Checked = flanges;
+        controls.OfType<NumericUpDown>().Single().Value = length;
+        return DialogResult.OK;
+    }
+
+    /// <summary>The ducts' metadata in the order they were added.</summary>
+    private static Metadata.DuctMetadata[] Ducts(Database database) =>
+        HostSession.Entities<Polyline>(database).Select(entity => Metadata.TryRead(entity, out Metadata.DuctMetadata metadata) ? metadata : (Metadata.DuctMetadata?)null)
+            .Where(metadata => metadata is not null).Select(metadata => metadata!.Value).ToArray();
+
+    private static IEnumerable<Control> All(Control control) =>
+        control.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(All(child)));
+}

@@ -1,0 +1,108 @@
+using System.Diagnostics;
+using System.Reflection;
+using System.Windows.Forms;
+using LanleRel.AutoCAD.Licensing;
+using LanleRel.Licensing;
+using Xunit;
+
+namespace LanleRel.Tests;
+
+[Collection("Host")]
+public class UpdateTests
+{
+    private const string CouldNotCheck = "2Duct could not check for updates.\n\n";
+
+    private static string Feed(string product = "2Duct", string version = "9.0.0", string sha256 = "") =>
+        $"<Update><Product>{product}</Product><Version>{version}</Version><InstallerUrl>https://127.0.0.1/2Duct-Setup.exe</InstallerUrl>" +
+        $"<Sha256>{(sha256.Length > 0 ? sha256 : new string('a', 64))}</Sha256></Update>";
+
+    /// <summary>Runs 2DCHECKUPDATE with the development feed (none written when null); returns the message boxes, each answered No.</summary>
+    private static List<string> CheckUpdate(string? feed)
+    {
+        string path = Path.Combine(Path.GetTempPath(), "lanlerel-feed-" + Guid.NewGuid().ToString("N") + ".xml");
+        if (feed is not null)
+            File.WriteAllText(path, feed);
+        Environment.SetEnvironmentVariable("LANLEREL_UPDATE_FEED", path);
+        try
+        {
+            HostSession.MessageBoxes = _ => DialogResult.No;
+            HostSession.Run("2DCHECKUPDATE");
+            return HostSession.Messages.ToList();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("LANLEREL_UPDATE_FEED", null);
+            File.Delete(path);
+        }
+    }
+
+    /// <summary>
+    /// As on a Windows PC that is not activated: the manager reads a fingerprint and finds no licence (Missing),
+    /// which UpdateEligibility lets check for updates. Here the fingerprint cannot be read, so the manager's one is
+    /// swapped for the duration.
+    /// </summary>
+    private static T OnUnactivatedPc<T>(Func<T> run)
+    {
+        FieldInfo provider = typeof(LicenseManager).GetField("machineProvider", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        object original = provider.GetValue(LicenseRuntime.Manager);
+        provider.SetValue(LicenseRuntime.Manager, new UnactivatedPc());
+        try
+        {
+            return run();
+        }
+        finally
+        {
+            provider.SetValue(LicenseRuntime.Manager, original);
+        }
+    }
+
+    private sealed class UnactivatedPc : IMachineFingerprintProvider
+    {
+        public MachineFingerprintInfo GetCurrent() => new("guid", "uuid", "board", "disk", "composite");
+    }
+
+    [Fact]
+    public void DevelopmentFeedOffersANewerVersionAndReportsTheSameVersionUpToDate()
+    {
+        Assert.Equal(new[] { "2Duct 9.0.0 is available.\n\nDownload the update now?" }, OnUnactivatedPc(() => CheckUpdate(Feed())));
+        Assert.Equal(new[] { "2Duct 1.0.0 is up to date." }, OnUnactivatedPc(() => CheckUpdate(Feed(version: "1.0.0"))));
+    }
+
+    [Fact]
+    public void FeedForAnotherProductWithABadChecksumOrMissingIsRefused()
+    {
+        Assert.Equal(new[] { CouldNotCheck + "The update feed is for a different product." },
+            OnUnactivatedPc(() => CheckUpdate(Feed(product: "Other"))));
+        Assert.Equal(new[] { CouldNotCheck + "The update SHA-256 checksum is invalid." },
+            OnUnactivatedPc(() => CheckUpdate(Feed(sha256: "12345"))));
+        Assert.Equal(new[] { CouldNotCheck + "The development update feed was not found." },
+            OnUnactivatedPc(() => CheckUpdate(null)));
+    }
+
+    [Fact]
+    public void LicenceThatCannotBeVerifiedStopsTheCheckBeforeTheFeed()
+    {
+        Assert.Equal(new[] { "Connect to the internet and verify an active welriNex license before downloading updates." },
+            CheckUpdate(Feed()));
+    }
+
+    [Fact]
+    public void RunningUpdaterIsReported()
+    {
+        // A process under the updater's name, as the queued 2Duct.Updater.exe shows in the process list.
+        string dir = Path.Combine(Path.GetTempPath(), "lanlerel-upd-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        File.Copy("/bin/sleep", Path.Combine(dir, "2Duct.Updater"));
+        using Process updater = Process.Start(Path.Combine(dir, "2Duct.Updater"), "30")!;
+        try
+        {
+            Assert.Equal(new[] { "A 2Duct update is already waiting for AutoCAD to close." }, CheckUpdate(Feed()));
+        }
+        finally
+        {
+            updater.Kill();
+            updater.WaitForExit(5000);
+            Directory.Delete(dir, true);
+        }
+    }
+}
