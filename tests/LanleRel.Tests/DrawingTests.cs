@@ -8,18 +8,8 @@ namespace LanleRel.Tests;
 
 /// <summary>Drawing jobs: straights, routes, fittings, branches and continuing from a duct end.</summary>
 [Collection("Host")]
-public class DrawingTests : IDisposable
+public class DrawingTests
 {
-    // The draw defaults are process-wide and a new drawing without stored settings keeps the last
-    // ones: each test starts from, and leaves, the plug-in's initial defaults.
-    public DrawingTests() => Dispose();
-
-    public void Dispose()
-    {
-        DuctDefaults.Apply(new DuctDefaultValues(315, 400, 200, 1000, "Supply", 1, DuctShape.Rectangular, DuctReducerType.Symmetric));
-        DuctDefaults.BranchType = DuctBranchType.Tee;
-    }
-
     [Fact]
     public void StraightCommandsDrawTheEnteredSizeAndLengthFromTheStartPoint()
     {

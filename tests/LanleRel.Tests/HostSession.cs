@@ -2,6 +2,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Host;
+using LanleRel.AutoCAD;
 using LanleRel.Licensing;
 using Xunit;
 using AcApplication = Autodesk.AutoCAD.ApplicationServices.Application;
@@ -26,8 +27,15 @@ internal static class HostSession
     /// <summary>The texts of the message boxes the last session showed (when MessageBoxes was set).</summary>
     public static List<string> Messages { get; } = new();
 
+    private static readonly DuctDefaultValues InitialDucts = DuctDefaults.Current;
+    private static readonly FittingSettings InitialFittings = FittingDefaults.Current;
+
     public static string Run(Database database, params string[] lines)
     {
+        // The plug-in's defaults live for the process; each session starts from those it loads with.
+        DuctDefaults.Apply(InitialDucts);
+        DuctDefaults.BranchType = DuctBranchType.Tee;
+        FittingDefaults.Apply(InitialFittings);
         AcApplication.Idle += AllowUse;
         AcApplication.ModalDialogHandler = form => form.GetType().Name == "LicenseForm" && Dialogs is null ? DialogResult.Cancel : Dialogs?.Invoke(form) ?? DialogResult.Cancel;
         Messages.Clear();

@@ -7,17 +7,8 @@ using AcApplication = Autodesk.AutoCAD.ApplicationServices.Application;
 namespace LanleRel.Tests;
 
 [Collection("Host")]
-public class SettingsTests : IDisposable
+public class SettingsTests
 {
-    private static readonly DuctDefaultValues Initial = DuctDefaults.Current;
-
-    /// <summary>The plug-in's defaults live for the process: they are left as these tests found them.</summary>
-    public void Dispose()
-    {
-        DuctDefaults.Apply(Initial);
-        FittingDefaults.Apply(new FittingSettings(1.0, 1.0, 150.0, 70.0));
-    }
-
     [Fact]
     public void DuctDefaultsAreKeptInTheDrawingForItsNextDucts()
     {
