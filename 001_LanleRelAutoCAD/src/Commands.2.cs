@@ -166,7 +166,7 @@ namespace LanleRel.AutoCAD
             // The new segment runs straight out along the connector's outward direction. For
             // example, a start of (1000,0,0), outward (1,0,0) and length 500 give an endpoint of
             // (1500,0,0).
-            Point3d endpoint = start + (outward * length.Value);
+            Point3d endpoint = start + (outward * DrawingUnitConverter.MillimetersToDrawing(document.Database, length.Value));
             // The new duct copies the selected duct's size and shape, with only its length
             // replaced.
             DuctDimensions dimensions = metadata.Value.ToDimensions(length.Value);

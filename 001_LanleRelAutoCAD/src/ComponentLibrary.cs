@@ -272,7 +272,7 @@ internal static class ComponentLibrary
         return properties.DisplayName;
     }
 
-    private static bool ContainsCodeToken(ComponentProperties properties, string code) =>
+    internal static bool ContainsCodeToken(ComponentProperties properties, string code) =>
         ContainsCodeToken(properties.BlockName, code) ||
         ContainsCodeToken(properties.DisplayName, code);
 

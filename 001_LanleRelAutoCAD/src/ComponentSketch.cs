@@ -273,7 +273,8 @@ internal sealed class ComponentSketch
         var halfSize = size / 2;
         Rectangle(-halfLength, -halfSize, halfLength, halfSize);
         DamperSymbol(0, 0, halfLength, halfSize, ComponentSketchStyle.Flap);
-        var code = CodeToken(properties.BlockName + "_" + properties.DisplayName, "MFSD", "MFD", "NRD", "CAV", "VAV", "FD", "MD");
+        var code = new[] { "MFSD", "MFD", "NRD", "CAV", "VAV", "FD", "MD" }
+            .FirstOrDefault(candidate => ComponentLibrary.ContainsCodeToken(properties, candidate)) ?? string.Empty;
         if (code.Length > 0)
             Label(code, halfLength * 2, halfSize);
     }
@@ -491,16 +492,5 @@ internal sealed class ComponentSketch
                 points.Min(point => point.Y),
                 points.Max(point => point.X),
                 points.Max(point => point.Y));
-    }
-
-    /// <summary>
-    /// First of the codes that appears as a whole token of the name, e.g. "MFD" in
-    /// "WELRINEX_COMP_MFD" but not in "MFSD"; empty when none does.
-    /// </summary>
-    private static string CodeToken(string name, params string[] codes)
-    {
-        var tokens = new string(name.ToUpperInvariant().Select(ch => char.IsLetterOrDigit(ch) ? ch : '_').ToArray())
-            .Split(new[] { '_' }, StringSplitOptions.RemoveEmptyEntries);
-        return codes.FirstOrDefault(code => tokens.Contains(code)) ?? string.Empty;
     }
 }

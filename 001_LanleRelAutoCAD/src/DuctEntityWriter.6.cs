@@ -651,7 +651,7 @@ internal static partial class DuctEntityWriter
     /// about Center with the given Radius, turning SignedAngle about BendNormal; StartRadius points
     /// from Center to Start, and TrimDistance is how far Start and End lie back from the corner.
     /// </summary>
-    public readonly partial struct ElbowGeometry : IEquatable<ElbowGeometry>
+    public readonly partial record struct ElbowGeometry
     {
         public ElbowGeometry(
             Point3d previous,
@@ -695,39 +695,6 @@ internal static partial class DuctEntityWriter
         /// Length along the centreline arc, in the units of the points.
         /// </summary>
         public double ArcLength => Math.Abs(SignedAngle) * Radius;
-
-        public bool Equals(ElbowGeometry other) =>
-            Previous.Equals(other.Previous)
-            && Corner.Equals(other.Corner)
-            && Next.Equals(other.Next)
-            && Start.Equals(other.Start)
-            && End.Equals(other.End)
-            && Center.Equals(other.Center)
-            && BendNormal.Equals(other.BendNormal)
-            && StartRadius.Equals(other.StartRadius)
-            && SignedAngle.Equals(other.SignedAngle)
-            && Radius.Equals(other.Radius)
-            && TrimDistance.Equals(other.TrimDistance);
-
-        public override bool Equals(object? obj) => obj is ElbowGeometry other && Equals(other);
-
-        public override int GetHashCode()
-        {
-            unchecked
-            {
-                int hash = Previous.GetHashCode();
-                hash = hash * 31 + Corner.GetHashCode();
-                hash = hash * 31 + Next.GetHashCode();
-                hash = hash * 31 + Start.GetHashCode();
-                hash = hash * 31 + End.GetHashCode();
-                hash = hash * 31 + Center.GetHashCode();
-                hash = hash * 31 + BendNormal.GetHashCode();
-                hash = hash * 31 + StartRadius.GetHashCode();
-                hash = hash * 31 + SignedAngle.GetHashCode();
-                hash = hash * 31 + Radius.GetHashCode();
-                return hash * 31 + TrimDistance.GetHashCode();
-            }
-        }
     }
 
     private static double Clamp(double value, double minimum, double maximum) =>

@@ -10,7 +10,7 @@ namespace LanleRel.AutoCAD;
 
 internal static partial class DuctEntityWriter
 {
-    public readonly partial struct ElbowGeometry : IEquatable<ElbowGeometry>
+    public readonly partial record struct ElbowGeometry : IEquatable<ElbowGeometry>
     {
         /// <summary>
         /// Outputs follow the positional order, so deconstruction patterns must list all eleven

@@ -1,6 +1,4 @@
 using System;
-using System.Security.Cryptography;
-using System.Text;
 
 namespace LanleRel.Licensing
 {
@@ -22,12 +20,7 @@ namespace LanleRel.Licensing
         /// </summary>
         public static string HashEmail(string email)
         {
-            var normalized = (email ?? string.Empty).Trim().ToLowerInvariant();
-            using (SHA256 sha = SHA256.Create())
-            {
-                byte[] bytes = sha.ComputeHash(Encoding.UTF8.GetBytes(normalized));
-                return BitConverter.ToString(bytes).Replace("-", string.Empty);
-            }
+            return MachineFingerprint.Hash((email ?? string.Empty).Trim().ToLowerInvariant());
         }
 
         public LicenseValidationResult ValidateRemote(LicenseRemoteData data, MachineFingerprintInfo machine, string expectedInstanceId)
@@ -131,8 +124,7 @@ namespace LanleRel.Licensing
                 return LicenseValidationResult.Failure(LicenseState.InvalidLicense, "The license service did not confirm the deactivation.");
             }
 
-            policy.TryGetVariant(data.PriceId, out var variant);
-            return LicenseValidationResult.Success(LicenseState.Missing, "This PC has been deactivated.", variant);
+            return LicenseValidationResult.Success(LicenseState.Missing, "This PC has been deactivated.", null);
         }
 
         private static bool SameMachine(string hash, string compositeHash)

@@ -230,7 +230,7 @@ namespace LanleRel.Licensing
             return string.IsNullOrEmpty(value) ? string.Empty : Hash("WELRINEX|" + label + "|" + value);
         }
 
-        private static string Hash(string value)
+        internal static string Hash(string value)
         {
             using (SHA256 sha = SHA256.Create())
             {

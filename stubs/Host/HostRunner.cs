@@ -1,6 +1,6 @@
 // Stand-in for the AutoCAD program: opens one drawing, loads the plug-in (IExtensionApplication and its
 // [CommandMethod] commands) and runs the command line from a reader, with a few built-in commands
-// (MOVE, COPY, ERASE, GRIPEDIT, and the DBLCLICK mouse action).
+// (MOVE, COPY, STRETCH, ERASE, GRIPEDIT, and the DBLCLICK mouse action).
 using System.Reflection;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -60,6 +60,7 @@ public sealed class HostRunner
     {
         commands["MOVE"] = ("MOVE", CommandFlags.Modal, () => MoveOrCopy(copy: false));
         commands["COPY"] = ("COPY", CommandFlags.Modal, () => MoveOrCopy(copy: true));
+        commands["STRETCH"] = ("STRETCH", CommandFlags.Modal, Stretch);
         commands["ERASE"] = ("ERASE", CommandFlags.Modal, Erase);
         commands["GRIPEDIT"] = ("GRIP_STRETCH", CommandFlags.UsePickSet, GripEdit);
         Type[] types = LoadableTypes(plugin);
@@ -238,6 +239,56 @@ public sealed class HostRunner
                 transaction.AddNewlyCreatedDBObject(entity, true);
             }
             entity.TransformBy(displacement);
+        }
+        transaction.Commit();
+    }
+
+    /// <summary>
+    /// STRETCH by crossing windows (two corners each, Enter ends): entities wholly inside a window move,
+    /// those crossing it have their stretch points inside a window moved.
+    /// </summary>
+    private void Stretch()
+    {
+        Editor editor = document.Editor;
+        CommandLine.Write("\nSelect objects to stretch by crossing-window or crossing-polygon...");
+        var windows = new List<(Point3d Min, Point3d Max)>();
+        var ids = new List<ObjectId>();
+        PromptPointResult first;
+        while ((first = editor.GetPoint(new PromptPointOptions("\nSelect objects: ") { AllowNone = true })).Status == PromptStatus.OK)
+        {
+            PromptPointResult opposite = editor.GetPoint(new PromptPointOptions("\nSpecify opposite corner: ") { BasePoint = first.Value, UseBasePoint = true });
+            if (opposite.Status != PromptStatus.OK)
+                return;
+            windows.Add((new Point3d(Math.Min(first.Value.X, opposite.Value.X), Math.Min(first.Value.Y, opposite.Value.Y), 0),
+                new Point3d(Math.Max(first.Value.X, opposite.Value.X), Math.Max(first.Value.Y, opposite.Value.Y), 0)));
+            ObjectId[] found = editor.SelectCrossingWindow(first.Value, opposite.Value).Value?.GetObjectIds() ?? Array.Empty<ObjectId>();
+            ids.AddRange(found.Except(ids));
+            CommandLine.Write($"\n{found.Length} found, {ids.Count} total");
+        }
+        if (first.Status != PromptStatus.None || ids.Count == 0)
+            return;
+        PromptPointResult from = editor.GetPoint(new PromptPointOptions("\nSpecify base point: "));
+        if (from.Status != PromptStatus.OK)
+            return;
+        PromptPointResult to = editor.GetPoint(new PromptPointOptions("\nSpecify second point: ") { BasePoint = from.Value, UseBasePoint = true });
+        if (to.Status != PromptStatus.OK)
+            return;
+        bool Inside((Point3d Min, Point3d Max) window, Point3d p) => p.X >= window.Min.X && p.X <= window.Max.X && p.Y >= window.Min.Y && p.Y <= window.Max.Y;
+        using Transaction transaction = document.Database.TransactionManager.StartTransaction();
+        foreach (ObjectId id in ids)
+        {
+            var entity = (Entity)transaction.GetObject(id, OpenMode.ForWrite);
+            Extents3d box = entity.GeometricExtents;
+            if (windows.Any(window => Inside(window, box.MinPoint) && Inside(window, box.MaxPoint)))
+            {
+                entity.TransformBy(Matrix3d.Displacement(to.Value - from.Value));
+                continue;
+            }
+            var points = new Point3dCollection();
+            entity.GetStretchPoints(points);
+            var inside = new IntegerCollection(Enumerable.Range(0, points.Count).Where(i => windows.Any(window => Inside(window, points[i]))).ToArray());
+            if (inside.Count > 0)
+                entity.MoveStretchPointsAt(inside, to.Value - from.Value);
         }
         transaction.Commit();
     }

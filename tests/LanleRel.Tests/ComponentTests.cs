@@ -5,6 +5,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using LanleRel.AutoCAD;
 using Xunit;
+using static LanleRel.Tests.HostSession;
 
 namespace LanleRel.Tests;
 
@@ -12,9 +13,6 @@ namespace LanleRel.Tests;
 public class ComponentTests
 {
     private static readonly ComponentProperties Diffuser = new("WELRINEX_COMP_4WAY_DIFFUSER_RECT", "4-way diffuser rectangular", "Diffusers", "Supply", 600, 600, "Rectangular", false, IncludePlenumBox: true);
-
-    private static IEnumerable<Control> All(Control parent) =>
-        parent.Controls.Cast<Control>().SelectMany(control => new[] { control }.Concat(All(control)));
 
     private static void Click(Form form, string text) => All(form).OfType<Button>().First(button => button.Text == text).PerformClick();
 
@@ -33,10 +31,6 @@ public class ComponentTests
         Assert.True(ComponentMetadata.TryRead(reference, out ComponentProperties? properties));
         return read(reference, properties!);
     }
-
-    private static List<Metadata.DuctMetadata> Ducts(Database database) =>
-        HostSession.Entities<Polyline>(database).Select(outline => Metadata.TryRead(outline, out Metadata.DuctMetadata duct) ? duct : (Metadata.DuctMetadata?)null)
-            .OfType<Metadata.DuctMetadata>().ToList();
 
     [Fact]
     public void ComponentsDialogInsertsTheChosenBuiltInAtTheTypedPointAndRotation()

@@ -3,6 +3,7 @@ using Autodesk.AutoCAD.Geometry;
 using LanleRel.AutoCAD;
 using LanleRel.Core.Ducts;
 using Xunit;
+using static LanleRel.Tests.HostSession;
 
 namespace LanleRel.Tests;
 
@@ -249,11 +250,6 @@ public class DrawingTests
         Assert.Contains("No route components created.", output);
         Assert.Equal(new[] { "(0,0,0)->(2000,0,0)", "(0,3000,0)->(2000,3000,0)" }, Ducts(db).Select(duct => $"{duct.Start}->{duct.End}"));
     }
-
-    private static Metadata.DuctMetadata[] Ducts(Database database) =>
-        HostSession.Entities<Entity>(database)
-            .Select(entity => Metadata.TryRead(entity, out var duct) ? duct : (Metadata.DuctMetadata?)null)
-            .OfType<Metadata.DuctMetadata>().ToArray();
 
     private static string Describe(Metadata.DuctMetadata duct) => $"{duct.Description} {duct.Start}->{duct.End}";
 }

@@ -3,6 +3,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using LanleRel.AutoCAD;
 using Xunit;
+using static LanleRel.Tests.HostSession;
 using AcApplication = Autodesk.AutoCAD.ApplicationServices.Application;
 
 namespace LanleRel.Tests;
@@ -57,7 +58,7 @@ public class EditingTests
             shown.Add(form.GetType().Name);
             if (form is not DuctDimensionsForm)
                 return DialogResult.Cancel;
-            Controls(form).OfType<NumericUpDown>().First().Value = 300;
+            All(form).OfType<NumericUpDown>().First().Value = 300;
             // The second dialog (2DRESIZEDUCT) is cancelled and leaves the size alone.
             return shown.Count(name => name == nameof(DuctDimensionsForm)) == 1 ? DialogResult.OK : DialogResult.Cancel;
         };
@@ -186,14 +187,29 @@ public class EditingTests
             Ducts(db).Select(duct => $"{duct.Start}-{duct.End}"));
     }
 
-    private static List<Metadata.DuctMetadata> Ducts(Database db) =>
-        HostSession.Entities<Entity>(db).Select(entity => Metadata.TryRead(entity, out var duct) ? duct : (Metadata.DuctMetadata?)null)
-            .Where(duct => duct.HasValue).Select(duct => duct!.Value).ToList();
+    [Fact]
+    public void StretchLeavesAStraightWhollyInTheWindowWhileOtherGeometryMovesOrStretches()
+    {
+        var db = new Database(true, true);
+        using (Transaction transaction = db.TransactionManager.StartTransaction())
+        {
+            var line = new Line(new Point3d(1050, 50, 0), new Point3d(1500, 50, 0));
+            ((BlockTableRecord)transaction.GetObject(db.CurrentSpaceId, OpenMode.ForWrite)).AppendEntity(line);
+            transaction.AddNewlyCreatedDBObject(line, true);
+            transaction.Commit();
+        }
+        HostSession.Run(db, [.. RoundStraight, "STRETCH", "-50,-150", "1100,150", "", "0,0", "0,300"]);
+
+        Metadata.DuctMetadata duct = Assert.Single(Ducts(db));
+        Assert.Equal((new Point3d(0, 0, 0), new Point3d(1000, 0, 0)), (duct.Start, duct.End));
+        Extents3d outline = Assert.Single(HostSession.Entities<Polyline>(db)).GeometricExtents;
+        Assert.Equal((new Point3d(0, -100, 0), new Point3d(1000, 100, 0)), (outline.MinPoint, outline.MaxPoint));
+        // The plain line crossing the window has its inside end stretched; the centreline wholly inside moves.
+        Assert.Equal(new[] { "(1050,350,0)-(1500,50,0)", "(0,300,0)-(1000,300,0)" },
+            HostSession.Entities<Line>(db).Select(line => $"{line.StartPoint}-{line.EndPoint}"));
+    }
 
     private static List<Point3d> Markers(Database db) =>
         HostSession.Entities<Solid3d>(db).Select(marker => marker.GeometricExtents)
             .Select(box => box.MinPoint + (box.MaxPoint - box.MinPoint) / 2).ToList();
-
-    private static IEnumerable<Control> Controls(Control parent) =>
-        parent.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(Controls(child)));
 }

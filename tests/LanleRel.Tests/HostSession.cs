@@ -3,6 +3,7 @@ using System.Windows.Forms;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Host;
 using LanleRel.AutoCAD;
+using LanleRel.AutoCAD.Licensing;
 using LanleRel.Licensing;
 using Xunit;
 using AcApplication = Autodesk.AutoCAD.ApplicationServices.Application;
@@ -69,12 +70,33 @@ internal static class HostSession
 
     public static string Run(params string[] lines) => Run(new Database(true, true), lines);
 
-    private static void AllowUse(object? sender, EventArgs e)
-    {
-        var runtime = Type.GetType("LanleRel.AutoCAD.Licensing.LicenseRuntime, LanleRel.AutoCAD", throwOnError: true)!;
-        var manager = runtime.GetProperty("Manager", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null);
-        typeof(LicenseManager).GetField("current", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(manager,
+    private static void AllowUse(object? sender, EventArgs e) =>
+        typeof(LicenseManager).GetField("current", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(LicenseRuntime.Manager,
             new LicenseSnapshot(LicenseState.Licensed, "Licensed for tests.", "TEST", LicensePlanType.Annual, 1, 1, null, null, null, "****", null));
+
+    /// <summary>
+    /// As on a Windows PC that is not activated: the manager reads a fingerprint and finds no licence (Missing),
+    /// which UpdateEligibility lets check for updates. Here the fingerprint cannot be read, so the manager's one is
+    /// swapped for the duration.
+    /// </summary>
+    public static T OnUnactivatedPc<T>(Func<T> run)
+    {
+        FieldInfo provider = typeof(LicenseManager).GetField("machineProvider", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        object original = provider.GetValue(LicenseRuntime.Manager);
+        provider.SetValue(LicenseRuntime.Manager, new UnactivatedPc());
+        try
+        {
+            return run();
+        }
+        finally
+        {
+            provider.SetValue(LicenseRuntime.Manager, original);
+        }
+    }
+
+    private sealed class UnactivatedPc : IMachineFingerprintProvider
+    {
+        public MachineFingerprintInfo GetCurrent() => new("guid", "uuid", "board", "disk", "composite");
     }
 
     /// <summary>Every entity of model space, read in a transaction of its own.</summary>
@@ -89,6 +111,15 @@ internal static class HostSession
         transaction.Commit();
         return result;
     }
+
+    /// <summary>The duct metadata of model space's entities, in drawing order.</summary>
+    public static List<Metadata.DuctMetadata> Ducts(Database database) =>
+        Entities<Entity>(database).Select(entity => Metadata.TryRead(entity, out Metadata.DuctMetadata duct) ? duct : (Metadata.DuctMetadata?)null)
+            .OfType<Metadata.DuctMetadata>().ToList();
+
+    /// <summary>Every control below the parent, depth first.</summary>
+    public static IEnumerable<Control> All(Control parent) =>
+        parent.Controls.Cast<Control>().SelectMany(control => new[] { control }.Concat(All(control)));
 }
 
 /// <summary>The host keeps one application state, so the tests that drive it run one after another.</summary>

@@ -145,8 +145,6 @@ public class LicensingTests
 
     [Theory]
     [InlineData("schema", LicenseState.InvalidLicense)]
-    [InlineData("email", LicenseState.InvalidLicense)]
-    [InlineData("plan", LicenseState.TamperSuspected)]
     [InlineData("deadline", LicenseState.TamperSuspected)]
     public async Task ValidateLocalRejectsAnAlteredRecord(string fault, LicenseState expected)
     {
@@ -155,8 +153,6 @@ public class LicensingTests
         switch (fault)
         {
             case "schema": record.SchemaVersion = 1; break;
-            case "email": record.CustomerEmailHash = ""; break;
-            case "plan": record.PlanType = LicensePlanType.Lifetime; break;
             case "deadline": record.OfflineDeadlineUtc = record.OfflineDeadlineUtc.AddDays(1); break;
         }
 

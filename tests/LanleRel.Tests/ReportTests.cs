@@ -20,7 +20,7 @@ public sealed class ReportDrawing
             if (form is not ComponentsForm)
                 return DialogResult.Cancel;
             form.Show();
-            Controls(form).OfType<Button>().First(button => button.Text == "Insert").PerformClick();
+            HostSession.All(form).OfType<Button>().First(button => button.Text == "Insert").PerformClick();
             return form.DialogResult;
         };
         HostSession.Run(Database,
@@ -39,8 +39,6 @@ public sealed class ReportDrawing
 
     /// <summary>The flexible route's length, as the plug-in measured its curve.</summary>
     public double FlexibleLength { get; }
-
-    public static IEnumerable<Control> Controls(Control root) => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Controls(c)));
 }
 
 [Collection("Host")]

@@ -2,6 +2,7 @@ using System.Windows.Forms;
 using Autodesk.AutoCAD.DatabaseServices;
 using LanleRel.AutoCAD;
 using Xunit;
+using static LanleRel.Tests.HostSession;
 using AcApplication = Autodesk.AutoCAD.ApplicationServices.Application;
 
 namespace LanleRel.Tests;
@@ -19,7 +20,7 @@ public class SettingsTests
         string output = HostSession.Run(database, "2DCIRCSTRAIGHT", "", "", "0,0", "10,0", "2DRECTSTRAIGHT", "", "", "", "0,1000", "10,1000");
 
         Assert.Contains("Diameter (mm) <250>", output);
-        Metadata.DuctMetadata[] ducts = Ducts(database);
+        List<Metadata.DuctMetadata> ducts = Ducts(database);
         Assert.Equal(("Circular", 250.0, 1500.0, "Return"), (ducts[0].Shape.ToString(), ducts[0].Diameter, ducts[0].Length, ducts[0].Service));
         Assert.Equal((500.0, 300.0), (ducts[1].Width, ducts[1].Height));
         Assert.All(HostSession.Entities<Polyline>(database), duct => Assert.Equal("2DUCT_RETURN", duct.Layer));
@@ -156,6 +157,18 @@ public class SettingsTests
         Assert.Equal(0.25, DrawingUnitConverter.Scale(DrawingUnit.Meters) * 250, 12);
     }
 
+    [Fact]
+    public void ContinueRunsTheEnteredLengthInTheDrawingsUnit()
+    {
+        var database = new Database(true, true);
+        HostSession.Dialogs = form => General(form, unit: "cm");
+        HostSession.Run(database, "2DSETTINGS", "2DCIRCSTRAIGHT", "25", "150", "0,0", "1,0", "2DCONTINUE", "100,12", "100");
+
+        // 100 cm continues the 150 cm duct to x = 250 cm; the entered length is kept in millimetres, as the straight's is.
+        Metadata.DuctMetadata next = Ducts(database)[1];
+        Assert.Equal((150.0, 250.0, 1000.0), (next.Start.X, Math.Round(next.End.X, 6), Math.Round(next.Length, 6)));
+    }
+
     private static DialogResult General(Form form, bool flanges = false, decimal length = 1200, string unit = "mm")
     {
         if (form is not GeneralSettingsForm)
@@ -167,12 +180,4 @@ public class SettingsTests
         controls.OfType<NumericUpDown>().Single().Value = length;
         return DialogResult.OK;
     }
-
-    /// <summary>The ducts' metadata in the order they were added.</summary>
-    private static Metadata.DuctMetadata[] Ducts(Database database) =>
-        HostSession.Entities<Polyline>(database).Select(entity => Metadata.TryRead(entity, out Metadata.DuctMetadata metadata) ? metadata : (Metadata.DuctMetadata?)null)
-            .Where(metadata => metadata is not null).Select(metadata => metadata!.Value).ToArray();
-
-    private static IEnumerable<Control> All(Control control) =>
-        control.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(All(child)));
 }

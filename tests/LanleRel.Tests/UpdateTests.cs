@@ -1,8 +1,5 @@
 using System.Diagnostics;
-using System.Reflection;
 using System.Windows.Forms;
-using LanleRel.AutoCAD.Licensing;
-using LanleRel.Licensing;
 using Xunit;
 
 namespace LanleRel.Tests;
@@ -36,47 +33,22 @@ public class UpdateTests
         }
     }
 
-    /// <summary>
-    /// As on a Windows PC that is not activated: the manager reads a fingerprint and finds no licence (Missing),
-    /// which UpdateEligibility lets check for updates. Here the fingerprint cannot be read, so the manager's one is
-    /// swapped for the duration.
-    /// </summary>
-    private static T OnUnactivatedPc<T>(Func<T> run)
-    {
-        FieldInfo provider = typeof(LicenseManager).GetField("machineProvider", BindingFlags.NonPublic | BindingFlags.Instance)!;
-        object original = provider.GetValue(LicenseRuntime.Manager);
-        provider.SetValue(LicenseRuntime.Manager, new UnactivatedPc());
-        try
-        {
-            return run();
-        }
-        finally
-        {
-            provider.SetValue(LicenseRuntime.Manager, original);
-        }
-    }
-
-    private sealed class UnactivatedPc : IMachineFingerprintProvider
-    {
-        public MachineFingerprintInfo GetCurrent() => new("guid", "uuid", "board", "disk", "composite");
-    }
-
     [Fact]
     public void DevelopmentFeedOffersANewerVersionAndReportsTheSameVersionUpToDate()
     {
-        Assert.Equal(new[] { "2Duct 9.0.0 is available.\n\nDownload the update now?" }, OnUnactivatedPc(() => CheckUpdate(Feed())));
-        Assert.Equal(new[] { "2Duct 1.0.0 is up to date." }, OnUnactivatedPc(() => CheckUpdate(Feed(version: "1.0.0"))));
+        Assert.Equal(new[] { "2Duct 9.0.0 is available.\n\nDownload the update now?" }, HostSession.OnUnactivatedPc(() => CheckUpdate(Feed())));
+        Assert.Equal(new[] { "2Duct 1.0.0 is up to date." }, HostSession.OnUnactivatedPc(() => CheckUpdate(Feed(version: "1.0.0"))));
     }
 
     [Fact]
     public void FeedForAnotherProductWithABadChecksumOrMissingIsRefused()
     {
         Assert.Equal(new[] { CouldNotCheck + "The update feed is for a different product." },
-            OnUnactivatedPc(() => CheckUpdate(Feed(product: "Other"))));
+            HostSession.OnUnactivatedPc(() => CheckUpdate(Feed(product: "Other"))));
         Assert.Equal(new[] { CouldNotCheck + "The update SHA-256 checksum is invalid." },
-            OnUnactivatedPc(() => CheckUpdate(Feed(sha256: "12345"))));
+            HostSession.OnUnactivatedPc(() => CheckUpdate(Feed(sha256: "12345"))));
         Assert.Equal(new[] { CouldNotCheck + "The development update feed was not found." },
-            OnUnactivatedPc(() => CheckUpdate(null)));
+            HostSession.OnUnactivatedPc(() => CheckUpdate(null)));
     }
 
     [Fact]

@@ -7,11 +7,7 @@ public enum ColorMethod
     ByBlock = 0xC1,
     ByColor = 0xC2,
     ByAci = 0xC3,
-    ByPen = 0xC4,
-    Foreground = 0xC5,
-    LayerOff = 0xC6,
-    LayerFrozen = 0xC7,
-    None = 0xC8,
+    None = 0xC8
 }
 
 public sealed partial class Color : IEquatable<Color>
@@ -25,30 +21,15 @@ public sealed partial class Color : IEquatable<Color>
     public byte Red => EntityColor.Red;
     public byte Green => EntityColor.Green;
     public byte Blue => EntityColor.Blue;
-    public bool IsByLayer => ColorMethod == ColorMethod.ByLayer;
-    public bool IsByBlock => ColorMethod == ColorMethod.ByBlock;
-    public bool IsByAci => ColorMethod == ColorMethod.ByAci;
-    public bool IsByColor => ColorMethod == ColorMethod.ByColor;
-
-    public System.Drawing.Color ColorValue => System.Drawing.Color.FromArgb(Red, Green, Blue);
-
-    public string ColorNameForDisplay => ToString();
 
     /// <summary>ByLayer, ByBlock or an ACI colour; the index is normalised as AutoCAD does (256 ByLayer, 0 ByBlock).</summary>
     public static Color FromColorIndex(ColorMethod colorMethod, short colorIndex) => new(new EntityColor(colorMethod, colorIndex));
 
     public static Color FromRgb(byte red, byte green, byte blue) => new(new EntityColor(red, green, blue));
 
-    public static Color FromColor(System.Drawing.Color color) => FromRgb(color.R, color.G, color.B);
-
-    public static Color FromEntityColor(EntityColor color) => new(color);
-
     public bool Equals(Color? other) => other is not null && EntityColor.Equals(other.EntityColor);
     public override bool Equals(object? obj) => obj is Color other && Equals(other);
     public override int GetHashCode() => EntityColor.GetHashCode();
-
-    public static bool operator ==(Color? a, Color? b) => a is null ? b is null : a.Equals(b);
-    public static bool operator !=(Color? a, Color? b) => !(a == b);
 
     public override string ToString() => ColorMethod switch
     {
@@ -87,19 +68,12 @@ public readonly partial struct EntityColor : IEquatable<EntityColor>
         (red, green, blue) = method == ColorMethod.ByAci ? AciPalette.Rgb(index) : ((byte)0, (byte)0, (byte)0);
     }
 
-    /// <summary>An ACI colour, or ByLayer (256) / ByBlock (0).</summary>
-    public EntityColor(short colorIndex)
-        : this(colorIndex switch { 256 => ColorMethod.ByLayer, 0 => ColorMethod.ByBlock, _ => ColorMethod.ByAci }, colorIndex) { }
-
     // A default(EntityColor) is "no colour", as in AutoCAD.
     public ColorMethod ColorMethod => method == 0 ? ColorMethod.None : method;
     public short ColorIndex => index;
     public byte Red => red;
     public byte Green => green;
     public byte Blue => blue;
-    public bool IsByLayer => ColorMethod == ColorMethod.ByLayer;
-    public bool IsByBlock => ColorMethod == ColorMethod.ByBlock;
-    public bool IsByAci => ColorMethod == ColorMethod.ByAci;
     public bool IsByColor => ColorMethod == ColorMethod.ByColor;
 
     /// <summary>Packed value: method in the top byte, then red, green, blue (or the ACI index).</summary>
@@ -110,8 +84,6 @@ public readonly partial struct EntityColor : IEquatable<EntityColor>
 
     public override bool Equals(object? obj) => obj is EntityColor other && Equals(other);
     public override int GetHashCode() => TrueColor;
-    public static bool operator ==(EntityColor a, EntityColor b) => a.Equals(b);
-    public static bool operator !=(EntityColor a, EntityColor b) => !a.Equals(b);
 }
 
 /// <summary>The AutoCAD Color Index palette: 1-9 named colours, 10-249 hue wheel, 250-255 greys.</summary>

@@ -11,7 +11,6 @@ public partial class BlockReference : Entity
     private ObjectId blockTableRecord;
     private double rotation;
     private Scale3d scaleFactors = new(1);
-    private Vector3d normal = Vector3d.ZAxis;
 
     public BlockReference(Point3d position, ObjectId blockTableRecord)
     {
@@ -22,10 +21,7 @@ public partial class BlockReference : Entity
     public Point3d Position { get => position; set { AssertWriteEnabled(); position = value; } }
     public double Rotation { get => rotation; set { AssertWriteEnabled(); rotation = value; } }
     public Scale3d ScaleFactors { get => scaleFactors; set { AssertWriteEnabled(); scaleFactors = value; } }
-    public Vector3d Normal { get => normal; set { AssertWriteEnabled(); normal = value; } }
     public ObjectId BlockTableRecord { get => blockTableRecord; set { AssertWriteEnabled(); blockTableRecord = value; } }
-    public ObjectId DynamicBlockTableRecord => blockTableRecord;
-    public bool IsDynamicBlock => false;
     public string Name => Definition?.Name ?? string.Empty;
 
     private BlockTableRecord? Definition => blockTableRecord.Object as BlockTableRecord;
@@ -37,7 +33,7 @@ public partial class BlockReference : Entity
         {
             Point3d origin = Definition?.Origin ?? Point3d.Origin;
             return Matrix3d.Displacement(position - Point3d.Origin)
-                * Matrix3d.Rotation(rotation, normal, Point3d.Origin)
+                * Matrix3d.Rotation(rotation, Vector3d.ZAxis, Point3d.Origin)
                 * scaleFactors.GetMatrix()
                 * Matrix3d.Displacement(Point3d.Origin - origin);
         }

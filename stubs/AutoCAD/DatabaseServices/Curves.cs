@@ -34,8 +34,6 @@ internal readonly struct CurveSegment
 
     internal double Length => IsArc ? Radius * Math.Abs(Sweep) : A.DistanceTo(B);
 
-    internal Point3d Mid => IsArc ? PointAtAngle(StartAngle + Sweep / 2) : A + (B - A) / 2;
-
     private double StartAngle => Math.Atan2(A.Y - Center.Y, A.X - Center.X);
 
     private Point3d PointAtAngle(double angle) => new(Center.X + Radius * Math.Cos(angle), Center.Y + Radius * Math.Sin(angle), A.Z);
@@ -105,10 +103,6 @@ public abstract partial class Curve : Entity
 public partial class Line : Curve
 {
     private Point3d start, end;
-    private Vector3d normal = Vector3d.ZAxis;
-    private double thickness;
-
-    public Line() { }
 
     public Line(Point3d pointer1, Point3d pointer2)
     {
@@ -118,11 +112,7 @@ public partial class Line : Curve
 
     public override Point3d StartPoint { get => start; set { AssertWriteEnabled(); start = value; } }
     public override Point3d EndPoint { get => end; set { AssertWriteEnabled(); end = value; } }
-    public Vector3d Normal { get => normal; set { AssertWriteEnabled(); normal = value; } }
-    public double Thickness { get => thickness; set { AssertWriteEnabled(); thickness = value; } }
     public double Length => start.DistanceTo(end);
-    public Vector3d Delta => end - start;
-    public double Angle => Math.Atan2(end.Y - start.Y, end.X - start.X) is var a && a < 0 ? a + 2 * Math.PI : a;
 
     internal override IEnumerable<CurveSegment> Segments() => [new CurveSegment(start, end)];
 
@@ -130,7 +120,6 @@ public partial class Line : Curve
     {
         start = start.TransformBy(transform);
         end = end.TransformBy(transform);
-        normal = normal.TransformBy(transform).GetNormal();
     }
 
     internal override Point3d[] DefaultGripPoints() => [start, start + (end - start) / 2, end];
@@ -149,8 +138,7 @@ public partial class Polyline : Curve
 {
     private List<(Point2d Point, double Bulge, double StartWidth, double EndWidth)> vertices = [];
     private bool closed;
-    private double elevation, thickness, constantWidth;
-    private Vector3d normal = Vector3d.ZAxis;
+    private double elevation, constantWidth;
 
     public Polyline() { }
     public Polyline(int vertices) => this.vertices.Capacity = vertices;
@@ -158,8 +146,6 @@ public partial class Polyline : Curve
     public int NumberOfVertices => vertices.Count;
     public override bool Closed { get => closed; set { AssertWriteEnabled(); closed = value; } }
     public double Elevation { get => elevation; set { AssertWriteEnabled(); elevation = value; } }
-    public double Thickness { get => thickness; set { AssertWriteEnabled(); thickness = value; } }
-    public Vector3d Normal { get => normal; set { AssertWriteEnabled(); normal = value; } }
 
     public double ConstantWidth
     {
@@ -173,8 +159,6 @@ public partial class Polyline : Curve
     }
 
     public double Length => Segments().Sum(s => s.Length);
-    public bool HasBulges => vertices.Any(v => v.Bulge != 0);
-    public bool IsOnlyLines => !HasBulges;
 
     public void AddVertexAt(int index, Point2d pt, double bulge, double startWidth, double endWidth)
     {
@@ -230,20 +214,6 @@ public partial class Polyline : Curve
         return vertices[index].EndWidth;
     }
 
-    public void SetStartWidthAt(int index, double startWidth)
-    {
-        AssertWriteEnabled();
-        CheckIndex(index);
-        vertices[index] = (vertices[index].Point, vertices[index].Bulge, startWidth, vertices[index].EndWidth);
-    }
-
-    public void SetEndWidthAt(int index, double endWidth)
-    {
-        AssertWriteEnabled();
-        CheckIndex(index);
-        vertices[index] = (vertices[index].Point, vertices[index].Bulge, vertices[index].StartWidth, endWidth);
-    }
-
     /// <summary>The arc piece that starts at the vertex.</summary>
     public CircularArc3d GetArcSegmentAt(int index)
     {
@@ -251,7 +221,7 @@ public partial class Polyline : Curve
         if (!segment.IsArc) throw new Runtime.Exception(ErrorStatus.NotApplicable, "The segment is not an arc.");
         Point3d center = segment.Center;
         Vector3d axis = segment.Sweep >= 0 ? Vector3d.ZAxis : -Vector3d.ZAxis;
-        return new CircularArc3d(center, axis, segment.A - center, segment.Radius, 0, Math.Abs(segment.Sweep));
+        return new CircularArc3d(center, axis, segment.Radius);
     }
 
     public override Point3d StartPoint => vertices.Count == 0 ? To3d(Point2d.Origin) : GetPoint3dAt(0);
@@ -296,8 +266,6 @@ public partial class Polyline : Curve
 
         elevation = vertices.Count == 0 ? To3d(Point2d.Origin).TransformBy(transform).Z : first.Z;
         constantWidth *= scale;
-        Vector3d transformedNormal = normal.TransformBy(transform).GetNormal();
-        normal = mirrors && transformedNormal.Z < 0 ? -transformedNormal : transformedNormal;
     }
 
     internal override Point3d[] DefaultGripPoints() => Enumerable.Range(0, vertices.Count).Select(GetPoint3dAt).ToArray();
@@ -313,10 +281,7 @@ public partial class Polyline : Curve
 public partial class Arc : Curve
 {
     private Point3d center;
-    private double radius, startAngle, endAngle, thickness;
-    private Vector3d normal = Vector3d.ZAxis;
-
-    public Arc() { }
+    private double radius, startAngle, endAngle;
 
     public Arc(Point3d center, double radius, double startAngle, double endAngle)
     {
@@ -326,17 +291,8 @@ public partial class Arc : Curve
         this.endAngle = Normalize(endAngle);
     }
 
-    public Arc(Point3d center, Vector3d normal, double radius, double startAngle, double endAngle)
-        : this(center, radius, startAngle, endAngle) => this.normal = normal;
-
-    public Point3d Center { get => center; set { AssertWriteEnabled(); center = value; } }
     public double Radius { get => radius; set { AssertWriteEnabled(); radius = value; } }
-    public double StartAngle { get => startAngle; set { AssertWriteEnabled(); startAngle = Normalize(value); } }
-    public double EndAngle { get => endAngle; set { AssertWriteEnabled(); endAngle = Normalize(value); } }
-    public Vector3d Normal { get => normal; set { AssertWriteEnabled(); normal = value; } }
-    public double Thickness { get => thickness; set { AssertWriteEnabled(); thickness = value; } }
     public double TotalAngle => Normalize(endAngle - startAngle) is var t && t == 0 ? 2 * Math.PI : t;
-    public double Length => radius * TotalAngle;
     public override Point3d StartPoint => PointAt(startAngle);
     public override Point3d EndPoint => PointAt(endAngle);
 
@@ -398,9 +354,7 @@ public partial class Circle : Curve
 {
     private Point3d center;
     private Vector3d normal = Vector3d.ZAxis;
-    private double radius, thickness;
-
-    public Circle() { }
+    private double radius;
 
     public Circle(Point3d center, Vector3d normal, double radius)
     {
@@ -409,12 +363,6 @@ public partial class Circle : Curve
         this.radius = radius;
     }
 
-    public Point3d Center { get => center; set { AssertWriteEnabled(); center = value; } }
-    public Vector3d Normal { get => normal; set { AssertWriteEnabled(); normal = value; } }
-    public double Radius { get => radius; set { AssertWriteEnabled(); radius = value; } }
-    public double Thickness { get => thickness; set { AssertWriteEnabled(); thickness = value; } }
-    public double Diameter { get => 2 * radius; set { AssertWriteEnabled(); radius = value / 2; } }
-    public double Circumference => 2 * Math.PI * radius;
     public override bool Closed => true;
     public override Point3d StartPoint => center + normal.GetPerpendicularVector().GetNormal() * radius;
     public override Point3d EndPoint => StartPoint;

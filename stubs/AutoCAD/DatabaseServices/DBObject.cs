@@ -21,10 +21,7 @@ public abstract partial class DBObject : RXObject
     public Handle Handle => new(handle);
     public ObjectId OwnerId { get => ownerId; internal set => ownerId = value; }
     public bool IsErased => erased;
-    public bool IsNewObject => database is null;
     public bool IsWriteEnabled => database is null || WriteOpens > 0;
-    public bool IsReadEnabled => true;
-    public bool IsPersistent => database is not null;
     public ObjectId ExtensionDictionary => extensionDictionary;
 
     internal bool IsResident => database is not null;
@@ -51,8 +48,6 @@ public abstract partial class DBObject : RXObject
             ?? throw new Runtime.Exception(ErrorStatus.NoActiveTransactions);
         transaction.OpenForWrite(this);
     }
-
-    public void DowngradeOpen() { }
 
     public void Erase() => Erase(true);
 
@@ -144,12 +139,6 @@ public abstract partial class DBObject : RXObject
         database.AddObject(dictionary, ObjectId);
         database.TransactionManager.TopTransaction?.AddNewlyCreatedDBObject(dictionary, true);
         extensionDictionary = dictionary.ObjectId;
-    }
-
-    public void ReleaseExtensionDictionary()
-    {
-        AssertWriteEnabled();
-        extensionDictionary = ObjectId.Null;
     }
 
     // ---- copies ----

@@ -1,17 +1,16 @@
 // Stand-in for AutoCAD's Database (AcDbDatabase) and HostApplicationServices: an in-memory drawing with its
-// symbol tables, named-objects dictionary and handle registry. DWG files are not read or written.
+// symbol tables, named-objects dictionary and running handles. DWG files are not read or written.
 using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.AutoCAD.DatabaseServices;
 
 public partial class Database : DisposableWrapper
 {
-    private readonly Dictionary<long, DBObject> objects = [];
     private long nextHandle = 1;
 
     public Database(bool buildDefaultDrawing, bool noDocument)
     {
-        TransactionManager = new TransactionManager(this);
+        TransactionManager = new TransactionManager();
         BlockTableId = AddObject(new BlockTable(), ObjectId.Null);
         LayerTableId = AddObject(new LayerTable(), ObjectId.Null);
         LinetypeTableId = AddObject(new LinetypeTable(), ObjectId.Null);
@@ -24,15 +23,15 @@ public partial class Database : DisposableWrapper
         GroupDictionaryId = named.Put("ACAD_GROUP", new DBDictionary());
         LayoutDictionaryId = named.Put("ACAD_LAYOUT", new DBDictionary());
 
-        ByBlockLinetype = Table<LinetypeTable>(LinetypeTableId).Put(new LinetypeTableRecord { Name = "ByBlock" });
-        ByLayerLinetype = Table<LinetypeTable>(LinetypeTableId).Put(new LinetypeTableRecord { Name = "ByLayer" });
-        ContinuousLinetype = Table<LinetypeTable>(LinetypeTableId).Put(new LinetypeTableRecord { Name = "Continuous", AsciiDescription = "Solid line" });
-        LayerZero = Table<LayerTable>(LayerTableId).Put(new LayerTableRecord { Name = "0" });
-        Textstyle = Table<TextStyleTable>(TextStyleTableId).Put(new TextStyleTableRecord { Name = "Standard", FileName = "txt" });
-        Table<RegAppTable>(RegAppTableId).Put(new RegAppTableRecord { Name = "ACAD" });
-        Dimstyle = Table<DimStyleTable>(DimStyleTableId).Put(new DimStyleTableRecord { Name = "Standard" });
-        ObjectId model = Table<BlockTable>(BlockTableId).Put(new BlockTableRecord { Name = BlockTableRecord.ModelSpace });
-        ObjectId paper = Table<BlockTable>(BlockTableId).Put(new BlockTableRecord { Name = BlockTableRecord.PaperSpace });
+        Get<LinetypeTable>(LinetypeTableId).Put(new LinetypeTableRecord { Name = "ByBlock" });
+        ByLayerLinetype = Get<LinetypeTable>(LinetypeTableId).Put(new LinetypeTableRecord { Name = "ByLayer" });
+        Get<LinetypeTable>(LinetypeTableId).Put(new LinetypeTableRecord { Name = "Continuous", AsciiDescription = "Solid line" });
+        LayerZero = Get<LayerTable>(LayerTableId).Put(new LayerTableRecord { Name = "0" });
+        Textstyle = Get<TextStyleTable>(TextStyleTableId).Put(new TextStyleTableRecord { Name = "Standard", FileName = "txt" });
+        Get<RegAppTable>(RegAppTableId).Put(new RegAppTableRecord { Name = "ACAD" });
+        Dimstyle = Get<DimStyleTable>(DimStyleTableId).Put(new DimStyleTableRecord { Name = "Standard" });
+        ObjectId model = Get<BlockTable>(BlockTableId).Put(new BlockTableRecord { Name = BlockTableRecord.ModelSpace });
+        ObjectId paper = Get<BlockTable>(BlockTableId).Put(new BlockTableRecord { Name = BlockTableRecord.PaperSpace });
         ((DBDictionary)Get(LayoutDictionaryId)).Put("Model", new Layout { LayoutName = "Model", BlockTableRecordId = model, TabOrder = 0 });
         ((DBDictionary)Get(LayoutDictionaryId)).Put("Layout1", new Layout { LayoutName = "Layout1", BlockTableRecordId = paper, TabOrder = 1 });
         Clayer = LayerZero;
@@ -50,24 +49,18 @@ public partial class Database : DisposableWrapper
     public ObjectId NamedObjectsDictionaryId { get; }
     public ObjectId GroupDictionaryId { get; }
     public ObjectId LayoutDictionaryId { get; }
-    public ObjectId ByBlockLinetype { get; }
     public ObjectId ByLayerLinetype { get; }
-    public ObjectId ContinuousLinetype { get; }
     public ObjectId LayerZero { get; }
     public ObjectId Clayer { get; set; }
     public ObjectId Celtype { get; set; }
     public ObjectId Textstyle { get; set; }
     public ObjectId Dimstyle { get; set; }
     public ObjectId CurrentSpaceId { get; set; }
-    public double Ltscale { get; set; } = 1.0;
-    public UnitsValue Insunits { get; set; } = UnitsValue.Millimeters;
-    public string Filename { get; private set; } = string.Empty;
 
     internal RegAppTable RegAppTable => Get<RegAppTable>(RegAppTableId);
     internal LayerTable LayerTable => Get<LayerTable>(LayerTableId);
     internal LinetypeTable LinetypeTable => Get<LinetypeTable>(LinetypeTableId);
 
-    private T Table<T>(ObjectId id) where T : DBObject => Get<T>(id);
     internal DBObject Get(ObjectId id) => id.Object!;
     internal T Get<T>(ObjectId id) where T : DBObject => (T)id.Object!;
 
@@ -79,39 +72,15 @@ public partial class Database : DisposableWrapper
         long handle = nextHandle++;
         obj.AttachTo(this, handle);
         obj.OwnerId = ownerId;
-        objects[handle] = obj;
         // Undone with the transaction the owner was opened in (an open-close one is not on the stack).
         Transaction? opener = ownerId.Object?.OpenedBy is { IsActive: true } t ? t : null;
         (opener is OpenCloseTransaction ? opener : TransactionManager.TopTransaction ?? opener)?.Added(obj);
         return obj.ObjectId;
     }
 
-    internal void RemoveObject(DBObject obj)
-    {
-        objects.Remove(obj.Handle.Value);
-        obj.Detach();
-    }
-
-    internal IEnumerable<DBObject> AllObjects => objects.Values;
-
-    public ObjectId GetObjectId(bool createIfNotFound, Handle objHandle, int identifier)
-    {
-        if (objects.TryGetValue(objHandle.Value, out DBObject? obj)) return obj.ObjectId;
-        throw new Runtime.Exception(ErrorStatus.UnknownHandle);
-    }
-
-    public bool TryGetObjectId(Handle objHandle, out ObjectId id)
-    {
-        id = objects.TryGetValue(objHandle.Value, out DBObject? obj) ? obj.ObjectId : ObjectId.Null;
-        return !id.IsNull;
-    }
-
     /// <summary>The stand-in holds drawings in memory only: reading a DWG file is not supported.</summary>
     public void ReadDwgFile(string fileName, FileOpenMode mode, bool allowCPConversion, string password) =>
         throw new Runtime.Exception(ErrorStatus.NotImplementedYet, $"The AutoCAD stand-in cannot read DWG files ({fileName}).");
-
-    public void ReadDwgFile(string fileName, FileShare shareMode, bool allowCPConversion, string password) =>
-        ReadDwgFile(fileName, FileOpenMode.OpenForReadAndAllShare, allowCPConversion, password);
 
     public void CloseInput(bool closeFile) { }
 
@@ -156,19 +125,12 @@ public static partial class HostApplicationServices
 
 public enum FileOpenMode
 {
-    OpenForReadAndReadShare = 1,
-    OpenForReadAndWriteNoShare = 2,
-    OpenForReadAndAllShare = 3,
-    OpenTryForReadShare = 4
+    OpenForReadAndAllShare = 3
 }
 
 public enum DuplicateRecordCloning
 {
-    NotApplicable = 0,
-    Ignore = 1,
-    Replace = 2,
-    XrefMangleName = 3,
-    MangleName = 4
+    Ignore = 1
 }
 
 public sealed partial class IdMapping : DisposableWrapper { }
@@ -176,16 +138,5 @@ public sealed partial class IdMapping : DisposableWrapper { }
 public enum OpenMode
 {
     ForRead = 0,
-    ForWrite = 1,
-    ForNotify = 2
-}
-
-public enum UnitsValue
-{
-    Undefined = 0,
-    Inches = 1,
-    Feet = 2,
-    Millimeters = 4,
-    Centimeters = 5,
-    Meters = 6
+    ForWrite = 1
 }

@@ -9,10 +9,7 @@ public partial class DBDictionary : DBObject, IEnumerable<DBDictionaryEntry>
 {
     private List<KeyValuePair<string, ObjectId>> entries = [];
 
-    public int Count => Live().Count();
-
     public bool Contains(string entryName) => !Find(entryName).IsNull;
-    public bool Contains(ObjectId id) => Live().Any(e => e.Value == id);
 
     public ObjectId GetAt(string entryName) =>
         Find(entryName) is { IsNull: false } id ? id : throw new Runtime.Exception(ErrorStatus.KeyNotFound, $"{entryName} not found.");
@@ -40,7 +37,6 @@ public partial class DBDictionary : DBObject, IEnumerable<DBDictionaryEntry>
         ObjectId id = value.IsResident ? value.ObjectId : Database.AddObject(value, ObjectId);
         value.OwnerId = ObjectId;
         entries.Add(new KeyValuePair<string, ObjectId>(key, id));
-        if (value is Group group) group.SetName(key);
         return id;
     }
 
@@ -54,35 +50,21 @@ public partial class DBDictionary : DBObject, IEnumerable<DBDictionaryEntry>
         return id;
     }
 
-    public void Remove(ObjectId id)
-    {
-        AssertWriteEnabled();
-        entries.RemoveAll(e => e.Value == id);
-    }
-
-    public string NameAt(ObjectId id) => entries.First(e => e.Value == id).Key;
-
     private ObjectId Find(string key) =>
         Live().FirstOrDefault(e => string.Equals(e.Key, key, StringComparison.OrdinalIgnoreCase)).Value;
 
     private IEnumerable<KeyValuePair<string, ObjectId>> Live() => entries.Where(e => e.Value.IsValid && !e.Value.IsErased);
 
     public IEnumerator<DBDictionaryEntry> GetEnumerator() =>
-        Live().Select(e => new DBDictionaryEntry(e.Key, e.Value)).ToList().GetEnumerator();
+        Live().Select(e => new DBDictionaryEntry(e.Key)).ToList().GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
 
 public readonly partial struct DBDictionaryEntry
 {
-    public DBDictionaryEntry(string key, ObjectId value)
-    {
-        Key = key;
-        Value = value;
-    }
+    internal DBDictionaryEntry(string key) => Key = key;
 
     public string Key { get; }
-    public ObjectId Value { get; }
-    public ObjectId m_value => Value;
 }
 
 public partial class Xrecord : DBObject
@@ -95,60 +77,22 @@ public partial class Xrecord : DBObject
         get => data?.Copy();
         set { AssertWriteEnabled(); data = value?.NormalizedCopy(); }
     }
-
-    public bool XlateReferences { get; set; } = true;
 }
 
+/// <summary>Nothing reads a group's members back, so they are not kept.</summary>
 public partial class Group : DBObject
 {
-    private List<ObjectId> members = [];
-    private string name;
-    private bool selectable;
-    private string description;
-
-    public Group() : this(string.Empty, true) { }
-
-    public Group(string groupDescription, bool isSelectable)
-    {
-        description = groupDescription;
-        selectable = isSelectable;
-        name = string.Empty;
-    }
-
-    public string Name => name;
-    internal void SetName(string value) => name = value;
-    public string Description { get => description; set { AssertWriteEnabled(); description = value; } }
-    public bool Selectable { get => selectable; set { AssertWriteEnabled(); selectable = value; } }
-    public bool IsAnonymous => name.StartsWith("*", StringComparison.Ordinal);
-    public int NumEntities => members.Count(id => id.IsValid && !id.IsErased);
-
-    public void Append(ObjectId id)
-    {
-        AssertWriteEnabled();
-        if (!IsResident) throw new Runtime.Exception(ErrorStatus.NotInDatabase);
-        if (!members.Contains(id)) members.Add(id);
-    }
+    public Group(string groupDescription, bool isSelectable) { }
 
     public void Append(ObjectIdCollection ids)
     {
-        foreach (ObjectId id in ids) Append(id);
-    }
-
-    public void Remove(ObjectId id)
-    {
         AssertWriteEnabled();
-        members.Remove(id);
+        if (!IsResident) throw new Runtime.Exception(ErrorStatus.NotInDatabase);
     }
-
-    public bool Has(Entity entity) => members.Contains(entity.ObjectId);
-
-    public ObjectId[] GetAllEntityIds() => members.Where(id => id.IsValid && !id.IsErased).ToArray();
 }
 
 public partial class Layout : DBObject
 {
     public string LayoutName { get; set; } = string.Empty;
     public ObjectId BlockTableRecordId { get; set; }
-    public int TabOrder { get; set; }
-    public bool ModelType => string.Equals(LayoutName, "Model", StringComparison.OrdinalIgnoreCase);
-}
+    public int TabOrder { get; set; }}

@@ -80,14 +80,9 @@ public abstract partial class Entity : DBObject
         }
     }
 
-    public EntityColor EntityColor => color.EntityColor;
     public LineWeight LineWeight { get => lineWeight; set { AssertWriteEnabled(); lineWeight = value; } }
     public double LinetypeScale { get => linetypeScale; set { AssertWriteEnabled(); linetypeScale = value; } }
     public bool Visible { get => visible; set { AssertWriteEnabled(); visible = value; } }
-    public ObjectId BlockId => OwnerId;
-    public string BlockName => OwnerId.Object is BlockTableRecord block ? block.Name : string.Empty;
-
-    public void SetDatabaseDefaults() => SetDatabaseDefaults(HostApplicationServices.WorkingDatabase!);
 
     public void SetDatabaseDefaults(Database database)
     {
@@ -124,8 +119,6 @@ public abstract partial class Entity : DBObject
 
     public Extents3d GeometricExtents =>
         ComputeExtents() ?? throw new Runtime.Exception(ErrorStatus.InvalidExtents);
-
-    public Extents3d? Bounds => ComputeExtents();
 
     /// <summary>The entity's box in world coordinates, or null when it has none.</summary>
     internal virtual Extents3d? ComputeExtents() => null;
@@ -316,34 +309,6 @@ public abstract partial class Entity : DBObject
 
 public enum LineWeight
 {
-    ByLineWeightDefault = -3,
-    ByBlock = -2,
     ByLayer = -1,
-    LineWeightByLineWeightDefault = -3,
-    LineWeightByBlock = -2,
-    LineWeightByLayer = -1,
-    LineWeight000 = 0,
-    LineWeight005 = 5,
-    LineWeight009 = 9,
-    LineWeight013 = 13,
-    LineWeight015 = 15,
-    LineWeight018 = 18,
-    LineWeight020 = 20,
-    LineWeight025 = 25,
-    LineWeight030 = 30,
-    LineWeight035 = 35,
-    LineWeight040 = 40,
-    LineWeight050 = 50,
-    LineWeight053 = 53,
-    LineWeight060 = 60,
-    LineWeight070 = 70,
-    LineWeight080 = 80,
-    LineWeight090 = 90,
-    LineWeight100 = 100,
-    LineWeight106 = 106,
-    LineWeight120 = 120,
-    LineWeight140 = 140,
-    LineWeight158 = 158,
-    LineWeight200 = 200,
-    LineWeight211 = 211
+    LineWeightByLayer = -1
 }

@@ -15,24 +15,11 @@ public readonly partial struct ObjectId : IEquatable<ObjectId>, IComparable<Obje
     public bool IsNull => Object is null;
     /// <summary>Also true for an object whose creation was undone by an aborted transaction.</summary>
     public bool IsErased => Object is { IsErased: true } || Object is { IsResident: false, Handle.Value: > 0 };
-    public bool IsEffectivelyErased => IsErased || Object is { OwnerId.IsEffectivelyErased: true };
     public bool IsValid => Object?.Database is not null;
-    public bool IsResident => IsValid;
     public Handle Handle => Object?.Handle ?? default;
     public Database? Database => Object?.Database;
-    public Database? OriginalDatabase => Database;
     public RXClass ObjectClass => Object?.GetRXClass() ?? RXClass.GetClass(typeof(DBObject));
     public long OldIdPtr => Object?.Handle.Value ?? 0;
-
-    public DBObject GetObject(OpenMode mode) => GetObject(mode, false, false);
-    public DBObject GetObject(OpenMode mode, bool openErased) => GetObject(mode, openErased, false);
-
-    public DBObject GetObject(OpenMode mode, bool openErased, bool forceOpenOnLockedLayer)
-    {
-        Transaction transaction = Database?.TransactionManager.TopTransaction
-            ?? throw new Runtime.Exception(ErrorStatus.NoActiveTransactions);
-        return transaction.GetObject(this, mode, openErased, forceOpenOnLockedLayer);
-    }
 
     public bool Equals(ObjectId other) => ReferenceEquals(Object, other.Object);
     public override bool Equals(object? obj) => obj is ObjectId id && Equals(id);
@@ -40,8 +27,6 @@ public readonly partial struct ObjectId : IEquatable<ObjectId>, IComparable<Obje
     public int CompareTo(ObjectId other) => OldIdPtr.CompareTo(other.OldIdPtr);
     public static bool operator ==(ObjectId a, ObjectId b) => a.Equals(b);
     public static bool operator !=(ObjectId a, ObjectId b) => !a.Equals(b);
-    public static bool operator <(ObjectId a, ObjectId b) => a.CompareTo(b) < 0;
-    public static bool operator >(ObjectId a, ObjectId b) => a.CompareTo(b) > 0;
     public override string ToString() => "(" + OldIdPtr + ")";
 }
 
@@ -54,8 +39,6 @@ public readonly partial struct Handle : IEquatable<Handle>
     public bool Equals(Handle other) => Value == other.Value;
     public override bool Equals(object? obj) => obj is Handle h && Equals(h);
     public override int GetHashCode() => Value.GetHashCode();
-    public static bool operator ==(Handle a, Handle b) => a.Value == b.Value;
-    public static bool operator !=(Handle a, Handle b) => a.Value != b.Value;
     /// <summary>Handles print as upper-case hexadecimal, as in a drawing file.</summary>
     public override string ToString() => Value.ToString("X");
 }

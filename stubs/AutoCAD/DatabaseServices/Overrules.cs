@@ -59,19 +59,15 @@ public partial class GripData : DisposableWrapper
     public enum ReturnValue
     {
         Ok = 0,
-        GripHotToWarm = 1,
-        KeepWarm = 2
+        GripHotToWarm = 1
     }
 
     [Flags]
     public enum Context
     {
-        None = 0,
-        Shift = 1
     }
 
     public Point3d GripPoint { get; set; }
-    public object? AppData { get; set; }
 
     /// <summary>Called by the host when the grip is clicked; the default starts the normal drag.</summary>
     public virtual ReturnValue OnHotGrip(ObjectId entityId, Context contextFlags) => ReturnValue.Ok;
@@ -111,17 +107,11 @@ public partial class GripDataCollection : IList<GripData>
 [Flags]
 public enum GetGripPointsFlags
 {
-    GripPointsOnly = 1,
-    CheckInputPoint = 2,
-    MultiModesEnabled = 4,
-    GripPointsTypeMask = 8
+    GripPointsOnly = 1
 }
 
 [Flags]
 public enum MoveGripPointsFlags
 {
-    Polar = 1,
-    Osnapped = 2,
-    DimFocusChanged = 4,
-    DimDataValueChanged = 8
+    Polar = 1
 }

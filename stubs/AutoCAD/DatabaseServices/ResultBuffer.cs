@@ -7,8 +7,6 @@ namespace Autodesk.AutoCAD.DatabaseServices;
 
 public readonly partial struct TypedValue : IEquatable<TypedValue>
 {
-    public TypedValue(int typeCode) : this(typeCode, null) { }
-
     public TypedValue(int typeCode, object? value)
     {
         TypeCode = (short)typeCode;
@@ -50,8 +48,6 @@ public readonly partial struct TypedValue : IEquatable<TypedValue>
     public bool Equals(TypedValue other) => TypeCode == other.TypeCode && Equals(Value, other.Value);
     public override bool Equals(object? obj) => obj is TypedValue v && Equals(v);
     public override int GetHashCode() => (TypeCode, Value).GetHashCode();
-    public static bool operator ==(TypedValue a, TypedValue b) => a.Equals(b);
-    public static bool operator !=(TypedValue a, TypedValue b) => !a.Equals(b);
     public override string ToString() => "(" + TypeCode + "," + Value + ")";
 }
 
@@ -59,11 +55,8 @@ public sealed partial class ResultBuffer : DisposableWrapper, IEnumerable<TypedV
 {
     private readonly List<TypedValue> values = [];
 
-    public ResultBuffer() { }
     public ResultBuffer(params TypedValue[] values) => this.values.AddRange(values);
 
-    public void Add(TypedValue value) => values.Add(value);
-    public void Add(object value) => values.Add((TypedValue)value);
     public TypedValue[] AsArray() => values.ToArray();
     public IEnumerator<TypedValue> GetEnumerator() => values.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => values.GetEnumerator();
@@ -77,83 +70,11 @@ public sealed partial class ResultBuffer : DisposableWrapper, IEnumerable<TypedV
 
 public enum DxfCode
 {
-    Invalid = -9999,
-    XDictionary = -6,
-    PReactors = -5,
     Operator = -4,
-    XDataStart = -3,
-    HeaderId = -2,
-    FirstEntityId = -2,
-    End = -1,
     Start = 0,
-    Text = 1,
-    XRefPath = 1,
-    AttributeTag = 2,
-    ShapeName = 2,
-    BlockName = 2,
-    SymbolTableName = 2,
-    MlineStyleName = 2,
-    SymbolTableRecordName = 2,
-    Description = 3,
-    TextFontFile = 3,
-    AttributePrompt = 3,
-    LinetypeProse = 3,
-    DimStyleName = 3,
-    DimPostString = 3,
-    CLShapeName = 4,
-    DimensionAlternativePrefixSuffix = 4,
-    TextBigFontFile = 4,
-    SymbolTableRecordComments = 4,
-    Handle = 5,
-    DimensionBlock = 5,
-    LinetypeName = 6,
-    TextStyleName = 7,
     LayerName = 8,
-    CLShapeText = 9,
-    XCoordinate = 10,
-    YCoordinate = 20,
-    ZCoordinate = 30,
-    Elevation = 38,
-    Thickness = 39,
-    Real = 40,
-    TxtSize = 40,
-    TxtStyleXScale = 41,
-    ViewportHeight = 45,
-    LinetypeScale = 48,
-    Angle = 50,
-    Visibility = 60,
-    Color = 62,
-    HasSubentities = 66,
-    ViewportVisibility = 67,
-    ViewportActive = 68,
-    ViewportNumber = 69,
-    Int16 = 70,
-    Int32 = 90,
-    ControlString = 102,
-    DimVarHandle = 105,
-    Subclass = 100,
-    Int64 = 160,
-    LineWeight = 370,
-    PlotStyleNameType = 380,
-    SoftPointerId = 330,
-    HardPointerId = 340,
-    SoftOwnershipId = 350,
-    HardOwnershipId = 360,
     LayoutName = 410,
-    Comment = 999,
     ExtendedDataAsciiString = 1000,
     ExtendedDataRegAppName = 1001,
-    ExtendedDataControlString = 1002,
-    ExtendedDataLayerName = 1003,
-    ExtendedDataBinaryChunk = 1004,
-    ExtendedDataHandle = 1005,
-    ExtendedDataXCoordinate = 1010,
-    ExtendedDataWorldXCoordinate = 1011,
-    ExtendedDataWorldXDisp = 1012,
-    ExtendedDataWorldXDir = 1013,
-    ExtendedDataReal = 1040,
-    ExtendedDataDist = 1041,
-    ExtendedDataScale = 1042,
-    ExtendedDataInteger16 = 1070,
-    ExtendedDataInteger32 = 1071
+    ExtendedDataReal = 1040
 }

@@ -53,29 +53,18 @@ public partial class Solid3d : Entity
 public enum BooleanOperationType
 {
     BoolUnite = 0,
-    BoolIntersect = 1,
     BoolSubtract = 2
 }
 
 public partial class Hatch : Entity
 {
     private List<Point3d> boundary = [];
-    private string patternName = string.Empty;
-    private HatchPatternType patternType = HatchPatternType.PreDefined;
     private bool associative;
     private int numberOfLoops;
 
-    public string PatternName => patternName;
-    public HatchPatternType PatternType => patternType;
-    public int NumberOfLoops => numberOfLoops;
     public bool Associative { get => associative; set { AssertWriteEnabled(); associative = value; } }
 
-    public void SetHatchPattern(HatchPatternType patType, string name)
-    {
-        AssertWriteEnabled();
-        patternType = patType;
-        patternName = name;
-    }
+    public void SetHatchPattern(HatchPatternType patType, string name) => AssertWriteEnabled();
 
     /// <summary>Takes the boundary from the extents of the given entities.</summary>
     public void AppendLoop(HatchLoopTypes loopType, ObjectIdCollection dbObjIds)
@@ -103,19 +92,12 @@ public partial class Hatch : Entity
 
 public enum HatchPatternType
 {
-    UserDefined = 0,
-    PreDefined = 1,
-    CustomDefined = 2
+    PreDefined = 1
 }
 
 [Flags]
 public enum HatchLoopTypes
 {
-    Default = 0,
-    External = 1,
-    Polyline = 2,
-    Derived = 4,
-    Textbox = 8,
     Outermost = 16
 }
 
@@ -124,7 +106,6 @@ public partial class PolyFaceMesh : Entity, IEnumerable<ObjectId>
 {
     private List<ObjectId> subEntities = [];
 
-    public ObjectId AppendVertex(PolyFaceMeshVertex vertex) => AppendSub(vertex);
     public ObjectId AppendFaceRecord(FaceRecord face) => AppendSub(face);
 
     private ObjectId AppendSub(Entity sub)
@@ -153,9 +134,6 @@ public partial class PolyFaceMeshVertex : Entity
 {
     private Point3d position;
 
-    public PolyFaceMeshVertex() { }
-    public PolyFaceMeshVertex(Point3d position) => this.position = position;
-
     public Point3d Position { get => position; set { AssertWriteEnabled(); position = value; } }
 
     internal override void SubTransformBy(Matrix3d transform) => position = position.TransformBy(transform);
@@ -163,11 +141,7 @@ public partial class PolyFaceMeshVertex : Entity
 
 public partial class FaceRecord : Entity
 {
-    private short[] vertexIndices;
-
-    public FaceRecord(short vertex0, short vertex1, short vertex2, short vertex3) => vertexIndices = [vertex0, vertex1, vertex2, vertex3];
-
-    public short GetVertexAt(int faceVertexIndex) => vertexIndices[faceVertexIndex];
+    public FaceRecord(short vertex0, short vertex1, short vertex2, short vertex3) { }
 
     internal override void SubTransformBy(Matrix3d transform) { }
 }

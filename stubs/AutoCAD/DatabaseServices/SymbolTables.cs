@@ -14,7 +14,6 @@ public abstract partial class SymbolTable : DBObject, IEnumerable<ObjectId>
     private int anonymousCount;
 
     public bool Has(string key) => !Find(key).IsNull;
-    public bool Has(ObjectId id) => records.Contains(id) && !id.IsErased;
 
     public ObjectId this[string key] => Find(key) is { IsNull: false } id ? id : throw new Runtime.Exception(ErrorStatus.KeyNotFound, $"{key} not found.");
 
@@ -64,7 +63,6 @@ public abstract partial class SymbolTableRecord : DBObject
     internal void SetName(string value) => name = value;
 
     public bool IsDependent => name.Contains('|');
-    public bool IsResolved => true;
 }
 
 public sealed partial class BlockTable : SymbolTable { }
@@ -81,17 +79,13 @@ public partial class BlockTableRecord : SymbolTableRecord, IEnumerable<ObjectId>
 
     private List<ObjectId> entities = [];
     private Point3d origin;
-    private string comments = string.Empty;
     private ObjectId drawOrderTable;
 
     public Point3d Origin { get => origin; set { AssertWriteEnabled(); origin = value; } }
-    public string Comments { get => comments; set { AssertWriteEnabled(); comments = value; } }
     public bool IsLayout => string.Equals(Name, ModelSpace, StringComparison.OrdinalIgnoreCase)
         || Name.StartsWith(PaperSpace, StringComparison.OrdinalIgnoreCase);
     public bool IsAnonymous => Name.StartsWith("*", StringComparison.Ordinal) && !IsLayout;
     public bool IsFromExternalReference => false;
-    public bool IsFromOverlayReference => false;
-    public bool Explodable { get; set; } = true;
 
     public ObjectId AppendEntity(Entity entity)
     {
@@ -102,11 +96,6 @@ public partial class BlockTableRecord : SymbolTableRecord, IEnumerable<ObjectId>
         entities.Add(id);
         return id;
     }
-
-    /// <summary>Ids of the references (in any block) that insert this block.</summary>
-    public ObjectIdCollection GetBlockReferenceIds(bool directOnly, bool forceValidity) =>
-        new(Database.AllObjects.OfType<BlockReference>()
-            .Where(r => !r.IsErased && r.BlockTableRecord == ObjectId).Select(r => r.ObjectId).ToArray());
 
     public ObjectId DrawOrderTableId
     {
@@ -141,8 +130,6 @@ public sealed partial class DrawOrderTable : DBObject
         return order;
     }
 
-    public ObjectIdCollection GetFullDrawOrder(byte honorSortentsMask) => new(Current().ToArray());
-
     public bool FirstEntityIsDrawnBeforeSecond(ObjectId first, ObjectId second)
     {
         var current = Current();
@@ -158,46 +145,18 @@ public sealed partial class DrawOrderTable : DBObject
         if (index < 0) throw new Runtime.Exception(ErrorStatus.InvalidInput);
         current.InsertRange(index + 1, ids);
     }
-
-    public void MoveBelow(ObjectIdCollection ids, ObjectId target)
-    {
-        AssertWriteEnabled();
-        var current = Current();
-        current.RemoveAll(ids.Contains);
-        int index = current.IndexOf(target);
-        if (index < 0) throw new Runtime.Exception(ErrorStatus.InvalidInput);
-        current.InsertRange(index, ids);
-    }
-
-    public void MoveToTop(ObjectIdCollection ids)
-    {
-        AssertWriteEnabled();
-        var current = Current();
-        current.RemoveAll(ids.Contains);
-        current.AddRange(ids);
-    }
-
-    public void MoveToBottom(ObjectIdCollection ids)
-    {
-        AssertWriteEnabled();
-        var current = Current();
-        current.RemoveAll(ids.Contains);
-        current.InsertRange(0, ids);
-    }
 }
 
 public sealed partial class LayerTableRecord : SymbolTableRecord
 {
     private Color color = Color.FromColorIndex(ColorMethod.ByAci, 7);
     private ObjectId linetype;
-    private LineWeight lineWeight = LineWeight.ByLineWeightDefault;
     private bool isOff, isFrozen, isLocked, isHidden;
     private bool isPlottable = true;
     private string description = string.Empty;
 
     public Color Color { get => color; set { AssertWriteEnabled(); color = value; } }
-    public ObjectId LinetypeObjectId { get => linetype.IsNull && IsResident ? Database.ContinuousLinetype : linetype; set { AssertWriteEnabled(); linetype = value; } }
-    public LineWeight LineWeight { get => lineWeight; set { AssertWriteEnabled(); lineWeight = value; } }
+    public ObjectId LinetypeObjectId { get => linetype; set { AssertWriteEnabled(); linetype = value; } }
     public bool IsOff { get => isOff; set { AssertWriteEnabled(); isOff = value; } }
     public bool IsFrozen { get => isFrozen; set { AssertWriteEnabled(); isFrozen = value; } }
     public bool IsLocked { get => isLocked; set { AssertWriteEnabled(); isLocked = value; } }
@@ -209,27 +168,18 @@ public sealed partial class LayerTableRecord : SymbolTableRecord
 public sealed partial class LinetypeTableRecord : SymbolTableRecord
 {
     private string asciiDescription = string.Empty;
-    private string comments = string.Empty;
-    private double patternLength;
 
     public string AsciiDescription { get => asciiDescription; set { AssertWriteEnabled(); asciiDescription = value; } }
-    public string Comments { get => comments; set { AssertWriteEnabled(); comments = value; } }
-    public double PatternLength { get => patternLength; set { AssertWriteEnabled(); patternLength = value; } }
 }
 
 public sealed partial class TextStyleTableRecord : SymbolTableRecord
 {
     private string fileName = string.Empty;
-    private string bigFontFileName = string.Empty;
-    private double textSize, obliquingAngle;
-    private double xScale = 1.0;
+    private double textSize;
     private GraphicsInterface.FontDescriptor font;
 
     public string FileName { get => fileName; set { AssertWriteEnabled(); fileName = value; } }
-    public string BigFontFileName { get => bigFontFileName; set { AssertWriteEnabled(); bigFontFileName = value; } }
     public double TextSize { get => textSize; set { AssertWriteEnabled(); textSize = value; } }
-    public double XScale { get => xScale; set { AssertWriteEnabled(); xScale = value; } }
-    public double ObliquingAngle { get => obliquingAngle; set { AssertWriteEnabled(); obliquingAngle = value; } }
     public GraphicsInterface.FontDescriptor Font { get => font; set { AssertWriteEnabled(); font = value; } }
 }
 
@@ -243,6 +193,4 @@ public sealed partial class ViewTableRecord : SymbolTableRecord
     public Point2d CenterPoint { get; set; }
     public double Height { get; set; }
     public double Width { get; set; }
-    public Point3d Target { get; set; }
-    public Vector3d ViewDirection { get; set; } = Vector3d.ZAxis;
 }

@@ -12,22 +12,17 @@ public partial class DBText : Entity
 
     private string textString = string.Empty;
     private Point3d position, alignmentPoint;
-    private double height = 2.5, rotation, widthFactor = 1.0, oblique;
+    private double height = 2.5, rotation;
     private TextHorizontalMode horizontalMode = TextHorizontalMode.TextLeft;
     private TextVerticalMode verticalMode = TextVerticalMode.TextBase;
     private ObjectId textStyleId;
-    private Vector3d normal = Vector3d.ZAxis;
 
     public string TextString { get => textString; set { AssertWriteEnabled(); textString = value ?? string.Empty; } }
     public double Height { get => height; set { AssertWriteEnabled(); height = value; } }
     public double Rotation { get => rotation; set { AssertWriteEnabled(); rotation = value; } }
-    public double WidthFactor { get => widthFactor; set { AssertWriteEnabled(); widthFactor = value; } }
-    public double Oblique { get => oblique; set { AssertWriteEnabled(); oblique = value; } }
-    public Vector3d Normal { get => normal; set { AssertWriteEnabled(); normal = value; } }
     public TextHorizontalMode HorizontalMode { get => horizontalMode; set { AssertWriteEnabled(); horizontalMode = value; } }
     public TextVerticalMode VerticalMode { get => verticalMode; set { AssertWriteEnabled(); verticalMode = value; } }
     public Point3d AlignmentPoint { get => IsLeftAligned ? position : alignmentPoint; set { AssertWriteEnabled(); alignmentPoint = value; } }
-    public bool IsDefaultAlignment => IsLeftAligned;
 
     public ObjectId TextStyleId
     {
@@ -46,7 +41,7 @@ public partial class DBText : Entity
 
     private bool IsLeftAligned => horizontalMode == TextHorizontalMode.TextLeft && verticalMode == TextVerticalMode.TextBase;
 
-    internal double Width => MeasureWidth(textString, height * widthFactor);
+    internal double Width => MeasureWidth(textString, height);
 
     /// <summary>Advance of a string: "%%c", "%%d", "%%p" count as one character.</summary>
     internal static double MeasureWidth(string text, double characterHeight)
@@ -123,21 +118,17 @@ public partial class MText : Entity
 {
     private string contents = string.Empty;
     private Point3d location;
-    private double textHeight = 2.5, rotation, width, lineSpacingFactor = 1.0, backgroundScaleFactor = 1.5;
+    private double textHeight = 2.5, rotation, width, lineSpacingFactor = 1.0;
     private AttachmentPoint attachment = AttachmentPoint.TopLeft;
     private LineSpacingStyle lineSpacingStyle = LineSpacingStyle.AtLeast;
     private ObjectId textStyleId;
     private bool backgroundFill, useBackgroundColor;
-    private Vector3d normal = Vector3d.ZAxis;
 
     public string Contents { get => contents; set { AssertWriteEnabled(); contents = value ?? string.Empty; } }
-    public string Text => string.Join("\r\n", Layout().Select(line => string.Concat(line.Runs.Select(r => r.Text))));
     public Point3d Location { get => location; set { AssertWriteEnabled(); location = value; } }
     public double TextHeight { get => textHeight; set { AssertWriteEnabled(); textHeight = value; } }
-    public double Height => ActualHeight;
     public double Rotation { get => rotation; set { AssertWriteEnabled(); rotation = value; } }
     public double Width { get => width; set { AssertWriteEnabled(); width = value; } }
-    public Vector3d Normal { get => normal; set { AssertWriteEnabled(); normal = value; } }
     public Vector3d Direction => new(Math.Cos(rotation), Math.Sin(rotation), 0);
     public AttachmentPoint Attachment { get => attachment; set { AssertWriteEnabled(); attachment = value; } }
     public LineSpacingStyle LineSpacingStyle { get => lineSpacingStyle; set { AssertWriteEnabled(); lineSpacingStyle = value; } }
@@ -152,23 +143,11 @@ public partial class MText : Entity
 
     public bool BackgroundFill { get => backgroundFill; set { AssertWriteEnabled(); backgroundFill = value; } }
     public bool UseBackgroundColor { get => useBackgroundColor; set { AssertWriteEnabled(); useBackgroundColor = value; } }
-    public double BackgroundScaleFactor { get => backgroundScaleFactor; set { AssertWriteEnabled(); backgroundScaleFactor = value; } }
 
     public ObjectId TextStyleId
     {
         get => textStyleId.IsNull && IsResident ? Database.Textstyle : textStyleId;
         set { AssertWriteEnabled(); textStyleId = value; }
-    }
-
-    public double ActualWidth => Parts() is { Count: > 0 } parts ? Extent(parts, true) : 0;
-    public double ActualHeight => Parts() is { Count: > 0 } parts ? Extent(parts, false) : 0;
-
-    private double Extent(List<DBText> parts, bool alongX)
-    {
-        // Measured in the text's own frame, so rotation does not change it.
-        var frame = Matrix3d.Rotation(-rotation, Vector3d.ZAxis, location);
-        var box = Box(parts.SelectMany(p => p.CornersInWorld()).Select(c => c.TransformBy(frame)));
-        return box is { } value ? alongX ? value.MaxPoint.X - value.MinPoint.X : value.MaxPoint.Y - value.MinPoint.Y : 0;
     }
 
     internal override Extents3d? ComputeExtents() => Union(Parts().Select(p => p.ComputeExtents())) ?? new Extents3d(location, location);
@@ -332,19 +311,13 @@ public partial class MText : Entity
                     Height = run.Height,
                     Rotation = rotation,
                     Position = location + new Vector3d(x * c - y * s, x * s + y * c, 0),
-                    TextStyleId = textStyleId,
-                    Normal = normal
+                    TextStyleId = textStyleId
                 }));
             }
         }
 
         return parts;
     }
-}
-
-public partial class DBText
-{
-    internal Point3d[] CornersInWorld() => Corners();
 }
 
 /// <summary>Distance from a point to a convex quadrilateral in the XY plane (zero inside).</summary>
@@ -371,15 +344,12 @@ public enum TextHorizontalMode
     TextLeft = 0,
     TextCenter = 1,
     TextRight = 2,
-    TextAlign = 3,
-    TextMid = 4,
-    TextFit = 5
+    TextMid = 4
 }
 
 public enum TextVerticalMode
 {
     TextBase = 0,
-    TextBottom = 1,
     TextVerticalMid = 2,
     TextTop = 3
 }
@@ -388,13 +358,7 @@ public enum AttachmentPoint
 {
     TopLeft = 1,
     TopCenter = 2,
-    TopRight = 3,
-    MiddleLeft = 4,
-    MiddleCenter = 5,
-    MiddleRight = 6,
-    BottomLeft = 7,
-    BottomCenter = 8,
-    BottomRight = 9
+    MiddleCenter = 5
 }
 
 public enum LineSpacingStyle

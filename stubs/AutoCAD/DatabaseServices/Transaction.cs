@@ -9,11 +9,9 @@ public partial class TransactionManager : RXObject
 {
     private readonly List<Transaction> stack = [];
 
-    internal TransactionManager(Database database) => Database = database;
+    internal TransactionManager() { }
 
-    internal Database Database { get; }
     public Transaction? TopTransaction => stack.Count == 0 ? null : stack[stack.Count - 1];
-    public int NumberOfActiveTransactions => stack.Count;
 
     public virtual Transaction StartTransaction()
     {
@@ -24,17 +22,7 @@ public partial class TransactionManager : RXObject
 
     public virtual OpenCloseTransaction StartOpenCloseTransaction() => new(this);
 
-    public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false, false);
-    public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => GetObject(id, mode, openErased, false);
-    public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayer) =>
-        (TopTransaction ?? throw new Runtime.Exception(ErrorStatus.NoActiveTransactions)).GetObject(id, mode, openErased, forceOpenOnLockedLayer);
-
-    public void AddNewlyCreatedDBObject(DBObject obj, bool add) =>
-        (TopTransaction ?? throw new Runtime.Exception(ErrorStatus.NoActiveTransactions)).AddNewlyCreatedDBObject(obj, add);
-
     public void QueueForGraphicsFlush() { }
-    public void FlushGraphics() { }
-    public void EnableGraphicsFlush(bool doEnable) { }
 
     internal void Ended(Transaction transaction) => stack.Remove(transaction);
 }
@@ -101,8 +89,6 @@ public partial class Transaction : DisposableWrapper
 
     public virtual void Commit() => End(true);
 
-    public virtual void Abort() => End(false);
-
     protected override void Dispose(bool disposing)
     {
         if (IsActive) End(false);
@@ -116,7 +102,7 @@ public partial class Transaction : DisposableWrapper
             for (int i = order.Count - 1; i >= 0; i--)
                 order[i].Restore(snapshots[order[i]]);
             foreach (DBObject obj in added)
-                if (obj.IsResident) obj.Database.RemoveObject(obj);
+                if (obj.IsResident) obj.Detach();
         }
 
         foreach (DBObject obj in writeOpened)

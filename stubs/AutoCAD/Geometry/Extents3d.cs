@@ -12,12 +12,6 @@ public partial struct Extents3d : IEquatable<Extents3d>
     public Point3d MinPoint { get; private set; }
     public Point3d MaxPoint { get; private set; }
 
-    public void Set(Point3d min, Point3d max)
-    {
-        MinPoint = min;
-        MaxPoint = max;
-    }
-
     public void AddPoint(Point3d point)
     {
         MinPoint = new Point3d(Math.Min(MinPoint.X, point.X), Math.Min(MinPoint.Y, point.Y), Math.Min(MinPoint.Z, point.Z));
@@ -41,14 +35,6 @@ public partial struct Extents3d : IEquatable<Extents3d>
                 foreach (double z in new[] { min.Z, max.Z })
                     AddPoint(matrix * new Point3d(x, y, z));
     }
-
-    public bool IsEqualTo(Extents3d other) => IsEqualTo(other, Tolerance.Global);
-
-    public bool IsEqualTo(Extents3d other, Tolerance tolerance) =>
-        MinPoint.IsEqualTo(other.MinPoint, tolerance) && MaxPoint.IsEqualTo(other.MaxPoint, tolerance);
-
-    public static bool operator ==(Extents3d a, Extents3d b) => a.Equals(b);
-    public static bool operator !=(Extents3d a, Extents3d b) => !a.Equals(b);
 
     public bool Equals(Extents3d other) => MinPoint == other.MinPoint && MaxPoint == other.MaxPoint;
     public override bool Equals(object? obj) => obj is Extents3d e && Equals(e);

@@ -1,5 +1,5 @@
-// Stand-in for AutoCAD's Autodesk.AutoCAD.Geometry.Matrix3d (AcGeMatrix3d) and CoordinateSystem3d:
-// a 4x4 affine matrix applied to column vectors (p' = M * p), with real math.
+// Stand-in for AutoCAD's Autodesk.AutoCAD.Geometry.Matrix3d (AcGeMatrix3d): a 4x4 affine matrix applied to
+// column vectors (p' = M * p), with real math.
 namespace Autodesk.AutoCAD.Geometry;
 
 public readonly partial struct Matrix3d : IEquatable<Matrix3d>
@@ -16,34 +16,6 @@ public readonly partial struct Matrix3d : IEquatable<Matrix3d>
     private static readonly double[] IdentityElements = [1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1];
 
     private double[] E => elements ?? IdentityElements;
-
-    public static Matrix3d Identity => new(IdentityElements);
-
-    public double this[int row, int column] => E[row * 4 + column];
-
-    public Vector3d Translation => new(E[3], E[7], E[11]);
-
-    public CoordinateSystem3d CoordinateSystem3d =>
-        new(new Point3d(E[3], E[7], E[11]), new Vector3d(E[0], E[4], E[8]), new Vector3d(E[1], E[5], E[9]));
-
-    public bool IsUniscaledOrtho() => IsUniscaledOrtho(Tolerance.Global);
-
-    public bool IsUniscaledOrtho(Tolerance tolerance)
-    {
-        CoordinateSystem3d cs = CoordinateSystem3d;
-        double scale = cs.Xaxis.Length;
-        return Math.Abs(cs.Yaxis.Length - scale) <= tolerance.EqualVector
-            && Math.Abs(cs.Zaxis.Length - scale) <= tolerance.EqualVector
-            && Math.Abs(cs.Xaxis.DotProduct(cs.Yaxis)) <= tolerance.EqualVector
-            && Math.Abs(cs.Yaxis.DotProduct(cs.Zaxis)) <= tolerance.EqualVector
-            && Math.Abs(cs.Zaxis.DotProduct(cs.Xaxis)) <= tolerance.EqualVector;
-    }
-
-    /// <summary>Uniform scale factor of the upper 3x3 part (length of the transformed X axis).</summary>
-    public double GetScale() => CoordinateSystem3d.Xaxis.Length;
-
-    public double Determinant =>
-        E[0] * (E[5] * E[10] - E[6] * E[9]) - E[1] * (E[4] * E[10] - E[6] * E[8]) + E[2] * (E[4] * E[9] - E[5] * E[8]);
 
     public static Matrix3d Displacement(Vector3d vector) =>
         new([1, 0, 0, vector.X, 0, 1, 0, vector.Y, 0, 0, 1, vector.Z, 0, 0, 0, 1]);
@@ -68,57 +40,14 @@ public readonly partial struct Matrix3d : IEquatable<Matrix3d>
         return Displacement(center.GetAsVector()) * rotation * Displacement(-center.GetAsVector());
     }
 
-    /// <summary>Reflection in the plane through <paramref name="plane"/>'s origin, normal to its normal.</summary>
-    public static Matrix3d Mirroring(Plane plane)
-    {
-        Vector3d n = plane.Normal.GetNormal();
-        var reflect = new Matrix3d(
-        [
-            1 - 2 * n.X * n.X, -2 * n.X * n.Y, -2 * n.X * n.Z, 0,
-            -2 * n.X * n.Y, 1 - 2 * n.Y * n.Y, -2 * n.Y * n.Z, 0,
-            -2 * n.X * n.Z, -2 * n.Y * n.Z, 1 - 2 * n.Z * n.Z, 0,
-            0, 0, 0, 1,
-        ]);
-        Vector3d o = plane.PointOnPlane.GetAsVector();
-        return Displacement(o) * reflect * Displacement(-o);
-    }
-
-    /// <summary>Point reflection through <paramref name="point"/>.</summary>
-    public static Matrix3d Mirroring(Point3d point) => Scaling(-1, point);
-
     /// <summary>Maps the "from" coordinate system onto the "to" coordinate system.</summary>
     public static Matrix3d AlignCoordinateSystem(
         Point3d fromOrigin, Vector3d fromXAxis, Vector3d fromYAxis, Vector3d fromZAxis,
         Point3d toOrigin, Vector3d toXAxis, Vector3d toYAxis, Vector3d toZAxis) =>
         FromAxes(toOrigin, toXAxis, toYAxis, toZAxis) * FromAxes(fromOrigin, fromXAxis, fromYAxis, fromZAxis).Inverse();
 
-    /// <summary>Plane coordinates to world: the plane's axes by the arbitrary-axis rule.</summary>
-    public static Matrix3d PlaneToWorld(Vector3d normal) => PlaneToWorld(new Plane(Point3d.Origin, normal));
-
-    public static Matrix3d PlaneToWorld(Plane plane)
-    {
-        Vector3d z = plane.Normal.GetNormal();
-        Vector3d x = z.GetPerpendicularVector().GetNormal();
-        return FromAxes(plane.PointOnPlane, x, z.CrossProduct(x), z);
-    }
-
-    public static Matrix3d WorldToPlane(Vector3d normal) => PlaneToWorld(normal).Inverse();
-    public static Matrix3d WorldToPlane(Plane plane) => PlaneToWorld(plane).Inverse();
-
     private static Matrix3d FromAxes(Point3d origin, Vector3d x, Vector3d y, Vector3d z) =>
         new([x.X, y.X, z.X, origin.X, x.Y, y.Y, z.Y, origin.Y, x.Z, y.Z, z.Z, origin.Z, 0, 0, 0, 1]);
-
-    public Matrix3d PreMultiplyBy(Matrix3d left) => left * this;
-    public Matrix3d PostMultiplyBy(Matrix3d right) => this * right;
-
-    public Matrix3d Transpose()
-    {
-        var result = new double[16];
-        for (int r = 0; r < 4; r++)
-            for (int c = 0; c < 4; c++)
-                result[c * 4 + r] = E[r * 4 + c];
-        return new Matrix3d(result);
-    }
 
     /// <summary>Gauss-Jordan inverse with partial pivoting; a singular matrix throws.</summary>
     public Matrix3d Inverse()
@@ -163,17 +92,6 @@ public readonly partial struct Matrix3d : IEquatable<Matrix3d>
         return new Matrix3d(inv);
     }
 
-    public bool IsEqualTo(Matrix3d other) => IsEqualTo(other, Tolerance.Global);
-
-    public bool IsEqualTo(Matrix3d other, Tolerance tolerance)
-    {
-        for (int i = 0; i < 16; i++)
-            if (Math.Abs(E[i] - other.E[i]) > tolerance.EqualVector) return false;
-        return true;
-    }
-
-    public double[] ToArray() => (double[])E.Clone();
-
     public static Matrix3d operator *(Matrix3d a, Matrix3d b)
     {
         var result = new double[16];
@@ -202,9 +120,6 @@ public readonly partial struct Matrix3d : IEquatable<Matrix3d>
             e[8] * v.X + e[9] * v.Y + e[10] * v.Z);
     }
 
-    public static bool operator ==(Matrix3d a, Matrix3d b) => a.Equals(b);
-    public static bool operator !=(Matrix3d a, Matrix3d b) => !a.Equals(b);
-
     public bool Equals(Matrix3d other) => E.SequenceEqual(other.E);
     public override bool Equals(object? obj) => obj is Matrix3d m && Equals(m);
     public override int GetHashCode() => E.Aggregate(17, (h, v) => h * 31 + v.GetHashCode());
@@ -214,19 +129,4 @@ public readonly partial struct Matrix3d : IEquatable<Matrix3d>
         double[] e = E;
         return "(" + string.Join(",", Enumerable.Range(0, 4).Select(r => Geo.Format(e[r * 4], e[r * 4 + 1], e[r * 4 + 2], e[r * 4 + 3]))) + ")";
     }
-}
-
-public readonly partial struct CoordinateSystem3d
-{
-    public CoordinateSystem3d(Point3d origin, Vector3d xAxis, Vector3d yAxis)
-    {
-        Origin = origin;
-        Xaxis = xAxis;
-        Yaxis = yAxis;
-    }
-
-    public Point3d Origin { get; }
-    public Vector3d Xaxis { get; }
-    public Vector3d Yaxis { get; }
-    public Vector3d Zaxis => Xaxis.CrossProduct(Yaxis);
 }

@@ -16,14 +16,7 @@ public readonly partial struct Scale3d : IEquatable<Scale3d>
     public double Y { get; }
     public double Z { get; }
 
-    public static Scale3d Identity => new(1);
-
-    public bool IsProportional() => X == Y && Y == Z;
-
     public Matrix3d GetMatrix() => new([X, 0, 0, 0, 0, Y, 0, 0, 0, 0, Z, 0, 0, 0, 0, 1]);
-
-    public static bool operator ==(Scale3d a, Scale3d b) => a.Equals(b);
-    public static bool operator !=(Scale3d a, Scale3d b) => !a.Equals(b);
 
     public bool Equals(Scale3d other) => X == other.X && Y == other.Y && Z == other.Z;
     public override bool Equals(object? obj) => obj is Scale3d s && Equals(s);

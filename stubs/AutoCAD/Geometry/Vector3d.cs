@@ -10,8 +10,6 @@ public readonly partial struct Vector3d : IEquatable<Vector3d>
         Z = z;
     }
 
-    public Vector3d(double[] xyz) : this(xyz[0], xyz[1], xyz[2]) { }
-
     public double X { get; }
     public double Y { get; }
     public double Z { get; }
@@ -19,8 +17,6 @@ public readonly partial struct Vector3d : IEquatable<Vector3d>
     public static Vector3d XAxis => new(1, 0, 0);
     public static Vector3d YAxis => new(0, 1, 0);
     public static Vector3d ZAxis => new(0, 0, 1);
-
-    public double this[int index] => index switch { 0 => X, 1 => Y, 2 => Z, _ => throw new ArgumentOutOfRangeException(nameof(index)) };
 
     public double Length => Math.Sqrt(LengthSqrd);
     public double LengthSqrd => X * X + Y * Y + Z * Z;
@@ -41,28 +37,7 @@ public readonly partial struct Vector3d : IEquatable<Vector3d>
     public bool IsZeroLength() => IsZeroLength(Tolerance.Global);
     public bool IsZeroLength(Tolerance tolerance) => Length <= tolerance.EqualVector;
 
-    public bool IsUnitLength() => IsUnitLength(Tolerance.Global);
-    public bool IsUnitLength(Tolerance tolerance) => Math.Abs(Length - 1.0) <= tolerance.EqualVector;
-
-    public bool IsEqualTo(Vector3d v) => IsEqualTo(v, Tolerance.Global);
     public bool IsEqualTo(Vector3d v, Tolerance tolerance) => (this - v).Length <= tolerance.EqualVector;
-
-    public bool IsParallelTo(Vector3d v) => IsParallelTo(v, Tolerance.Global);
-
-    public bool IsParallelTo(Vector3d v, Tolerance tolerance) =>
-        !IsZeroLength(tolerance) && !v.IsZeroLength(tolerance)
-        && GetNormal().CrossProduct(v.GetNormal()).Length <= tolerance.EqualVector;
-
-    public bool IsCodirectionalTo(Vector3d v) => IsCodirectionalTo(v, Tolerance.Global);
-
-    public bool IsCodirectionalTo(Vector3d v, Tolerance tolerance) =>
-        IsParallelTo(v, tolerance) && DotProduct(v) > 0;
-
-    public bool IsPerpendicularTo(Vector3d v) => IsPerpendicularTo(v, Tolerance.Global);
-
-    public bool IsPerpendicularTo(Vector3d v, Tolerance tolerance) =>
-        !IsZeroLength(tolerance) && !v.IsZeroLength(tolerance)
-        && Math.Abs(GetNormal().DotProduct(v.GetNormal())) <= tolerance.EqualVector;
 
     /// <summary>Unsigned angle in [0, pi].</summary>
     public double GetAngleTo(Vector3d v) =>
@@ -79,28 +54,15 @@ public readonly partial struct Vector3d : IEquatable<Vector3d>
     public Vector3d GetPerpendicularVector() =>
         Math.Abs(X) < 1.0 / 64 && Math.Abs(Y) < 1.0 / 64 ? YAxis.CrossProduct(this) : ZAxis.CrossProduct(this);
 
-    public Vector3d Negate() => -this;
-    public Vector3d MultiplyBy(double value) => this * value;
-    public Vector3d DivideBy(double value) => this / value;
-    public Vector3d Add(Vector3d v) => this + v;
-    public Vector3d Subtract(Vector3d v) => this - v;
-
     public Vector3d TransformBy(Matrix3d matrix) => matrix * this;
 
     public Vector3d RotateBy(double angle, Vector3d axis) => TransformBy(Matrix3d.Rotation(angle, axis, Point3d.Origin));
-
-    public Vector2d Convert2d() => new(X, Y);
-
-    public double[] ToArray() => [X, Y, Z];
 
     public static Vector3d operator +(Vector3d a, Vector3d b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
     public static Vector3d operator -(Vector3d a, Vector3d b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
     public static Vector3d operator -(Vector3d a) => new(-a.X, -a.Y, -a.Z);
     public static Vector3d operator *(Vector3d a, double s) => new(a.X * s, a.Y * s, a.Z * s);
-    public static Vector3d operator *(double s, Vector3d a) => a * s;
     public static Vector3d operator /(Vector3d a, double s) => new(a.X / s, a.Y / s, a.Z / s);
-    public static bool operator ==(Vector3d a, Vector3d b) => a.Equals(b);
-    public static bool operator !=(Vector3d a, Vector3d b) => !a.Equals(b);
 
     public bool Equals(Vector3d other) => X == other.X && Y == other.Y && Z == other.Z;
     public override bool Equals(object? obj) => obj is Vector3d v && Equals(v);

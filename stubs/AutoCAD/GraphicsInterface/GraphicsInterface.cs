@@ -30,13 +30,9 @@ public readonly partial struct FontDescriptor
         TypeFace = typeface;
         Bold = bold;
         Italic = italic;
-        CharacterSet = characterSet;
-        PitchAndFamily = pitchAndFamily;
     }
 
     public string TypeFace { get; }
     public bool Bold { get; }
     public bool Italic { get; }
-    public int CharacterSet { get; }
-    public int PitchAndFamily { get; }
 }

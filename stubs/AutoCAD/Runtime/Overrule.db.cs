@@ -1,5 +1,5 @@
 // Stand-in for AutoCAD's Autodesk.AutoCAD.Runtime.Overrule: the registry of overrules per runtime class, their
-// filters (xdata application, object ids, extension dictionary entry, custom IsApplicable) and the call chain.
+// xdata application filter and the call chain.
 using Autodesk.AutoCAD.DatabaseServices;
 
 namespace Autodesk.AutoCAD.Runtime;
@@ -21,26 +21,10 @@ public abstract partial class Overrule : RXObject
     public static void RemoveOverrule(RXClass targetClass, Overrule overrule) =>
         Registry.RemoveAll(r => r.Class == targetClass && r.Overrule == overrule);
 
-    public static bool HasOverrule(RXObject overruledSubject, RXClass overruleClass) =>
-        Chain(overruledSubject).Any(o => overruleClass.Type.IsInstanceOfType(o));
-
     public void SetXDataFilter(string appName) =>
         filter = subject => subject is DBObject obj && obj.HasXDataFor(appName);
 
-    public void SetIdFilter(ObjectId[] ids)
-    {
-        var set = new HashSet<ObjectId>(ids);
-        filter = subject => subject is DBObject obj && set.Contains(obj.ObjectId);
-    }
-
-    public void SetExtensionDictionaryEntryFilter(string entryName) =>
-        filter = subject => subject is DBObject obj && obj.ExtensionDictionary.Object is DBDictionary d && d.Contains(entryName);
-
-    /// <summary>Only after this call is IsApplicable consulted.</summary>
-    public void SetCustomFilter() => filter = IsApplicable;
-
-    public void SetNoFilter() => filter = null;
-
+    /// <summary>AutoCAD consults it only under a custom filter, which the plug-in does not set.</summary>
     public virtual bool IsApplicable(RXObject overruledSubject) => true;
 
     private bool Applies(RXObject subject) => filter is null || filter(subject);

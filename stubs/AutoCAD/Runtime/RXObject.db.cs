@@ -51,8 +51,6 @@ public sealed partial class RXClass : RXObject
     internal Type Type { get; }
     public string Name { get; }
     public string DxfName { get; }
-    public string AppName => "ObjectDBX Classes";
-    public RXClass? MyParent => Type.BaseType is { } parent && typeof(RXObject).IsAssignableFrom(parent) ? GetClass(parent) : null;
 
     public static new RXClass GetClass(Type type) => Classes.GetOrAdd(type, t => new RXClass(t));
 
@@ -63,21 +61,16 @@ public sealed partial class RXClass : RXObject
 
 public partial class Exception : System.Exception
 {
-    public Exception() : this(ErrorStatus.NotApplicable) { }
-    public Exception(ErrorStatus errorStatus) : base(errorStatus.ToString()) => ErrorStatus = errorStatus;
-    public Exception(ErrorStatus errorStatus, string message) : base(message) => ErrorStatus = errorStatus;
-
-    public ErrorStatus ErrorStatus { get; }
+    public Exception(ErrorStatus errorStatus) : base(errorStatus.ToString()) { }
+    public Exception(ErrorStatus errorStatus, string message) : base(message) { }
 }
 
 public enum ErrorStatus
 {
-    OK = 0,
     NotImplementedYet,
     NotApplicable,
     InvalidInput,
     KeyNotFound,
-    DuplicateKey,
     DuplicateRecordName,
     NullObjectId,
     WasErased,
@@ -88,15 +81,10 @@ public enum ErrorStatus
     InvalidExtents,
     NoActiveTransactions,
     InvalidIndex,
-    NullExtents,
     RegappIdNotFound,
     NotThatKindOfClass,
     BadDxfSequence,
     FilerError,
-    WrongDatabase,
-    DegenerateGeometry,
-    UnknownHandle,
     UndefinedLineType,
-    InvalidKey,
-    NotInBlock
+    InvalidKey
 }

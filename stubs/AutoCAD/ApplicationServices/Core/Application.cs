@@ -1,6 +1,5 @@
 // Stand-in for AutoCAD's Autodesk.AutoCAD.ApplicationServices.Core.Application: the same state as
 // Autodesk.AutoCAD.ApplicationServices.Application, under the core name.
-using System.Windows.Forms;
 using Shared = Autodesk.AutoCAD.ApplicationServices.Application;
 
 namespace Autodesk.AutoCAD.ApplicationServices.Core;
@@ -21,11 +20,5 @@ public static partial class Application
         remove => Shared.BeginDoubleClick -= value;
     }
 
-    public static DialogResult ShowModalDialog(Form formToShow) => Shared.ShowModalDialog(formToShow);
-
     public static object GetSystemVariable(string name) => Shared.GetSystemVariable(name);
-
-    public static void SetSystemVariable(string name, object value) => Shared.SetSystemVariable(name, value);
-
-    public static void UpdateScreen() => Shared.UpdateScreen();
 }
