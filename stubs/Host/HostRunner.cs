@@ -218,13 +218,8 @@ public sealed class HostRunner
         PromptSelectionResult selection = editor.GetSelection();
         if (selection.Status != PromptStatus.OK)
             return;
-        PromptPointResult from = editor.GetPoint(new PromptPointOptions("\nSpecify base point: "));
-        if (from.Status != PromptStatus.OK)
+        if (PromptDisplacement(editor) is not Vector3d offset)
             return;
-        PromptPointResult to = editor.GetPoint(new PromptPointOptions("\nSpecify second point: ") { BasePoint = from.Value, UseBasePoint = true });
-        if (to.Status != PromptStatus.OK)
-            return;
-        Matrix3d displacement = Matrix3d.Displacement(to.Value - from.Value);
         Database database = document.Database;
         using Transaction transaction = database.TransactionManager.StartTransaction();
         var blockTable = (BlockTable)transaction.GetObject(database.BlockTableId, OpenMode.ForRead);
@@ -238,9 +233,19 @@ public sealed class HostRunner
                 space.AppendEntity(entity);
                 transaction.AddNewlyCreatedDBObject(entity, true);
             }
-            entity.TransformBy(displacement);
+            entity.TransformBy(Matrix3d.Displacement(offset));
         }
         transaction.Commit();
+    }
+
+    /// <summary>The base point and second point of MOVE, COPY and STRETCH, as the offset between them; null when cancelled.</summary>
+    private static Vector3d? PromptDisplacement(Editor editor)
+    {
+        PromptPointResult from = editor.GetPoint(new PromptPointOptions("\nSpecify base point: "));
+        if (from.Status != PromptStatus.OK)
+            return null;
+        PromptPointResult to = editor.GetPoint(new PromptPointOptions("\nSpecify second point: ") { BasePoint = from.Value, UseBasePoint = true });
+        return to.Status == PromptStatus.OK ? to.Value - from.Value : null;
     }
 
     /// <summary>
@@ -267,11 +272,7 @@ public sealed class HostRunner
         }
         if (first.Status != PromptStatus.None || ids.Count == 0)
             return;
-        PromptPointResult from = editor.GetPoint(new PromptPointOptions("\nSpecify base point: "));
-        if (from.Status != PromptStatus.OK)
-            return;
-        PromptPointResult to = editor.GetPoint(new PromptPointOptions("\nSpecify second point: ") { BasePoint = from.Value, UseBasePoint = true });
-        if (to.Status != PromptStatus.OK)
+        if (PromptDisplacement(editor) is not Vector3d offset)
             return;
         bool Inside((Point3d Min, Point3d Max) window, Point3d p) => p.X >= window.Min.X && p.X <= window.Max.X && p.Y >= window.Min.Y && p.Y <= window.Max.Y;
         using Transaction transaction = document.Database.TransactionManager.StartTransaction();
@@ -281,14 +282,14 @@ public sealed class HostRunner
             Extents3d box = entity.GeometricExtents;
             if (windows.Any(window => Inside(window, box.MinPoint) && Inside(window, box.MaxPoint)))
             {
-                entity.TransformBy(Matrix3d.Displacement(to.Value - from.Value));
+                entity.TransformBy(Matrix3d.Displacement(offset));
                 continue;
             }
             var points = new Point3dCollection();
             entity.GetStretchPoints(points);
             var inside = new IntegerCollection(Enumerable.Range(0, points.Count).Where(i => windows.Any(window => Inside(window, points[i]))).ToArray());
             if (inside.Count > 0)
-                entity.MoveStretchPointsAt(inside, to.Value - from.Value);
+                entity.MoveStretchPointsAt(inside, offset);
         }
         transaction.Commit();
     }
