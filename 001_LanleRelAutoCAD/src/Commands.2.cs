@@ -167,9 +167,10 @@ namespace LanleRel.AutoCAD
             // example, a start of (1000,0,0), outward (1,0,0) and length 500 give an endpoint of
             // (1500,0,0).
             Point3d endpoint = start + (outward * DrawingUnitConverter.MillimetersToDrawing(document.Database, length.Value));
-            // The new duct copies the selected duct's size and shape, with only its length
-            // replaced.
-            DuctDimensions dimensions = metadata.Value.ToDimensions(length.Value);
+            // The new duct copies the selected duct's size at the picked end, its shape and service,
+            // with only its length replaced.
+            DuctDimensions dimensions = EndpointDimensions(metadata.Value, start, length.Value);
+            ApplyMetadataLayerDefaults(document.Database, metadata.Value);
             DuctEntityWriter.WriteStraight(document.Database, dimensions, start, endpoint);
             CadConsole.WriteLine("Duct continued.");
         }
@@ -231,7 +232,8 @@ namespace LanleRel.AutoCAD
                 return;
             }
 
-            DuctDimensions dimensions = metadata.Value.ToDimensions(length);
+            DuctDimensions dimensions = EndpointDimensions(metadata.Value, connection.Point, length);
+            ApplyMetadataLayerDefaults(document.Database, metadata.Value);
             DuctEntityWriter.WriteStraight(document.Database, dimensions, connection.Point, endpoint.Value);
             CadConsole.WriteLine("Duct continued to point.");
         }

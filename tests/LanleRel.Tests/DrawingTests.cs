@@ -203,6 +203,23 @@ public class DrawingTests
     }
 
     [Fact]
+    public void ContinueTakesThePickedEndsSizeAndThePickedDuctsService()
+    {
+        var db = new Database(true, true);
+        HostSession.Run(db,
+            "2DSETSERVICE", "Return",
+            "2DCIRCSTRAIGHT", "250", "1000", "0,0", "1,0",
+            "2DSETSERVICE", "Supply",
+            "2DCONTINUE", "900,125", "500",
+            "2DCIRCREDUCER", "400", "300", "600", "5000,0", "6000,0",
+            "2DCONTINUETO", "5590,150", "6600,0");
+
+        var ducts = Ducts(db);
+        Assert.Equal(("Return", 250d, new Point3d(1500, 0, 0)), (ducts[1].Service, ducts[1].Diameter, ducts[1].End));
+        Assert.Equal((300d, new Point3d(6600, 0, 0)), (ducts[3].Diameter, ducts[3].End));
+    }
+
+    [Fact]
     public void RouteFromAnEndOfAnotherSizeStartsWithATransitionAndGoesOnForward()
     {
         var db = new Database(true, true);
