@@ -44,7 +44,7 @@ internal sealed class NativeStretchGuard : TransformOverrule
 
         // Xdata is read before the base transform so the stored points can be moved by the same
         // matrix afterwards.
-        bool move = commandNames.EndsWith("MOVE", StringComparison.OrdinalIgnoreCase);
+        bool move = commandNames.EndsWith("MOVE", StringComparison.OrdinalIgnoreCase) || commandNames.EndsWith("COPY", StringComparison.OrdinalIgnoreCase);
         using ResultBuffer? xdata = move ? entity.GetXDataForApplication(Metadata.AppName) : null;
         TypedValue[]? values = xdata?.AsArray();
         base.TransformBy(entity, transform);

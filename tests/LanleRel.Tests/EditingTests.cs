@@ -140,6 +140,28 @@ public class EditingTests
     }
 
     [Fact]
+    public void DeleteDownstreamTakesTheErasedDuctsCentrelinesAndLabels()
+    {
+        var db = new Database(true, true);
+        string output = HostSession.Run(db, "2DCIRCSTRAIGHT 250 1000 0,0 1,0", "2DCONTINUE 900,125 1000", "2DCONTINUE 1900,125 1000",
+            "2DCONTINUE 2900,125 1000", "2DLABELALL", "2DDELETEDOWNSTREAM 1500,125 Yes");
+
+        Assert.Contains("Deleted 3 duct/component(s).", output);
+        Assert.Equal(new[] { "(0,0,0)-(1000,0,0)" }, HostSession.Entities<Line>(db).Where(line => line.Layer == "2DUCT_CENTERLINE").Select(line => $"{line.StartPoint}-{line.EndPoint}"));
+        Assert.Single(HostSession.Entities<Entity>(db), entity => entity is DBText or MText);
+    }
+
+    [Fact]
+    public void CopyOfADuctMovesItsStoredEndsSoReportsCountIt()
+    {
+        var db = new Database(true, true);
+        string output = HostSession.Run(db, [.. RoundStraight, "COPY 500,100", "", "0,0", "0,6000", "2DLISTDUCTS"]);
+
+        Assert.Contains("2Duct ducts: 2, circular: 2 (2000)", output);
+        Assert.Equal(new Point3d(0, 6000, 0), Ducts(db)[1].Start);
+    }
+
+    [Fact]
     public void ConnectorMarkersAppearAtDuctEndsAndAreCleared()
     {
         var db = new Database(true, true);
