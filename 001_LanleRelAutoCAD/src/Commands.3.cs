@@ -213,7 +213,7 @@ public sealed partial class Commands
         }
     }
 
-    [CommandMethod("2DEDITCOMPONENT")]
+    [CommandMethod("2DEDITCOMPONENT", CommandFlags.UsePickSet)]
     public void EditComponent()
     {
         if (!LicenseRuntime.Require(LicenseEntitlement.UseComponents)) return;
@@ -341,9 +341,14 @@ public sealed partial class Commands
     {
         using var form = new ComponentsForm(definitions, existingProperties, DrawingSettingsStore.ReadComponentColorRgb(doc.Database));
         if (Application.ShowModalDialog(form) != DialogResult.OK || form.SelectedProperties is null) return;
+        // The dialog has no mounting choice for dampers, so a damper edited into a damper keeps the
+        // mounting its insert gave it.
+        ComponentProperties updated = ComponentLibrary.IsDamper(existingProperties) && ComponentLibrary.IsDamper(form.SelectedProperties)
+            ? form.SelectedProperties with { MountingType = existingProperties.MountingType }
+            : form.SelectedProperties;
         // The result of the update is not checked. Labels are refreshed and the message is printed
         // in both outcomes, so a failure is reported through the message.
-        ComponentLibrary.TryUpdate(doc.Database, componentId, form.SelectedProperties, out string message);
+        ComponentLibrary.TryUpdate(doc.Database, componentId, updated, out string message);
         if (FlowAnnotationService.HasLabels(doc.Database)) FlowAnnotationService.Refresh(doc.Database);
         CadConsole.WriteLine(message);
     }

@@ -105,6 +105,38 @@ public class ComponentTests
     }
 
     [Fact]
+    public void EditingAWallDamperWithoutChangesKeepsItsMounting()
+    {
+        (Database database, ObjectId id) = DrawingWith(new ComponentProperties("WELRINEX_COMP_MD", "MD damper", "Dampers", "Supply", 400, 400, "Rectangular", false, MountingType: "Wall"), new Point3d(1000, 2000, 0));
+        HostSession.Dialogs = form =>
+        {
+            form.Show();
+            Click(form, "Update");
+            return form.DialogResult;
+        };
+        string output = HostSession.Run(database, "2DEDITCOMPONENT", "1000,1800");
+
+        Assert.Contains("Updated component MD damper.", output);
+        Assert.Equal("Wall", Read(database, id, (_, properties) => properties.MountingType));
+    }
+
+    [Fact]
+    public void DoubleClickOnAComponentOpensItsEditor()
+    {
+        (Database database, _) = DrawingWith(Diffuser, new Point3d(1000, 2000, 0));
+        string? opened = null;
+        HostSession.Dialogs = form =>
+        {
+            opened = form.Text;
+            return DialogResult.Cancel;
+        };
+        string output = HostSession.Run(database, "DBLCLICK 1300,2000");
+
+        Assert.Equal("Edit Component", opened);
+        Assert.DoesNotContain("Select welriNex component:", output);
+    }
+
+    [Fact]
     public void ComponentColourSettingIsKeptInTheDrawingAndRedrawsTheComponents()
     {
         (Database database, ObjectId id) = DrawingWith(Diffuser, new Point3d(0, 0, 0));
