@@ -377,11 +377,13 @@ public sealed partial class Commands
     public void SetCircularDefaults()
     {
         Document? document=Application.DocumentManager.MdiActiveDocument;if(document==null)return;
+        DrawingSettingsStore.LoadIntoDefaults(document.Database);
         double? diameter=PromptDistance(document.Editor,"Default circular diameter",DuctDefaults.CircularDiameter);if(diameter==null)return;
         // Both defaults are assigned only after both prompts succeed. A cancel at the length
         // prompt leaves the diameter unchanged too.
         double? length=PromptDistance(document.Editor,"Default straight length",DuctDefaults.Length);if(length==null)return;DuctDefaults.CircularDiameter=diameter.Value;DuctDefaults.Length=length.Value;
         DrawingSettingsStore.SaveDefaults(document.Database);
+        DuctRibbon.SyncFromDefaults();
         CadConsole.WriteLine($"Circular defaults set: DIA {diameter.Value:0.##}, length {length.Value:0.##}");
     }
 
@@ -458,6 +460,7 @@ public sealed partial class Commands
     public void SetRectangularDefaults()
     {
         Document? document=Application.DocumentManager.MdiActiveDocument;if(document==null)return;
+        DrawingSettingsStore.LoadIntoDefaults(document.Database);
         double? width=PromptDistance(document.Editor,"Default rectangular width",DuctDefaults.RectangularWidth);if(width==null)return;
         double? height=PromptDistance(document.Editor,"Default rectangular height",DuctDefaults.RectangularHeight);if(height==null)return;
         double? length=PromptDistance(document.Editor,"Default straight length",DuctDefaults.Length);if(length==null)return;
@@ -465,6 +468,7 @@ public sealed partial class Commands
         // old rectangular defaults.
         DuctDefaults.RectangularWidth=width.Value;DuctDefaults.RectangularHeight=height.Value;DuctDefaults.Length=length.Value;
         DrawingSettingsStore.SaveDefaults(document.Database);
+        DuctRibbon.SyncFromDefaults();
         CadConsole.WriteLine($"Rectangular defaults set: {width.Value:0.##}x{height.Value:0.##}, length {length.Value:0.##}");
     }
 

@@ -27,6 +27,18 @@ public class SettingsTests
     }
 
     [Fact]
+    public void SetCircStartsFromTheActiveDrawingsOwnDefaults()
+    {
+        var drawingB = new Database(true, true);
+        HostSession.Run(drawingB, "2DSETRECT", "800", "400", "2000", "2DSETSERVICE", "Extract");
+        HostSession.Run(new Database(true, true), "2DSETRECT", "500", "300", "1000", "2DSETSERVICE", "Return");
+        HostSession.Run(drawingB, "2DSETCIRC", "350", "", "2DRECTSTRAIGHT", "", "", "", "0,0", "10,0");
+
+        Metadata.DuctMetadata duct = Assert.Single(Ducts(drawingB));
+        Assert.Equal((800.0, 400.0, 2000.0, "Extract"), (duct.Width, duct.Height, duct.Length, duct.Service));
+    }
+
+    [Fact]
     public void SetServiceMovesThePickedDuctsConnectedNetworkToTheServiceLayer()
     {
         var database = new Database(true, true);
