@@ -39,17 +39,22 @@ public sealed class HostRunner
         CommandLine.Out = output;
         CommandLine.Pending.Clear();
         ModalDialogs.Start();
+        SynchronizationContext? previous = SynchronizationContext.Current;
+        var messageLoop = new MessageLoop();
+        SynchronizationContext.SetSynchronizationContext(messageLoop);
         Document document = Application.DocumentManager.Open(database ?? new Database(true, true), "Drawing1.dwg");
         var runner = new HostRunner(document);
         try
         {
             IExtensionApplication? application = runner.Load(plugin ?? Assembly.Load("LanleRel.AutoCAD"));
-            runner.CommandLoop();
+            runner.CommandLoop(messageLoop);
+            messageLoop.RunPendingWork();
             Report("Terminate", () => application?.Terminate());
         }
         finally
         {
             Application.DocumentManager.Close(document);
+            SynchronizationContext.SetSynchronizationContext(previous);
             ModalDialogs.Stop();
             output.WriteLine();
             output.Flush();
@@ -114,12 +119,13 @@ public sealed class HostRunner
         }
     }
 
-    private void CommandLoop()
+    private void CommandLoop(MessageLoop messageLoop)
     {
         Editor editor = document.Editor;
         while (true)
         {
             Application.RaiseIdle();
+            messageLoop.RunPendingWork();
             CommandLine.Write("\nCommand: ");
             string? line = CommandLine.ReadLine()?.Trim();
             if (line is null)
@@ -167,6 +173,35 @@ public sealed class HostRunner
         document.OnCommandStopped(globalName, CommandLine.Cancelled, failed);
         if (!editor.ImpliedSelectionSet && editor.SelectImplied().Status == PromptStatus.OK)
             editor.SetImpliedSelection(Array.Empty<ObjectId>());
+    }
+
+    /// <summary>
+    /// AutoCAD's window message loop runs between commands, so the work a command leaves running (an async
+    /// void command awaiting on this thread) finishes while the user is at the prompt. Here its continuations
+    /// run as window messages, and the host pumps them until that work has ended.
+    /// </summary>
+    private sealed class MessageLoop : SynchronizationContext
+    {
+        private readonly SynchronizationContext window = new System.Windows.Forms.WindowsFormsSynchronizationContext();
+        private int running;
+
+        public override void OperationStarted() => Interlocked.Increment(ref running);
+
+        public override void OperationCompleted() => Interlocked.Decrement(ref running);
+
+        public override void Post(SendOrPostCallback callback, object? state) => window.Post(callback, state);
+
+        public override void Send(SendOrPostCallback callback, object? state) => window.Send(callback, state);
+
+        public void RunPendingWork()
+        {
+            System.Windows.Forms.Application.DoEvents();
+            while (Volatile.Read(ref running) > 0)
+            {
+                Thread.Sleep(10);
+                System.Windows.Forms.Application.DoEvents();
+            }
+        }
     }
 
     private static void Report(string step, Action action)

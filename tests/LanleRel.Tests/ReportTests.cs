@@ -20,6 +20,8 @@ public sealed class ReportDrawing
             if (form is not ComponentsForm)
                 return DialogResult.Cancel;
             form.Show();
+            // The dialog opens on the category last used in the process; the drawing takes a diffuser.
+            HostSession.All(form).OfType<Button>().First(button => button.Text == "Diffusers").PerformClick();
             HostSession.All(form).OfType<Button>().First(button => button.Text == "Insert").PerformClick();
             return form.DialogResult;
         };

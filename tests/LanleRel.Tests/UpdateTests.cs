@@ -13,8 +13,8 @@ public class UpdateTests
         $"<Update><Product>{product}</Product><Version>{version}</Version><InstallerUrl>https://127.0.0.1/2Duct-Setup.exe</InstallerUrl>" +
         $"<Sha256>{(sha256.Length > 0 ? sha256 : new string('a', 64))}</Sha256></Update>";
 
-    /// <summary>Runs 2DCHECKUPDATE with the development feed (none written when null); returns the message boxes, each answered No.</summary>
-    private static List<string> CheckUpdate(string? feed)
+    /// <summary>Runs 2DCHECKUPDATE with the development feed (none written when null); returns the message boxes, each answered No unless told.</summary>
+    private static List<string> CheckUpdate(string? feed, DialogResult answer = DialogResult.No)
     {
         string path = Path.Combine(Path.GetTempPath(), "lanlerel-feed-" + Guid.NewGuid().ToString("N") + ".xml");
         if (feed is not null)
@@ -22,7 +22,7 @@ public class UpdateTests
         Environment.SetEnvironmentVariable("LANLEREL_UPDATE_FEED", path);
         try
         {
-            HostSession.MessageBoxes = _ => DialogResult.No;
+            HostSession.MessageBoxes = _ => answer;
             HostSession.Run("2DCHECKUPDATE");
             return HostSession.Messages.ToList();
         }
@@ -38,6 +38,15 @@ public class UpdateTests
     {
         Assert.Equal(new[] { "2Duct 9.0.0 is available.\n\nDownload the update now?" }, HostSession.OnUnactivatedPc(() => CheckUpdate(Feed())));
         Assert.Equal(new[] { "2Duct 1.0.0 is up to date." }, HostSession.OnUnactivatedPc(() => CheckUpdate(Feed(version: "1.0.0"))));
+    }
+
+    [Fact]
+    public void DownloadAnsweredYesEndsWithinTheSession()
+    {
+        // Nothing listens on the feed's installer address here, so the download fails at once.
+        List<string> messages = HostSession.OnUnactivatedPc(() => CheckUpdate(Feed(), DialogResult.Yes));
+        Assert.Equal(2, messages.Count);
+        Assert.StartsWith(CouldNotCheck, messages[1]);
     }
 
     [Fact]
