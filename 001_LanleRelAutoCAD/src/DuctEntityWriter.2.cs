@@ -73,7 +73,7 @@ internal static partial class DuctEntityWriter
             objectIds.Add(AppendCenterlineArc(modelSpace, transaction, elbow, 5));
             // Metadata goes on the outline only, with the arc length used as the length for both
             // ends.
-            Metadata.Attach(transaction, database, outline, "Elbow", dimensions.ToLength(elbow.ArcLength), dimensions.ToLength(elbow.ArcLength), elbow.Start, elbow.End);
+            Metadata.Attach(transaction, database, outline, "Elbow", dimensions.ToLength(DrawingUnitConverter.DrawingToMillimeters(database, elbow.ArcLength)), dimensions.ToLength(DrawingUnitConverter.DrawingToMillimeters(database, elbow.ArcLength)), elbow.Start, elbow.End);
         }
         else
         {
@@ -81,7 +81,7 @@ internal static partial class DuctEntityWriter
             ApplyDuctStyle(outer);
             objectIds.Add(modelSpace.AppendEntity(outer));
             transaction.AddNewlyCreatedDBObject(outer, true);
-            Metadata.Attach(transaction, database, outer, "Elbow", dimensions.ToLength(elbow.ArcLength), dimensions.ToLength(elbow.ArcLength), elbow.Start, elbow.End);
+            Metadata.Attach(transaction, database, outer, "Elbow", dimensions.ToLength(DrawingUnitConverter.DrawingToMillimeters(database, elbow.ArcLength)), dimensions.ToLength(DrawingUnitConverter.DrawingToMillimeters(database, elbow.ArcLength)), elbow.Start, elbow.End);
         }
 
         transaction.Commit();

@@ -617,7 +617,7 @@ internal static partial class DuctEntityWriter
             return false;
         }
 
-        var drawingDimensions = metadata.ToDimensions(length);
+        var drawingDimensions = metadata.ToDimensions(DrawingUnitConverter.DrawingToMillimeters(database, length));
         var modelDimensions = DrawingUnitConverter.ToDrawing(database, drawingDimensions);
         // Both sides of the outline are offset by half the diameter, or half the width for
         // non-round shapes. Rectangular height is not used for the plan outline.

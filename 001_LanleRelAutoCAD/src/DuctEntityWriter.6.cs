@@ -583,7 +583,7 @@ internal static partial class DuctEntityWriter
         }
 
         var ductWidth = dimensions.Shape == LanleRel.Core.Ducts.DuctShape.Rectangular ? dimensions.Width : dimensions.Diameter;
-        var nominalRadius = Math.Max(ductWidth * FittingDefaults.ElbowRatio(dimensions.Shape), 1);
+        var nominalRadius = Math.Max(ductWidth * FittingDefaults.ElbowRatio(dimensions.Shape), DrawingUnitConverter.MillimetersToDrawing(HostApplicationServices.WorkingDatabase, 1));
         // Each leg gives at most 42% of its length, so two elbows sharing one straight run cannot
         // overlap on it.
         var availableLength = Math.Min(toPrevious.Length, toNext.Length) * 0.42;

@@ -38,7 +38,8 @@ internal static partial class DuctEntityWriter
         var id = modelSpace.AppendEntity(polyline);
         transaction.AddNewlyCreatedDBObject(polyline, true);
         var centerlineId = AppendCenterline(modelSpace, transaction, start, end);
-        Metadata.Attach(transaction, database, polyline, dimensions, start, end);
+        // The stored length is the run between the points, in millimetres in any drawing unit.
+        Metadata.Attach(transaction, database, polyline, dimensions.ToLength(DrawingUnitConverter.DrawingToMillimeters(database, start.DistanceTo(end))), start, end);
         transaction.Commit();
         return [id, centerlineId];
     }
@@ -53,7 +54,7 @@ internal static partial class DuctEntityWriter
         ApplyDuctStyle(polyline);
         var id = modelSpace.AppendEntity(polyline);
         transaction.AddNewlyCreatedDBObject(polyline, true);
-        Metadata.Attach(transaction, database, polyline, dimensions, start, end);
+        Metadata.Attach(transaction, database, polyline, dimensions.ToLength(DrawingUnitConverter.DrawingToMillimeters(database, start.DistanceTo(end))), start, end);
         transaction.Commit();
         return [id];
     }
@@ -68,7 +69,7 @@ internal static partial class DuctEntityWriter
     {
         // Length is measured between the picked points, not from actualEnd, so the stored from/to
         // dimensions reflect the requested length.
-        var length = start.DistanceTo(end);
+        var length = DrawingUnitConverter.DrawingToMillimeters(database, start.DistanceTo(end));
         var fromDimensions = DuctDimensions.Circular(startDiameter, length);
         var toDimensions = DuctDimensions.Circular(endDiameter, length);
         var drawingStartDiameter = DrawingUnitConverter.MillimetersToDrawing(database, startDiameter);
@@ -105,7 +106,7 @@ internal static partial class DuctEntityWriter
         Point3d end,
         DuctReducerType reducerType = DuctReducerType.Symmetric)
     {
-        var length = start.DistanceTo(end);
+        var length = DrawingUnitConverter.DrawingToMillimeters(database, start.DistanceTo(end));
         var fromDimensions = DuctDimensions.Rectangular(startWidth, startHeight, length);
         var toDimensions = DuctDimensions.Rectangular(endWidth, endHeight, length);
         var drawingStartWidth = DrawingUnitConverter.MillimetersToDrawing(database, startWidth);
@@ -183,7 +184,7 @@ internal static partial class DuctEntityWriter
             {
                 AppendCenterline(modelSpace, transaction, start, actualEnd);
             }
-            Metadata.Attach(transaction, database, polyline, "Transition", fromDimensions.ToLength(length), toDimensions.ToLength(length), start, actualEnd);
+            Metadata.Attach(transaction, database, polyline, "Transition", fromDimensions.ToLength(DrawingUnitConverter.DrawingToMillimeters(database, length)), toDimensions.ToLength(DrawingUnitConverter.DrawingToMillimeters(database, length)), start, actualEnd);
             transaction.Commit();
             return actualEnd;
         }
@@ -349,7 +350,7 @@ internal static partial class DuctEntityWriter
         {
             return [];
         }
-        var backingDimensions = DuctDimensions.Flexible(dimensions.Diameter, length);
+        var backingDimensions = DuctDimensions.Flexible(dimensions.Diameter, DrawingUnitConverter.DrawingToMillimeters(database, length));
         using var transaction = database.TransactionManager.StartTransaction();
         var modelSpace = OpenModelSpace(database, transaction);
         EnsureStandardLayers(database, transaction);

@@ -170,6 +170,27 @@ public class SettingsTests
     }
 
     [Fact]
+    public void RouteLengthsAreStoredInMillimetresInACentimetreDrawing()
+    {
+        var database = new Database(true, true);
+        HostSession.Dialogs = form => General(form, unit: "cm");
+        string output = HostSession.Run(database, "2DSETTINGS", "2DCIRCROUTE", "25", "0,0", "300,0", "300,300", "", "2DLISTDUCTS");
+
+        Assert.Equal(new[] { 2750.0, 392.7, 2750.0 }, Ducts(database).Select(duct => Math.Round(duct.Length, 2)));
+        Assert.Contains("circular: 3 (5892.7)", output);
+    }
+
+    [Fact]
+    public void ElbowRadiusFollowsTheDiameterInAMetreDrawing()
+    {
+        var database = new Database(true, true);
+        HostSession.Dialogs = form => General(form, unit: "m");
+        HostSession.Run(database, "2DSETTINGS", "2DCIRCELBOW", "0.3", "0,0", "2,0", "2,2");
+
+        Assert.Equal(0.3, HostSession.Entities<Arc>(database).Single().Radius, 6);
+    }
+
+    [Fact]
     public void ContinueRunsTheEnteredLengthInTheDrawingsUnit()
     {
         var database = new Database(true, true);
