@@ -271,11 +271,11 @@ internal static class DuctDimensionEditor
         public Point3d Start => Mid(Points[0], Points[3]);
         public Point3d End => Mid(Points[1], Points[2]);
         /// <summary>
-        /// The elbow's arc length scales with the width factor. A straight uses its port distance.
+        /// The elbow's arc length scales with the width factor. A straight uses its port distance, in mm.
         /// The length is floored at Tolerance so it is never zero.
         /// </summary>
         public double Length => Math.Max(Tolerance, Metadata.ComponentKind == "Elbow"
-            ? Metadata.Length * HalfWidth(StartSize) / HalfWidth(Metadata.ToDimensions()) : Start.DistanceTo(End));
+            ? Metadata.Length * HalfWidth(StartSize) / HalfWidth(Metadata.ToDimensions()) : DrawingUnitConverter.DrawingToMillimeters(Outline.Database, Start.DistanceTo(End)));
     }
     /// <summary>
     /// The end size is rectangular only when both end width and end height are positive; otherwise
