@@ -61,6 +61,8 @@ internal static partial class DuctEntityWriter
         BlockTableRecord modelSpace = OpenModelSpace(database, transaction);
         EnsureStandardLayers(database, transaction);
         var objectIds = new List<ObjectId>();
+        // The arc length, in millimetres.
+        DuctDimensions stored = dimensions.ToLength(DrawingUnitConverter.DrawingToMillimeters(database, elbow.ArcLength));
 
         // Circular elbows get an outline sized by diameter plus a centerline arc, and their
         // returned ids cover both; rectangular elbows get only the outline sized by width.
@@ -73,7 +75,7 @@ internal static partial class DuctEntityWriter
             objectIds.Add(AppendCenterlineArc(modelSpace, transaction, elbow, 5));
             // Metadata goes on the outline only, with the arc length used as the length for both
             // ends.
-            Metadata.Attach(transaction, database, outline, "Elbow", dimensions.ToLength(DrawingUnitConverter.DrawingToMillimeters(database, elbow.ArcLength)), dimensions.ToLength(DrawingUnitConverter.DrawingToMillimeters(database, elbow.ArcLength)), elbow.Start, elbow.End);
+            Metadata.Attach(transaction, database, outline, "Elbow", stored, stored, elbow.Start, elbow.End);
         }
         else
         {
@@ -81,7 +83,7 @@ internal static partial class DuctEntityWriter
             ApplyDuctStyle(outer);
             objectIds.Add(modelSpace.AppendEntity(outer));
             transaction.AddNewlyCreatedDBObject(outer, true);
-            Metadata.Attach(transaction, database, outer, "Elbow", dimensions.ToLength(DrawingUnitConverter.DrawingToMillimeters(database, elbow.ArcLength)), dimensions.ToLength(DrawingUnitConverter.DrawingToMillimeters(database, elbow.ArcLength)), elbow.Start, elbow.End);
+            Metadata.Attach(transaction, database, outer, "Elbow", stored, stored, elbow.Start, elbow.End);
         }
 
         transaction.Commit();

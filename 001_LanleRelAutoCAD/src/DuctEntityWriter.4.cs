@@ -267,7 +267,7 @@ internal static partial class DuctEntityWriter
         }
     }
 
-    private static bool SamePoint(Point3d first, Point3d second)
+    internal static bool SamePoint(Point3d first, Point3d second)
     {
         // Points within 0.001 drawing units count as the same, which tolerates rounding from
         // earlier moves.

@@ -184,7 +184,8 @@ internal static partial class DuctEntityWriter
             {
                 AppendCenterline(modelSpace, transaction, start, actualEnd);
             }
-            Metadata.Attach(transaction, database, polyline, "Transition", fromDimensions.ToLength(DrawingUnitConverter.DrawingToMillimeters(database, length)), toDimensions.ToLength(DrawingUnitConverter.DrawingToMillimeters(database, length)), start, actualEnd);
+            double storedLength = DrawingUnitConverter.DrawingToMillimeters(database, length);
+            Metadata.Attach(transaction, database, polyline, "Transition", fromDimensions.ToLength(storedLength), toDimensions.ToLength(storedLength), start, actualEnd);
             transaction.Commit();
             return actualEnd;
         }

@@ -49,7 +49,7 @@ internal static class DuctNetworkDeletion
 
             bool centerline = entity is Curve curve
                 && string.Equals(curve.Layer, DuctEntityWriter.CenterlineLayerName, StringComparison.OrdinalIgnoreCase)
-                && ends.Any(end => (Same(curve.StartPoint, end.Start) && Same(curve.EndPoint, end.End)) || (Same(curve.StartPoint, end.End) && Same(curve.EndPoint, end.Start)));
+                && ends.Any(end => (DuctEntityWriter.SamePoint(curve.StartPoint, end.Start) && DuctEntityWriter.SamePoint(curve.EndPoint, end.End)) || (DuctEntityWriter.SamePoint(curve.StartPoint, end.End) && DuctEntityWriter.SamePoint(curve.EndPoint, end.Start)));
             if (centerline || LabelAppNames.Any(app => AnnotationLabelRegistry.ReadHandle(entity, app) is string handle && handles.Contains(handle)))
             {
                 attachments.Add(id);
@@ -59,6 +59,4 @@ internal static class DuctNetworkDeletion
         transaction.Commit();
         return attachments;
     }
-
-    private static bool Same(Point3d first, Point3d second) => first.DistanceTo(second) <= 0.001;
 }
