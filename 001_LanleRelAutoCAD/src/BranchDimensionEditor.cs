@@ -130,7 +130,7 @@ static class BranchDimensionEditor
             // Vertices 0 and 3 form the start edge and 1 and 2 the end edge.
             foreach (int vertex in atStart ? new[] { 0, 3 } : new[] { 1, 2 })
                 Set(neighbour, vertex, neighbour.GetPoint3dAt(vertex) + movement);
-            var dimensions = duct.ToDimensions(newStart.DistanceTo(newEnd));
+            var dimensions = duct.ToDimensions(DrawingUnitConverter.DrawingToMillimeters(database, newStart.DistanceTo(newEnd)));
             Metadata.Attach(transaction, database, neighbour, duct.Service, duct.ComponentKind, dimensions, dimensions, newStart, newEnd);
             MoveCenterline(transaction, ownerId, duct.Start, duct.End, newStart, newEnd);
             foreach (ObjectId textId in DuctQuery.Candidates(database, transaction, true))

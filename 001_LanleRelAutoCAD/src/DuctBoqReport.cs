@@ -309,7 +309,7 @@ internal sealed class DuctBoqRow
     public double TotalLength { get; private set; }
 
     /// <summary>
-    /// TotalLength is held in drawing units and treated as millimetres here.
+    /// TotalLength is held in millimetres, as the ducts store it.
     /// </summary>
     public double TotalLengthMeters => TotalLength / 1000.0;
 

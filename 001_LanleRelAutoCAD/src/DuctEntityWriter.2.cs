@@ -163,7 +163,7 @@ internal static partial class DuctEntityWriter
         // The body's metadata records the first outlet as its end point; the second outlet appears
         // only on its own carrier.
         Metadata.Attach(transaction, database, body, parent.Service, "Branch",
-            parent.ToDimensions(inletPoint.DistanceTo(originalOutletCenter)), firstOutlet.ToLength(inletPoint.DistanceTo(firstOutlet3)),
+            parent.ToDimensions(DrawingUnitConverter.DrawingToMillimeters(database, inletPoint.DistanceTo(originalOutletCenter))), firstOutlet.ToLength(DrawingUnitConverter.DrawingToMillimeters(database, inletPoint.DistanceTo(firstOutlet3))),
             inletPoint, firstOutlet3);
 
         transaction.Commit();
@@ -219,12 +219,12 @@ internal static partial class DuctEntityWriter
         transaction.AddNewlyCreatedDBObject(body, true);
 
         // Both outlets share the parent diameter, with the arm half length as their length.
-        DuctDimensions outlet = DuctDimensions.Circular(parentDiameter, crossArmHalf);
+        DuctDimensions outlet = DuctDimensions.Circular(parentDiameter, DrawingUnitConverter.DrawingToMillimeters(database, crossArmHalf));
         AppendYBranchOutletCarrier(modelSpace, transaction, database, parent.Service, outlet, inletPoint, firstOutlet, side);
         AppendYBranchOutletCarrier(modelSpace, transaction, database, parent.Service, outlet, inletPoint, secondOutlet, -side);
         AppendCenterline(modelSpace, transaction, inletPoint, outletBase);
         AppendCenterline(modelSpace, transaction, secondOutlet, firstOutlet);
-        Metadata.Attach(transaction, database, body, parent.Service, "Branch", DuctDimensions.Circular(parentDiameter, junctionX), outlet, inletPoint, firstOutlet);
+        Metadata.Attach(transaction, database, body, parent.Service, "Branch", DuctDimensions.Circular(parentDiameter, DrawingUnitConverter.DrawingToMillimeters(database, junctionX)), outlet, inletPoint, firstOutlet);
 
         transaction.Commit();
     }
@@ -259,7 +259,8 @@ internal static partial class DuctEntityWriter
         modelSpace.AppendEntity(body);
         transaction.AddNewlyCreatedDBObject(body, true);
 
-        double depth = layout.Depth * unitScale;
+        // The layout depth is in millimetres, as stored.
+        double depth = layout.Depth;
         var straightDimensions = DuctDimensions.Rectangular(straightWidth, parent.Height, depth);
         var sideDimensions = DuctDimensions.Rectangular(sideWidth, parent.Height, depth);
         Point3d straightPort = World(layout.StraightPort);
@@ -367,7 +368,7 @@ internal static partial class DuctEntityWriter
         ApplyDuctStyle(outline, service);
         modelSpace.AppendEntity(outline);
         transaction.AddNewlyCreatedDBObject(outline, true);
-        DuctDimensions neckDimensions = DuctDimensions.Circular(branchDiameter, surfacePoint.DistanceTo(outletPoint));
+        DuctDimensions neckDimensions = DuctDimensions.Circular(branchDiameter, DrawingUnitConverter.DrawingToMillimeters(database, surfacePoint.DistanceTo(outletPoint)));
         Metadata.Attach(transaction, database, outline, service, "Branch", neckDimensions, neckDimensions, surfacePoint, outletPoint);
         transaction.Commit();
         return outletPoint;
@@ -428,7 +429,8 @@ internal static partial class DuctEntityWriter
         ApplyDuctStyle(branch);
         modelSpace.AppendEntity(branch);
         transaction.AddNewlyCreatedDBObject(branch, true);
-        Metadata.Attach(transaction, database, branch, "Branch", parent.ToDimensions(branchDimension), parent.ToDimensions(branchDimension), branchPoint, branchPoint);
+        DuctDimensions markerDimensions = parent.ToDimensions(DrawingUnitConverter.DrawingToMillimeters(database, branchDimension));
+        Metadata.Attach(transaction, database, branch, "Branch", markerDimensions, markerDimensions, branchPoint, branchPoint);
         transaction.Commit();
         return branchPoint;
     }
@@ -497,7 +499,7 @@ internal static partial class DuctEntityWriter
         ApplyDuctStyle(outline, parent.Service);
         modelSpace.AppendEntity(outline);
         transaction.AddNewlyCreatedDBObject(outline, true);
-        DuctDimensions neckDimensions = branchDimensions.ToLength(saddleInner.DistanceTo(outletPoint));
+        DuctDimensions neckDimensions = branchDimensions.ToLength(DrawingUnitConverter.DrawingToMillimeters(database, saddleInner.DistanceTo(outletPoint)));
         Metadata.Attach(transaction, database, outline, parent.Service, "Branch", neckDimensions, neckDimensions, saddleInner, outletPoint);
         transaction.Commit();
         return true;

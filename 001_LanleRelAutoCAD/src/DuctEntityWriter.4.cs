@@ -379,7 +379,7 @@ internal static partial class DuctEntityWriter
         };
         ObjectId lineId = modelSpace.AppendEntity(line);
         transaction.AddNewlyCreatedDBObject(line, true);
-        AttachBranchOutletMetadata(transaction, database, lineId, service, dimensions.ToLength(ferrule), trunkEnd, end);
+        AttachBranchOutletMetadata(transaction, database, lineId, service, dimensions.ToLength(DrawingUnitConverter.DrawingToMillimeters(database, ferrule)), trunkEnd, end);
     }
 
     private static void AttachBranchOutletMetadata(
@@ -520,6 +520,8 @@ internal static partial class DuctEntityWriter
             database,
             IsRound(dimensions.Shape) ? dimensions.Diameter : dimensions.Width) / 2;
 
+        // The stored length is in millimetres in any drawing unit.
+        DuctDimensions stored = dimensions.ToLength(DrawingUnitConverter.DrawingToMillimeters(database, dimensions.Length));
         using Polyline outline = CreateStraightOutline(start, end, majorHalf, majorHalf);
         ApplyDuctStyle(outline, source.Service);
         ObjectId outlineId = modelSpace.AppendEntity(outline);
@@ -530,8 +532,8 @@ internal static partial class DuctEntityWriter
             outline,
             source.Service,
             "Straight",
-            dimensions,
-            dimensions,
+            stored,
+            stored,
             start,
             end);
 

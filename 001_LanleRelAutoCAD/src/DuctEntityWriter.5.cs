@@ -174,7 +174,8 @@ internal static partial class DuctEntityWriter
             : Math.Max(branchHalfWidth * 0.95, parentHalfWidth * 0.55);
         Point3d surfacePoint = branchPoint + branchAxis * parentHalfWidth;
         Point3d branchOutlet = surfacePoint + branchAxis * neckLength;
-        double actualNeckLength = surfacePoint.DistanceTo(branchOutlet);
+        // The neck length as stored, in millimetres.
+        double actualNeckLength = DrawingUnitConverter.DrawingToMillimeters(database, surfacePoint.DistanceTo(branchOutlet));
 
         if (branchType == DuctBranchType.Tee)
         {
@@ -272,7 +273,7 @@ internal static partial class DuctEntityWriter
                 tOutline.Database,
                 tOutline,
                 "Branch",
-                parent.ToDimensions(split1.DistanceTo(split2)),
+                parent.ToDimensions(DrawingUnitConverter.DrawingToMillimeters(database, split1.DistanceTo(split2))),
                 branchDimensions.ToLength(actualNeckLength),
                 surfacePoint,
                 branchOutlet);
@@ -339,7 +340,8 @@ internal static partial class DuctEntityWriter
             ? Math.Max(branchDimensions.Width * scale * 0.75, parentHalfWidth * 0.9)
             : FittingDefaults.NeckLength * scale;
         Point3d branchOutlet = surfacePoint + branchAxis * neckLength;
-        double actualNeckLength = surfacePoint.DistanceTo(branchOutlet);
+        // The neck length as stored, in millimetres.
+        double actualNeckLength = DrawingUnitConverter.DrawingToMillimeters(database, surfacePoint.DistanceTo(branchOutlet));
 
         if (branchType == DuctBranchType.Tee)
         {
@@ -418,7 +420,7 @@ internal static partial class DuctEntityWriter
                 tOutline.Database,
                 tOutline,
                 "Branch",
-                parent.ToDimensions(split1.DistanceTo(split2)),
+                parent.ToDimensions(DrawingUnitConverter.DrawingToMillimeters(database, split1.DistanceTo(split2))),
                 branchDimensions.ToLength(actualNeckLength),
                 surfacePoint,
                 branchOutlet);

@@ -228,7 +228,7 @@ internal static partial class DuctEntityWriter
         }
         modelSpace.AppendEntity(line);
         transaction.AddNewlyCreatedDBObject(line, true);
-        var length = Math.Max(start.DistanceTo(end), 1);
+        var length = Math.Max(DrawingUnitConverter.DrawingToMillimeters(line.Database, start.DistanceTo(end)), 1);
         // Store only the connected branch on this construction line. The host duct receives no junction metadata.
         Metadata.Attach(transaction, line.Database, line, "Branch", parent.ToDimensions(length), branchDimensions.ToLength(length), branchPoint, branchPoint);
     }

@@ -265,7 +265,7 @@ internal static partial class DuctEntityWriter
         var transitionEnd = metadata.Start + (direction * (alongPoint + half));
         // The inserted piece keeps the original section at both ends, which is why the same
         // dimensions are passed as both "from" and "to" below.
-        var from = metadata.ToDimensions(drawingTransition);
+        var from = metadata.ToDimensions(transitionLength);
         var drawingHalfWidth = DrawingUnitConverter.MillimetersToDrawing(
             database,
             IsRound(metadata.Shape) ? metadata.Diameter / 2.0 : metadata.Width / 2.0);
@@ -326,7 +326,7 @@ internal static partial class DuctEntityWriter
             {
                 created.Add(AppendCenterline(modelSpace, transaction, connectorEnd, metadata.End));
             }
-            var backDimensions = metadata.ToDimensions(back);
+            var backDimensions = metadata.ToDimensions(DrawingUnitConverter.DrawingToMillimeters(database, back));
             Metadata.Attach(transaction, database, segment, metadata.Service, "Straight", backDimensions, backDimensions, connectorEnd, metadata.End);
         }
         // The display refresh runs inside the same transaction, before the commit, so it sees the

@@ -76,7 +76,7 @@ internal static class DuctSectionService
                 section.SetPointAt(0, XY(a + (b - a) * start)); section.SetPointAt(1, XY(a + (b - a) * finish));
                 section.SetPointAt(2, XY(d + (c - d) * finish)); section.SetPointAt(3, XY(d + (c - d) * start));
                 var sectionStart = metadata.Start + delta * start; var sectionEnd = metadata.Start + delta * finish;
-                var dimensions = metadata.ToDimensions(sectionStart.DistanceTo(sectionEnd));
+                var dimensions = metadata.ToDimensions(DrawingUnitConverter.DrawingToMillimeters(database, sectionStart.DistanceTo(sectionEnd)));
                 Metadata.Attach(transaction, database, section, metadata.Service, DuctComponentKind.Straight.ToString(), dimensions, dimensions, sectionStart, sectionEnd);
                 ClearRemainder(section);
                 // Only the last section can be a remainder. The run handle is the source's handle,
@@ -141,9 +141,9 @@ internal static class DuctSectionService
                 // survives and the other members are erased.
                 first.Entity.UpgradeOpen(); var tail = chain.Last();
                 first.Entity.SetPointAt(1, XY(tail.Entity.GetPoint3dAt(1))); first.Entity.SetPointAt(2, XY(tail.Entity.GetPoint3dAt(2)));
-                var dimensions = first.Route.ToDimensions(first.Route.Start.DistanceTo(tail.Route.End));
+                var dimensions = first.Route.ToDimensions(DrawingUnitConverter.DrawingToMillimeters(database, first.Route.Start.DistanceTo(tail.Route.End)));
                 Metadata.Attach(transaction, database, first.Entity, first.Route.Service, DuctComponentKind.Straight.ToString(), dimensions, dimensions, first.Route.Start, tail.Route.End);
-                Mark(first.Entity, length, first.Entity.ObjectId.Handle.ToString(), dimensions.Length < DrawingUnitConverter.MillimetersToDrawing(database, MinimumRemainderMillimeters) - tolerance);
+                Mark(first.Entity, length, first.Entity.ObjectId.Handle.ToString(), first.Route.Start.DistanceTo(tail.Route.End) < DrawingUnitConverter.MillimetersToDrawing(database, MinimumRemainderMillimeters) - tolerance);
                 // Each erased handle maps to the surviving head so that labels pointing at erased
                 // sections can be moved onto it afterwards.
                 foreach (var removed in chain.Skip(1)) { owners[removed.Entity.Handle.ToString()] = first.Entity.ObjectId; removed.Entity.UpgradeOpen(); removed.Entity.Erase(); }

@@ -162,7 +162,7 @@ internal static class DuctSideAttachmentUpdater
                 neck.SetPointAt(4, new Point2d(bulgePoint.X, bulgePoint.Y));
             }
             // Neck metadata is rewritten with its new length so it matches the moved outline.
-            var newData = DuctDimensions.Circular(data.Diameter, newConnection.DistanceTo(data.End));
+            var newData = DuctDimensions.Circular(data.Diameter, DrawingUnitConverter.DrawingToMillimeters(database, newConnection.DistanceTo(data.End)));
             Metadata.Attach(transaction, database, neck, data.Service, data.ComponentKind,
                 newData, newData, newConnection, data.End);
             moved.Add(neck.ObjectId);

@@ -220,7 +220,8 @@ internal static class DuctStretchEditor
 
     static void Attach(Entity entity, DuctMetadata source, Point3d start, Point3d end)
     {
-        double length = start.DistanceTo(end);
+        // The stored length is in millimetres in any drawing unit.
+        double length = DrawingUnitConverter.DrawingToMillimeters(entity.Database ?? HostApplicationServices.WorkingDatabase, start.DistanceTo(end));
         // The normalized dimensions always use the end size, so a transition is recorded by its
         // outlet size at the new length.
         DuctDimensions normalized = source.Shape == DuctShape.Rectangular

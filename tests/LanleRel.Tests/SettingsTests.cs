@@ -181,6 +181,21 @@ public class SettingsTests
     }
 
     [Fact]
+    public void SlicesBranchesAndGripStretchesStoreMillimetresInACentimetreDrawing()
+    {
+        var database = new Database(true, true);
+        HostSession.Dialogs = form => General(form, unit: "cm");
+        string output = HostSession.Run(database, "2DSETTINGS",
+            "2DCIRCSTRAIGHT", "25", "200", "0,0", "1,0", "2DSLICE", "120,12.5", "120,0",
+            "2DRECTSTRAIGHT", "60", "30", "300", "0,300", "1,300", "2DSETRECT", "30", "20", "100", "2DBRANCH", "150,330", "150,450", "",
+            "2DCIRCSTRAIGHT", "25", "200", "0,-300", "1,-300", "2DENABLEGRIPS", "GRIPEDIT", "100,-287.5", "200,-300", "300,-300", "2DSCHEDULE");
+
+        // 1050 + 300 + 650 from the slice and 3000 from the stretch; 1215 + 570 + 1215 from the tee.
+        Assert.Contains("Circular DIA 250: 4 segment(s), 5000 total length", output);
+        Assert.Contains("Rectangular 600x300: 3 segment(s), 3000 total length", output);
+    }
+
+    [Fact]
     public void ElbowRadiusFollowsTheDiameterInAMetreDrawing()
     {
         var database = new Database(true, true);
