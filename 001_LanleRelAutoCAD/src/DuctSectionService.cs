@@ -141,9 +141,10 @@ internal static class DuctSectionService
                 // survives and the other members are erased.
                 first.Entity.UpgradeOpen(); var tail = chain.Last();
                 first.Entity.SetPointAt(1, XY(tail.Entity.GetPoint3dAt(1))); first.Entity.SetPointAt(2, XY(tail.Entity.GetPoint3dAt(2)));
-                var dimensions = first.Route.ToDimensions(DrawingUnitConverter.DrawingToMillimeters(database, first.Route.Start.DistanceTo(tail.Route.End)));
+                var run = first.Route.Start.DistanceTo(tail.Route.End);
+                var dimensions = first.Route.ToDimensions(DrawingUnitConverter.DrawingToMillimeters(database, run));
                 Metadata.Attach(transaction, database, first.Entity, first.Route.Service, DuctComponentKind.Straight.ToString(), dimensions, dimensions, first.Route.Start, tail.Route.End);
-                Mark(first.Entity, length, first.Entity.ObjectId.Handle.ToString(), first.Route.Start.DistanceTo(tail.Route.End) < DrawingUnitConverter.MillimetersToDrawing(database, MinimumRemainderMillimeters) - tolerance);
+                Mark(first.Entity, length, first.Entity.ObjectId.Handle.ToString(), run < DrawingUnitConverter.MillimetersToDrawing(database, MinimumRemainderMillimeters) - tolerance);
                 // Each erased handle maps to the surviving head so that labels pointing at erased
                 // sections can be moved onto it afterwards.
                 foreach (var removed in chain.Skip(1)) { owners[removed.Entity.Handle.ToString()] = first.Entity.ObjectId; removed.Entity.UpgradeOpen(); removed.Entity.Erase(); }
