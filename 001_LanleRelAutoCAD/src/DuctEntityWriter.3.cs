@@ -199,7 +199,7 @@ internal static partial class DuctEntityWriter
             }
 
             metadata = group.Metadata;
-            if (targets is null && (!CanLabel(metadata) || !LabelFitsLength(metadata, textHeight) ||
+            if (targets is null && (!CanLabel(metadata) || !LabelFitsLength(metadata, textHeight / modelScale) ||
                                     ShouldSuppressShortIntermediateLabel(metadata, allDucts, modelScale)))
             {
                 continue;
@@ -406,9 +406,7 @@ internal static partial class DuctEntityWriter
 
     private static bool LabelFitsLength(Database database, DuctMetadata metadata)
     {
-        var textHeight = DrawingUnitConverter.MillimetersToDrawing(
-            database, DrawingSettingsStore.ReadAnnotationTextHeight(database));
-        return LabelFitsLength(metadata, textHeight);
+        return LabelFitsLength(metadata, DrawingSettingsStore.ReadAnnotationTextHeight(database));
     }
 
     private static bool LabelFitsLength(DuctMetadata metadata, double height)
@@ -416,6 +414,7 @@ internal static partial class DuctEntityWriter
         // The width estimate is 0.62 text heights per character, with "%%c" counted as one
         // character. The label must fit within 88% of the duct length. For example, "400x300" at
         // height 2.5 gives 7 × 2.5 × 0.62 = 10.85, so it needs a length of at least about 12.33.
+        // The height and the stored length are both in millimetres.
         var estimatedWidth = Math.Max(metadata.Label.Replace("%%c", "D").Length, 1) * height * 0.62d;
         return estimatedWidth <= metadata.Length * 0.88d;
     }
@@ -428,7 +427,7 @@ internal static partial class DuctEntityWriter
         // A segment counts as short up to the larger of 1.15 times its primary size and 120, times
         // the model scale. For example, a size of 200 at scale 1 gives a limit of 230.
         var shortLimit = modelScale * Math.Max(metadata.PrimarySize * 1.15d, 120d);
-        if (metadata.Length > shortLimit)
+        if (metadata.Length * modelScale > shortLimit)
         {
             return false;
         }

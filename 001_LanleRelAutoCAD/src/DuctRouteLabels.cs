@@ -100,7 +100,7 @@ internal sealed class DuctRouteLabels
             // The owner is the section whose midpoint is nearest the route centre, rounded to the
             // tolerance grid, with the lowest handle breaking ties so the choice is repeatable.
             ObjectId owner = members.OrderBy(id => Math.Round(ducts[id].Midpoint.DistanceTo(center) / tolerance)).ThenBy(id => id.Handle.Value).First();
-            Metadata.DuctMetadata route = ducts[owner] with { Start = lower, End = upper, Length = lower.DistanceTo(upper) };
+            Metadata.DuctMetadata route = ducts[owner] with { Start = lower, End = upper, Length = DrawingUnitConverter.DrawingToMillimeters(database, lower.DistanceTo(upper)) };
             Group group = new(owner, route, [.. members], [.. members.Select(id => ducts[id])], true);
             foreach (ObjectId id in members)
                 groups[id] = group;

@@ -1,5 +1,6 @@
 using System.Windows.Forms;
 using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
 using LanleRel.AutoCAD;
 using Xunit;
 using static LanleRel.Tests.HostSession;
@@ -193,6 +194,21 @@ public class SettingsTests
         // 1050 + 300 + 650 from the slice and 3000 from the stretch; 1215 + 570 + 1215 from the tee.
         Assert.Contains("Circular DIA 250: 4 segment(s), 5000 total length", output);
         Assert.Contains("Rectangular 600x300: 3 segment(s), 3000 total length", output);
+    }
+
+    [Fact]
+    public void LabelAllLeavesTheSameDuctsUnlabelledInACentimetreDrawingAsInMillimetres()
+    {
+        var database = new Database(true, true);
+        HostSession.Dialogs = form => General(form, flanges: true, length: 1000, unit: "cm");
+        string output = HostSession.Run(database, "2DSETTINGS",
+            "2DCIRCSTRAIGHT", "25", "15", "0,-300", "1,-300", "2DCIRCSTRAIGHT", "25", "300", "100,-300", "101,-300",
+            "2DCIRCSTRAIGHT", "25", "100", "0,0", "1,0", "2DCIRCSTRAIGHT", "25", "25", "100,0", "100,1", "2DCIRCSTRAIGHT", "25", "100", "100,25", "101,25",
+            "2DRECTSTRAIGHT", "60", "30", "200", "0,800", "1,800", "2DSETTINGS", "2DLABELALL");
+
+        // The 15 cm duct is too short for its label, the 25 cm middle piece is suppressed, and the two flange sections share one label.
+        Assert.Contains("Created 4 duct label(s)", output);
+        Assert.Contains(HostSession.Entities<DBText>(database), text => text.TextString == "600x300" && text.Position.DistanceTo(new Point3d(33.2, 796, 0)) < 1e-6);
     }
 
     [Fact]
