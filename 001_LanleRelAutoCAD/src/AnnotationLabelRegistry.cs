@@ -97,7 +97,7 @@ internal static class AnnotationLabelRegistry
         if (entity is DBText dbText)
         {
             text = dbText.TextString;
-            position = dbText.AlignmentPoint;
+            position = dbText.Justify == AttachmentPoint.BaseLeft ? dbText.Position : dbText.AlignmentPoint;
             return true;
         }
 

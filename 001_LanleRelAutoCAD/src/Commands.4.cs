@@ -436,17 +436,24 @@ public sealed partial class Commands
                 DuctEntityWriter.EraseObjects(database, writtenSegments[previousSegmentIndex]);
 
                 var previousStart = segmentStarts[previousSegmentIndex];
-                var previousLength = previousStart.DistanceTo(elbowGeometry.Start);
+                // Measured along the previous leg, so an elbow starting behind previousStart (over
+                // the previous elbow) leaves no straight rather than a reversed one.
+                var previousLength = (elbowGeometry.Start - previousStart).DotProduct((cornerPoint - previousCorner).GetNormal());
+                var previousWasWritten = writtenSegments[previousSegmentIndex].Length > 0;
                 // If the elbow takes up the whole previous straight, nothing is rewritten and the
-                // count is decreased, because the straight counted earlier is gone.
+                // count is decreased when a straight counted earlier is gone; a straight written
+                // over an earlier placeholder is counted.
                 if (previousLength > 0.001)
                 {
                     writtenSegments[previousSegmentIndex] = DuctEntityWriter.WriteStraight(database, baseDimensions.ToLength(previousLength), previousStart, elbowGeometry.Start);
+                    if (!previousWasWritten)
+                        entityCount++;
                 }
                 else
                 {
                     writtenSegments[previousSegmentIndex] = Array.Empty<ObjectId>();
-                    entityCount--;
+                    if (previousWasWritten)
+                        entityCount--;
                 }
 
                 DuctEntityWriter.WriteElbowFitting(database, baseDimensions, elbowGeometry);
@@ -829,6 +836,9 @@ public sealed partial class Commands
                         continue;
                     }
 
+                    // The neck is kept only when the pick is accepted: its transaction is
+                    // committed after the check, so a rejected pick leaves no neck behind.
+                    using var neckTransaction = database.TransactionManager.StartTransaction();
                     var end = DuctEntityWriter.WriteFlexibleStartNeck(database, endResolution.ParentObjectId, endResolution.Metadata, dimensions.Diameter, endResolution.Start, lastPoint);
                     // The end neck faces the last point. If that point is not more than 1.0 beyond
                     // the neck's outer end, the pick is rejected.
@@ -837,6 +847,8 @@ public sealed partial class Commands
                         CadConsole.WriteLine("Pick a flex point farther from the connection neck.");
                         continue;
                     }
+
+                    neckTransaction.Commit();
 
                     points.Add(end);
                     DuctEntityWriter.WriteFlexibleDuct(database, dimensions, points);
@@ -863,6 +875,7 @@ public sealed partial class Commands
                 }
 
                 var circularComponentNeck = FlexibleComponentNeckPlacement(endAttachment, lastPoint, dimensions.Diameter);
+                using var neckTransaction = database.TransactionManager.StartTransaction();
                 var end = DuctEntityWriter.WriteFlexibleComponentNeck(
                     database,
                     endAttachment.Properties.Service,
@@ -875,6 +888,7 @@ public sealed partial class Commands
                     continue;
                 }
 
+                neckTransaction.Commit();
                 points.Add(end);
                 DuctEntityWriter.WriteFlexibleDuct(database, dimensions, points);
                 CadConsole.WriteLine("Flexible duct connected to the component neck.");

@@ -391,6 +391,7 @@ public sealed partial class Commands
                         segmentDimensions.Diameter,
                         neckPlacement.SurfacePoint,
                         neckPlacement.DirectionPoint);
+                    segmentLength = segmentStart.DistanceTo(next);
                     componentCount++;
                 }
             }

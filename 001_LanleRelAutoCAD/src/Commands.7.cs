@@ -360,7 +360,8 @@ public sealed partial class Commands
         {
             leaderDirection = -leaderDirection;
         }
-        return branchCenter + leaderDirection * (parent.Diameter / 2.0);
+        // The stored diameter is in millimetres; the offset is in drawing units.
+        return branchCenter + leaderDirection * (DrawingUnitConverter.MillimetersToDrawing(HostApplicationServices.WorkingDatabase, parent.Diameter) / 2.0);
     }
 
     /// <summary>

@@ -622,9 +622,8 @@ internal sealed class ComponentInsertJig : EntityJig
             snappedRotation = reference.Rotation;
             foreach (DuctMetadata duct in ducts)
             {
-                // Compares raw service names without the normalization used elsewhere, so names
-                // that differ only in that normalization do not match here.
-                if (!string.Equals(duct.Service, properties.Service, StringComparison.OrdinalIgnoreCase))
+                // Service names are compared after the normalization used elsewhere in this file.
+                if (!string.Equals(DuctLayerStyle.NormalizeName(duct.Service), DuctLayerStyle.NormalizeName(properties.Service), StringComparison.OrdinalIgnoreCase))
                     continue;
                 Vector3d axis = duct.End - duct.Start;
                 if (axis.Length < .001)

@@ -17,6 +17,8 @@ namespace LanleRel.AutoCAD
         public ComponentInsertionPointSelector()
         {
             DoubleBuffered = true;
+            // Anchors follow the control's size, so a resize repaints the whole control.
+            ResizeRedraw = true;
             TabStop = true;
             Cursor = Cursors.Hand;
             BackColor = Color.White;
@@ -110,6 +112,23 @@ namespace LanleRel.AutoCAD
             // clicks keep the current choice.
             if (nearest.Distance <= PointRadius * 2D)
                 SelectedAnchor = nearest.Key;
+        }
+
+        // Arrow keys and Return belong to this control, not to the form's focus and accept keys.
+        protected override bool IsInputKey(Keys keyData)
+            => keyData is Keys.Left or Keys.Up or Keys.Right or Keys.Down or Keys.Return || base.IsInputKey(keyData);
+
+        // The focus rectangle is drawn in OnPaint, so it shows and goes with the focus.
+        protected override void OnGotFocus(EventArgs e)
+        {
+            base.OnGotFocus(e);
+            Invalidate();
+        }
+
+        protected override void OnLostFocus(EventArgs e)
+        {
+            base.OnLostFocus(e);
+            Invalidate();
         }
 
         protected override void OnKeyDown(KeyEventArgs e)

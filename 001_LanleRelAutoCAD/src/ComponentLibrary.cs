@@ -375,7 +375,7 @@ internal static class ComponentLibrary
             }
 
             transaction.Commit();
-            message = components.Count == 0
+            message = components.Count == BuiltInComponents.Count
                 ? "No named blocks were found in simbolet.dwg. Convert each component to a named block in that DWG."
                 : $"Loaded {components.Count} component(s). Built-in components are always available; named blocks from simbolet.dwg are added when found.";
             // The list is sorted only when the symbol drawing was read; the file-missing branch

@@ -85,9 +85,9 @@ internal sealed class ComponentSettingsForm : Form
         double lightness = (0.299 * color.R) + (0.587 * color.G) + (0.114 * color.B);
         colorButton.BackColor = color;
         colorButton.ForeColor = lightness >= 145 ? Color.Black : Color.White;
-        // This value is labelled "White" instead of its hex form; any other value shows as six hex
+        // White is labelled "White" instead of its hex form; any other value shows as six hex
         // digits, for example #0080FF.
-        colorButton.Text = componentColorRgb == 16711935
+        colorButton.Text = componentColorRgb == 0xFFFFFF
             ? "White"
             : $"#{componentColorRgb:X6}";
     }

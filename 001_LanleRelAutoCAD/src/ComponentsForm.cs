@@ -1257,9 +1257,11 @@ internal sealed class ComponentsForm : System.Windows.Forms.Form
                     case ComponentSketchKind.FilledCircle:
                         var fillCenter = ToPoint(entity.X1, entity.Y1);
                         var fillRadius = entity.Radius * scale;
-                        graphics.FillEllipse(pen.Brush, (float)(fillCenter.X - fillRadius),
-                            (float)(fillCenter.Y - fillRadius),
-                            (float)(fillRadius * 2), (float)(fillRadius * 2));
+                        // Each read of Pen.Brush makes a new brush, so it is disposed after use.
+                        using (var fill = pen.Brush)
+                            graphics.FillEllipse(fill, (float)(fillCenter.X - fillRadius),
+                                (float)(fillCenter.Y - fillRadius),
+                                (float)(fillRadius * 2), (float)(fillRadius * 2));
                         graphics.DrawEllipse(pen, (float)(fillCenter.X - fillRadius),
                             (float)(fillCenter.Y - fillRadius),
                             (float)(fillRadius * 2), (float)(fillRadius * 2));
@@ -1281,9 +1283,10 @@ internal sealed class ComponentsForm : System.Windows.Forms.Form
                         // labels stay readable when the scale is small.
                         using (var font = new System.Drawing.Font(Font.FontFamily, Math.Max(7f,
                                    (float)(entity.Radius * scale))))
+                        using (var brush = pen.Brush)
                         {
                             var textSize = graphics.MeasureString(entity.Text, font);
-                            graphics.DrawString(entity.Text, font, pen.Brush,
+                            graphics.DrawString(entity.Text, font, brush,
                                 anchor.X - textSize.Width / 2f, anchor.Y - textSize.Height / 2f);
                         }
                         break;

@@ -79,8 +79,8 @@ internal static class CsvExporter
 
         builder.Append("Grand Total,,,,,");
         builder.Append(report.TotalCount).Append(',');
-        // The grand-total length is divided by 1000 to give metres, because report.TotalLength is
-        // in the drawing's units while the per-section sums already use TotalLengthMeters.
+        // report.TotalLength is in millimetres, as the ducts store it in any drawing unit, so
+        // dividing by 1000 gives metres like the per-section TotalLengthMeters sums.
         Append(builder, report.TotalLength / 1000d).Append(',');
         Append(builder, report.TotalAreaSquareMeters).AppendLine();
         File.WriteAllText(path, builder.ToString(), Encoding.UTF8);

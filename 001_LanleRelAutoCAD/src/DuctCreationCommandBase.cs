@@ -153,7 +153,7 @@ internal sealed class DuctPreviewJig : DrawJig
             return true;
         }
 
-        if (dimensions.Shape == DuctShape.Circular)
+        if (dimensions.Shape == DuctShape.Circular || dimensions.Shape == DuctShape.Flexible)
         {
             DrawCircularPreview(draw, start, end, (dimensions.Diameter * unitScale) / 2);
         }

@@ -22,9 +22,9 @@ internal static partial class DuctEntityWriter
         BlockTableRecord modelSpace = OpenModelSpace(database, transaction);
         EnsureStandardLayers(database, transaction);
 
-        // The marker scales with the duct but never drops below 75, so small ducts still get a
-        // visible marker; a 400 duct gives 140.
-        double markerLength = Math.Max(dimensions.PrimarySize * 0.35, 75.0);
+        // The marker scales with the duct but never drops below 75 mm, so small ducts still get a
+        // visible marker; a 400 duct gives 140 mm, converted to drawing units.
+        double markerLength = DrawingUnitConverter.MillimetersToDrawing(database, Math.Max(dimensions.PrimarySize * 0.35, 75.0));
         // The marker always uses the default service layer, whatever service the duct carries.
         string layerName = DuctLayerStyle.LayerName(DuctDefaults.Service);
         AppendSphereMarker(modelSpace, transaction, corner, markerLength, layerName);
@@ -42,7 +42,7 @@ internal static partial class DuctEntityWriter
         using DBText label = new()
         {
             Position = corner + Vector3d.ZAxis * (markerLength * 0.65),
-            Height = Math.Max(dimensions.PrimarySize * 0.18, 60.0),
+            Height = DrawingUnitConverter.MillimetersToDrawing(database, Math.Max(dimensions.PrimarySize * 0.18, 60.0)),
             TextString = dimensions.Shape == DuctShape.Circular ? "CIRC ELBOW" : "RECT ELBOW",
             Layer = layerName
         };

@@ -34,7 +34,8 @@ internal static partial class DuctEntityWriter
 
     private static double Round(double value)
     {
-        return Math.Round(value, 3);
+        // Adding zero turns a rounded negative zero into zero, so both give the same text.
+        return Math.Round(value, 3) + 0d;
     }
 
     private static bool IsRound(DuctShape shape)

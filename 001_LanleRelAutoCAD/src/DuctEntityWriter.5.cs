@@ -45,7 +45,7 @@ internal static partial class DuctEntityWriter
                 continue;
             }
 
-            Point3d position = label is MText mText ? FlowCombinedLabelWriter.DimensionCenter(mText) : ((DBText)label).AlignmentPoint;
+            Point3d position = label is MText mText ? FlowCombinedLabelWriter.DimensionCenter(mText) : label is DBText { Justify: AttachmentPoint.BaseLeft } text ? text.Position : ((DBText)label).AlignmentPoint;
             Entity? newParent = null;
             // One label can carry both app entries, and each entry is rewritten to the same
             // nearest piece.
@@ -74,8 +74,9 @@ internal static partial class DuctEntityWriter
                 // app name.
                 values[1] = new TypedValue((int)DxfCode.ExtendedDataAsciiString, newParent.Handle.ToString());
                 // The label is opened for write only when a matching entry exists, so labels that
-                // do not match stay read-only.
-                label.UpgradeOpen();
+                // do not match stay read-only; a label carrying both entries is opened once.
+                if (!label.IsWriteEnabled)
+                    label.UpgradeOpen();
                 using var updated = new ResultBuffer(values);
                 label.XData = updated;
             }
@@ -218,9 +219,10 @@ internal static partial class DuctEntityWriter
                 // This reads parent.Start again because the earlier value was only used for the
                 // sleeve length.
                 sleeveStart = parent.Start;
-                double beforeLength = sleeveStart.DistanceTo(split1);
+                double beforeLength = (split1 - sleeveStart).DotProduct(parentAxis);
                 // A stub no longer than one unit of scale is not drawn, so a branch near an end
-                // leaves one piece or none.
+                // leaves one piece or none. Lengths are measured along the run, so a split point
+                // past an end gives no piece there.
                 if (beforeLength > scale)
                 {
                     createdParts.AddRange(AppendStraightDuct(
@@ -232,7 +234,7 @@ internal static partial class DuctEntityWriter
                         parent.Start,
                         split1));
                 }
-                double afterLength = split2.DistanceTo(parent.End);
+                double afterLength = (parent.End - split2).DotProduct(parentAxis);
                 if (afterLength > scale)
                 {
                     createdParts.AddRange(AppendStraightDuct(
@@ -380,7 +382,7 @@ internal static partial class DuctEntityWriter
                 Database parentDatabase = parentEntity.Database;
                 var createdParts = new List<ObjectId>();
                 sleeveStart = parent.Start;
-                double beforeLength = sleeveStart.DistanceTo(split1);
+                double beforeLength = (split1 - sleeveStart).DotProduct(parentAxis);
                 if (beforeLength > scale)
                 {
                     createdParts.AddRange(AppendStraightDuct(
@@ -392,7 +394,7 @@ internal static partial class DuctEntityWriter
                         parent.Start,
                         split1));
                 }
-                double afterLength = split2.DistanceTo(parent.End);
+                double afterLength = (parent.End - split2).DotProduct(parentAxis);
                 if (afterLength > scale)
                 {
                     createdParts.AddRange(AppendStraightDuct(

@@ -119,8 +119,8 @@ internal static class DuctLayerStyle
 
         var color = ColorFromRgbValue(definition.Rgb.Value);
         if (color.R > 120 && color.G < 110 && color.B < 110) return 1;
-        if (color.B > 110 && color.R < 130) return color.G <= 160 ? (short)5 : (short)4;
-        if (color.R > 200 && color.G > 90 && color.G < 180 && color.B < 80) return 30;
+        if (color.B > 110 && color.R < 130) return color.G < color.B ? (short)5 : (short)4;
+        if (color.R > 180 && color.G > 90 && color.G < 180 && color.B < 80) return 30;
         if (Math.Abs(color.R - color.G) < 25 && Math.Abs(color.G - color.B) < 25) return 8;
         return 7;
     }

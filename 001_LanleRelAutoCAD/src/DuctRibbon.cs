@@ -670,6 +670,11 @@ internal static partial class DuctRibbon
             shapeMenu.Text = ShapeText(shape);
             SetRibbonImages(shapeMenu, ShapeIcon(shape));
         }
+        if (splitBranchButton is not null)
+        {
+            splitBranchButton.Text = shape == DuctShape.Circular ? "T Branch" : "Y Branch";
+            SetRibbonImages(splitBranchButton, shape == DuctShape.Circular ? RibbonIcon.Tee : RibbonIcon.Ypsilon);
+        }
         SaveDefaults();
     }
 

@@ -107,7 +107,7 @@ internal sealed class DuctRouteLabels
         }
 
         string Key(Point3d point)
-            => string.Join("|", new[] { Math.Round(point.X / tolerance), Math.Round(point.Y / tolerance), Math.Round(point.Z / tolerance) });
+            => string.Join("|", new[] { Math.Round(point.X / tolerance) + 0d, Math.Round(point.Y / tolerance) + 0d, Math.Round(point.Z / tolerance) + 0d });
     }
 
     private readonly Dictionary<ObjectId, Group> groups;
@@ -187,7 +187,7 @@ internal sealed class DuctRouteLabels
                 => entity switch
                 {
                     MText mtext => FlowCombinedLabelWriter.DimensionCenter(mtext),
-                    DBText label => label.AlignmentPoint,
+                    DBText label => label.Justify == AttachmentPoint.BaseLeft ? label.Position : label.AlignmentPoint,
                     _ => pair.Key.Metadata.Midpoint,
                 };
 

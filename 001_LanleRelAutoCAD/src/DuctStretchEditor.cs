@@ -93,6 +93,15 @@ internal static class DuctStretchEditor
                 SetStraight(change.Line, change.Metadata, change.Start, change.End);
                 UpdateAnnotations(entities, change.Metadata, change.Start, change.End);
             }
+            // The transition's fold lines (unlabelled lines on its layer that meet its corners)
+            // slide with it, matched before its corners move.
+            Point3d[] corners = [.. Enumerable.Range(0, 4).Select(entity.GetPoint3dAt)];
+            foreach (Line line in entities.OfType<Line>().Where(line => !line.IsErased && line.LayerId == entity.LayerId && !Metadata.TryRead(line, out _)
+                && corners.Any(corner => Same(line.StartPoint, corner) || Same(line.EndPoint, corner))))
+            {
+                line.UpgradeOpen();
+                line.TransformBy(Matrix3d.Displacement(displacement));
+            }
             TranslateTransition(entity, source, displacement);
             // Annotations are matched by the transition's old metadata positions, which is why the
             // source values are passed rather than the re-attached ones.

@@ -268,11 +268,11 @@ internal static class FlexibleDimensionEditor
                 neckMetadata.Start - crossSection * (modelDiameter / 2),
             };
             neck.UpgradeOpen();
-            for (int index = 0; index < cornerPoints.Length; index++)
+            for (int index = 0; index < neck.NumberOfVertices; index++)
             {
-                // Only the first four vertices are set; on a closed five-vertex neck the fifth is
-                // left as it was.
-                neck.SetPointAt(index, new Point2d(cornerPoints[index].X, cornerPoints[index].Y));
+                // On a closed five-vertex neck the fifth vertex repeats the first.
+                Point3d corner = cornerPoints[index % cornerPoints.Length];
+                neck.SetPointAt(index, new Point2d(corner.X, corner.Y));
             }
 
             DuctDimensions dimensions = DuctDimensions.Circular(diameter, neckMetadata.Length);

@@ -23,6 +23,7 @@ internal static class FlowAnnotationRuntime
     {
         ComponentCopyMagnet.Register();
         Application.DocumentManager.DocumentCreated += OnDocumentCreated;
+        Application.DocumentManager.DocumentToBeDestroyed += OnDocumentToBeDestroyed;
         foreach (Document document in Application.DocumentManager)
         {
             Attach(document);
@@ -32,6 +33,7 @@ internal static class FlowAnnotationRuntime
     public static void Terminate()
     {
         Application.DocumentManager.DocumentCreated -= OnDocumentCreated;
+        Application.DocumentManager.DocumentToBeDestroyed -= OnDocumentToBeDestroyed;
         foreach (Document document in Attached.ToList())
         {
             document.CommandEnded -= OnCommandEnded;
@@ -48,6 +50,12 @@ internal static class FlowAnnotationRuntime
     private static void OnDocumentCreated(object sender, DocumentCollectionEventArgs e)
     {
         Attach(e.Document);
+    }
+
+    /// <summary>A closed drawing is forgotten, so Terminate does not unhook its destroyed editor.</summary>
+    private static void OnDocumentToBeDestroyed(object sender, DocumentCollectionEventArgs e)
+    {
+        Attached.Remove(e.Document);
     }
 
     private static void Attach(Document document)

@@ -43,8 +43,8 @@ internal sealed class NativeStretchGuard : TransformOverrule
         }
 
         // Xdata is read before the base transform so the stored points can be moved by the same
-        // matrix afterwards.
-        bool move = commandNames.EndsWith("MOVE", StringComparison.OrdinalIgnoreCase) || commandNames.EndsWith("COPY", StringComparison.OrdinalIgnoreCase);
+        // matrix afterwards, under every native command that transforms the whole entity.
+        bool move = new[] { "MOVE", "COPY", "ROTATE", "MIRROR", "SCALE" }.Any(name => commandNames.EndsWith(name, StringComparison.OrdinalIgnoreCase));
         using ResultBuffer? xdata = move ? entity.GetXDataForApplication(Metadata.AppName) : null;
         TypedValue[]? values = xdata?.AsArray();
         base.TransformBy(entity, transform);

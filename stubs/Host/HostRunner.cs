@@ -1,6 +1,6 @@
 // Stand-in for the AutoCAD program: opens one drawing, loads the plug-in (IExtensionApplication and its
 // [CommandMethod] commands) and runs the command line from a reader, with a few built-in commands
-// (MOVE, COPY, STRETCH, ERASE, GRIPEDIT, and the DBLCLICK mouse action).
+// (MOVE, COPY, STRETCH, ROTATE, ERASE, GRIPEDIT, and the DBLCLICK mouse action).
 using System.Reflection;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -67,6 +67,7 @@ public sealed class HostRunner
         commands["COPY"] = ("COPY", CommandFlags.Modal, () => MoveOrCopy(copy: true));
         commands["STRETCH"] = ("STRETCH", CommandFlags.Modal, Stretch);
         commands["ERASE"] = ("ERASE", CommandFlags.Modal, Erase);
+        commands["ROTATE"] = ("ROTATE", CommandFlags.Modal, Rotate);
         commands["GRIPEDIT"] = ("GRIP_STRETCH", CommandFlags.UsePickSet, GripEdit);
         Type[] types = LoadableTypes(plugin);
         var commandClasses = plugin.GetCustomAttributes<CommandClassAttribute>().Select(attribute => attribute.Type).ToList();
@@ -326,6 +327,25 @@ public sealed class HostRunner
             if (inside.Count > 0)
                 entity.MoveStretchPointsAt(inside, offset);
         }
+        transaction.Commit();
+    }
+
+    /// <summary>ROTATE: the selection turns about a base point by an angle in degrees.</summary>
+    private void Rotate()
+    {
+        Editor editor = document.Editor;
+        PromptSelectionResult selection = editor.GetSelection();
+        if (selection.Status != PromptStatus.OK)
+            return;
+        PromptPointResult center = editor.GetPoint(new PromptPointOptions("\nSpecify base point: "));
+        if (center.Status != PromptStatus.OK)
+            return;
+        PromptDoubleResult angle = editor.GetDouble(new PromptDoubleOptions("\nSpecify rotation angle: "));
+        if (angle.Status != PromptStatus.OK)
+            return;
+        using Transaction transaction = document.Database.TransactionManager.StartTransaction();
+        foreach (ObjectId id in selection.Value!.GetObjectIds())
+            ((Entity)transaction.GetObject(id, OpenMode.ForWrite)).TransformBy(Matrix3d.Rotation(angle.Value * Math.PI / 180, Vector3d.ZAxis, center.Value));
         transaction.Commit();
     }
 

@@ -113,6 +113,28 @@ public class AnnotationTests
     }
 
     [Fact]
+    public void HandPlacedSizeTextIsAdoptedAndItsFlowLabelStaysWhereItWas()
+    {
+        var db = new Database(true, true);
+        HostSession.Run(db, "2DCIRCSTRAIGHT 200 1000 0,0 1000,0");
+        // Size text typed by hand below the duct, left-justified as plain TEXT is.
+        using (Transaction transaction = db.TransactionManager.StartTransaction())
+        {
+            var text = new DBText { TextString = "%%c200", Position = new Point3d(450, -80, 0), Height = 50, Layer = "2DUCT_TEXT" };
+            ((BlockTableRecord)transaction.GetObject(db.CurrentSpaceId, OpenMode.ForWrite)).AppendEntity(text);
+            transaction.AddNewlyCreatedDBObject(text, true);
+            transaction.Commit();
+        }
+        HostSession.Run(db, "2DLABELDUCT 500,100");
+        Assert.Equal(new Point3d(450, -80, 0), Assert.Single(HostSession.Entities<DBText>(db)).Position);
+
+        Diffusers("300");
+        HostSession.Run(db, "2DCOMPONENTS 1000,0", "*Cancel*", "2DLABELFLOWDATA");
+        MText label = HostSession.Entities<MText>(db).Single(text => text.Layer == "2DUCT_TEXT");
+        Assert.Equal(new Point3d(450, -80, 0), FlowCombinedLabelWriter.DimensionCenter(label));
+    }
+
+    [Fact]
     public void AnnotationSettingsRestyleLabelsAndStayInTheDrawing()
     {
         var db = new Database(true, true);

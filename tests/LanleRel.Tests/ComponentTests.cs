@@ -157,7 +157,8 @@ public class ComponentTests
         HostSession.Dialogs = form =>
         {
             form.Show();
-            Click(form, "White");
+            // The colour button shows the default magenta by its hex value.
+            Click(form, "#FF00FF");
             Click(form, "Ok");
             return form.DialogResult;
         };
@@ -195,6 +196,18 @@ public class ComponentTests
         Assert.Contains("Circular duct will start from the component neck.", output);
         Assert.Equal(new[] { (new Point3d(1000, 2325, 0), 200.0), (new Point3d(1000, 3500, 0), 200.0) },
             Ducts(database).OrderBy(duct => duct.Start.Y).Select(duct => (duct.Start.Y < 2400 ? duct.Start : duct.End, duct.Diameter)));
+    }
+
+    [Fact]
+    public void FlexibleRouteEndsPickedTooNearTheirNeckLeaveNoNeck()
+    {
+        (Database database, _) = DrawingWith(Diffuser, new Point3d(3000, 0, 0));
+        string output = HostSession.Run(database, "2DCIRCSTRAIGHT 200 1000 0,0 1000,0",
+            "2DROUTE", "2000,1000", "F", "1100,0", "1000,0", "3000,450", "3000,0", "");
+
+        Assert.Contains("Pick a flex point farther from the connection neck.", output);
+        Assert.Contains("Pick a flex point farther from the component neck.", output);
+        Assert.Equal(new[] { "Straight", "Flexible" }, Ducts(database).Select(duct => duct.ComponentKind));
     }
 
     [Fact]

@@ -159,6 +159,17 @@ public class DrawingTests
     }
 
     [Fact]
+    public void TeeAtAParentEndLeavesNoPieceBeyondThatEnd()
+    {
+        var db = new Database(true, true);
+        HostSession.Run(db, "2DRECTSTRAIGHT 600 300 4000 0,0 4000,0", "2DBRANCH 0,300 0,2000", "",
+            "2DCIRCSTRAIGHT 300 4000 0,5000 4000,5000", "2DBRANCH 4000,5150 4000,7000", "");
+
+        Assert.Equal(new[] { "(525,0,0)->(4000,0,0)", "(0,5000,0)->(3685,5000,0)" },
+            Ducts(db).Where(duct => duct.ComponentKind == "Straight" && duct.Start.X != duct.End.X).Select(duct => $"{duct.Start}->{duct.End}"));
+    }
+
+    [Fact]
     public void RouteStartedInsideAStraightBranchesOffItAndShortensTheSleeveNearTheEnd()
     {
         var db = new Database(true, true);

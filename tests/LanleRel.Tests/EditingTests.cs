@@ -210,6 +210,28 @@ public class EditingTests
     }
 
     [Fact]
+    public void MiddleGripSlidesAStepTransitionWithItsFoldLines()
+    {
+        var db = new Database(true, true);
+        HostSession.Run(db, "2DRECTSTRAIGHT 600 400 1000 0,0 1000,0", "2DRECTTRANSITION 600 400 400 200 800 1000,0 2000,0",
+            "2DRECTSTRAIGHT 400 200 1000 1800,0 2800,0", "2DENABLEGRIPS", "GRIPEDIT 1400,250 1400,0 1600,0");
+
+        Assert.Equal(new[] { "(0,0,0)-(1200,0,0)", "(1200,0,0)-(2000,0,0)", "(2000,0,0)-(2800,0,0)" }, Ducts(db).Select(duct => $"{duct.Start}-{duct.End}"));
+        Assert.Equal(new[] { "(1200,-300,0)-(2000,200,0)", "(1200,300,0)-(2000,-200,0)" },
+            HostSession.Entities<Line>(db).Where(line => line.Layer == "2DUCT_SUPPLY").Select(line => $"{line.StartPoint}-{line.EndPoint}"));
+    }
+
+    [Fact]
+    public void RotateTurnsADuctsStoredEndsWithItsOutline()
+    {
+        var db = new Database(true, true);
+        HostSession.Run(db, [.. RoundStraight, "ROTATE 500,100", "", "0,0", "90"]);
+
+        Metadata.DuctMetadata duct = Assert.Single(Ducts(db));
+        Assert.True(duct.End.IsEqualTo(new Point3d(0, 1000, 0)), duct.End.ToString());
+    }
+
+    [Fact]
     public void StretchLeavesAStraightWhollyInTheWindowWhileOtherGeometryMovesOrStretches()
     {
         var db = new Database(true, true);

@@ -149,6 +149,12 @@ public class SettingsTests
         Assert.Contains("Command: 2DROUTE", output);
         Metadata.DuctMetadata duct = Ducts(database).Single();
         Assert.Equal(("Circular", 250.0, 2000.0, "Return"), (duct.Shape.ToString(), duct.Diameter, duct.Length, duct.Service));
+
+        // Shown again in another drawing, the palette holds that drawing's settings.
+        HostSession.Run(new Database(true, true), "2DSETCIRC 400 1500", "2DSETSERVICE Extract", "2DPANEL");
+        Form palette = Application.OpenForms.Cast<Form>().Single(form => form.GetType().Name == "PaletteSet");
+        Dictionary<string, Control> fields = All(palette).OfType<TableLayoutPanel>().ToDictionary(panel => panel.Controls[0].Text, panel => panel.Controls[1]);
+        Assert.Equal(("400", "1500", "Extract"), (fields["Circular diameter"].Text, fields["Preview length"].Text, fields["Duct Layer"].Text));
     }
 
     [Fact]

@@ -15,6 +15,7 @@ namespace LanleRel.AutoCAD.Palette;
 internal static class LanleRelPalette
 {
     private static PaletteSet? paletteSet;
+    private static LanleRelPaletteControl? control;
 
     public static void Show()
     {
@@ -34,7 +35,13 @@ internal static class LanleRelPalette
                 MinimumSize = new Size(280, 520),
                 Size = new Size(320, 680)
             };
-            paletteSet.Add("Ducts", new LanleRelPaletteControl());
+            paletteSet.Add("Ducts", control = new LanleRelPaletteControl());
+        }
+        else
+        {
+            // A palette built for another drawing shows this drawing's settings before they can
+            // be applied to it.
+            control!.ShowDefaults();
         }
 
         paletteSet.Visible = true;
@@ -102,6 +109,17 @@ internal sealed class LanleRelPaletteControl : UserControl
         body.Controls.Add(Button("Export CSV", "2DEXPORTCSV"));
         body.Controls.Add(Button("Export Schedule", "2DSCHEDULECSV"));
         body.Controls.Add(status);
+    }
+
+    public void ShowDefaults()
+    {
+        foreach (var (textBox, value) in new[] { (circularDiameter, DuctDefaults.CircularDiameter), (rectangularWidth, DuctDefaults.RectangularWidth), (rectangularHeight, DuctDefaults.RectangularHeight), (length, DuctDefaults.Length) })
+            textBox.Text = value.ToString("0.##", CultureInfo.InvariantCulture);
+        service.Items.Clear();
+        foreach (var layer in CurrentDuctLayers())
+            service.Items.Add(layer.Name);
+        service.SelectedItem = DuctDefaults.Service;
+        shape.SelectedItem = DuctDefaults.Shape.ToString();
     }
 
     private void SaveAndRun(string command)

@@ -80,6 +80,7 @@ public sealed partial class DocumentCollection : IEnumerable
     public Document? MdiActiveDocument { get; private set; }
 
     public event DocumentCollectionEventHandler? DocumentCreated;
+    public event DocumentCollectionEventHandler? DocumentToBeDestroyed;
 
     public IEnumerator GetEnumerator() => documents.ToList().GetEnumerator();
 
@@ -96,6 +97,7 @@ public sealed partial class DocumentCollection : IEnumerable
 
     internal void Close(Document document)
     {
+        DocumentToBeDestroyed?.Invoke(this, new DocumentCollectionEventArgs(document));
         documents.Remove(document);
         if (ReferenceEquals(MdiActiveDocument, document))
             MdiActiveDocument = documents.LastOrDefault();

@@ -22,7 +22,9 @@ public partial class DBText : Entity
     public double Rotation { get => rotation; set { AssertWriteEnabled(); rotation = value; } }
     public TextHorizontalMode HorizontalMode { get => horizontalMode; set { AssertWriteEnabled(); horizontalMode = value; } }
     public TextVerticalMode VerticalMode { get => verticalMode; set { AssertWriteEnabled(); verticalMode = value; } }
-    public Point3d AlignmentPoint { get => IsLeftAligned ? position : alignmentPoint; set { AssertWriteEnabled(); alignmentPoint = value; } }
+    /// <summary>Not used by left-justified text: it keeps whatever was stored (the origin by default).</summary>
+    public Point3d AlignmentPoint { get => alignmentPoint; set { AssertWriteEnabled(); alignmentPoint = value; } }
+    public AttachmentPoint Justify => IsLeftAligned ? AttachmentPoint.BaseLeft : AttachmentPoint.MiddleCenter;
 
     public ObjectId TextStyleId
     {
@@ -358,7 +360,8 @@ public enum AttachmentPoint
 {
     TopLeft = 1,
     TopCenter = 2,
-    MiddleCenter = 5
+    MiddleCenter = 5,
+    BaseLeft = 13
 }
 
 public enum LineSpacingStyle
