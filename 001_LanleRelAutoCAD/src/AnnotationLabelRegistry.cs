@@ -92,12 +92,19 @@ internal static class AnnotationLabelRegistry
         return values != null && values.Length > 1 ? values[1].Value as string : null;
     }
 
+    /// <summary>
+    /// Where single-line text stands: its position when left-justified, since AutoCAD leaves the
+    /// alignment point unused then, and its alignment point otherwise.
+    /// </summary>
+    internal static Point3d Anchor(DBText text)
+        => text.Justify == AttachmentPoint.BaseLeft ? text.Position : text.AlignmentPoint;
+
     private static bool TryReadText(Entity entity, out string text, out Point3d position)
     {
         if (entity is DBText dbText)
         {
             text = dbText.TextString;
-            position = dbText.Justify == AttachmentPoint.BaseLeft ? dbText.Position : dbText.AlignmentPoint;
+            position = Anchor(dbText);
             return true;
         }
 

@@ -45,7 +45,7 @@ internal static partial class DuctEntityWriter
                 continue;
             }
 
-            Point3d position = label is MText mText ? FlowCombinedLabelWriter.DimensionCenter(mText) : label is DBText { Justify: AttachmentPoint.BaseLeft } text ? text.Position : ((DBText)label).AlignmentPoint;
+            Point3d position = label is MText mText ? FlowCombinedLabelWriter.DimensionCenter(mText) : AnnotationLabelRegistry.Anchor((DBText)label);
             Entity? newParent = null;
             // One label can carry both app entries, and each entry is rewritten to the same
             // nearest piece.

@@ -104,7 +104,7 @@ internal static class DuctLabelPlacement
 
         // Single-line text is measured from its alignment point (its position when left-justified);
         // other labels from the centre of their extents.
-        var origin = label is DBText text ? text.Justify == AttachmentPoint.BaseLeft ? text.Position : text.AlignmentPoint : extents.MinPoint + (extents.MaxPoint - extents.MinPoint) / 2;
+        var origin = label is DBText text ? AnnotationLabelRegistry.Anchor(text) : extents.MinPoint + (extents.MaxPoint - extents.MinPoint) / 2;
         var footprint = Project(extents, origin, axis, normal);
         var position = (origin - metadata.Start).DotProduct(axis);
         var offset = (origin - metadata.Start).DotProduct(normal);

@@ -187,7 +187,7 @@ internal sealed class DuctRouteLabels
                 => entity switch
                 {
                     MText mtext => FlowCombinedLabelWriter.DimensionCenter(mtext),
-                    DBText label => label.Justify == AttachmentPoint.BaseLeft ? label.Position : label.AlignmentPoint,
+                    DBText label => AnnotationLabelRegistry.Anchor(label),
                     _ => pair.Key.Metadata.Midpoint,
                 };
 

@@ -165,7 +165,7 @@ internal static class FlowCombinedLabelWriter
             {
                 // A hand-placed label remains the user's chosen location; stored
                 // profile settings never move it merely because data refreshed.
-                position = existingText.Justify == AttachmentPoint.BaseLeft ? existingText.Position : existingText.AlignmentPoint;
+                position = AnnotationLabelRegistry.Anchor(existingText);
                 rotation = existingText.Rotation;
             }
         }
