@@ -16,10 +16,8 @@ public static class AirVelocityCalculator
 
     public static double? CalculateCircular(double? airflow, double diameterMillimeters)
     {
-        // Despite its name, this value holds the diameter in metres, which is why the area formula
-        // divides by 4.
-        var radiusMeters = diameterMillimeters / 1000.0;
-        var areaSquareMeters = Math.PI * radiusMeters * radiusMeters / 4.0;
+        var diameterMeters = diameterMillimeters / 1000.0;
+        var areaSquareMeters = Math.PI * diameterMeters * diameterMeters / 4.0;
         return Calculate(airflow, areaSquareMeters);
     }
 
