@@ -51,8 +51,8 @@ internal static class ComponentAnnotationWriter
             transaction,
             modelSpace,
             componentId,
-            "2DUCT_COMPONENT_LABEL",
-            "2DUCT_COMPONENT_FLOW_LABEL",
+            AnnotationLabelRegistry.ComponentAppName,
+            FlowAnnotationService.ComponentAppName,
             desired,
             reference.Position,
             Math.Max(
@@ -60,7 +60,7 @@ internal static class ComponentAnnotationWriter
                     database,
                     Math.Max(properties.Width, properties.Height)) * 2.0,
                 textHeight * 8.0),
-            layers: [LayerName, "2DUCT_TEXT"]))
+            layers: [LayerName, DuctEntityWriter.TextLayerName]))
         {
             transaction.Commit();
             return true;
@@ -108,8 +108,8 @@ internal static class ComponentAnnotationWriter
             // adopted. It is left alone, so repeated runs do not stack duplicate labels.
             if (!index.Find(
                 id,
-                "2DUCT_COMPONENT_LABEL",
-                "2DUCT_COMPONENT_FLOW_LABEL",
+                AnnotationLabelRegistry.ComponentAppName,
+                FlowAnnotationService.ComponentAppName,
                 desired,
                 reference.Position,
                 Math.Max(
@@ -117,7 +117,7 @@ internal static class ComponentAnnotationWriter
                         database,
                         Math.Max(properties.Width, properties.Height)) * 2.0,
                     textHeight * 8.0),
-                layers: [LayerName, "2DUCT_TEXT"]).IsNull)
+                layers: [LayerName, DuctEntityWriter.TextLayerName]).IsNull)
             {
                 continue;
             }
@@ -132,10 +132,10 @@ internal static class ComponentAnnotationWriter
                 placement.Rotation,
                 LayerName,
                 textStyleId);
-            AnnotationLabelRegistry.Attach(database, transaction, text, id, "2DUCT_COMPONENT_LABEL");
+            AnnotationLabelRegistry.Attach(database, transaction, text, id, AnnotationLabelRegistry.ComponentAppName);
             modelSpace.AppendEntity(text);
             transaction.AddNewlyCreatedDBObject(text, true);
-            index.Register(text.ObjectId, id, "2DUCT_COMPONENT_LABEL");
+            index.Register(text.ObjectId, id, AnnotationLabelRegistry.ComponentAppName);
             // Each new label becomes an obstacle with text weight, so later labels in this run
             // avoid it. If the text has no extents, the label is still written and counted.
             try
@@ -407,7 +407,7 @@ internal static class ComponentAnnotationWriter
             placement.Rotation,
             LayerName,
             textStyleId);
-        AnnotationLabelRegistry.Attach(database, transaction, text, componentId, "2DUCT_COMPONENT_LABEL");
+        AnnotationLabelRegistry.Attach(database, transaction, text, componentId, AnnotationLabelRegistry.ComponentAppName);
         modelSpace.AppendEntity(text);
         transaction.AddNewlyCreatedDBObject(text, true);
     }
@@ -429,7 +429,7 @@ internal static class ComponentAnnotationWriter
     internal readonly record struct LabelObstacle(
         ObjectId Id,
         Extents3d Extents,
-        double Score);
+        double Weight);
 
     internal static void GetLabelAnchor(
         BlockReference reference,
@@ -490,14 +490,14 @@ internal static class ComponentAnnotationWriter
             labelText.Replace("%%c", "D").Length * textHeight * 0.62);
         // Projected half-size of the rotated label box. For rotation 0 the box is labelLength/2
         // wide and 0.65 text heights tall. For rotation π/2 the two swap.
-        var effectiveRotation = Math.Abs(Math.Cos(rotation));
-        var blockRotation = Math.Abs(Math.Sin(rotation));
-        var halfWidth = labelLength / 2.0 * effectiveRotation + textHeight * 0.65 * blockRotation;
-        var halfHeight = labelLength / 2.0 * blockRotation + textHeight * 0.65 * effectiveRotation;
+        var absCos = Math.Abs(Math.Cos(rotation));
+        var absSin = Math.Abs(Math.Sin(rotation));
+        var halfWidth = labelLength / 2.0 * absCos + textHeight * 0.65 * absSin;
+        var halfHeight = labelLength / 2.0 * absSin + textHeight * 0.65 * absCos;
         // Callers placing many labels pass a shared list so the drawing is scanned once. A lone
         // call builds its own list.
         obstacles ??= ReadLabelObstacles(modelSpace.Database, transaction);
-        var candidates = new[]
+        var best = new[]
         {
             new Point3d(centerX, extents.MinPoint.Y - offset - halfHeight, reference.Position.Z),
             new Point3d(centerX, extents.MaxPoint.Y + offset + halfHeight, reference.Position.Z),
@@ -513,7 +513,7 @@ internal static class ComponentAnnotationWriter
                 halfWidth,
                 halfHeight) + preference
         }).OrderBy(item => item.Score).First();
-        position = candidates.Position;
+        position = best.Position;
     }
 
     private static double LabelCollisionScore(
@@ -538,7 +538,7 @@ internal static class ComponentAnnotationWriter
             // edges count as an overlap. The obstacle list holds weights of 1000 or 10000, so the
             // +0..3 preference in GetSmartLabelAnchor only breaks ties between candidates with
             // equal collision sums.
-            score += obstacle.Score *
+            score += obstacle.Weight *
                 (right < other.MinPoint.X ||
                     left > other.MaxPoint.X ||
                     top < other.MinPoint.Y ||
@@ -566,9 +566,9 @@ internal static class ComponentAnnotationWriter
             // obstacles. Avoid expensive extents for project-owned linework.
             var isAnnotation = isDuct ||
                 ComponentMetadata.TryRead(entity, out _) ||
-                string.Equals(entity.Layer, "2DUCT_TEXT", StringComparison.OrdinalIgnoreCase) ||
+                string.Equals(entity.Layer, DuctEntityWriter.TextLayerName, StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(entity.Layer, LayerName, StringComparison.OrdinalIgnoreCase) ||
-                string.Equals(entity.Layer, "2DUCT_FLOW_TEXT", StringComparison.OrdinalIgnoreCase);
+                string.Equals(entity.Layer, FlowAnnotationService.LayerName, StringComparison.OrdinalIgnoreCase);
             if (!isAnnotation) continue;
             // Entities without computable extents throw here. They are left out of the list
             // instead of aborting the scan.
@@ -660,7 +660,7 @@ internal static class ComponentAnnotationWriter
         scale = Math.Max(0.01, Math.Min(1.0, scale));
         using var symbol = new BlockReference(Point3d.Origin, entry.BlockId)
         {
-            Layer = "2DUCT_COMPONENT_LEGEND",
+            Layer = DuctEntityWriter.ComponentLegendLayerName,
             ScaleFactors = new Scale3d(
                 entry.BaseScale.X * scale,
                 entry.BaseScale.Y * scale,
@@ -708,7 +708,7 @@ internal static class ComponentAnnotationWriter
         foreach (ObjectId id in modelSpace)
         {
             if (transaction.GetObject(id, OpenMode.ForRead, false) is Entity entity &&
-                string.Equals(entity.Layer, "2DUCT_COMPONENT_LEGEND", StringComparison.OrdinalIgnoreCase))
+                string.Equals(entity.Layer, DuctEntityWriter.ComponentLegendLayerName, StringComparison.OrdinalIgnoreCase))
             {
                 ((Entity)transaction.GetObject(id, OpenMode.ForWrite, false, true)).Erase();
             }
@@ -725,9 +725,9 @@ internal static class ComponentAnnotationWriter
             OpenMode.ForRead);
         // Returns false, meaning "was not locked", when the layer is absent. The caller then never
         // tries to relock it.
-        if (!layerTable.Has("2DUCT_COMPONENT_LEGEND")) return false;
+        if (!layerTable.Has(DuctEntityWriter.ComponentLegendLayerName)) return false;
         var layer = (LayerTableRecord)transaction.GetObject(
-            layerTable["2DUCT_COMPONENT_LEGEND"],
+            layerTable[DuctEntityWriter.ComponentLegendLayerName],
             OpenMode.ForWrite);
         var wasLocked = layer.IsLocked;
         layer.IsLocked = isLocked;
@@ -752,7 +752,7 @@ internal static class ComponentAnnotationWriter
             // fit.
             Width = double.IsInfinity(maxWidth) || maxWidth >= double.MaxValue ? 0 : maxWidth,
             Attachment = AttachmentPoint.MiddleCenter,
-            Layer = "2DUCT_COMPONENT_LEGEND",
+            Layer = DuctEntityWriter.ComponentLegendLayerName,
             Color = Color.FromColorIndex(ColorMethod.ByLayer, 256),
             TextStyleId = textStyleId
         };
@@ -771,7 +771,7 @@ internal static class ComponentAnnotationWriter
         using var polyline = new Polyline(4)
         {
             Closed = true,
-            Layer = "2DUCT_COMPONENT_LEGEND",
+            Layer = DuctEntityWriter.ComponentLegendLayerName,
             Color = Color.FromColorIndex(ColorMethod.ByLayer, 256)
         };
         polyline.AddVertexAt(0, new Point2d(minX, minY), 0, 0, 0);
@@ -792,7 +792,7 @@ internal static class ComponentAnnotationWriter
     {
         using var line = new Line(new Point3d(x1, y1, 0), new Point3d(x2, y2, 0))
         {
-            Layer = "2DUCT_COMPONENT_LEGEND",
+            Layer = DuctEntityWriter.ComponentLegendLayerName,
             Color = Color.FromColorIndex(ColorMethod.ByLayer, 256)
         };
         modelSpace.AppendEntity(line);

@@ -22,7 +22,7 @@ namespace LanleRel.AutoCAD
         private ComponentCopyMagnet()
         {
             // Only block references carrying this XData application name reach TransformBy.
-            SetXDataFilter("2DUCT_COMPONENT");
+            SetXDataFilter(ComponentMetadata.AppName);
         }
 
         internal static void Register()
@@ -92,8 +92,8 @@ namespace LanleRel.AutoCAD
                 // null result, so each definition is read only once.
                 if (!context.Necks.TryGetValue(component.BlockTableRecord, out var localNeck))
                 {
-                    using var read = document.Database.TransactionManager.StartTransaction();
-                    localNeck = DuctAirflowCalculator.ReadWallConnection(read, component, properties.Width);
+                    using var transaction = document.Database.TransactionManager.StartTransaction();
+                    localNeck = DuctAirflowCalculator.ReadWallConnection(transaction, component, properties.Width);
                     context.Necks[component.BlockTableRecord] = localNeck;
                 }
                 if (localNeck is { } value)

@@ -176,16 +176,16 @@ internal sealed class ComponentInsertJig : EntityJig
         double pickTolerance = ModelPickTolerance(editor);
         if (ComponentLibrary.IsDamper(properties))
         {
-            bool valveFound = TryResolveDamperAttachment(pickedPoint, pickTolerance, out attachedPosition, out attachedRotation);
+            bool damperFound = TryResolveDamperAttachment(pickedPoint, pickTolerance, out attachedPosition, out attachedRotation);
             // A wall-mounted damper already has its final position outside the duct wall, so the
             // anchor offset is added only for inline dampers.
-            if (valveFound && !wallMountedDamper)
+            if (damperFound && !wallMountedDamper)
             {
                 // The anchor offset is rotated by the snapped rotation so that it follows the duct
                 // direction.
                 attachedPosition = attachedPosition + RotateVector(anchorOffset, attachedRotation);
             }
-            return valveFound;
+            return damperFound;
         }
         if (ComponentLibrary.IsAccessory(properties))
         {
@@ -269,8 +269,8 @@ internal sealed class ComponentInsertJig : EntityJig
                 // This length uses the larger of width and height for circular components and the
                 // width otherwise, with a floor of 10 mm. The damper is then pushed out by half of
                 // it, so it sits just outside the wall.
-                double humanModelLength = Model(Math.Max(10d, ComponentLibrary.NormalizeShape(properties.Shape) == "Circular" ? Math.Max(properties.Width, properties.Height) : properties.Width)) / 2.66;
-                double damperOffset = humanModelLength / 2d;
+                double damperBodyLength = Model(Math.Max(10d, ComponentLibrary.NormalizeShape(properties.Shape) == "Circular" ? Math.Max(properties.Width, properties.Height) : properties.Width)) / 2.66;
+                double damperOffset = damperBodyLength / 2d;
                 attachedPosition = wallPoint + outward * damperOffset;
                 attachedRotation = Math.Atan2(outward.Y, outward.X);
             }
@@ -283,8 +283,8 @@ internal sealed class ComponentInsertJig : EntityJig
             }
             else
             {
-                double grilleShaftModel = Model(FittingDefaults.GrilleNeckLength + 7.5d);
-                attachedPosition = wallPoint + outward * grilleShaftModel;
+                double neckOffset = Model(FittingDefaults.GrilleNeckLength + 7.5d);
+                attachedPosition = wallPoint + outward * neckOffset;
                 attachedRotation = acrossSign > 0d ? attachedAxisRotation : attachedAxisRotation + Math.PI;
             }
         }
@@ -324,12 +324,12 @@ internal sealed class ComponentInsertJig : EntityJig
             {
                 continue;
             }
-            double wallDistance = Math.Abs(offset);
-            double axisDistance = Math.Abs(Math.Abs(offset) - radius);
+            double axisDistance = Math.Abs(offset);
+            double wallDistance = Math.Abs(Math.Abs(offset) - radius);
             // Chooses a wall mount when the pick is nearer a side wall than the axis. Example: for
             // a radius of 100 and an offset of 70, the wall distance is 30 and the axis distance
             // is 70, so it is a wall mount.
-            bool wallGeometry = axisDistance < wallDistance;
+            bool wallGeometry = wallDistance < axisDistance;
             double score = Math.Min(wallDistance, axisDistance);
             if (found && score >= bestScore)
             {
@@ -359,8 +359,8 @@ internal sealed class ComponentInsertJig : EntityJig
                 attachedRotation = DuctEntityWriter.ReadableTextRotation(Math.Atan2(direction.Y, direction.X));
                 continue;
             }
-            double humanModelLength = Model(Math.Max(10d, ComponentLibrary.NormalizeShape(properties.Shape) == "Circular" ? Math.Max(properties.Width, properties.Height) : properties.Width)) / 2.66;
-            double damperOffset = humanModelLength / 2d;
+            double damperBodyLength = Model(Math.Max(10d, ComponentLibrary.NormalizeShape(properties.Shape) == "Circular" ? Math.Max(properties.Width, properties.Height) : properties.Width)) / 2.66;
+            double damperOffset = damperBodyLength / 2d;
             double wallCollarHalf = Model(Math.Max(10d, properties.Width)) / 2d;
             double wallAlong = axisLength > wallCollarHalf * 2d
                 ? Math.Max(wallCollarHalf, Math.Min(axisLength - wallCollarHalf, along))
@@ -499,8 +499,8 @@ internal sealed class ComponentInsertJig : EntityJig
                 continue;
             }
 
-            double planeDistance = PlanDistance(pickedPoint, axisPoint);
-            if (found && planeDistance >= bestDistance)
+            double planDistance = PlanDistance(pickedPoint, axisPoint);
+            if (found && planDistance >= bestDistance)
             {
                 continue;
             }
@@ -520,7 +520,7 @@ internal sealed class ComponentInsertJig : EntityJig
             }
 
             found = true;
-            bestDistance = planeDistance;
+            bestDistance = planDistance;
             attachedPosition = duct.Start + direction * insertAlong;
             attachedRotation = DuctEntityWriter.ReadableTextRotation(Math.Atan2(direction.Y, direction.X));
         }

@@ -810,7 +810,7 @@ internal static class ComponentLibrary
         double x2,
         double y2,
         ComponentSketchStyle? style = null,
-        int componentColorRgb = 0xFF00FF) =>
+        int componentColorRgb = ComponentStyle.DefaultColorRgb) =>
         AddEntity(block, transaction, new Line(new Point3d(x1, y1, 0), new Point3d(x2, y2, 0)), 0, style, componentColorRgb);
 
     private static void AddSketchEntity(
@@ -896,7 +896,7 @@ internal static class ComponentLibrary
         double maxY,
         short colorIndex = 0,
         ComponentSketchStyle? style = null,
-        int componentColorRgb = 0xFF00FF) =>
+        int componentColorRgb = ComponentStyle.DefaultColorRgb) =>
         AddPolyline(
             block,
             transaction,
@@ -914,7 +914,7 @@ internal static class ComponentLibrary
         double y,
         double radius,
         ComponentSketchStyle? style = null,
-        int componentColorRgb = 0xFF00FF) =>
+        int componentColorRgb = ComponentStyle.DefaultColorRgb) =>
         AddEntity(block, transaction, new Circle(new Point3d(x, y, 0), Vector3d.ZAxis, radius), 0, style, componentColorRgb);
 
     private static void AddFilledCircle(
@@ -924,7 +924,7 @@ internal static class ComponentLibrary
         double y,
         double radius,
         ComponentSketchStyle? style = null,
-        int componentColorRgb = 0xFF00FF)
+        int componentColorRgb = ComponentStyle.DefaultColorRgb)
     {
         var outlineCircle = new Circle(new Point3d(x, y, 0), Vector3d.ZAxis, radius);
         AddEntity(block, transaction, outlineCircle, 0, style, componentColorRgb);
@@ -950,7 +950,7 @@ internal static class ComponentLibrary
         double y,
         double height,
         ComponentSketchStyle? style = null,
-        int componentColorRgb = 0xFF00FF) =>
+        int componentColorRgb = ComponentStyle.DefaultColorRgb) =>
         AddEntity(block, transaction, new DBText
         {
             TextString = text,
@@ -969,7 +969,7 @@ internal static class ComponentLibrary
         short colorIndex = 0,
         IReadOnlyList<double>? bulges = null,
         ComponentSketchStyle? style = null,
-        int componentColorRgb = 0xFF00FF)
+        int componentColorRgb = ComponentStyle.DefaultColorRgb)
     {
         var polyline = new Polyline(points.Count);
         for (var i = 0; i < points.Count; i++)
@@ -989,7 +989,7 @@ internal static class ComponentLibrary
         Entity entity,
         short colorIndex = 0,
         ComponentSketchStyle? style = null,
-        int componentColorRgb = 0xFF00FF)
+        int componentColorRgb = ComponentStyle.DefaultColorRgb)
     {
         ApplyEntityColor(entity, colorIndex, style, componentColorRgb);
         // Block geometry goes on layer 0 so that ByLayer colour picks up the layer of the block

@@ -84,8 +84,8 @@ internal static class ComponentMetadata
             int.TryParse(rowText, out int parsedRows)
             ? Math.Max(1, Math.Min(2, parsedRows))
             : 1;
-        bool includeDamper = values.Length > 13 && values[13].Value is string dampText &&
-            string.Equals(dampText, "1", StringComparison.OrdinalIgnoreCase);
+        bool includeDamper = values.Length > 13 && values[13].Value is string damperText &&
+            string.Equals(damperText, "1", StringComparison.OrdinalIgnoreCase);
         bool includeFilter = values.Length > 14 && values[14].Value is string filterText &&
             string.Equals(filterText, "1", StringComparison.OrdinalIgnoreCase);
         string mount = values.Length > 15 && values[15].Value is string mountText ? ComponentLibrary.NormalizeMountingType(mountText) : "Ceiling";
@@ -95,9 +95,9 @@ internal static class ComponentMetadata
         double? airflow = values.Length > 17
             && values[17].Value is string airText
             && double.TryParse(airText, System.Globalization.NumberStyles.Float,
-                System.Globalization.CultureInfo.InvariantCulture, out double af)
-            && af >= 0.0
-            ? af
+                System.Globalization.CultureInfo.InvariantCulture, out double parsedAirflow)
+            && parsedAirflow >= 0.0
+            ? parsedAirflow
             : null;
         // Service is normalized again so older-format names map to current layer naming.
         properties = new ComponentProperties(blockName, displayName, category, DuctLayerStyle.NormalizeName(service), width, height, shape, showAirflowArrows, slotCount, includePlenumBox, rows, includeDamper, includeFilter, mount, model, airflow);
@@ -112,8 +112,8 @@ internal static class ComponentMetadata
         var result = new List<ComponentProperties>();
         using Transaction transaction = database.TransactionManager.StartTransaction();
         var blockTable = (BlockTable)transaction.GetObject(database.BlockTableId, OpenMode.ForRead);
-        var model = (BlockTableRecord)transaction.GetObject(blockTable[BlockTableRecord.ModelSpace], OpenMode.ForRead);
-        foreach (ObjectId id in model)
+        var modelSpace = (BlockTableRecord)transaction.GetObject(blockTable[BlockTableRecord.ModelSpace], OpenMode.ForRead);
+        foreach (ObjectId id in modelSpace)
         {
             // Erased entities and non-entity objects are skipped rather than opened.
             if (id.IsErased || transaction.GetObject(id, OpenMode.ForRead, false) is not Entity entity)

@@ -413,13 +413,13 @@ internal sealed class ComponentSketch
         var tailY = inward ? y + directionY * length : y;
         var tipX = inward ? x : x + directionX * length;
         var tipY = inward ? y : y + directionY * length;
-        var pointX = tipX - tailX;
-        var pointY = tipY - tailY;
+        var deltaX = tipX - tailX;
+        var deltaY = tipY - tailY;
         var headLength = length * 0.35;
-        var baseX = tipX - pointX / length * headLength;
-        var baseY = tipY - pointY / length * headLength;
-        var sideX = -pointY / length * headLength * 0.5;
-        var sideY = pointX / length * headLength * 0.5;
+        var baseX = tipX - deltaX / length * headLength;
+        var baseY = tipY - deltaY / length * headLength;
+        var sideX = -deltaY / length * headLength * 0.5;
+        var sideY = deltaX / length * headLength * 0.5;
         Line(tailX, tailY, baseX, baseY, ComponentSketchStyle.Airflow);
         Polyline(
             [

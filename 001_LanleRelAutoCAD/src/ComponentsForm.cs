@@ -522,32 +522,32 @@ internal sealed class ComponentsForm : System.Windows.Forms.Form
         previewPanel.Component = component;
         // Stored values are applied only when the selected item is in the edited block's family;
         // choosing any other component in edit mode uses defaults.
-        var existing = existingProperties != null &&
+        var isExisting = existingProperties != null &&
                        ComponentLibrary.SameComponentFamily(existingProperties.BlockName, component.BlockName);
-        var shape = existing ? ComponentLibrary.NormalizeShape(existingProperties!.Shape) : DefaultShape(component);
+        var shape = isExisting ? ComponentLibrary.NormalizeShape(existingProperties!.Shape) : DefaultShape(component);
         // Air type and model options must be filled before the shape and property controls,
         // because ConfigurePropertyControls reads the current mounting type and may force the air
         // type.
-        ConfigureAirTypeOptions(component, existing);
-        ConfigureModelOptions(component, existing);
+        ConfigureAirTypeOptions(component, isExisting);
+        ConfigureModelOptions(component, isExisting);
         shapeBox.SelectedItem = shape;
-        airflowArrowsBox.Checked = existing
+        airflowArrowsBox.Checked = isExisting
             ? existingProperties!.ShowAirflowArrows
             : SupportsAirflowArrows(component);
-        airflowValueBox.Text = existing && existingProperties?.AirflowCubicMetersPerHour.HasValue == true
+        airflowValueBox.Text = isExisting && existingProperties?.AirflowCubicMetersPerHour.HasValue == true
             ? existingProperties.AirflowCubicMetersPerHour!.Value
                 .ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)
             : string.Empty;
-        slotCountBox.SelectedItem = existing
+        slotCountBox.SelectedItem = isExisting
             ? ComponentLibrary.NormalizeSlotCount(existingProperties!.SlotCount)
             : 2;
-        plenumBox.Checked = existing && existingProperties!.IncludePlenumBox;
-        grilleRowsBox.SelectedItem = existing
+        plenumBox.Checked = isExisting && existingProperties!.IncludePlenumBox;
+        grilleRowsBox.SelectedItem = isExisting
             ? Math.Max(1, Math.Min(2, existingProperties!.GrilleRows))
             : 1;
-        damperBox.Checked = existing && existingProperties!.IncludeDamper;
-        filterBox.Checked = existing && existingProperties!.IncludeFilter;
-        var mountingType = existing
+        damperBox.Checked = isExisting && existingProperties!.IncludeDamper;
+        filterBox.Checked = isExisting && existingProperties!.IncludeFilter;
+        var mountingType = isExisting
             ? ComponentLibrary.NormalizeMountingType(existingProperties!.MountingType)
             : "Ceiling";
         ceilingMountingButton.Checked = mountingType == "Ceiling";
@@ -556,7 +556,7 @@ internal sealed class ComponentsForm : System.Windows.Forms.Form
         // type and may clear or force checkboxes.
         ConfigurePropertyControls(component, shape);
         // Stored sizes are in drawing units and are converted back to input units for display.
-        if (existing)
+        if (isExisting)
         {
             widthBox.Text = DrawingUnitConverter.ToInput(
                 existingProperties!.Width).ToString("0.####", System.Globalization.CultureInfo.InvariantCulture);
@@ -802,20 +802,20 @@ internal sealed class ComponentsForm : System.Windows.Forms.Form
         if (!showPlenum)
             plenumBox.Checked = false;
 
-        var isGrille = block.Contains("LINEAR_GRILLE");
-        var isDuctTerminal = isGrille || IsReturnExhaustGrille(component);
-        grilleRowsLabel.Visible = isGrille;
-        grilleRowsBox.Visible = isGrille;
-        var showDamper = isDuctTerminal || block.Contains("4WAY_DIFFUSER_RECT") ||
+        var isLinearGrille = block.Contains("LINEAR_GRILLE");
+        var isGrille = isLinearGrille || IsReturnExhaustGrille(component);
+        grilleRowsLabel.Visible = isLinearGrille;
+        grilleRowsBox.Visible = isLinearGrille;
+        var showDamper = isGrille || block.Contains("4WAY_DIFFUSER_RECT") ||
                          block.Contains("4WAY_DIFFUSER_ROUND");
         damperLabel.Visible = showDamper;
         damperBox.Visible = showDamper;
         if (!showDamper)
             damperBox.Checked = false;
 
-        filterLabel.Visible = isDuctTerminal;
-        filterBox.Visible = isDuctTerminal;
-        if (!isDuctTerminal)
+        filterLabel.Visible = isGrille;
+        filterBox.Visible = isGrille;
+        if (!isGrille)
             filterBox.Checked = false;
     }
 
@@ -932,8 +932,8 @@ internal sealed class ComponentsForm : System.Windows.Forms.Form
     /// A missing selection falls back to two slots, the same as the startup value.
     /// </summary>
     private int CurrentSlotCount() =>
-        slotCountBox.SelectedItem is int index
-            ? ComponentLibrary.NormalizeSlotCount(index)
+        slotCountBox.SelectedItem is int slotCount
+            ? ComponentLibrary.NormalizeSlotCount(slotCount)
             : 2;
 
     private int CurrentGrilleRows() =>
@@ -1088,8 +1088,7 @@ internal sealed class ComponentsForm : System.Windows.Forms.Form
     private static double SlotBankHeight(int slotCount)
     {
         var normalized = ComponentLibrary.NormalizeSlotCount(slotCount);
-        var localHeight = normalized * 20d + (normalized - 1) * 20d;
-        return localHeight;
+        return normalized * 20d + (normalized - 1) * 20d;
     }
 
     /// <summary>
@@ -1129,7 +1128,7 @@ internal sealed class ComponentsForm : System.Windows.Forms.Form
         /// <summary>
         /// Used until the form sets ComponentColorRgb; the setter always normalizes the value.
         /// </summary>
-        private int componentColorRgb = 16711935;
+        private int componentColorRgb = ComponentStyle.DefaultColorRgb;
 
         [System.ComponentModel.Browsable(false)]
         [System.ComponentModel.DesignerSerializationVisibility(
@@ -1347,13 +1346,13 @@ internal sealed class ComponentsForm : System.Windows.Forms.Form
             // Signed distance from the chord midpoint to the arc centre along the left normal.
             // Example: chord 10, bulge 0.5 gives an included angle of about 1.855 rad and a
             // distance of 10 / (2·tan(0.927)) ≈ 3.75.
-            var radius = chord / (2 * Math.Tan(included / 2));
+            var centerOffset = chord / (2 * Math.Tan(included / 2));
             var midX = (start.X + end.X) / 2;
             var midY = (start.Y + end.Y) / 2;
             var normalX = -chordY / chord;
             var normalY = chordX / chord;
-            var centerX = midX + normalX * radius;
-            var centerY = midY + normalY * radius;
+            var centerX = midX + normalX * centerOffset;
+            var centerY = midY + normalY * centerOffset;
             // The radius is measured from the start point rather than taken from the signed
             // distance, so it stays positive whatever the bulge sign.
             var arcRadius = Math.Sqrt((start.X - centerX) * (start.X - centerX) +
