@@ -112,8 +112,8 @@ internal static class AnnotationLabelRegistry
         {
             // Only the first MText paragraph is compared, so a label with stacked flow lines still
             // matches on its size text.
-            int flow = mText.Contents.IndexOf(@"\P", StringComparison.Ordinal);
-            text = flow >= 0 ? mText.Contents.Substring(0, flow) : mText.Contents;
+            int paragraphBreak = mText.Contents.IndexOf(@"\P", StringComparison.Ordinal);
+            text = paragraphBreak >= 0 ? mText.Contents.Substring(0, paragraphBreak) : mText.Contents;
             position = mText.Location;
             return true;
         }
@@ -169,7 +169,7 @@ internal static class AnnotationLabelRegistry
                 bool owned = false;
                 // A label may carry XData for several applications and is then indexed under each
                 // key; only text without any is adoptable.
-                foreach (string app in new[] { DuctAppName, ComponentAppName, "2DUCT_FLOW_LABEL", "2DUCT_COMPONENT_FLOW_LABEL" })
+                foreach (string app in new[] { DuctAppName, ComponentAppName, FlowAnnotationService.DuctAppName, FlowAnnotationService.ComponentAppName })
                 {
                     string handle = ReadHandle(entity, app);
                     if (handle != null) { Add(owners, Key(app, handle), id); owned = true; }
@@ -183,14 +183,14 @@ internal static class AnnotationLabelRegistry
             string handle = targetId.Handle.ToString();
             // Flow and size labels for the same target are merged, so a single survivor remains
             // per target across both applications.
-            ObjectId[] legacy = Read(flowAppName, handle).Concat(Read(appName, handle)).Distinct().Where(id => !id.IsErased).ToArray();
-            if (legacy.Length > 0)
+            ObjectId[] ownedLabels = Read(flowAppName, handle).Concat(Read(appName, handle)).Distinct().Where(id => !id.IsErased).ToArray();
+            if (ownedLabels.Length > 0)
             {
                 // MText is kept in preference because it can carry both the size line and the flow
                 // lines; the rest are erased, even on locked layers.
-                ObjectId keep = legacy.FirstOrDefault(id => id.ObjectClass.DxfName == "MTEXT");
-                if (keep.IsNull) keep = legacy[0];
-                foreach (ObjectId duplicate in legacy.Where(id => id != keep))
+                ObjectId keep = ownedLabels.FirstOrDefault(id => id.ObjectClass.DxfName == "MTEXT");
+                if (keep.IsNull) keep = ownedLabels[0];
+                foreach (ObjectId duplicate in ownedLabels.Where(id => id != keep))
                     ((Entity)transaction.GetObject(duplicate, OpenMode.ForWrite, false, true)).Erase();
                 return keep;
             }

@@ -224,10 +224,10 @@ internal static class ConnectedDuctNetwork
             HashSet<ObjectId> assembly = TraverseExcluding(new[] { seedId }, protectedAssemblyIds);
             // The assembly result is only used when it holds a flexible duct; otherwise the seed
             // falls through to the inlet-based split below.
-            bool hasUnseparatedFlexibleTerminal = elements.Any(item =>
+            bool assemblyHasFlexible = elements.Any(item =>
                 assembly.Contains(item.Id)
                 && item.Metadata.ComponentKind == "Flexible");
-            if (hasUnseparatedFlexibleTerminal)
+            if (assemblyHasFlexible)
             {
                 transaction.Commit();
                 return assembly.ToArray();
@@ -248,7 +248,7 @@ internal static class ConnectedDuctNetwork
 
         // An element is an upstream candidate when one of its ports lies at the inlet, or when the
         // inlet sits on the side face of a straight duct.
-        IEnumerable<ObjectId> terminalStarts = elements
+        IEnumerable<ObjectId> portStarts = elements
             .Where(item => item.Id != seedId
                 && (item.Metadata.Start.DistanceTo(inlet) <= ConnectionTolerance
                     || item.Metadata.End.DistanceTo(inlet) <= ConnectionTolerance
@@ -258,14 +258,14 @@ internal static class ConnectedDuctNetwork
 
         // Branches whose trunk segment matches the seed at its start face are also upstream,
         // because their ports need not lie on the inlet.
-        IEnumerable<ObjectId> headStarts = branchInterfaces.TryGetValue(seedId, out HashSet<ObjectId>? bothBranches)
-            ? bothBranches
+        IEnumerable<ObjectId> headStarts = branchInterfaces.TryGetValue(seedId, out HashSet<ObjectId>? startFaceBranches)
+            ? startFaceBranches
             : [];
         IEnumerable<ObjectId> componentStarts = components.Where(item => Contains(item.Extents, inlet, ConnectionTolerance))
             .Select(item => item.Id);
         // Candidates only count when they are direct neighbours in the graph; matching the inlet
         // geometrically is not enough.
-        HashSet<ObjectId> upstream = terminalStarts.Concat(headStarts).Concat(componentStarts)
+        HashSet<ObjectId> upstream = portStarts.Concat(headStarts).Concat(componentStarts)
             .Where(id => adjacency[seedId].Contains(id))
             .ToHashSet();
         // Everything reachable from the upstream starts without passing through the seed is
@@ -309,7 +309,7 @@ internal static class ConnectedDuctNetwork
                 continue;
             }
 
-            List<(Point3d Start, Point3d End)> head = [];
+            List<(Point3d Start, Point3d End)> straightSegments = [];
             // An open polyline has one segment fewer than it has vertices; a closed one wraps the
             // last vertex back to index 0.
             for (int index = 0; index < polyline.NumberOfVertices - (polyline.Closed ? 0 : 1); index++)
@@ -321,7 +321,7 @@ internal static class ConnectedDuctNetwork
                     Point3d end = polyline.GetPoint3dAt((index + 1) % polyline.NumberOfVertices);
                     // The network is searched in metres, so the straight
                     // segments are converted with the drawing scale.
-                    head.Add((
+                    straightSegments.Add((
                         Point3d.Origin + ((start - Point3d.Origin) * coordinateScale),
                         Point3d.Origin + ((end - Point3d.Origin) * coordinateScale)));
                 }
@@ -354,7 +354,7 @@ internal static class ConnectedDuctNetwork
                     // The trunk matches when one straight segment of the branch passes within
                     // tolerance of both edge points, so a duct that only touches a corner does not
                     // connect.
-                    bool matchesTrunk = head.Any(segment =>
+                    bool matchesTrunk = straightSegments.Any(segment =>
                         ClosestPoint(segment.Start, segment.End, left).DistanceTo(left) <= ConnectionTolerance
                         && ClosestPoint(segment.Start, segment.End, right).DistanceTo(right) <= ConnectionTolerance);
                     if (!matchesTrunk)
@@ -486,7 +486,7 @@ internal static class ConnectedDuctNetwork
     {
         // Ports are put into 4 m grid cells. Because the tolerance of 2 m is smaller than a cell,
         // checking the 3 x 3 cells around a port finds every port in range.
-        Dictionary<(long Item1, long Item2), List<(ObjectId Id, Point3d Point)>> buckets = [];
+        Dictionary<(long X, long Y), List<(ObjectId Id, Point3d Point)>> buckets = [];
         void AddPort(ObjectId id, Point3d point)
         {
             (long x, long y) = Bucket(point);
@@ -644,28 +644,28 @@ internal static class ConnectedDuctNetwork
     private static Point3d ClosestPoint(Point3d start, Point3d end, Point3d point)
     {
         Vector3d axis = end - start;
-        double length = axis.DotProduct(axis);
-        if (length <= 0.0001)
+        double lengthSquared = axis.DotProduct(axis);
+        if (lengthSquared <= 0.0001)
         {
             return start;
         }
 
         // The parameter is clamped to 0..1, so the point found always lies on the segment and
         // never on its extension.
-        double parameter = Math.Max(0.0, Math.Min(1.0, (point - start).DotProduct(axis) / length));
+        double parameter = Math.Max(0.0, Math.Min(1.0, (point - start).DotProduct(axis) / lengthSquared));
         return start + (axis * parameter);
     }
 
     private static double Parameter(Point3d start, Point3d end, Point3d point)
     {
         Vector3d axis = end - start;
-        double length = axis.DotProduct(axis);
+        double lengthSquared = axis.DotProduct(axis);
         // Unlike ClosestPoint, this is not clamped, so IsOnDuctFace can tell when a projection
         // falls beyond the ends; a segment of zero length gives 0.
-        return length <= 0.0001 ? 0.0 : (point - start).DotProduct(axis) / length;
+        return lengthSquared <= 0.0001 ? 0.0 : (point - start).DotProduct(axis) / lengthSquared;
     }
 
-    private static (long Item1, long Item2) Bucket(Point3d point)
+    private static (long X, long Y) Bucket(Point3d point)
     {
         const double size = 4.0;
         // Math.Floor sends negative coordinates to the lower cell, so -0.5 lands in cell -1, not

@@ -162,7 +162,7 @@ internal static class DuctAirflowCalculator
     private static void CalculateService(
         IReadOnlyList<Element> elements,
         IReadOnlyList<Component> components,
-        IDictionary<ObjectId, double?> final)
+        IDictionary<ObjectId, double?> flows)
     {
         var registry = new NodeRegistry(ConnectionTolerance);
         var branches = elements.Where(element => IsBranch(element.Metadata.ComponentKind)).ToList();
@@ -182,11 +182,9 @@ internal static class DuctAirflowCalculator
                 .FirstOrDefault();
             if (fitting is null)
                 continue;
-            Metadata.DuctMetadata metadata = fitting.Metadata;
-            Point3d fittingEnd = metadata.End;
             // A fitting whose end already lies on the carrier end needs no extra link, so the
             // carrier stays without points and is skipped when edges are built.
-            if (fittingEnd.DistanceTo(carrier.Metadata.End) <= ConnectionTolerance)
+            if (fitting.Metadata.End.DistanceTo(carrier.Metadata.End) <= ConnectionTolerance)
                 continue;
             elementPoints[carrier.Id].Add(fitting.Metadata.Start);
             elementPoints[carrier.Id].Add(carrier.Metadata.End);
@@ -211,12 +209,12 @@ internal static class DuctAirflowCalculator
             // When one straight already runs through both interfaces, the branch sits on that duct
             // and the straight carries the through flow, so no separate inlet-throat-outlet edges
             // are added.
-            bool houseConnection = straights.Any(item =>
+            bool sitsOnStraight = straights.Any(item =>
                 ClosestPoint(item.Metadata.Start, item.Metadata.End, inlet).DistanceTo(inlet)
                     <= ConnectionTolerance
                 && ClosestPoint(item.Metadata.Start, item.Metadata.End, outlet).DistanceTo(outlet)
                     <= ConnectionTolerance);
-            if (!houseConnection)
+            if (!sitsOnStraight)
             {
                 knownNodePoints.Add(inlet);
                 knownNodePoints.Add(outlet);
@@ -235,7 +233,7 @@ internal static class DuctAirflowCalculator
             .SelectMany(element => elementPoints[element.Id])
             .ToList())
         {
-            var projection = straights
+            var match = straights
                 .Select(straight => new
                 {
                     Straight = straight,
@@ -244,15 +242,14 @@ internal static class DuctAirflowCalculator
                 .Where(item => IsOnDuctFace(item.Straight.Metadata, port, item.Projection))
                 .OrderBy(item => item.Projection.DistanceTo(port))
                 .FirstOrDefault();
-            if (projection is not null)
+            if (match is not null)
             {
-                Point3d projectionPoint = projection.Projection;
                 // A port already on the duct axis joins through the node registry; only ports on
                 // the duct wall, off the axis, get a logical edge to their axis projection.
-                if (projectionPoint.DistanceTo(port) <= ConnectionTolerance)
+                if (match.Projection.DistanceTo(port) <= ConnectionTolerance)
                     continue;
-                knownNodePoints.Add(projection.Projection);
-                logicalEdges.Add((port, projection.Projection));
+                knownNodePoints.Add(match.Projection);
+                logicalEdges.Add((port, match.Projection));
             }
         }
 
@@ -267,7 +264,7 @@ internal static class DuctAirflowCalculator
         }
 
         var edges = new List<AirflowEdge>();
-        var edgeFittings = new Dictionary<string, ObjectId>(StringComparer.Ordinal);
+        var edgePieces = new Dictionary<string, ObjectId>(StringComparer.Ordinal);
         foreach (Element element in elements)
         {
             if (IsCarrier(element.Metadata.ComponentKind) && elementPoints[element.Id].Count < 2)
@@ -293,7 +290,7 @@ internal static class DuctAirflowCalculator
                 // piece and letting solved flows be mapped back to the piece.
                 string id = $"{element.Id.Handle}:{index}";
                 edges.Add(new AirflowEdge(id, from, to));
-                edgeFittings[id] = element.Id;
+                edgePieces[id] = element.Id;
             }
         }
         for (int index = 0; index < logicalEdges.Count; index++)
@@ -311,12 +308,12 @@ internal static class DuctAirflowCalculator
                 item.Component.Properties.AirflowCubicMetersPerHour))
             .ToList();
         AirflowNetworkResult solved = AirflowNetworkSolver.Solve(edges, terminals);
-        foreach (var fitting in edgeFittings.GroupBy(pair => pair.Value))
+        foreach (var piece in edgePieces.GroupBy(pair => pair.Value))
         {
-            IEnumerable<double?> values = fitting.Select(pair => solved.GetFlow(pair.Key));
+            IEnumerable<double?> values = piece.Select(pair => solved.GetFlow(pair.Key));
             // A piece gets the largest flow over its sub-edges, and null if any sub-edge is
             // unsolved or it produced no edges at all.
-            final[fitting.Key] = values.Count() > 0 && values.All(value => value is not null)
+            flows[piece.Key] = values.Count() > 0 && values.All(value => value is not null)
                 ? values.Max(value => value!.Value)
                 : null;
         }

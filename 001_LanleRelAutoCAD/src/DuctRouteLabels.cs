@@ -146,7 +146,7 @@ internal sealed class DuctRouteLabels
         {
             if (id.IsErased || id.ObjectClass.DxfName is not "TEXT" and not "MTEXT" || transaction.GetObject(id, OpenMode.ForRead) as Entity is not { } entity)
                 continue;
-            string? handle = AnnotationLabelRegistry.ReadHandle(entity, "2DUCT_FLOW_LABEL") ?? AnnotationLabelRegistry.ReadHandle(entity, "2DUCT_DUCT_LABEL");
+            string? handle = AnnotationLabelRegistry.ReadHandle(entity, FlowAnnotationService.DuctAppName) ?? AnnotationLabelRegistry.ReadHandle(entity, AnnotationLabelRegistry.DuctAppName);
             if (handle is null || !ownerGroups.TryGetValue(handle, out Group? group))
                 continue;
             if (!attached.TryGetValue(group, out List<Entity>? labels))
@@ -167,7 +167,7 @@ internal sealed class DuctRouteLabels
                 text.AdjustAlignment(database);
             }
             ObjectId owner = pair.Key.Owner;
-            bool wrongOwner = (AnnotationLabelRegistry.ReadHandle(keep, "2DUCT_FLOW_LABEL") ?? AnnotationLabelRegistry.ReadHandle(keep, "2DUCT_DUCT_LABEL")) != owner.Handle.ToString();
+            bool wrongOwner = (AnnotationLabelRegistry.ReadHandle(keep, FlowAnnotationService.DuctAppName) ?? AnnotationLabelRegistry.ReadHandle(keep, AnnotationLabelRegistry.DuctAppName)) != owner.Handle.ToString();
             bool nearCenter = AnchorPoint(keep).DistanceTo(pair.Key.Metadata.Midpoint) < DrawingUnitConverter.MillimetersToDrawing(database, 0.01);
             // Left alone when it is the only label, already bound to the owner, and either away
             // from the midpoint or already on the owner's section midpoint.
@@ -177,9 +177,9 @@ internal sealed class DuctRouteLabels
             transaction.GetObject(keep.ObjectId, OpenMode.ForWrite, false, true);
             keep.TransformBy(Matrix3d.Displacement(pair.Key.Anchor - AnchorPoint(keep)));
             // Rebinds only the label kinds the kept entity already carries, now to the owner.
-            foreach (string attribute in new[] { "2DUCT_DUCT_LABEL", "2DUCT_FLOW_LABEL" })
-                if (AnnotationLabelRegistry.ReadHandle(keep, attribute) is not null)
-                    AnnotationLabelRegistry.Attach(database, transaction, keep, owner, attribute);
+            foreach (string appName in new[] { AnnotationLabelRegistry.DuctAppName, FlowAnnotationService.DuctAppName })
+                if (AnnotationLabelRegistry.ReadHandle(keep, appName) is not null)
+                    AnnotationLabelRegistry.Attach(database, transaction, keep, owner, appName);
             foreach (Entity duplicate in pair.Value.Where(label => label != keep))
                 ((Entity)transaction.GetObject(duplicate.ObjectId, OpenMode.ForWrite, false, true)).Erase();
 
@@ -193,8 +193,7 @@ internal sealed class DuctRouteLabels
 
             double Distance(Entity entity)
             {
-                Point3d point = AnchorPoint(entity);
-                return point.DistanceTo(pair.Key.Metadata.Midpoint);
+                return AnchorPoint(entity).DistanceTo(pair.Key.Metadata.Midpoint);
             }
         }
     }

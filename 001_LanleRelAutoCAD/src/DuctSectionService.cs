@@ -40,7 +40,7 @@ internal static class DuctSectionService
             if (transaction.GetObject(labelId, OpenMode.ForRead) is not Entity label) continue;
             // Labels are grouped by the handle of the duct they annotate, so each source duct's
             // labels can be moved after the split.
-            var handle = AnnotationLabelRegistry.ReadHandle(label, "2DUCT_DUCT_LABEL") ?? AnnotationLabelRegistry.ReadHandle(label, "2DUCT_FLOW_LABEL");
+            var handle = AnnotationLabelRegistry.ReadHandle(label, AnnotationLabelRegistry.DuctAppName) ?? AnnotationLabelRegistry.ReadHandle(label, FlowAnnotationService.DuctAppName);
             if (handle == null) continue;
             if (!labelsByRoute.TryGetValue(handle, out var labels)) labelsByRoute[handle] = labels = [];
             labels.Add(label);
@@ -91,10 +91,10 @@ internal static class DuctSectionService
                 foreach (var label in attachedLabels) {
                     // Every label moves to the section whose midpoint lies closest to the original
                     // duct's midpoint.
-                    var anchor = createdSections.OrderBy(section => section.Midpoint.DistanceTo(metadata.Midpoint)).First().Id;
+                    var nearestSectionId = createdSections.OrderBy(section => section.Midpoint.DistanceTo(metadata.Midpoint)).First().Id;
                     transaction.GetObject(label.ObjectId, OpenMode.ForWrite, false, true);
-                    foreach (var application in new[] { "2DUCT_DUCT_LABEL", "2DUCT_FLOW_LABEL" })
-                        if (AnnotationLabelRegistry.ReadHandle(label, application) != null) AnnotationLabelRegistry.Attach(database, transaction, label, anchor, application);
+                    foreach (var application in new[] { AnnotationLabelRegistry.DuctAppName, FlowAnnotationService.DuctAppName })
+                        if (AnnotationLabelRegistry.ReadHandle(label, application) != null) AnnotationLabelRegistry.Attach(database, transaction, label, nearestSectionId, application);
                 }
             }
         } return changed;
@@ -141,10 +141,10 @@ internal static class DuctSectionService
                 // survives and the other members are erased.
                 first.Entity.UpgradeOpen(); var tail = chain.Last();
                 first.Entity.SetPointAt(1, XY(tail.Entity.GetPoint3dAt(1))); first.Entity.SetPointAt(2, XY(tail.Entity.GetPoint3dAt(2)));
-                var run = first.Route.Start.DistanceTo(tail.Route.End);
-                var dimensions = first.Route.ToDimensions(DrawingUnitConverter.DrawingToMillimeters(database, run));
+                var runLength = first.Route.Start.DistanceTo(tail.Route.End);
+                var dimensions = first.Route.ToDimensions(DrawingUnitConverter.DrawingToMillimeters(database, runLength));
                 Metadata.Attach(transaction, database, first.Entity, first.Route.Service, DuctComponentKind.Straight.ToString(), dimensions, dimensions, first.Route.Start, tail.Route.End);
-                Mark(first.Entity, length, first.Entity.ObjectId.Handle.ToString(), run < DrawingUnitConverter.MillimetersToDrawing(database, MinimumRemainderMillimeters) - tolerance);
+                Mark(first.Entity, length, first.Entity.ObjectId.Handle.ToString(), runLength < DrawingUnitConverter.MillimetersToDrawing(database, MinimumRemainderMillimeters) - tolerance);
                 // Each erased handle maps to the surviving head so that labels pointing at erased
                 // sections can be moved onto it afterwards.
                 foreach (var removed in chain.Skip(1)) { owners[removed.Entity.Handle.ToString()] = first.Entity.ObjectId; removed.Entity.UpgradeOpen(); removed.Entity.Erase(); }
@@ -154,7 +154,7 @@ internal static class DuctSectionService
         if (owners.Count > 0)
             foreach (var id in DuctQuery.Candidates(database, transaction, true)) {
                 if (id.IsErased || id.ObjectClass.DxfName != "TEXT" && id.ObjectClass.DxfName != "MTEXT" || transaction.GetObject(id, OpenMode.ForRead) is not Entity label) continue;
-                foreach (var application in new[] { "2DUCT_DUCT_LABEL", "2DUCT_FLOW_LABEL" }) {
+                foreach (var application in new[] { AnnotationLabelRegistry.DuctAppName, FlowAnnotationService.DuctAppName }) {
                     var handle = AnnotationLabelRegistry.ReadHandle(label, application);
                     if (handle != null && owners.TryGetValue(handle, out var owner)) { transaction.GetObject(id, OpenMode.ForWrite, false, true); AnnotationLabelRegistry.Attach(database, transaction, label, owner, application); }
                 }

@@ -149,11 +149,8 @@ internal static class DuctSideAttachmentUpdater
             }
             if (neck.NumberOfVertices == 5)
             {
-                var junction = data.Start;
-                var sourceStart = old.Start;
-                var axisAlongDuct = axis;
                 var along = (data.Start - old.Start).DotProduct(axis);
-                var acrossDuct = junction - (sourceStart + axisAlongDuct * along);
+                var acrossDuct = data.Start - (old.Start + axis * along);
                 var bulgeDirection = acrossDuct.GetNormal();
                 // Tip sits outward from the new centreline, at the smaller of 20% of the duct
                 // half-width and 35% of the neck radius.
@@ -162,9 +159,9 @@ internal static class DuctSideAttachmentUpdater
                 neck.SetPointAt(4, new Point2d(bulgePoint.X, bulgePoint.Y));
             }
             // Neck metadata is rewritten with its new length so it matches the moved outline.
-            var newData = DuctDimensions.Circular(data.Diameter, DrawingUnitConverter.DrawingToMillimeters(database, newConnection.DistanceTo(data.End)));
+            var newSize = DuctDimensions.Circular(data.Diameter, DrawingUnitConverter.DrawingToMillimeters(database, newConnection.DistanceTo(data.End)));
             Metadata.Attach(transaction, database, neck, data.Service, data.ComponentKind,
-                newData, newData, newConnection, data.End);
+                newSize, newSize, newConnection, data.End);
             moved.Add(neck.ObjectId);
         }
     }
@@ -177,9 +174,9 @@ internal static class DuctSideAttachmentUpdater
         foreach (var entity in entities.Where(entity =>
             !entity.IsErased && entity is DBText or MText))
         {
-            if (AnnotationLabelRegistry.ReadHandle(entity, "2DUCT_COMPONENT_LABEL")
+            if (AnnotationLabelRegistry.ReadHandle(entity, AnnotationLabelRegistry.ComponentAppName)
                     != handle &&
-                AnnotationLabelRegistry.ReadHandle(entity, "2DUCT_COMPONENT_FLOW_LABEL")
+                AnnotationLabelRegistry.ReadHandle(entity, FlowAnnotationService.ComponentAppName)
                     != handle)
                 continue;
             entity.UpgradeOpen();

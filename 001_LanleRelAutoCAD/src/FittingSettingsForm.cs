@@ -218,12 +218,12 @@ internal sealed class FittingSettingsForm : Form
         float x = area.Left + (area.Width - bodyWidth) / 2f;
         float right = x + bodyWidth;
         // Neck height is a fixed 21 pixels, centred vertically in the picture area.
-        float outlet = area.Top + (area.Height - 21f) / 2f;
-        float inlet = outlet + 21f;
+        float top = area.Top + (area.Height - 21f) / 2f;
+        float bottom = top + 21f;
 
-        graphics.DrawLine(pen, x, outlet, right, outlet);
-        graphics.DrawLine(pen, x, inlet, right, inlet);
-        graphics.DrawLine(pen, right, outlet, right, inlet);
+        graphics.DrawLine(pen, x, top, right, top);
+        graphics.DrawLine(pen, x, bottom, right, bottom);
+        graphics.DrawLine(pen, right, top, right, bottom);
     }
 
     private static void DrawQuarterArc(Graphics graphics, Pen pen, float centerX, float centerY, float radius)

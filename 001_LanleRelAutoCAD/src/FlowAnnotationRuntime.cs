@@ -132,13 +132,13 @@ internal static class FlowAnnotationRuntime
             refreshing = true;
             bool displayChanged = DuctDisplayService.Refresh(document.Database, false);
             // Flow labels are rebuilt whenever any exist, not only when the display changed.
-            bool labelsChanged = FlowAnnotationService.HasLabels(document.Database);
-            if (labelsChanged)
+            bool hasFlowLabels = FlowAnnotationService.HasLabels(document.Database);
+            if (hasFlowLabels)
             {
                 FlowAnnotationService.Refresh(document.Database);
             }
 
-            if (displayChanged || labelsChanged)
+            if (displayChanged || hasFlowLabels)
             {
                 // The screen is redrawn only if something may have changed.
                 document.Editor.UpdateScreen();

@@ -99,8 +99,8 @@ internal static class FlowAnnotationService
             // Layers and app names must exist before text is put on them or XData is attached to
             // it.
             EnsureLayer(database, transaction);
-            DuctEntityWriter.EnsureAnnotationLayer(database, transaction, "2DUCT_TEXT");
-            DuctEntityWriter.EnsureAnnotationLayer(database, transaction, "2DUCT_COMPONENT_TEXT");
+            DuctEntityWriter.EnsureAnnotationLayer(database, transaction, DuctEntityWriter.TextLayerName);
+            DuctEntityWriter.EnsureAnnotationLayer(database, transaction, ComponentAnnotationWriter.LayerName);
             EnsureRegApp(database, transaction, DuctAppName);
             EnsureRegApp(database, transaction, ComponentAppName);
 
@@ -156,7 +156,7 @@ internal static class FlowAnnotationService
                     double rotation = DuctEntityWriter.ReadableTextRotation(Math.Atan2(delta.Y, delta.X));
                     // This is the unit normal to the text direction; subtracting it moves the flow
                     // text to the side opposite the text's upward direction.
-                    var to = new Vector3d(-Math.Sin(rotation), Math.Cos(rotation), 0);
+                    var normal = new Vector3d(-Math.Sin(rotation), Math.Cos(rotation), 0);
                     double? flow = results.GetFlow(id);
                     double? velocity = Velocity(metadata, flow);
                     // Offset is one and a half times the sum of 65% of both text heights; with 2.5
@@ -164,28 +164,28 @@ internal static class FlowAnnotationService
                     double offset = (textHeight * 0.65 + flowTextHeight * 0.65) * 1.5;
                     (Point3d Position, double Rotation) position = customPositions.TryGetValue("2DUCT_FLOW_LABEL:" + handle, out (Point3d Position, double Rotation) saved)
                         ? saved
-                        : (metadata.Midpoint - to * offset, rotation);
+                        : (metadata.Midpoint - normal * offset, rotation);
                     count += AppendLabel(database, modelSpace, transaction,
                         FormatFlow(flow) + "   " + FormatVelocity(velocity),
                         position.Position, flowTextHeight, position.Rotation,
                         textStyleId, DuctAppName, handle, metadata.Label, metadata.Midpoint, textHeight, rotation,
-                        "2DUCT_TEXT");
+                        DuctEntityWriter.TextLayerName);
                 }
                 else if (targets.ComponentHandles.Contains(handle) && entity is BlockReference reference &&
                          ComponentMetadata.TryRead(entity, out ComponentProperties properties) &&
                          ComponentLibrary.IsAirflowTerminal(properties))
                 {
                     ComponentAnnotationWriter.GetLabelAnchor(reference, textHeight, out Point3d basePosition, out double baseRotation);
-                    var to = new Vector3d(-Math.Sin(baseRotation), Math.Cos(baseRotation), 0);
+                    var normal = new Vector3d(-Math.Sin(baseRotation), Math.Cos(baseRotation), 0);
                     double offset = (textHeight * 0.65 + flowTextHeight * 0.65) * 1.5;
                     (Point3d Position, double Rotation) position = customPositions.TryGetValue("2DUCT_COMPONENT_FLOW_LABEL:" + handle, out (Point3d Position, double Rotation) saved)
                         ? saved
-                        : (basePosition - to * offset, baseRotation);
+                        : (basePosition - normal * offset, baseRotation);
                     count += AppendLabel(database, modelSpace, transaction,
                         FormatFlow(properties.AirflowCubicMetersPerHour),
                         position.Position, flowTextHeight, position.Rotation,
                         textStyleId, ComponentAppName, handle, ComponentAnnotationWriter.LabelText(properties),
-                        basePosition, textHeight, baseRotation, "2DUCT_COMPONENT_TEXT");
+                        basePosition, textHeight, baseRotation, ComponentAnnotationWriter.LayerName);
                 }
             }
             transaction.Commit();
@@ -250,8 +250,8 @@ internal static class FlowAnnotationService
                 continue;
             if (transaction.GetObject(id, OpenMode.ForRead, false) is not DBText candidate)
                 continue;
-            if (!string.Equals(candidate.Layer, "2DUCT_TEXT", StringComparison.OrdinalIgnoreCase) &&
-                !string.Equals(candidate.Layer, "2DUCT_COMPONENT_TEXT", StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(candidate.Layer, DuctEntityWriter.TextLayerName, StringComparison.OrdinalIgnoreCase) &&
+                !string.Equals(candidate.Layer, ComponentAnnotationWriter.LayerName, StringComparison.OrdinalIgnoreCase))
                 continue;
             // Base labels are matched by exact, case-sensitive text, and the one nearest the
             // anchor wins, so two identical labels near each other resolve to the closer one.

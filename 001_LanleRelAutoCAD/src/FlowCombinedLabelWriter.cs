@@ -35,16 +35,16 @@ internal static class FlowCombinedLabelWriter
             ? null
             : DuctAirflowCalculator.CalculateFromCandidates(database, targets);
         var modelSpace = OpenModelSpace(database, transaction, OpenMode.ForWrite);
-	        DuctEntityWriter.EnsureAnnotationLayer(database, transaction, "2DUCT_COMPONENT_TEXT");
-	        EnsureRegApp(database, transaction, "2DUCT_FLOW_LABEL");
-        EnsureRegApp(database, transaction, "2DUCT_COMPONENT_FLOW_LABEL");
+	        DuctEntityWriter.EnsureAnnotationLayer(database, transaction, ComponentAnnotationWriter.LayerName);
+	        EnsureRegApp(database, transaction, FlowAnnotationService.DuctAppName);
+        EnsureRegApp(database, transaction, FlowAnnotationService.ComponentAppName);
         // Old label groups are removed first so they do not keep references to labels that are
         // replaced below.
         RemoveLegacyGroups(database, transaction);
         var style = DuctEntityWriter.EnsureAnnotationSupport(database, transaction, font);
         AnnotationLabelRegistry.Index labels = new(database, transaction, targets);
         var components = ductHandles.Count == 0 ? null : DuctLabelPlacement.ReadComponents(database, transaction, targets);
-        List<ComponentAnnotationWriter.LabelObstacle>? mask = null;
+        List<ComponentAnnotationWriter.LabelObstacle>? obstacles = null;
         int count = 0;
         foreach (var candidate in targets)
         {
@@ -75,13 +75,13 @@ internal static class FlowCombinedLabelWriter
                     double searchRadius = Math.Max(
                         DrawingUnitConverter.MillimetersToDrawing(database, metadata.PrimarySize) * 2, baseHeight * 8);
                     ObjectId existing = labels.Find(
-                        candidate, "2DUCT_DUCT_LABEL", "2DUCT_FLOW_LABEL",
-                        metadata.Label, metadata.Midpoint, searchRadius, ["2DUCT_TEXT"]);
+                        candidate, AnnotationLabelRegistry.DuctAppName, FlowAnnotationService.DuctAppName,
+                        metadata.Label, metadata.Midpoint, searchRadius, [DuctEntityWriter.TextLayerName]);
                     count += Upsert(database, modelSpace, transaction, existing, candidate,
                         metadata.Label, FormatFlow(flow),
                         velocity is null ? string.Empty : $"{velocity.Value:0.00} m/s",
                         route.Anchor, rotation, baseHeight, flowHeight, spacing, placement,
-                        "2DUCT_TEXT", style, "2DUCT_FLOW_LABEL", font, components, route);
+                        DuctEntityWriter.TextLayerName, style, FlowAnnotationService.DuctAppName, font, components, route);
                 }
                 else if (componentHandles.Contains(handle)
                     && entity is BlockReference reference
@@ -90,28 +90,28 @@ internal static class FlowCombinedLabelWriter
                 {
                     string text = ComponentAnnotationWriter.LabelText(component);
                     ObjectId existing = labels.Find(
-                        candidate, "2DUCT_COMPONENT_LABEL", "2DUCT_COMPONENT_FLOW_LABEL",
+                        candidate, AnnotationLabelRegistry.ComponentAppName, FlowAnnotationService.ComponentAppName,
                         text, reference.Position,
                         Math.Max(DrawingUnitConverter.MillimetersToDrawing(
                             database, Math.Max(component.Width, component.Height)) * 2, baseHeight * 8),
-                        ["2DUCT_COMPONENT_TEXT", "2DUCT_TEXT"]);
+                        [ComponentAnnotationWriter.LayerName, DuctEntityWriter.TextLayerName]);
                     ComponentAnnotationWriter.GetLabelAnchor(
                         reference, baseHeight, out Point3d position, out double rotation);
                     // Smart placement runs only for new labels, so existing labels keep their
                     // position. Obstacles are read lazily, once per call.
                     if (existing.IsNull)
                     {
-                        mask ??= ComponentAnnotationWriter.ReadLabelObstacles(database, transaction, targets);
+                        obstacles ??= ComponentAnnotationWriter.ReadLabelObstacles(database, transaction, targets);
                         ComponentAnnotationWriter.GetSmartLabelAnchor(
                             modelSpace, transaction, reference, baseHeight, text,
-                            out position, out rotation, mask);
+                            out position, out rotation, obstacles);
                     }
                     // Terminal labels always put the flow below, whatever the placement setting,
                     // and carry no velocity.
                     count += Upsert(database, modelSpace, transaction, existing, candidate,
                         text, FormatFlow(component.AirflowCubicMetersPerHour), string.Empty,
                         position, rotation, baseHeight, flowHeight, spacing, FlowLabelPlacement.Below,
-                        "2DUCT_COMPONENT_TEXT", style, "2DUCT_COMPONENT_FLOW_LABEL", font, null, null);
+                        ComponentAnnotationWriter.LayerName, style, FlowAnnotationService.ComponentAppName, font, null, null);
                 }
             }
         }
@@ -202,7 +202,7 @@ internal static class FlowCombinedLabelWriter
             }
             AnnotationLabelRegistry.Attach(
                 database, transaction, target, targetId,
-                flowApp == "2DUCT_FLOW_LABEL" ? "2DUCT_DUCT_LABEL" : "2DUCT_COMPONENT_LABEL");
+                flowApp == FlowAnnotationService.DuctAppName ? AnnotationLabelRegistry.DuctAppName : AnnotationLabelRegistry.ComponentAppName);
             // Stores the flow data in this order: app name, target handle, then the signature and
             // content hash. The reuse check reads the signature and hash at positions 2 and 3.
             target.XData = new ResultBuffer(
@@ -283,8 +283,8 @@ internal static class FlowCombinedLabelWriter
             }
             return text;
         }
-        string reading2 = string.IsNullOrEmpty(velocity) ? flow : flow + "   " + velocity;
-        string data2 = $"{{\\H{ratio}x;{reading2}}}";
+        string belowReading = string.IsNullOrEmpty(velocity) ? flow : flow + "   " + velocity;
+        string belowData = $"{{\\H{ratio}x;{belowReading}}}";
         // Initial line pitch in drawing units: 5/3 of the base height, times 4. With a base height
         // of 2.5 that is about 16.67. The pitch is later only narrowed, never widened past this
         // value.
@@ -294,7 +294,7 @@ internal static class FlowCombinedLabelWriter
         // 16.67, which rounds up to one gap. There is always at least one gap.
         int lineGaps = Math.Max(1, (int)Math.Ceiling(
             (spacing + baseHeight + flowHeight) / originalLineSpacing));
-        text.Contents = baseText + string.Concat(Enumerable.Repeat("\\P", lineGaps)) + data2;
+        text.Contents = baseText + string.Concat(Enumerable.Repeat("\\P", lineGaps)) + belowData;
         if (!TryLayoutBounds(text, baseText, out var dimensions, out var dataBounds))
             return text;
         // Spreads the difference between the wanted and measured vertical gap evenly over every
@@ -440,29 +440,29 @@ internal static class FlowCombinedLabelWriter
                 || !LabelSelectionScope.Matches(entity, handles))
                 continue;
             // Entities on the separate flow text layer are erased outright rather than trimmed.
-            if (string.Equals(entity.Layer, "2DUCT_FLOW_TEXT", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(entity.Layer, FlowAnnotationService.LayerName, StringComparison.OrdinalIgnoreCase))
             {
                 transaction.GetObject(id, OpenMode.ForWrite, false, true).Erase();
                 count++;
                 continue;
             }
-            string? tag = AnnotationLabelRegistry.ReadHandle(entity, "2DUCT_FLOW_LABEL")
-                is not null ? "2DUCT_FLOW_LABEL"
-                : AnnotationLabelRegistry.ReadHandle(entity, "2DUCT_COMPONENT_FLOW_LABEL")
-                    is not null ? "2DUCT_COMPONENT_FLOW_LABEL" : null;
+            string? tag = AnnotationLabelRegistry.ReadHandle(entity, FlowAnnotationService.DuctAppName)
+                is not null ? FlowAnnotationService.DuctAppName
+                : AnnotationLabelRegistry.ReadHandle(entity, FlowAnnotationService.ComponentAppName)
+                    is not null ? FlowAnnotationService.ComponentAppName : null;
             if (tag is null) continue;
             if (entity is not MText existing) continue;
             Point3d dimensionCenter = DimensionCenter(existing);
             string contents = existing.Contents;
             // The size text ends at the first paragraph break or height block, which is how the
             // flow data was appended. Contents without any marker are left as they are.
-            int layout = contents.IndexOf("\\p", StringComparison.Ordinal);
-            if (layout < 0)
-                layout = contents.IndexOf("\\P", StringComparison.Ordinal);
-            if (layout < 0)
-                layout = contents.IndexOf("{\\H", StringComparison.Ordinal);
+            int flowStart = contents.IndexOf("\\p", StringComparison.Ordinal);
+            if (flowStart < 0)
+                flowStart = contents.IndexOf("\\P", StringComparison.Ordinal);
+            if (flowStart < 0)
+                flowStart = contents.IndexOf("{\\H", StringComparison.Ordinal);
             var text = (MText)transaction.GetObject(id, OpenMode.ForWrite, false, true);
-            if (layout >= 0) text.Contents = contents[..layout];
+            if (flowStart >= 0) text.Contents = contents[..flowStart];
             text.LineSpacingFactor = 1.0;
             // After the flow data is stripped, the label is moved so its size text stays in place.
             text.Location += dimensionCenter - DimensionCenter(text);

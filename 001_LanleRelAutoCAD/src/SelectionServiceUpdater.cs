@@ -42,8 +42,8 @@ internal static class SelectionServiceUpdater
         var normalized = DuctLayerStyle.NormalizeName(service);
         // If the network resolves to nothing, the raw selection is used instead. This keeps loose
         // entities on duct layers eligible.
-        var explicitSelection = ConnectedDuctNetwork.Resolve(document.Database, selectedIds);
-        var targets = explicitSelection.Length > 0 ? explicitSelection : selectedIds;
+        var network = ConnectedDuctNetwork.Resolve(document.Database, selectedIds);
+        var targets = network.Length > 0 ? network : selectedIds;
         // Starts empty so that a throw before PrepareLayers returns leaves nothing to relock.
         var lockedLayerIds = new HashSet<ObjectId>();
 
