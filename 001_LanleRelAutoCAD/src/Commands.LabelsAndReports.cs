@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.EditorInput;
 using LanleRel.AutoCAD.Licensing;
@@ -10,7 +11,6 @@ using LanleRel.Licensing;
 using ApplicationServices = Autodesk.AutoCAD.ApplicationServices;
 using BlockReference = Autodesk.AutoCAD.DatabaseServices.BlockReference;
 using Database = Autodesk.AutoCAD.DatabaseServices.Database;
-using Oid = Autodesk.AutoCAD.DatabaseServices.ObjectId;
 using PromptEntityOptions = Autodesk.AutoCAD.EditorInput.PromptEntityOptions;
 using PromptEntityResult = Autodesk.AutoCAD.EditorInput.PromptEntityResult;
 using PromptFileNameResult = Autodesk.AutoCAD.EditorInput.PromptFileNameResult;
@@ -44,7 +44,7 @@ namespace LanleRel.AutoCAD
 
             // A null target list removes flow data from every label; a selection limits removal to
             // those labels.
-            Oid[]? targets = SelectedLabelTargets(document.Editor);
+            ObjectId[]? targets = SelectedLabelTargets(document.Editor);
             int removed = targets is null
                 ? FlowAnnotationService.RemoveFlowData(document.Database)
                 : FlowAnnotationService.RemoveSelectedFlowData(document.Database, targets);
@@ -69,7 +69,7 @@ namespace LanleRel.AutoCAD
                 return;
             }
 
-            Oid[]? targets = SelectedLabelTargets(document.Editor);
+            ObjectId[]? targets = SelectedLabelTargets(document.Editor);
             int removed = targets is null
                 ? DuctEntityWriter.EraseLabelsOnLayer(document.Database, layerName)
                 : DuctEntityWriter.EraseSelectedLabelsOnLayer(document.Database, layerName, targets);
@@ -100,21 +100,21 @@ namespace LanleRel.AutoCAD
         /// Erases labels on the three 2Duct text layers. A null selection means the whole drawing;
         /// otherwise only the given ids are considered on each layer.
         /// </summary>
-        internal static int CleanAllLabels(Database database, IEnumerable<Oid>? selected)
+        internal static int CleanAllLabels(Database database, IEnumerable<ObjectId>? selected)
         {
             // Materialise the ids once, because the same set is passed to all three layer erasures
             // below.
-            Oid[]? targets = selected?.ToArray();
+            ObjectId[]? targets = selected?.ToArray();
             using Transaction transaction = database.TransactionManager.StartTransaction();
             // The count is the sum over the three layers. An id can only be erased from the layer
             // it is on, so a label is counted once.
             int removed = targets is null
-                ? DuctEntityWriter.EraseLabelsOnLayer(database, "2DUCT_TEXT")
-                  + DuctEntityWriter.EraseLabelsOnLayer(database, "2DUCT_COMPONENT_TEXT")
-                  + DuctEntityWriter.EraseLabelsOnLayer(database, "2DUCT_FLOW_TEXT")
-                : DuctEntityWriter.EraseSelectedLabelsOnLayer(database, "2DUCT_TEXT", targets)
-                  + DuctEntityWriter.EraseSelectedLabelsOnLayer(database, "2DUCT_COMPONENT_TEXT", targets)
-                  + DuctEntityWriter.EraseSelectedLabelsOnLayer(database, "2DUCT_FLOW_TEXT", targets);
+                ? DuctEntityWriter.EraseLabelsOnLayer(database, DuctEntityWriter.TextLayerName)
+                  + DuctEntityWriter.EraseLabelsOnLayer(database, ComponentAnnotationWriter.LayerName)
+                  + DuctEntityWriter.EraseLabelsOnLayer(database, FlowAnnotationService.LayerName)
+                : DuctEntityWriter.EraseSelectedLabelsOnLayer(database, DuctEntityWriter.TextLayerName, targets)
+                  + DuctEntityWriter.EraseSelectedLabelsOnLayer(database, ComponentAnnotationWriter.LayerName, targets)
+                  + DuctEntityWriter.EraseSelectedLabelsOnLayer(database, FlowAnnotationService.LayerName, targets);
             transaction.Commit();
             return removed;
         }
@@ -243,7 +243,7 @@ namespace LanleRel.AutoCAD
         /// an empty array, when there is no usable set. Callers treat null as "the whole drawing",
         /// so an empty array must never escape from here.
         /// </summary>
-        private static Oid[]? SelectedLabelTargets(Editor editor)
+        private static ObjectId[]? SelectedLabelTargets(Editor editor)
         {
             PromptSelectionResult preselect = editor.SelectImplied();
             return preselect.Status == PromptStatus.OK
@@ -269,7 +269,7 @@ namespace LanleRel.AutoCAD
 
             // With a pick-first set, every selected duct or fitting is labelled in one go and no
             // single-entity prompt is shown.
-            Oid[]? targets = SelectedLabelTargets(document.Editor);
+            ObjectId[]? targets = SelectedLabelTargets(document.Editor);
             if (targets is not null)
             {
                 int labels = DuctEntityWriter.WriteLabels(document.Database, targets);
@@ -311,7 +311,7 @@ namespace LanleRel.AutoCAD
                 return;
             }
 
-            Oid[]? targets = SelectedLabelTargets(document.Editor);
+            ObjectId[]? targets = SelectedLabelTargets(document.Editor);
             // Targets may be null here, and both writers then label every duct and component in
             // the drawing.
             int ductLabels = DuctEntityWriter.WriteLabels(document.Database, targets);
@@ -333,7 +333,7 @@ namespace LanleRel.AutoCAD
                 return;
             }
 
-            Oid[]? targets = SelectedLabelTargets(document.Editor);
+            ObjectId[]? targets = SelectedLabelTargets(document.Editor);
             if (targets is not null)
             {
                 int labels = ComponentAnnotationWriter.WriteLabels(document.Database, targets);
@@ -431,7 +431,7 @@ namespace LanleRel.AutoCAD
             // The pick-first set is read before the origin prompt, because prompting for a point
             // would replace it.
             PromptSelectionResult preselect = document.Editor.SelectImplied();
-            Oid[]? selected = preselect.Status == PromptStatus.OK
+            ObjectId[]? selected = preselect.Status == PromptStatus.OK
                 ? preselect.Value?.GetObjectIds()
                 : null;
             // An empty pick-first set is treated as no selection, so the legend then covers the
@@ -490,10 +490,10 @@ namespace LanleRel.AutoCAD
                     new SelectionFilter(new[]
                     {
                         new TypedValue((int)Autodesk.AutoCAD.DatabaseServices.DxfCode.Operator, "<OR"),
-                        new TypedValue((int)Autodesk.AutoCAD.DatabaseServices.DxfCode.ExtendedDataRegAppName, "2DUCT_DUCT"),
+                        new TypedValue((int)Autodesk.AutoCAD.DatabaseServices.DxfCode.ExtendedDataRegAppName, Metadata.AppName),
                         new TypedValue((int)Autodesk.AutoCAD.DatabaseServices.DxfCode.ExtendedDataRegAppName, "CADVENT_MODERN"),
-                        new TypedValue((int)Autodesk.AutoCAD.DatabaseServices.DxfCode.ExtendedDataRegAppName, "2DUCT_COMPONENT"),
-                        new TypedValue((int)Autodesk.AutoCAD.DatabaseServices.DxfCode.ExtendedDataRegAppName, "CADVENT_COMPONENT"),
+                        new TypedValue((int)Autodesk.AutoCAD.DatabaseServices.DxfCode.ExtendedDataRegAppName, ComponentMetadata.AppName),
+                        new TypedValue((int)Autodesk.AutoCAD.DatabaseServices.DxfCode.ExtendedDataRegAppName, ComponentMetadata.LegacyAppName),
                         new TypedValue((int)Autodesk.AutoCAD.DatabaseServices.DxfCode.Operator, "OR>")
                     }));
             }
@@ -508,7 +508,7 @@ namespace LanleRel.AutoCAD
             // the console instead of leaving the command.
             try
             {
-                Oid[] resolved = ConnectedDuctNetwork.ResolveSelection(
+                ObjectId[] resolved = ConnectedDuctNetwork.ResolveSelection(
                     document.Database,
                     selected.Value.GetObjectIds());
                 // The connected network replaces the pick-first set, so a following command can

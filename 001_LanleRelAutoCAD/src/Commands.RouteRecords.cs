@@ -10,8 +10,6 @@ using LanleRel.Licensing;
 using AcAppMgd = Autodesk.AutoCAD.ApplicationServices.Application;
 using AcException = Autodesk.AutoCAD.Runtime.Exception;
 using AcRuntimeMgd = Autodesk.AutoCAD.Runtime;
-using AcString = Autodesk.AutoCAD.DatabaseServices.TypedValue;
-using CCommands = Autodesk.AutoCAD.Runtime.CommandFlags;
 
 namespace LanleRel.AutoCAD;
 

@@ -49,8 +49,8 @@ public sealed partial class Commands
         PromptFileNameResult result = document.Editor.GetFileNameForSave(options);
         if (result.Status != PromptStatus.OK) return;
 
-        // Excel output is a welriNex Core responsibility. The AutoCAD module only collects the requested
-        // drawing scope and passes its regular in-memory BOQ report to the shared writer.
+        // ExcelExporter, part of this plug-in, writes the workbook. This command only collects the requested
+        // drawing scope and passes its regular in-memory BOQ report to ExcelExporter.WriteBoq.
         ExcelExporter.WriteBoq(result.StringResult, report);
         CadConsole.WriteLine($"Exported {(exportSelectedElements ? "selected elements" : "complete drawing")} BOQ Excel to {result.StringResult}");
     }
@@ -76,7 +76,7 @@ public sealed partial class Commands
             }
 
             // Keep welriNex ducts and welriNex-owned components in separate BOQ lists so the normal
-            // Core report calculations can be reused.
+            // DuctBoqReport.From calculations can be reused.
             if (Metadata.TryRead(entity, out Metadata.DuctMetadata metadata))
             {
                 ducts.Add(metadata);
@@ -202,7 +202,7 @@ public sealed partial class Commands
             // For dampers, the mounting type follows where the jig placed the damper. Other
             // components are inserted unchanged.
             ComponentProperties insertedProperties = ComponentLibrary.IsDamper(form.SelectedProperties)
-                ? form.SelectedProperties with { MountingType = dragResult.WallMountedDamper ? "Wall" : "Ceiling" }
+                ? form.SelectedProperties with { MountingType = dragResult.WallMountedDamper ? ComponentLibrary.WallMountingType : ComponentLibrary.CeilingMountingType }
                 : form.SelectedProperties;
             if (!ComponentLibrary.TryInsert(document.Database, insertedProperties, dragResult.Point, dragResult.Rotation, out _, out string insertStatus))
             {
@@ -225,10 +225,10 @@ public sealed partial class Commands
 
         // A retained grip/double-click selection can pass this implied pickfirst group before the
         // ribbon item is deferred. Prefer the batch captured at button-click time.
-        if (TryTakeQueuedComponent(document, out ObjectId queuedComponentId, out ComponentProperties queuedProperties))
+        if (TryTakeQueuedComponent(document, out ObjectId queuedId, out ComponentProperties queuedProperties))
         {
             IReadOnlyList<ComponentDefinition> definitions = ComponentLibrary.ListComponents(out _);
-            ShowComponentEditor(document, definitions, queuedComponentId, queuedProperties);
+            ShowComponentEditor(document, definitions, queuedId, queuedProperties);
             return;
         }
 

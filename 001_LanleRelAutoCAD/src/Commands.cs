@@ -409,11 +409,11 @@ public sealed partial class Commands
             CadConsole.WriteLine($"The elbow outlet must be at least {remainingWidth:0.##} mm.");
         }
 
-        var side = new PromptKeywordOptions("\nElbow side [Left/Right] <Left>: ") { AllowNone = true };
-        side.Keywords.Add("Left");
-        side.Keywords.Add("Right");
-        side.Keywords.Default = "Left";
-        var sideResult = editor.GetKeywords(side);
+        var sideOptions = new PromptKeywordOptions("\nElbow side [Left/Right] <Left>: ") { AllowNone = true };
+        sideOptions.Keywords.Add("Left");
+        sideOptions.Keywords.Add("Right");
+        sideOptions.Keywords.Default = "Left";
+        var sideResult = editor.GetKeywords(sideOptions);
         // None means the user pressed Enter to take the default. Any other non-OK status, such as
         // cancel, abandons the fitting.
         if (sideResult.Status != PromptStatus.OK && sideResult.Status != PromptStatus.None)
@@ -817,13 +817,13 @@ public sealed partial class Commands
     {
         // Works on the named text layer; the UsePickSet flag lets a pre-selection reach the shared
         // helper.
-        ClearLabelLayer("2DUCT_TEXT", "duct");
+        ClearLabelLayer(DuctEntityWriter.TextLayerName, "duct");
     }
 
     [CommandMethod("2DCLEANCOMPONENTLABELS", CommandFlags.UsePickSet)]
     public void ClearComponentLabels()
     {
-        ClearLabelLayer("2DUCT_COMPONENT_TEXT", "component");
+        ClearLabelLayer(ComponentAnnotationWriter.LayerName, "component");
     }
 
 }

@@ -26,8 +26,8 @@ public sealed class DuctDimensionCommands
     internal static void InitializeSelectionSync()
     {
         Application.DocumentManager.DocumentCreated += OnSelectionDocumentCreated;
-        foreach (object value in Application.DocumentManager)
-            AttachSelectionDocument((Document)value);
+        foreach (Document document in Application.DocumentManager)
+            AttachSelectionDocument(document);
     }
 
     /// <summary>Detach all selection-document handlers on plug-in unload.</summary>
@@ -375,10 +375,10 @@ public sealed class DuctDimensionCommands
             metadata = selectedMetadata.Value;
         }
 
-        double? diameter = ReadDimension(document.Editor,
+        double? widthOrDiameter = ReadDimension(document.Editor,
             metadata.Shape == DuctShape.Rectangular ? "Width" : "Diameter",
             metadata.Shape == DuctShape.Rectangular ? metadata.Width : metadata.Diameter);
-        if (diameter is null)
+        if (widthOrDiameter is null)
             return;
 
         // Round shapes need only one value; the 1 is a placeholder that the round branch below
@@ -390,8 +390,8 @@ public sealed class DuctDimensionCommands
             return;
 
         DuctDimensions size = metadata.Shape == DuctShape.Rectangular
-            ? DuctDimensions.Rectangular(diameter.Value, height.Value)
-            : RoundSize(metadata.Shape, diameter.Value);
+            ? DuctDimensions.Rectangular(widthOrDiameter.Value, height.Value)
+            : RoundSize(metadata.Shape, widthOrDiameter.Value);
         Apply(document, id, size);
     }
 
@@ -431,7 +431,7 @@ public sealed class DuctDimensionCommands
         {
             // The resize returns the count of contours it changed, which is reported to the user
             // below.
-            int fittings = DuctDimensionEditor.Resize(document.Database, id, size);
+            int updatedContours = DuctDimensionEditor.Resize(document.Database, id, size);
             // Flow labels are refreshed only when the drawing already has them, so none are
             // created here.
             if (FlowAnnotationService.HasLabels(document.Database))
@@ -439,7 +439,7 @@ public sealed class DuctDimensionCommands
             document.Editor.UpdateScreen();
             document.Editor.SetImpliedSelection(new[] { id });
             document.Editor.WriteMessage(
-                $"\nUpdated {fittings} duct/fitting contour(s). The other side of each transition is unchanged.");
+                $"\nUpdated {updatedContours} duct/fitting contour(s). The other side of each transition is unchanged.");
         }
         catch (System.Exception exception)
         {

@@ -108,13 +108,13 @@ public sealed class DuctEditCommands
             return;
         }
 
-        PromptPointOptions pointoptions = new("\nPick the slice position: ")
+        PromptPointOptions pointOptions = new("\nPick the slice position: ")
         {
             UseBasePoint = true,
             BasePoint = selected.PickedPoint,
             UseDashedLine = true,
         };
-        PromptPointResult sliceLocation = doc.Editor.GetPoint(pointoptions);
+        PromptPointResult sliceLocation = doc.Editor.GetPoint(pointOptions);
         if (sliceLocation.Status != PromptStatus.OK) return;
 
         try

@@ -232,6 +232,6 @@ internal static class LabelSelectionScope
     internal static bool Matches(Entity label, ISet<string>? handles) =>
         handles is null ||
         handles.Contains(label.Handle.ToString()) ||
-        new[] { "2DUCT_DUCT_LABEL", "2DUCT_COMPONENT_LABEL", "2DUCT_FLOW_LABEL", "2DUCT_COMPONENT_FLOW_LABEL" }
+        new[] { AnnotationLabelRegistry.DuctAppName, AnnotationLabelRegistry.ComponentAppName, FlowAnnotationService.DuctAppName, FlowAnnotationService.ComponentAppName }
             .Any(app => AnnotationLabelRegistry.ReadHandle(label, app) is { } owner && handles.Contains(owner));
 }

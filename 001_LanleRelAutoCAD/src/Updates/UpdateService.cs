@@ -111,16 +111,16 @@ internal static class UpdateService
     {
         // When the environment variable is set, a local feed file replaces the production feed. A
         // path that is set but does not exist is an error; it never falls back to the network.
-        var development = Environment.GetEnvironmentVariable(DevelopmentFeedVariable);
+        var developmentFeedPath = Environment.GetEnvironmentVariable(DevelopmentFeedVariable);
         string feed;
-        if (!string.IsNullOrWhiteSpace(development))
+        if (!string.IsNullOrWhiteSpace(developmentFeedPath))
         {
-            if (!File.Exists(development))
+            if (!File.Exists(developmentFeedPath))
             {
-                throw new FileNotFoundException("The development update feed was not found.", development);
+                throw new FileNotFoundException("The development update feed was not found.", developmentFeedPath);
             }
 
-            feed = File.ReadAllText(development);
+            feed = File.ReadAllText(developmentFeedPath);
         }
         else
         {
@@ -176,9 +176,9 @@ internal static class UpdateService
 
     private static async Task<string> DownloadInstallerAsync(UpdateInfo update)
     {
-        var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "2Duct", "Updates", update.Version.ToString());
-        Directory.CreateDirectory(root);
-        var installerPath = Path.Combine(root, $"2Duct-Setup-{update.Version}.exe");
+        var downloadFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "2Duct", "Updates", update.Version.ToString());
+        Directory.CreateDirectory(downloadFolder);
+        var installerPath = Path.Combine(downloadFolder, $"2Duct-Setup-{update.Version}.exe");
         // The download first goes to a side file. The final installer name therefore only ever
         // exists after the checksum has passed.
         var temporaryPath = installerPath + ".download";
@@ -210,16 +210,16 @@ internal static class UpdateService
 
     private static void StartUpdateHelper(string installerPath, string sha256)
     {
-        var source = Path.Combine(Path.GetDirectoryName(typeof(UpdateService).Assembly.Location) ?? string.Empty, "2Duct.Updater.exe");
-        if (!File.Exists(source))
+        var bundledHelperPath = Path.Combine(Path.GetDirectoryName(typeof(UpdateService).Assembly.Location) ?? string.Empty, "2Duct.Updater.exe");
+        if (!File.Exists(bundledHelperPath))
         {
-            throw new FileNotFoundException("2Duct.Updater.exe is missing from the installed package.", source);
+            throw new FileNotFoundException("2Duct.Updater.exe is missing from the installed package.", bundledHelperPath);
         }
 
         // The helper is copied next to the installer, outside the add-in folder, so the installer
         // can replace the add-in files while the helper runs.
         var helperPath = Path.Combine(Path.GetDirectoryName(installerPath) ?? string.Empty, "2Duct.Updater.exe");
-        File.Copy(source, helperPath, true);
+        File.Copy(bundledHelperPath, helperPath, true);
         using var process = Process.Start(new ProcessStartInfo
         {
             FileName = helperPath,
