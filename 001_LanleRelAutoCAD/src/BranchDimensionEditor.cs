@@ -19,7 +19,7 @@ static class BranchDimensionEditor
             throw new InvalidOperationException("This branch contour cannot be resized safely; nothing was changed.");
         int vertices = outline.NumberOfVertices;
         A.Vector3d axis = (metadata.End - metadata.Start).GetNormal();
-        double scale = DrawingUnitConverter.Scale(database), radius = (size.Shape == DuctShape.Rectangular ? size.Width : size.Diameter) * scale / 2;
+        double scale = DrawingUnitConverter.Scale(database), newHalfWidth = (size.Shape == DuctShape.Rectangular ? size.Width : size.Diameter) * scale / 2;
         // Four or five vertices is a neck; closed eight or nine vertex outlines are Tees; every
         // other shape is refused.
         if (vertices == 4 || vertices == 5)
@@ -34,13 +34,13 @@ static class BranchDimensionEditor
             if (Math.Abs(normal.DotProduct(axis)) > .001) throw new InvalidOperationException("The neck outlet is not perpendicular to its axis.");
             // The offset is how far vertex 0 sits from the start along the outlet normal; it is
             // compared with the current half width.
-            double current = outline.GetPoint3dAt(1).DistanceTo(outline.GetPoint3dAt(2)) / 2, offset = (outline.GetPoint3dAt(0) - metadata.Start).DotProduct(normal), distance;
+            double currentHalfWidth = outline.GetPoint3dAt(1).DistanceTo(outline.GetPoint3dAt(2)) / 2, offset = (outline.GetPoint3dAt(0) - metadata.Start).DotProduct(normal), flareOffset;
             // If vertex 0 was flush with the outlet it stays flush, otherwise the flare widens to
             // at least 1.25 times the new half width, so a 200 half width gives 250.
-            distance = Math.Abs(offset - current) <= .001 ? radius : Math.Max(radius * 1.25, offset);
+            flareOffset = Math.Abs(offset - currentHalfWidth) <= .001 ? newHalfWidth : Math.Max(newHalfWidth * 1.25, offset);
             outline.UpgradeOpen();
-            Set(outline, 0, metadata.Start + normal * distance); Set(outline, 1, metadata.End + normal * radius);
-            Set(outline, 2, metadata.End - normal * radius); Set(outline, 3, metadata.Start - normal * radius);
+            Set(outline, 0, metadata.Start + normal * flareOffset); Set(outline, 1, metadata.End + normal * newHalfWidth);
+            Set(outline, 2, metadata.End - normal * newHalfWidth); Set(outline, 3, metadata.Start - normal * newHalfWidth);
         }
         else
         {
@@ -50,23 +50,23 @@ static class BranchDimensionEditor
                 // be rebuilt here.
                 if (Mid(outline.GetPoint3dAt(4), outline.GetPoint3dAt(5)).DistanceTo(metadata.End) <= .001)
                 {
-                    double trunkRadius = (metadata.Shape == DuctShape.Rectangular ? metadata.Width : metadata.Diameter) * scale / 2;
+                    double trunkHalfWidth = (metadata.Shape == DuctShape.Rectangular ? metadata.Width : metadata.Diameter) * scale / 2;
                     // Vertices 0 and 1 lie on the trunk wall, so shifting them half a trunk width
                     // along the axis gives the old downstream and pressure connection points.
-                    Point3d oldDownstream = outline.GetPoint3dAt(0) + axis * trunkRadius, oldPressure = outline.GetPoint3dAt(1) + axis * trunkRadius;
+                    Point3d oldDownstream = outline.GetPoint3dAt(0) + axis * trunkHalfWidth, oldPressure = outline.GetPoint3dAt(1) + axis * trunkHalfWidth;
                     A.Vector3d pressure = oldPressure - oldDownstream;
                     if (pressure.Length <= .001) throw new InvalidOperationException("The Tee inlet has zero length; nothing was changed.");
-                    A.Vector3d via = pressure.GetNormal();
-                    if (Math.Abs(via.DotProduct(axis)) > .001) throw new InvalidOperationException("The Tee axes are not perpendicular; nothing was changed.");
-                    Point3d oldUpstream = metadata.Start - axis * trunkRadius;
+                    A.Vector3d trunkAxis = pressure.GetNormal();
+                    if (Math.Abs(trunkAxis.DotProduct(axis)) > .001) throw new InvalidOperationException("The Tee axes are not perpendicular; nothing was changed.");
+                    Point3d oldUpstream = metadata.Start - axis * trunkHalfWidth;
                     // The divisor is the existing outlet half width taken from the stored end
                     // size, not the new size.
-                    double newBranch = (metadata.EndWidth > 0 ? metadata.EndWidth : metadata.EndDiameter) * scale / 2;
-                        if (newBranch <= .001) throw new InvalidOperationException("Invalid existing Tee outlet size.");
+                    double oldBranchHalfWidth = (metadata.EndWidth > 0 ? metadata.EndWidth : metadata.EndDiameter) * scale / 2;
+                        if (oldBranchHalfWidth <= .001) throw new InvalidOperationException("Invalid existing Tee outlet size.");
                     // Both tips scale outward from the upstream point by new over old half width;
                     // 150 over 100 moves a tip 1.5 times as far.
-                    Point3d branchTip = oldUpstream + (oldDownstream - oldUpstream) * (radius / newBranch);
-                    Point3d pressureTip = oldUpstream + (oldPressure - oldUpstream) * (radius / newBranch);
+                    Point3d branchTip = oldUpstream + (oldDownstream - oldUpstream) * (newHalfWidth / oldBranchHalfWidth);
+                    Point3d pressureTip = oldUpstream + (oldPressure - oldUpstream) * (newHalfWidth / oldBranchHalfWidth);
                     // Neighbours are moved before the outline is rebuilt, so a refusal from them
                     // throws before the fitting is edited.
                     MoveStraightConnection(transaction, database, outline.OwnerId, outline.ObjectId, metadata.Service, oldDownstream, branchTip);
@@ -74,8 +74,8 @@ static class BranchDimensionEditor
                     MoveCenterline(transaction, outline.OwnerId, oldDownstream, oldPressure, branchTip, pressureTip);
                     oldDownstream = branchTip; oldPressure = pressureTip;
                     using var rebuilt = metadata.Shape == DuctShape.Rectangular
-                        ? DuctEntityWriter.CreateRectangularTBranchOutline(oldDownstream, oldPressure, metadata.Start - axis * trunkRadius, metadata.Start, metadata.End, trunkRadius, radius, axis, via)
-                        : DuctEntityWriter.CreateTBranchOutline(oldDownstream, oldPressure, metadata.Start - axis * trunkRadius, metadata.Start, metadata.End, trunkRadius, radius, axis, via);
+                        ? DuctEntityWriter.CreateRectangularTBranchOutline(oldDownstream, oldPressure, metadata.Start - axis * trunkHalfWidth, metadata.Start, metadata.End, trunkHalfWidth, newHalfWidth, axis, trunkAxis)
+                        : DuctEntityWriter.CreateTBranchOutline(oldDownstream, oldPressure, metadata.Start - axis * trunkHalfWidth, metadata.Start, metadata.End, trunkHalfWidth, newHalfWidth, axis, trunkAxis);
                     outline.UpgradeOpen();
                     // Bulges are cleared first so no arc survives on a vertex whose position
                     // changes.
@@ -135,7 +135,7 @@ static class BranchDimensionEditor
             MoveCenterline(transaction, ownerId, duct.Start, duct.End, newStart, newEnd);
             foreach (ObjectId textId in DuctQuery.Candidates(database, transaction, true))
             {
-                if (transaction.GetObject(textId, OpenMode.ForRead) is not DBText text || text.Layer != "2DUCT_TEXT" || text.TextString != duct.Label) continue;
+                if (transaction.GetObject(textId, OpenMode.ForRead) is not DBText text || text.Layer != DuctEntityWriter.TextLayerName || text.TextString != duct.Label) continue;
                 // The label counts when either its position or its alignment point sat on the old
                 // midpoint.
                 if (text.Position.DistanceTo(duct.Midpoint) > .001 && text.AlignmentPoint.DistanceTo(duct.Midpoint) > .001) continue;
@@ -149,7 +149,7 @@ static class BranchDimensionEditor
         var database = ((BlockTableRecord)transaction.GetObject(ownerId, OpenMode.ForRead)).Database;
         foreach (ObjectId id in DuctQuery.Candidates(database, transaction, true))
         {
-            if (transaction.GetObject(id, OpenMode.ForRead) is not Line line || line.Layer != "2DUCT_CENTERLINE") continue;
+            if (transaction.GetObject(id, OpenMode.ForRead) is not Line line || line.Layer != DuctEntityWriter.CenterlineLayerName) continue;
             // Lines drawn in either direction are matched, and the direction is kept when they are
             // moved.
             bool reversed = line.StartPoint.DistanceTo(end) <= .001 && line.EndPoint.DistanceTo(start) <= .001;

@@ -254,7 +254,7 @@ namespace LanleRel.AutoCAD
                 var dictionary = OpenDictionaryContaining(transaction, database, FittingStyleRecordName);
                 if (dictionary == null)
                 {
-                    return new FittingSettings(1.0, 1.0, 150.0, 70.0);
+                    return new FittingSettings(FittingDefaults.DefaultRectangularElbowRatio, FittingDefaults.DefaultCircularElbowRatio, FittingDefaults.DefaultNeckLength, FittingDefaults.DefaultGrilleNeckLength);
                 }
 
                 var record = (Xrecord)transaction.GetObject(dictionary.GetAt(FittingStyleRecordName), OpenMode.ForRead);
@@ -264,13 +264,13 @@ namespace LanleRel.AutoCAD
                     !(values[2].Value is double jointRatio) ||
                     !(values[3].Value is double neckLength))
                 {
-                    return new FittingSettings(1.0, 1.0, 150.0, 70.0);
+                    return new FittingSettings(FittingDefaults.DefaultRectangularElbowRatio, FittingDefaults.DefaultCircularElbowRatio, FittingDefaults.DefaultNeckLength, FittingDefaults.DefaultGrilleNeckLength);
                 }
 
                 // A neck length of zero or less falls back to 150.
                 var resolvedNeckLength = neckLength > 0.0
                     ? neckLength
-                    : 150.0;
+                    : FittingDefaults.DefaultNeckLength;
                 // Version "1" data with a neck length of 70 is read as 150. A 70 there is taken as
                 // an old default, not a user choice, so a user who really set 70 under version "1"
                 // gets 150 back. Records from later versions keep 70.
@@ -278,21 +278,21 @@ namespace LanleRel.AutoCAD
                     string.Equals(version, "1", StringComparison.OrdinalIgnoreCase) &&
                     Math.Abs(resolvedNeckLength - 70.0) < 0.001)
                 {
-                    resolvedNeckLength = 150.0;
+                    resolvedNeckLength = FittingDefaults.DefaultNeckLength;
                 }
 
                 transaction.Commit();
 
-                // The grille neck width sits at index 4, which older records may lack, so it falls
+                // The grille neck length sits at index 4, which older records may lack, so it falls
                 // back to 70 when missing or not positive.
-                var neckWidth = values.Length > 4 && values[4].Value is double storedNeckWidth && storedNeckWidth > 0.0
-                    ? storedNeckWidth
-                    : 70.0;
+                var grilleNeckLength = values.Length > 4 && values[4].Value is double storedGrilleNeckLength && storedGrilleNeckLength > 0.0
+                    ? storedGrilleNeckLength
+                    : FittingDefaults.DefaultGrilleNeckLength;
                 return new FittingSettings(
                     FittingDefaults.NormalizeRectangularRatio(ductRatio),
                     FittingDefaults.NormalizeCircularRatio(jointRatio),
                     resolvedNeckLength,
-                    neckWidth);
+                    grilleNeckLength);
             }
         }
 
@@ -301,8 +301,8 @@ namespace LanleRel.AutoCAD
             var normalized = new FittingSettings(
                 FittingDefaults.NormalizeRectangularRatio(settings.RectangularElbowRatio),
                 FittingDefaults.NormalizeCircularRatio(settings.CircularElbowRatio),
-                settings.NeckLength > 0.0 ? settings.NeckLength : 150.0,
-                settings.GrilleNeckLength > 0.0 ? settings.GrilleNeckLength : 70.0);
+                settings.NeckLength > 0.0 ? settings.NeckLength : FittingDefaults.DefaultNeckLength,
+                settings.GrilleNeckLength > 0.0 ? settings.GrilleNeckLength : FittingDefaults.DefaultGrilleNeckLength);
             using (var transaction = database.TransactionManager.StartTransaction())
             {
                 var named = (DBDictionary)transaction.GetObject(database.NamedObjectsDictionaryId, OpenMode.ForRead);
@@ -408,14 +408,14 @@ namespace LanleRel.AutoCAD
                 if (dictionary == null)
                 {
                     // With no stored colour or an unreadable one, magenta (0xFF00FF) is used.
-                    return 0xFF00FF;
+                    return ComponentStyle.DefaultColorRgb;
                 }
 
                 var record = (Xrecord)transaction.GetObject(dictionary.GetAt(ComponentStyleRecordName), OpenMode.ForRead);
                 var data = record.Data?.AsArray();
                 if (data == null || data.Length < 2 || !(data[1].Value is int colorRgb))
                 {
-                    return 0xFF00FF;
+                    return ComponentStyle.DefaultColorRgb;
                 }
 
                 transaction.Commit();

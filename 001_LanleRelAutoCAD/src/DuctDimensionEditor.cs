@@ -90,13 +90,12 @@ internal static class DuctDimensionEditor
             Mid(old[1], old[2]).DistanceTo(metadata.End) > Tolerance)
             throw new InvalidOperationException("A moved or stretched contour no longer matches its 2Duct data; nothing was changed.");
         var next = (Point3d[])old.Clone();
-        var axis = (old[0] - old[3]).GetNormal();
-        var normal = (old[1] - old[2]).GetNormal();
+        var startAcross = (old[0] - old[3]).GetNormal();
+        var endAcross = (old[1] - old[2]).GetNormal();
         if (metadata.ComponentKind == "Elbow")
         {
             using var arc = outline.GetArcSegmentAt(0);
-            var center = arc.Center;
-            var portRadius = center.DistanceTo(metadata.Start);
+            var portRadius = arc.Center.DistanceTo(metadata.Start);
             var startNormal = (metadata.Start - arc.Center).GetNormal();
             var endNormal = (metadata.End - arc.Center).GetNormal();
             var denominator = 1.0 + startNormal.DotProduct(endNormal);
@@ -106,22 +105,22 @@ internal static class DuctDimensionEditor
             // This point is where the tangent lines at the two ports meet (for a 90° bend n1·n2 =
             // 0, so it lies at centre + (n1+n2)·r). Scaling about it keeps each port on its own
             // tangent line, so neighbouring straights only need to slide along their axes.
-            var center3 = arc.Center + ((startNormal + endNormal) * (portRadius / denominator));
+            var tangentCorner = arc.Center + ((startNormal + endNormal) * (portRadius / denominator));
             // The ratio of new to old half width, e.g. 400 wide to 600 wide gives 1.5. Unit scale
             // cancels out, so paper sizes are used directly.
             var factor = HalfWidth(start) / HalfWidth(metadata.ToDimensions());
             // The whole contour, arcs included, scales uniformly about the tangent corner.
-            for (var i = 0; i < old.Length; i++) next[i] = center3 + (old[i] - center3) * factor;
+            for (var i = 0; i < old.Length; i++) next[i] = tangentCorner + (old[i] - tangentCorner) * factor;
             return new Prepared(outline, metadata, old, next, start, end);
         }
         if (Enumerable.Range(0, 4).Any(i => Math.Abs(outline.GetBulgeAt(i)) > Tolerance))
             throw new InvalidOperationException("An unexpected curved duct contour cannot be resized.");
         // Straights and transitions are rebuilt about the stored port centres, using the old edge
         // directions. Half widths are converted to model units with unitScale.
-        next[0] = metadata.Start + axis * ModelHalfWidth(start, unitScale);
-        next[3] = metadata.Start - axis * ModelHalfWidth(start, unitScale);
-        next[1] = metadata.End + normal * ModelHalfWidth(end, unitScale);
-        next[2] = metadata.End - normal * ModelHalfWidth(end, unitScale);
+        next[0] = metadata.Start + startAcross * ModelHalfWidth(start, unitScale);
+        next[3] = metadata.Start - startAcross * ModelHalfWidth(start, unitScale);
+        next[1] = metadata.End + endAcross * ModelHalfWidth(end, unitScale);
+        next[2] = metadata.End - endAcross * ModelHalfWidth(end, unitScale);
         return new Prepared(outline, metadata, old, next, start, end);
     }
     static void AdjustBendConnections(Prepared[] items, IEnumerable<Metadata.DuctMetadata> allDucts)
@@ -167,7 +166,7 @@ internal static class DuctDimensionEditor
     {
         foreach (var entity in entities)
         {
-            if (entity.IsErased || entity.Layer != "2DUCT_CENTERLINE") continue;
+            if (entity.IsErased || entity.Layer != DuctEntityWriter.CenterlineLayerName) continue;
             if (entity is Line line && Matches(line, item.Metadata.Start, item.Metadata.End))
             {
                 line.UpgradeOpen();
@@ -240,10 +239,10 @@ internal static class DuctDimensionEditor
             var expand = (start.Width - end.Width) / 2;
             // When the offset between the port centres exactly absorbs the width change on one
             // side, that side is flush. It gets no diagonal fold line.
-            var topOwned = Math.Abs(expand) > Tolerance && Math.Abs(shift - expand) <= Tolerance;
-            var bottomOwned = Math.Abs(expand) > Tolerance && Math.Abs(shift + expand) <= Tolerance;
-            if (!bottomOwned) lines.Add((p[3], p[1]));
-            if (!topOwned) lines.Add((p[0], p[2]));
+            var topFlush = Math.Abs(expand) > Tolerance && Math.Abs(shift - expand) <= Tolerance;
+            var bottomFlush = Math.Abs(expand) > Tolerance && Math.Abs(shift + expand) <= Tolerance;
+            if (!bottomFlush) lines.Add((p[3], p[1]));
+            if (!topFlush) lines.Add((p[0], p[2]));
         }
         return lines;
     }
@@ -251,11 +250,11 @@ internal static class DuctDimensionEditor
     {
         // The label shows the new start size, e.g. "400x250", or "%%c200" for round. %%c is the
         // AutoCAD control code for the diameter symbol.
-        var oldSize = item.StartSize;
-        var text = oldSize.Shape == DuctShape.Rectangular ? $"{oldSize.Width:0.##}x{oldSize.Height:0.##}" : $"%%c{oldSize.Diameter:0.##}";
+        var newSize = item.StartSize;
+        var text = newSize.Shape == DuctShape.Rectangular ? $"{newSize.Width:0.##}x{newSize.Height:0.##}" : $"%%c{newSize.Diameter:0.##}";
         foreach (var label in entities.OfType<DBText>())
         {
-            if (label.Layer != "2DUCT_TEXT" || label.TextString != item.Metadata.Label) continue;
+            if (label.Layer != DuctEntityWriter.TextLayerName || label.TextString != item.Metadata.Label) continue;
             // A label is matched by its old text and by either its insertion or its alignment
             // point sitting at the old midpoint. It moves by the same offset as the duct's
             // midpoint.

@@ -17,12 +17,12 @@ internal static class DuctDisplayService
     internal static void ApplyCenterlineVisibility(Database database, Transaction transaction, bool visible)
     {
         var layers = (LayerTable)transaction.GetObject(database.LayerTableId, OpenMode.ForRead);
-        if (!layers.Has("2DUCT_CENTERLINE"))
+        if (!layers.Has(DuctEntityWriter.CenterlineLayerName))
         {
             return;
         }
         var layer = (LayerTableRecord)transaction.GetObject(
-            layers["2DUCT_CENTERLINE"],
+            layers[DuctEntityWriter.CenterlineLayerName],
             OpenMode.ForRead);
         if (layer.IsOff == !visible)
         {
@@ -174,7 +174,7 @@ internal static class DuctDisplayService
             // The key covers geometry and the source's layer, color, linetype and linetype scale,
             // so a change to any of them replaces the flange. Identical joints from adjoining
             // ducts overwrite one entry.
-            var value = string.Join(
+            var keySource = string.Join(
                 "|",
                 FormatNumber(center.X), FormatNumber(center.Y), FormatNumber(center.Z),
                 FormatNumber(normal.X), FormatNumber(normal.Y), FormatNumber(halfWidth), FormatNumber(radius),
@@ -185,7 +185,7 @@ internal static class DuctDisplayService
             // This hash is the value stored in flange XData, which is how existing flanges are
             // matched to desired ones.
             var key = Convert.ToHexString(
-                hash.ComputeHash(Encoding.UTF8.GetBytes(value)));
+                hash.ComputeHash(Encoding.UTF8.GetBytes(keySource)));
             desired[key] = new Flange(
                 center,
                 normal,
@@ -258,16 +258,16 @@ internal static class DuctDisplayService
         }
         if (desired.Keys.Any(key => !existing.ContainsKey(key)))
         {
-            var registered = (RegAppTable)transaction.GetObject(
+            var regAppTable = (RegAppTable)transaction.GetObject(
                 database.RegAppTableId,
                 OpenMode.ForRead);
             // The application must be registered before XData naming it can be attached.
-            if (!registered.Has(FlangeApp))
+            if (!regAppTable.Has(FlangeApp))
             {
-                registered.UpgradeOpen();
-                using var register = new RegAppTableRecord { Name = FlangeApp };
-                registered.Add(register);
-                transaction.AddNewlyCreatedDBObject(register, true);
+                regAppTable.UpgradeOpen();
+                using var regApp = new RegAppTableRecord { Name = FlangeApp };
+                regAppTable.Add(regApp);
+                transaction.AddNewlyCreatedDBObject(regApp, true);
             }
             // Model space was opened read-only and is upgraded only when something will be
             // appended.
@@ -277,15 +277,15 @@ internal static class DuctDisplayService
             }
             foreach (var pair in desired.Where(pair => !existing.ContainsKey(pair.Key)))
             {
-                var layout = pair.Value;
+                var flange = pair.Value;
                 using var rectangle = CreateFlange(
-                    layout.Center,
-                    layout.Normal,
-                    layout.HalfWidth,
-                    layout.Radius);
+                    flange.Center,
+                    flange.Normal,
+                    flange.HalfWidth,
+                    flange.Radius);
                 rectangle.SetPropertiesFrom(
                     (Entity)transaction.GetObject(
-                        layout.SourceId,
+                        flange.SourceId,
                         OpenMode.ForRead));
                 // Flanges always keep the ByLayer lineweight.
                 rectangle.LineWeight = LineWeight.LineWeightByLayer;

@@ -45,7 +45,7 @@ internal sealed class DuctGripOverrule : GripOverrule
     /// <summary>
     /// Restricts the overrule to entities carrying this XData application name.
     /// </summary>
-    private DuctGripOverrule() => SetXDataFilter("2DUCT_DUCT");
+    private DuctGripOverrule() => SetXDataFilter(Metadata.AppName);
 
     /// <summary>
     /// Registration is guarded so repeated calls do not add the overrule twice.
@@ -76,12 +76,12 @@ internal sealed class DuctGripOverrule : GripOverrule
     }
 
     public override bool IsApplicable(RXObject overruledSubject)
-        => overruledSubject is Entity entity && TryGetStraightMetadata(entity, out _);
+        => overruledSubject is Entity entity && TryGetGrippableMetadata(entity, out _);
 
     public override void GetGripPoints(Entity entity, Point3dCollection gripPoints,
         IntegerCollection osnapModes, IntegerCollection geomIds)
     {
-        if (!TryGetStraightMetadata(entity, out Metadata.DuctMetadata metadata))
+        if (!TryGetGrippableMetadata(entity, out Metadata.DuctMetadata metadata))
         {
             base.GetGripPoints(entity, gripPoints, osnapModes, geomIds);
             return;
@@ -101,7 +101,7 @@ internal sealed class DuctGripOverrule : GripOverrule
 
     public override void MoveGripPointsAt(Entity entity, IntegerCollection indices, Vector3d offset)
     {
-        if (!TryGetStraightMetadata(entity, out Metadata.DuctMetadata metadata) || indices.Count == 0)
+        if (!TryGetGrippableMetadata(entity, out Metadata.DuctMetadata metadata) || indices.Count == 0)
         {
             base.MoveGripPointsAt(entity, indices, offset);
             return;
@@ -132,7 +132,7 @@ internal sealed class DuctGripOverrule : GripOverrule
     public override void GetGripPoints(Entity entity, GripDataCollection grips,
         double viewUnitSize, int gripSize, Vector3d viewDirection, GetGripPointsFlags flags)
     {
-        if (!TryGetStraightMetadata(entity, out Metadata.DuctMetadata metadata))
+        if (!TryGetGrippableMetadata(entity, out Metadata.DuctMetadata metadata))
         {
             base.GetGripPoints(entity, grips, viewUnitSize, gripSize, viewDirection, flags);
             return;
@@ -234,7 +234,7 @@ internal sealed class DuctGripOverrule : GripOverrule
     {
         // Endpoint selections include vertices from connected segments. These
         // fixed pick boxes appear to move with the component during stretch.
-        if (!TryGetStraightMetadata(entity, out Metadata.DuctMetadata metadata))
+        if (!TryGetGrippableMetadata(entity, out Metadata.DuctMetadata metadata))
         {
             base.GetStretchPoints(entity, stretchPoints);
         }
@@ -242,13 +242,13 @@ internal sealed class DuctGripOverrule : GripOverrule
 
     public override void MoveStretchPointsAt(Entity entity, IntegerCollection indices, Vector3d offset)
     {
-        if (!TryGetStraightMetadata(entity, out Metadata.DuctMetadata metadata))
+        if (!TryGetGrippableMetadata(entity, out Metadata.DuctMetadata metadata))
         {
             base.MoveStretchPointsAt(entity, indices, offset);
         }
     }
 
-    private static bool TryGetStraightMetadata(Entity entity, out Metadata.DuctMetadata metadata)
+    private static bool TryGetGrippableMetadata(Entity entity, out Metadata.DuctMetadata metadata)
     {
         metadata = default;
         // Only four-vertex polylines with straight or transition metadata qualify; flexible ducts

@@ -64,7 +64,7 @@ internal static partial class DuctRibbon
         RibbonTab tab = new RibbonTab { Id = TabId, Title = "welriNex" };
         tab.Panels.Add(Panel("Duct", BuildDuctPanel()));
         tab.Panels.Add(Panel("Dimensions", BuildDimensionsPanel()));
-        tab.Panels.Add(Panel("Fittings", BuildBranchesPanel()));
+        tab.Panels.Add(Panel("Fittings", BuildFittingsPanel()));
         tab.Panels.Add(Panel("Components", BuildComponentsPanel()));
         tab.Panels.Add(Panel("Draw", BuildDrawPanel()));
         tab.Panels.Add(Panel("Edit", BuildEditPanel()));
@@ -271,7 +271,7 @@ internal static partial class DuctRibbon
         return source;
     }
 
-    private static RibbonPanelSource BuildBranchesPanel()
+    private static RibbonPanelSource BuildFittingsPanel()
     {
         RibbonPanelSource source = new RibbonPanelSource();
 
@@ -418,7 +418,6 @@ internal static partial class DuctRibbon
 
     private static void AddMenuItem(RibbonMenuButton menu, string text, Action action, RibbonIcon icon, object? tag = null)
     {
-        RibbonItemCollection items = menu.Items;
         RibbonMenuItem item = new RibbonMenuItem
         {
             Text = text,
@@ -428,12 +427,11 @@ internal static partial class DuctRibbon
             Tag = tag,
             CommandHandler = new RibbonCommandHandler(_ => action())
         };
-        items.Add(item);
+        menu.Items.Add(item);
     }
 
     private static void AddLayerMenuItem(RibbonMenuButton menu, DuctLayerDefinition layer, Action action)
     {
-        RibbonItemCollection items = menu.Items;
         RibbonMenuItem item = new RibbonMenuItem
         {
             Text = layer.Name,
@@ -442,12 +440,11 @@ internal static partial class DuctRibbon
             Image = LayerIcon(layer, MenuIconSize),
             CommandHandler = new RibbonCommandHandler(_ => action())
         };
-        items.Add(item);
+        menu.Items.Add(item);
     }
 
     private static void AddCommandMenuItem(RibbonMenuButton menu, string text, string command, RibbonIcon icon)
     {
-        RibbonItemCollection items = menu.Items;
         RibbonMenuItem item = new RibbonMenuItem
         {
             Text = text,
@@ -460,7 +457,7 @@ internal static partial class DuctRibbon
                 SendCommand(command);
             })
         };
-        items.Add(item);
+        menu.Items.Add(item);
     }
 
     private static void AddSeparator(RibbonMenuButton menu)
@@ -470,7 +467,7 @@ internal static partial class DuctRibbon
 
     private static RibbonTextBox TextBox(string label, double value)
     {
-        RibbonTextBox box = new RibbonTextBox
+        return new RibbonTextBox
         {
             Text = label,
             ShowText = false,
@@ -483,13 +480,12 @@ internal static partial class DuctRibbon
             Tag = DimensionControlTag,
             CommandHandler = new RibbonCommandHandler(_ => ApplyDimension(label))
         };
-        return box;
     }
 
     private static RibbonButton CommandButton(string text, string command, RibbonItemSize size, RibbonIcon icon,
         double minWidth = 0, bool showText = true)
     {
-        RibbonButton button = new RibbonButton
+        return new RibbonButton
         {
             Text = text,
             ToolTip = text,
@@ -505,12 +501,11 @@ internal static partial class DuctRibbon
                 SendCommand(command);
             })
         };
-        return button;
     }
 
     private static RibbonToggleButton ToggleButton(string text, string command, RibbonIcon icon, bool isChecked)
     {
-        RibbonToggleButton button = new RibbonToggleButton
+        return new RibbonToggleButton
         {
             Text = text,
             ToolTip = text,
@@ -526,7 +521,6 @@ internal static partial class DuctRibbon
                 SendCommand(command);
             })
         };
-        return button;
     }
 
     private static RibbonCommandItem SettingsLauncher(string text, string description, string command)
@@ -731,10 +725,10 @@ internal static partial class DuctRibbon
 
     private static void ApplyDimension(string field)
     {
-        RibbonTextBox? source = field == "Width" ? rectangularWidthBox
+        RibbonTextBox? textBox = field == "Width" ? rectangularWidthBox
             : field == "Height" ? rectangularHeightBox
             : circularDiameterBox;
-        if (!TryRead(source, out double value) || double.IsNaN(value) || double.IsInfinity(value)) return;
+        if (!TryRead(textBox, out double value) || double.IsNaN(value) || double.IsInfinity(value)) return;
         if (!DuctDimensionCommands.QueueRibbonEdit(field, value))
         {
             ApplyValues();
@@ -926,7 +920,7 @@ internal static partial class DuctRibbon
 
     private static void DrawIcon(DrawingContext context, RibbonIcon icon)
     {
-        Pen strokeDark = Pen(232, 236, 241, 1.8);
+        Pen strokeLight = Pen(232, 236, 241, 1.8);
         Pen strokeMuted = Pen(145, 156, 168, 1.35);
         Pen accent = Pen(68, 164, 232, 1.8);
         SolidColorBrush whiteFill = Brush(232, 236, 241);
@@ -935,112 +929,112 @@ internal static partial class DuctRibbon
         switch (icon)
         {
             case RibbonIcon.Rectangular:
-                context.DrawRectangle(null, strokeDark, new System.Windows.Rect(6, 10, 20, 12));
+                context.DrawRectangle(null, strokeLight, new System.Windows.Rect(6, 10, 20, 12));
                 break;
             case RibbonIcon.Circular:
-                context.DrawEllipse(null, strokeDark, new System.Windows.Point(16, 16), 8, 8);
+                context.DrawEllipse(null, strokeLight, new System.Windows.Point(16, 16), 8, 8);
                 break;
             case RibbonIcon.Flexible:
-                context.DrawGeometry(null, strokeDark, System.Windows.Media.Geometry.Parse("M 5 10 L 27 10 M 5 22 L 27 22 M 5 10 L 5 22 M 27 10 L 27 22 M 9 10 L 12 22 M 14 10 L 17 22 M 19 10 L 22 22"));
+                context.DrawGeometry(null, strokeLight, System.Windows.Media.Geometry.Parse("M 5 10 L 27 10 M 5 22 L 27 22 M 5 10 L 5 22 M 27 10 L 27 22 M 9 10 L 12 22 M 14 10 L 17 22 M 19 10 L 22 22"));
                 break;
             case RibbonIcon.Draw:
-                context.DrawGeometry(null, strokeDark, System.Windows.Media.Geometry.Parse("M 7 27 L 10 20 L 22 8 L 26 12 L 14 24 Z M 10 20 L 14 24 M 22 8 L 24 6 L 28 10 L 26 12"));
+                context.DrawGeometry(null, strokeLight, System.Windows.Media.Geometry.Parse("M 7 27 L 10 20 L 22 8 L 26 12 L 14 24 Z M 10 20 L 14 24 M 22 8 L 24 6 L 28 10 L 26 12"));
                 context.DrawGeometry(accentFill, null, System.Windows.Media.Geometry.Parse("M 7 27 L 10 20 L 14 24 Z"));
                 break;
             case RibbonIcon.Slice:
-                context.DrawLine(strokeDark, new System.Windows.Point(4, 10), new System.Windows.Point(28, 10));
-                context.DrawLine(strokeDark, new System.Windows.Point(4, 22), new System.Windows.Point(28, 22));
+                context.DrawLine(strokeLight, new System.Windows.Point(4, 10), new System.Windows.Point(28, 10));
+                context.DrawLine(strokeLight, new System.Windows.Point(4, 22), new System.Windows.Point(28, 22));
                 context.DrawLine(accent, new System.Windows.Point(16, 5), new System.Windows.Point(16, 27));
                 context.DrawGeometry(null, accent, System.Windows.Media.Geometry.Parse("M 12 7 L 16 3 L 20 7 M 12 25 L 16 29 L 20 25"));
                 break;
             case RibbonIcon.ComponentEdit:
-                context.DrawRectangle(null, strokeDark, new System.Windows.Rect(5, 6, 15, 15));
+                context.DrawRectangle(null, strokeLight, new System.Windows.Rect(5, 6, 15, 15));
                 context.DrawLine(strokeMuted, new System.Windows.Point(5, 13.5), new System.Windows.Point(20, 13.5));
                 context.DrawLine(strokeMuted, new System.Windows.Point(12.5, 6), new System.Windows.Point(12.5, 21));
                 context.DrawGeometry(null, accent, System.Windows.Media.Geometry.Parse("M 15 25 L 18 19 L 25 12 L 29 16 L 22 23 Z M 18 19 L 22 23"));
                 break;
             case RibbonIcon.Resize:
-                context.DrawRectangle(null, strokeDark, new System.Windows.Rect(8, 10, 16, 12));
+                context.DrawRectangle(null, strokeLight, new System.Windows.Rect(8, 10, 16, 12));
                 context.DrawLine(accent, new System.Windows.Point(4, 16), new System.Windows.Point(28, 16));
                 context.DrawGeometry(null, accent, System.Windows.Media.Geometry.Parse("M 8 12 L 4 16 L 8 20 M 24 12 L 28 16 L 24 20"));
                 break;
             case RibbonIcon.Tee:
-                context.DrawLine(strokeDark, new System.Windows.Point(5, 12), new System.Windows.Point(27, 12));
-                context.DrawLine(strokeDark, new System.Windows.Point(16, 12), new System.Windows.Point(16, 27));
+                context.DrawLine(strokeLight, new System.Windows.Point(5, 12), new System.Windows.Point(27, 12));
+                context.DrawLine(strokeLight, new System.Windows.Point(16, 12), new System.Windows.Point(16, 27));
                 context.DrawLine(strokeMuted, new System.Windows.Point(5, 20), new System.Windows.Point(27, 20));
                 break;
             case RibbonIcon.Saddle:
-                context.DrawLine(strokeDark, new System.Windows.Point(4, 20), new System.Windows.Point(28, 20));
-                context.DrawGeometry(null, strokeDark, System.Windows.Media.Geometry.Parse("M 12 20 C 12 14 20 14 20 20"));
-                context.DrawLine(strokeDark, new System.Windows.Point(12, 20), new System.Windows.Point(12, 9));
-                context.DrawLine(strokeDark, new System.Windows.Point(20, 20), new System.Windows.Point(20, 9));
+                context.DrawLine(strokeLight, new System.Windows.Point(4, 20), new System.Windows.Point(28, 20));
+                context.DrawGeometry(null, strokeLight, System.Windows.Media.Geometry.Parse("M 12 20 C 12 14 20 14 20 20"));
+                context.DrawLine(strokeLight, new System.Windows.Point(12, 20), new System.Windows.Point(12, 9));
+                context.DrawLine(strokeLight, new System.Windows.Point(20, 20), new System.Windows.Point(20, 9));
                 break;
             case RibbonIcon.Ypsilon:
-                context.DrawLine(strokeDark, new System.Windows.Point(5, 16), new System.Windows.Point(15, 16));
-                context.DrawLine(strokeDark, new System.Windows.Point(15, 16), new System.Windows.Point(27, 7));
-                context.DrawLine(strokeDark, new System.Windows.Point(15, 16), new System.Windows.Point(27, 25));
+                context.DrawLine(strokeLight, new System.Windows.Point(5, 16), new System.Windows.Point(15, 16));
+                context.DrawLine(strokeLight, new System.Windows.Point(15, 16), new System.Windows.Point(27, 7));
+                context.DrawLine(strokeLight, new System.Windows.Point(15, 16), new System.Windows.Point(27, 25));
                 break;
             case RibbonIcon.LBranch:
-                context.DrawGeometry(null, strokeDark, System.Windows.Media.Geometry.Parse(
+                context.DrawGeometry(null, strokeLight, System.Windows.Media.Geometry.Parse(
                     "M 6 4 L 6 28 M 6 28 " +
                     "C 6 21.096 11.596 15.5 18.5 15.5 " +
                     "L 25 15.5"));
                 break;
             case RibbonIcon.Reducer:
-                context.DrawGeometry(null, strokeDark, System.Windows.Media.Geometry.Parse("M 5 8 L 18 11 L 28 11 M 5 24 L 18 21 L 28 21 M 5 8 L 5 24 M 28 11 L 28 21"));
+                context.DrawGeometry(null, strokeLight, System.Windows.Media.Geometry.Parse("M 5 8 L 18 11 L 28 11 M 5 24 L 18 21 L 28 21 M 5 8 L 5 24 M 28 11 L 28 21"));
                 break;
             case RibbonIcon.ReducerLeft:
-                context.DrawGeometry(null, strokeDark, System.Windows.Media.Geometry.Parse("M 5 8 L 28 8 M 5 24 L 18 18 L 28 18 M 5 8 L 5 24 M 28 8 L 28 18"));
+                context.DrawGeometry(null, strokeLight, System.Windows.Media.Geometry.Parse("M 5 8 L 28 8 M 5 24 L 18 18 L 28 18 M 5 8 L 5 24 M 28 8 L 28 18"));
                 break;
             case RibbonIcon.ReducerRight:
-                context.DrawGeometry(null, strokeDark, System.Windows.Media.Geometry.Parse("M 5 8 L 18 14 L 28 14 M 5 24 L 28 24 M 5 8 L 5 24 M 28 14 L 28 24"));
+                context.DrawGeometry(null, strokeLight, System.Windows.Media.Geometry.Parse("M 5 8 L 18 14 L 28 14 M 5 24 L 28 24 M 5 8 L 5 24 M 28 14 L 28 24"));
                 break;
             case RibbonIcon.Components:
-                context.DrawRectangle(null, strokeDark, new System.Windows.Rect(6, 4, 20, 9));
+                context.DrawRectangle(null, strokeLight, new System.Windows.Rect(6, 4, 20, 9));
                 context.DrawLine(strokeMuted, new System.Windows.Point(8, 7), new System.Windows.Point(24, 7));
                 context.DrawLine(strokeMuted, new System.Windows.Point(8, 10), new System.Windows.Point(24, 10));
-                context.DrawEllipse(null, strokeDark, new System.Windows.Point(9.5, 22.5), 4.5, 4.5);
+                context.DrawEllipse(null, strokeLight, new System.Windows.Point(9.5, 22.5), 4.5, 4.5);
                 context.DrawLine(strokeMuted, new System.Windows.Point(6.3, 19.3), new System.Windows.Point(12.7, 25.7));
                 context.DrawLine(strokeMuted, new System.Windows.Point(6.3, 25.7), new System.Windows.Point(12.7, 19.3));
-                context.DrawRectangle(null, strokeDark, new System.Windows.Rect(18, 18, 9, 9));
+                context.DrawRectangle(null, strokeLight, new System.Windows.Rect(18, 18, 9, 9));
                 context.DrawLine(strokeMuted, new System.Windows.Point(18, 18), new System.Windows.Point(27, 27));
                 context.DrawEllipse(accentFill, null, new System.Windows.Point(22.5, 22.5), 1.65, 1.65);
                 break;
             case RibbonIcon.Label:
-                context.DrawGeometry(null, strokeDark, System.Windows.Media.Geometry.Parse("M 7 10 L 22 10 L 27 15 L 22 22 L 7 22 Z"));
+                context.DrawGeometry(null, strokeLight, System.Windows.Media.Geometry.Parse("M 7 10 L 22 10 L 27 15 L 22 22 L 7 22 Z"));
                 context.DrawEllipse(null, strokeMuted, new System.Windows.Point(12, 16), 1.8, 1.8);
                 break;
             case RibbonIcon.LabelAll:
                 context.DrawRectangle(null, strokeMuted, new System.Windows.Rect(8, 7, 16, 7));
-                context.DrawRectangle(null, strokeDark, new System.Windows.Rect(6, 17, 20, 8));
+                context.DrawRectangle(null, strokeLight, new System.Windows.Rect(6, 17, 20, 8));
                 break;
             case RibbonIcon.Legend:
-                context.DrawRectangle(null, strokeDark, new System.Windows.Rect(7, 7, 18, 18));
+                context.DrawRectangle(null, strokeLight, new System.Windows.Rect(7, 7, 18, 18));
                 context.DrawLine(strokeMuted, new System.Windows.Point(13, 7), new System.Windows.Point(13, 25));
                 context.DrawLine(strokeMuted, new System.Windows.Point(7, 13), new System.Windows.Point(25, 13));
                 context.DrawLine(strokeMuted, new System.Windows.Point(7, 19), new System.Windows.Point(25, 19));
                 break;
             case RibbonIcon.Connectors:
-                context.DrawLine(strokeDark, new System.Windows.Point(7, 16), new System.Windows.Point(25, 16));
+                context.DrawLine(strokeLight, new System.Windows.Point(7, 16), new System.Windows.Point(25, 16));
                 context.DrawEllipse(null, accent, new System.Windows.Point(8, 16), 3.0, 3.0);
                 context.DrawEllipse(null, accent, new System.Windows.Point(24, 16), 3.0, 3.0);
                 break;
             case RibbonIcon.FlowData:
-                context.DrawLine(strokeDark, new System.Windows.Point(5, 9), new System.Windows.Point(27, 9));
+                context.DrawLine(strokeLight, new System.Windows.Point(5, 9), new System.Windows.Point(27, 9));
                 context.DrawLine(strokeMuted, new System.Windows.Point(7, 16), new System.Windows.Point(25, 16));
                 context.DrawLine(accent, new System.Windows.Point(9, 23), new System.Windows.Point(23, 23));
                 break;
             case RibbonIcon.Clean:
-                context.DrawLine(strokeDark, new System.Windows.Point(8, 8), new System.Windows.Point(24, 24));
-                context.DrawLine(strokeDark, new System.Windows.Point(24, 8), new System.Windows.Point(8, 24));
+                context.DrawLine(strokeLight, new System.Windows.Point(8, 8), new System.Windows.Point(24, 24));
+                context.DrawLine(strokeLight, new System.Windows.Point(24, 8), new System.Windows.Point(8, 24));
                 break;
             case RibbonIcon.Info:
-                context.DrawEllipse(null, strokeDark, new System.Windows.Point(16, 16), 10, 10);
+                context.DrawEllipse(null, strokeLight, new System.Windows.Point(16, 16), 10, 10);
                 context.DrawLine(accent, new System.Windows.Point(16, 14.5), new System.Windows.Point(16, 21.5));
                 context.DrawEllipse(accentFill, null, new System.Windows.Point(16, 10.5), 1.1, 1.1);
                 break;
             case RibbonIcon.Excel:
-                context.DrawRectangle(null, strokeDark, new System.Windows.Rect(7, 7, 18, 18));
+                context.DrawRectangle(null, strokeLight, new System.Windows.Rect(7, 7, 18, 18));
                 context.DrawLine(strokeMuted, new System.Windows.Point(13, 7), new System.Windows.Point(13, 25));
                 context.DrawLine(strokeMuted, new System.Windows.Point(19, 7), new System.Windows.Point(19, 25));
                 context.DrawLine(strokeMuted, new System.Windows.Point(7, 13), new System.Windows.Point(25, 13));
@@ -1052,25 +1046,25 @@ internal static partial class DuctRibbon
                     "M 12 11 L 23 19 L 18 20 L 21 26 L 18 27 L 15 21 L 12 25 Z"));
                 break;
             case RibbonIcon.Symbols:
-                context.DrawGeometry(null, strokeDark, System.Windows.Media.Geometry.Parse("M 16 5 L 26 16 L 16 27 L 6 16 Z"));
+                context.DrawGeometry(null, strokeLight, System.Windows.Media.Geometry.Parse("M 16 5 L 26 16 L 16 27 L 6 16 Z"));
                 context.DrawLine(strokeMuted, new System.Windows.Point(10, 16), new System.Windows.Point(22, 16));
                 break;
             case RibbonIcon.Insert:
-                context.DrawGeometry(null, strokeDark, System.Windows.Media.Geometry.Parse("M 16 5 L 26 16 L 16 27 L 6 16 Z"));
+                context.DrawGeometry(null, strokeLight, System.Windows.Media.Geometry.Parse("M 16 5 L 26 16 L 16 27 L 6 16 Z"));
                 context.DrawLine(accent, new System.Windows.Point(16, 10), new System.Windows.Point(16, 22));
                 context.DrawLine(accent, new System.Windows.Point(10, 16), new System.Windows.Point(22, 16));
                 break;
             case RibbonIcon.Panel:
-                context.DrawRectangle(null, strokeDark, new System.Windows.Rect(6, 7, 20, 18));
+                context.DrawRectangle(null, strokeLight, new System.Windows.Rect(6, 7, 20, 18));
                 context.DrawLine(accent, new System.Windows.Point(13, 7), new System.Windows.Point(13, 25));
                 break;
             case RibbonIcon.Help:
-                context.DrawEllipse(null, strokeDark, new System.Windows.Point(16, 16), 10, 10);
+                context.DrawEllipse(null, strokeLight, new System.Windows.Point(16, 16), 10, 10);
                 context.DrawGeometry(null, accent, System.Windows.Media.Geometry.Parse("M 12.5 12 C 12.5 9.5 20 9.5 20 13 C 20 16 16 16.5 16 19"));
                 context.DrawEllipse(accentFill, null, new System.Windows.Point(16, 23), 1.1, 1.1);
                 break;
             case RibbonIcon.Update:
-                context.DrawGeometry(null, strokeDark, System.Windows.Media.Geometry.Parse(
+                context.DrawGeometry(null, strokeLight, System.Windows.Media.Geometry.Parse(
                     "M 25 13 C 23.5 8.5 19.5 6 15 6 C 10 6 6 9.5 5 14 " +
                     "M 5 14 L 5 8 M 5 14 L 11 14"));
                 context.DrawGeometry(null, accent, System.Windows.Media.Geometry.Parse(
@@ -1078,15 +1072,15 @@ internal static partial class DuctRibbon
                     "M 27 18 L 27 24 M 27 18 L 21 18"));
                 break;
             case RibbonIcon.License:
-                context.DrawEllipse(null, strokeDark, new System.Windows.Point(11, 13), 5, 5);
+                context.DrawEllipse(null, strokeLight, new System.Windows.Point(11, 13), 5, 5);
                 context.DrawLine(accent, new System.Windows.Point(15, 16), new System.Windows.Point(27, 25));
                 context.DrawLine(accent, new System.Windows.Point(22, 21), new System.Windows.Point(25, 18));
                 context.DrawLine(accent, new System.Windows.Point(25, 24), new System.Windows.Point(28, 21));
                 break;
             case RibbonIcon.Manage:
-                context.DrawLine(strokeDark, new System.Windows.Point(7, 10), new System.Windows.Point(25, 10));
-                context.DrawLine(strokeDark, new System.Windows.Point(7, 16), new System.Windows.Point(25, 16));
-                context.DrawLine(strokeDark, new System.Windows.Point(7, 22), new System.Windows.Point(25, 22));
+                context.DrawLine(strokeLight, new System.Windows.Point(7, 10), new System.Windows.Point(25, 10));
+                context.DrawLine(strokeLight, new System.Windows.Point(7, 16), new System.Windows.Point(25, 16));
+                context.DrawLine(strokeLight, new System.Windows.Point(7, 22), new System.Windows.Point(25, 22));
                 context.DrawEllipse(accentFill, null, new System.Windows.Point(13, 10), 2.25, 2.25);
                 context.DrawEllipse(accentFill, null, new System.Windows.Point(20, 16), 2.25, 2.25);
                 context.DrawEllipse(accentFill, null, new System.Windows.Point(11, 22), 2.25, 2.25);
@@ -1100,15 +1094,15 @@ internal static partial class DuctRibbon
                     {
                         double baseAngle = 2 * Math.PI * tooth / ToothCount;
                         double[] offsets = [-0.29, -0.16, 0.16, 0.29];
-                        for (int point = 0; point < offsets.Length; point++)
+                        for (int offsetIndex = 0; offsetIndex < offsets.Length; offsetIndex++)
                         {
-                            double angle = baseAngle + offsets[point];
-                            double radius = point is 0 or 3 ? 9 : 12;
-                            System.Windows.Point value = new System.Windows.Point(
+                            double angle = baseAngle + offsets[offsetIndex];
+                            double radius = offsetIndex is 0 or 3 ? 9 : 12;
+                            System.Windows.Point vertex = new System.Windows.Point(
                                 16 + Math.Cos(angle) * radius,
                                 16 + Math.Sin(angle) * radius);
-                            if (tooth == 0 && point == 0) geometry.BeginFigure(value, isFilled: true, isClosed: true);
-                            else geometry.LineTo(value, isStroked: true, isSmoothJoin: false);
+                            if (tooth == 0 && offsetIndex == 0) geometry.BeginFigure(vertex, isFilled: true, isClosed: true);
+                            else geometry.LineTo(vertex, isStroked: true, isSmoothJoin: false);
                         }
                     }
                 }
@@ -1117,24 +1111,24 @@ internal static partial class DuctRibbon
                     GeometryCombineMode.Exclude,
                     teeth,
                     new EllipseGeometry(new System.Windows.Point(16, 16), 4.1, 4.1));
-                context.DrawGeometry(null, strokeDark, gear);
+                context.DrawGeometry(null, strokeLight, gear);
                 break;
             case RibbonIcon.Delete:
-                context.DrawLine(strokeDark, new System.Windows.Point(6, 9), new System.Windows.Point(26, 9));
-                context.DrawRectangle(null, strokeDark, new System.Windows.Rect(12, 5, 8, 4));
-                context.DrawGeometry(null, strokeDark, System.Windows.Media.Geometry.Parse(
+                context.DrawLine(strokeLight, new System.Windows.Point(6, 9), new System.Windows.Point(26, 9));
+                context.DrawRectangle(null, strokeLight, new System.Windows.Rect(12, 5, 8, 4));
+                context.DrawGeometry(null, strokeLight, System.Windows.Media.Geometry.Parse(
                     "M8,9 L10,27 L22,27 L24,9"));
                 context.DrawLine(strokeMuted, new System.Windows.Point(13, 13), new System.Windows.Point(14, 23));
                 context.DrawLine(strokeMuted, new System.Windows.Point(19, 13), new System.Windows.Point(18, 23));
                 break;
             case RibbonIcon.DialogLauncher:
                 context.DrawRectangle(null, strokeMuted, new System.Windows.Rect(6, 6, 20, 20));
-                context.DrawLine(strokeDark, new System.Windows.Point(10, 10), new System.Windows.Point(22, 22));
-                context.DrawLine(strokeDark, new System.Windows.Point(15, 22), new System.Windows.Point(22, 22));
-                context.DrawLine(strokeDark, new System.Windows.Point(22, 15), new System.Windows.Point(22, 22));
+                context.DrawLine(strokeLight, new System.Windows.Point(10, 10), new System.Windows.Point(22, 22));
+                context.DrawLine(strokeLight, new System.Windows.Point(15, 22), new System.Windows.Point(22, 22));
+                context.DrawLine(strokeLight, new System.Windows.Point(22, 15), new System.Windows.Point(22, 22));
                 break;
             default:
-                context.DrawRectangle(null, strokeDark, new System.Windows.Rect(8, 8, 16, 16));
+                context.DrawRectangle(null, strokeLight, new System.Windows.Rect(8, 8, 16, 16));
                 break;
         }
     }

@@ -58,7 +58,7 @@ internal static class DuctStretchEditor
         try
         {
             List<Entity> entities = ReadEntities(entity.Database, transaction);
-            var changes = new List<(Polyline Line, DuctMetadata Metadata, Point3d Start, Point3d End)>();
+            var changes = new List<(Polyline Straight, DuctMetadata Metadata, Point3d Start, Point3d End)>();
             foreach (Entity item in entities)
             {
                 if (item.ObjectId == entity.ObjectId || !Metadata.TryRead(item, out DuctMetadata meta) || !SameService(source.Service, meta.Service)) continue;
@@ -67,7 +67,7 @@ internal static class DuctStretchEditor
                 bool atStart = Same(meta.Start, source.Start) || Same(meta.Start, source.End);
                 bool atEnd = Same(meta.End, source.Start) || Same(meta.End, source.End);
                 if (!atStart && !atEnd) continue;
-                if (item is not Polyline line || line.NumberOfVertices != 4 || meta.ComponentKind != "Straight" ||
+                if (item is not Polyline straight || straight.NumberOfVertices != 4 || meta.ComponentKind != "Straight" ||
                     meta.Shape == DuctShape.Flexible)
                 {
                     CadConsole.WriteLine("The transition can only slide between straight ducts."); return;
@@ -83,14 +83,14 @@ internal static class DuctStretchEditor
                 {
                     CadConsole.WriteLine("Not enough straight duct length for this transition movement."); return;
                 }
-                changes.Add((line, meta, start, end));
+                changes.Add((straight, meta, start, end));
             }
             // All neighbours are checked before any is changed, so a refusal on the second
             // straight leaves the first untouched and the transaction uncommitted.
             foreach (var change in changes)
             {
-                change.Line.UpgradeOpen();
-                SetStraight(change.Line, change.Metadata, change.Start, change.End);
+                change.Straight.UpgradeOpen();
+                SetStraight(change.Straight, change.Metadata, change.Start, change.End);
                 UpdateAnnotations(entities, change.Metadata, change.Start, change.End);
             }
             // The transition's fold lines (unlabelled lines on its layer that meet its corners)
@@ -118,7 +118,7 @@ internal static class DuctStretchEditor
         if (axis.Length <= Tolerance) return;
         Vector3d normal = new Vector3d(-axis.Y, axis.X, 0).GetNormal();
         // Orient the normal from Start toward End so a positive offset always points downstream;
-        // line 103 relies on this sign to measure the transition's own length.
+        // the length check below relies on this sign to measure the transition's own length.
         if (normal.DotProduct(source.End - source.Start) < 0) normal = -normal;
         Vector3d displacement = normal * offset.DotProduct(normal);
         if (displacement.Length <= Tolerance) return;
@@ -138,13 +138,13 @@ internal static class DuctStretchEditor
             // Only straights sharing the moved end are adjusted; the straight at the retained end
             // keeps its length.
             Point3d oldEnd = moveStart ? source.Start : source.End, newEnd = oldEnd + displacement;
-            var straightChanges = new List<(Polyline Line, DuctMetadata Metadata, Point3d Start, Point3d End)>();
+            var straightChanges = new List<(Polyline Straight, DuctMetadata Metadata, Point3d Start, Point3d End)>();
             foreach (Entity item in entities)
             {
                 if (item.ObjectId == entity.ObjectId || !Metadata.TryRead(item, out DuctMetadata meta) || !SameService(source.Service, meta.Service)) continue;
                 bool atStart = Same(meta.Start, oldEnd), atEnd = Same(meta.End, oldEnd);
                 if (!atStart && !atEnd) continue;
-                if (item is not Polyline line || line.NumberOfVertices != 4 || meta.ComponentKind != "Straight" ||
+                if (item is not Polyline straight || straight.NumberOfVertices != 4 || meta.ComponentKind != "Straight" ||
                     meta.Shape == DuctShape.Flexible)
                 {
                     CadConsole.WriteLine("A transition end can only be adjusted next to a straight duct."); return;
@@ -156,12 +156,12 @@ internal static class DuctStretchEditor
                 {
                     CadConsole.WriteLine("Not enough straight duct length to adjust the transition."); return;
                 }
-                straightChanges.Add((line, meta, start, end));
+                straightChanges.Add((straight, meta, start, end));
             }
             foreach (var change in straightChanges)
             {
-                change.Line.UpgradeOpen();
-                SetStraight(change.Line, change.Metadata, change.Start, change.End);
+                change.Straight.UpgradeOpen();
+                SetStraight(change.Straight, change.Metadata, change.Start, change.End);
                 UpdateAnnotations(entities, change.Metadata, change.Start, change.End);
             }
             // Fold lines are matched against the transition's current vertices, so they must be
@@ -257,7 +257,7 @@ internal static class DuctStretchEditor
         {
             // A centre line follows only when it spans exactly the old start and end, in either
             // direction, and keeps that direction.
-            if (entity is Line line && line.Layer == "2DUCT_CENTERLINE")
+            if (entity is Line line && line.Layer == DuctEntityWriter.CenterlineLayerName)
             {
                 bool forward = Same(line.StartPoint, source.Start) && Same(line.EndPoint, source.End);
                 bool reverse = Same(line.StartPoint, source.End) && Same(line.EndPoint, source.Start);
@@ -265,7 +265,7 @@ internal static class DuctStretchEditor
                 line.UpgradeOpen();
                 line.StartPoint = forward ? start : end; line.EndPoint = forward ? end : start;
             }
-            else if (entity is DBText text && text.Layer == "2DUCT_TEXT" &&
+            else if (entity is DBText text && text.Layer == DuctEntityWriter.TextLayerName &&
                      (Same(text.Position, source.Midpoint) || Same(text.AlignmentPoint, source.Midpoint)))
             {
                 // The label is shifted by the change of midpoint rather than placed, preserving
@@ -279,7 +279,7 @@ internal static class DuctStretchEditor
     /// Points within 0.01 drawing units are treated as the same connection.
     /// </summary>
     static bool Same(Point3d a, Point3d b) => a.DistanceTo(b) <= Tolerance;
-    static bool Touches(DuctMetadata m, Point3d point) => Same(m.Start, point) || Same(m.End, point);
+    static bool Touches(DuctMetadata metadata, Point3d point) => Same(metadata.Start, point) || Same(metadata.End, point);
 
     /// <summary>Compares service names independent of the user's accidental capitalisation.</summary>
     static bool SameService(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);

@@ -28,13 +28,13 @@ internal static class FlexibleDimensionEditor
             .GetObject(block.ExtensionDictionary, OpenMode.ForWrite);
         using ResultBuffer data = new(path.Select(point =>
             new TypedValue(10, point)).ToArray());
-        using Xrecord path_record = new()
+        using Xrecord pathRecord = new()
         {
             Data = data,
         };
         // SetAt replaces any earlier path under the same key, so a definition holds one path only.
-        dictionary.SetAt(PathKey, path_record);
-        transaction.AddNewlyCreatedDBObject(path_record, true);
+        dictionary.SetAt(PathKey, pathRecord);
+        transaction.AddNewlyCreatedDBObject(pathRecord, true);
     }
 
     /// <summary>
@@ -102,8 +102,8 @@ internal static class FlexibleDimensionEditor
         }
 
         using Transaction transaction = database.TransactionManager.StartTransaction();
-        if (transaction.GetObject(id, OpenMode.ForRead) is not BlockReference block
-            || !Metadata.TryRead(block, out Metadata.DuctMetadata metadata)
+        if (transaction.GetObject(id, OpenMode.ForRead) is not BlockReference reference
+            || !Metadata.TryRead(reference, out Metadata.DuctMetadata metadata)
             || metadata.ComponentKind != "Flexible"
             || metadata.Shape != DuctShape.Flexible
             || metadata.Diameter <= 0)
@@ -119,13 +119,13 @@ internal static class FlexibleDimensionEditor
         }
 
         BlockTableRecord source = (BlockTableRecord)transaction
-            .GetObject(block.BlockTableRecord, OpenMode.ForRead);
+            .GetObject(reference.BlockTableRecord, OpenMode.ForRead);
         List<Polyline> rings = [];
-        foreach (ObjectId record_id in source)
+        foreach (ObjectId entityId in source)
         {
             // Every entity in the definition must be a closed eight-vertex ring; anything else
             // aborts before any write, so the drawing stays untouched.
-            if (transaction.GetObject(record_id, OpenMode.ForRead)
+            if (transaction.GetObject(entityId, OpenMode.ForRead)
                 is not Polyline ring || !ring.Closed || ring.NumberOfVertices != 8)
             {
                 throw new InvalidOperationException("This flexible duct has an unsupported contour; nothing was changed.");
@@ -157,18 +157,18 @@ internal static class FlexibleDimensionEditor
             Origin = source.Origin,
         };
 
-        ObjectId definition_id = table.Add(definition);
+        ObjectId definitionId = table.Add(definition);
         transaction.AddNewlyCreatedDBObject(definition, true);
         StorePath(transaction, definition, path);
-        double model_diameter = DrawingUnitConverter.MillimetersToDrawing(database, diameter);
+        double modelDiameter = DrawingUnitConverter.MillimetersToDrawing(database, diameter);
         // Ring spacing is a fixed 35 mm, converted to drawing units like the diameter.
         double pitch = DrawingUnitConverter.MillimetersToDrawing(database, 35);
-        foreach (double station in DuctEntityWriter.FlexibleRingStations(length, model_diameter, pitch))
+        foreach (double station in DuctEntityWriter.FlexibleRingStations(length, modelDiameter, pitch))
         {
             // Stations that fall outside the path are skipped rather than failing the resize.
             if (DuctEntityWriter.TryPointAndTangentAtDistance(path, station, out Point3d point, out Vector3d tangent))
             {
-                using Polyline ring = DuctEntityWriter.CreateFlexibleRing(point, tangent, model_diameter);
+                using Polyline ring = DuctEntityWriter.CreateFlexibleRing(point, tangent, modelDiameter);
                 // Copies layer, colour and other properties from the first old ring, so the new
                 // rings look the same.
                 ring.SetPropertiesFrom(rings[0]);
@@ -177,26 +177,26 @@ internal static class FlexibleDimensionEditor
             }
         }
 
-        block.UpgradeOpen();
-        block.BlockTableRecord = definition_id;
+        reference.UpgradeOpen();
+        reference.BlockTableRecord = definitionId;
         // Length is kept from the metadata; only the diameter changes.
         DuctDimensions dimensions = DuctDimensions.Flexible(diameter, metadata.Length);
-        Metadata.Attach(transaction, database, block, metadata.Service,
+        Metadata.Attach(transaction, database, reference, metadata.Service,
             "Flexible", dimensions, dimensions,
             metadata.Start, metadata.End);
-        BlockTableRecord owner = (BlockTableRecord)transaction.GetObject(block.OwnerId, OpenMode.ForRead);
+        BlockTableRecord owner = (BlockTableRecord)transaction.GetObject(reference.OwnerId, OpenMode.ForRead);
         // Neck metadata is in world coordinates, so the path ends are moved by the block transform
         // before matching.
         ResizeConnectedNecks(transaction, database, owner, metadata.Service,
-            path[0].TransformBy(block.BlockTransform),
-            path[^1].TransformBy(block.BlockTransform), diameter, model_diameter);
+            path[0].TransformBy(reference.BlockTransform),
+            path[^1].TransformBy(reference.BlockTransform), diameter, modelDiameter);
 
-        foreach (ObjectId text_id in DuctQuery.Candidates(database, transaction, true))
+        foreach (ObjectId candidateId in DuctQuery.Candidates(database, transaction, true))
         {
             // The size label is found by layer, old text and a position at the duct midpoint,
             // matching either its insertion or alignment point.
-            if (transaction.GetObject(text_id, OpenMode.ForRead) is DBText text
-                && text.Layer == "2DUCT_TEXT"
+            if (transaction.GetObject(candidateId, OpenMode.ForRead) is DBText text
+                && text.Layer == DuctEntityWriter.TextLayerName
                 && text.TextString == metadata.Label
                 && (text.Position.DistanceTo(metadata.Midpoint) <= Tolerance
                     || text.AlignmentPoint.DistanceTo(metadata.Midpoint) <= Tolerance))
@@ -245,10 +245,10 @@ internal static class FlexibleDimensionEditor
 
             // Vertices 0–3 and 1–2 are the two short sides; their midpoints must match the stored
             // start and end.
-            Point3d neckA = neck.GetPoint3dAt(0) + (neck.GetPoint3dAt(3) - neck.GetPoint3dAt(0)) * 0.5;
-            Point3d neckB = neck.GetPoint3dAt(1) + (neck.GetPoint3dAt(2) - neck.GetPoint3dAt(1)) * 0.5;
-            if (neckA.DistanceTo(neckMetadata.Start) > Tolerance
-                || neckB.DistanceTo(neckMetadata.End) > Tolerance)
+            Point3d neckStart = neck.GetPoint3dAt(0) + (neck.GetPoint3dAt(3) - neck.GetPoint3dAt(0)) * 0.5;
+            Point3d neckEnd = neck.GetPoint3dAt(1) + (neck.GetPoint3dAt(2) - neck.GetPoint3dAt(1)) * 0.5;
+            if (neckStart.DistanceTo(neckMetadata.Start) > Tolerance
+                || neckEnd.DistanceTo(neckMetadata.End) > Tolerance)
             {
                 throw new InvalidOperationException("A connected neck was moved independently of its data; nothing was changed.");
             }
