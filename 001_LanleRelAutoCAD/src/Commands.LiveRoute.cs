@@ -101,7 +101,7 @@ public sealed partial class Commands
                 if (currentDimensions.Shape == DuctShape.Circular &&
                     TryResolveFlexibleComponentAttachment(editor, database, start.Value, out var attachment))
                 {
-                    var continueOnPreviewPoint = false;
+                    var pickStartAgain = false;
                     if (CanFitCircularComponentNeck(attachment, currentDimensions.Diameter, out var neckMessage))
                     {
                         // The route starts at the component centre. The neck itself is written
@@ -117,12 +117,12 @@ public sealed partial class Commands
                     else
                     {
                         CadConsole.WriteLine(neckMessage);
-                        continueOnPreviewPoint = true;
+                        pickStartAgain = true;
                     }
 
                     // Either breaks out with the neck start or repeats the prompt. It never falls
                     // through to duct-end resolution for the same pick.
-                    if (continueOnPreviewPoint)
+                    if (pickStartAgain)
                         continue;
                     break;
                 }
@@ -208,7 +208,7 @@ public sealed partial class Commands
             previewDimensions ??= drawingDimensions;
             var previewDirection = allowReducerShortcut
                 ? CurrentRouteDirection(points, segmentStart, directionFromPreviousLeg)
-                : (Vector3d?)null;
+                : null;
             // A perpendicular branch direction applies only to the very first point of a side
             // branch, or of an adjusted first leg that has a constraint. It is never used while a
             // transition is previewed.
@@ -690,19 +690,17 @@ public sealed partial class Commands
                 RouteUndoStep.Existing(continuation, Array.Empty<ObjectId>(), 0));
         }
 
-        var existingPoint = connection;
         // The far end of the existing straight is the elbow's first point, so the elbow geometry
         // knows the incoming direction.
-        var neighbour = !SamePoint(existingPoint, continuation.Metadata.Start)
+        var neighbour = !SamePoint(connection, continuation.Metadata.Start)
             ? continuation.Metadata.Start
             : continuation.Metadata.End;
         if (!DuctEntityWriter.TryCreateElbowGeometry(database, dimensions, neighbour, connection, next, out var elbow))
             return ExistingContinuationResult.Failed("The existing duct or new leg is too short to create the elbow.");
 
-        var elbowStart = elbow.Start;
         // The duct is trimmed before the elbow is written. If a later write throws, the catch
         // erases what was written and restores the original endpoints.
-        if (!ResizeExistingStraight(database, continuation, elbowStart, out var trimmedStraight))
+        if (!ResizeExistingStraight(database, continuation, elbow.Start, out var trimmedStraight))
             return ExistingContinuationResult.Failed("Could not trim the selected duct for the elbow.");
 
         var ids = new List<ObjectId>();

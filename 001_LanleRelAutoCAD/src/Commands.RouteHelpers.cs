@@ -21,8 +21,7 @@ public sealed partial class Commands
     /// </summary>
     private static Commands.ComponentNeckPlacement FlexibleComponentNeckPlacement(Commands.FlexibleComponentAttachment attachment, Point3d flexPoint, double neckDiameter)
     {
-        global::Autodesk.AutoCAD.Geometry.Matrix3d inverse = attachment.Transform.Inverse();
-        global::Autodesk.AutoCAD.Geometry.Point3d localPoint = flexPoint.TransformBy(inverse);
+        global::Autodesk.AutoCAD.Geometry.Point3d localPoint = flexPoint.TransformBy(attachment.Transform.Inverse());
         double xOffset = localPoint.X - attachment.PickedLocalPoint.X;
         double yOffset = localPoint.Y - attachment.PickedLocalPoint.Y;
         double aimOffsetLength = Math.Sqrt(xOffset * xOffset + yOffset * yOffset);
@@ -444,7 +443,7 @@ public sealed partial class Commands
         // Builds a BranchOutlet whose End is the port centre and whose Start lies one mainWidth
         // behind it, against the outward direction. TryClassifyDrawStart then snaps continuation
         // to that End.
-        DuctMetadata result = source with
+        port = source with
         {
             ComponentKind = "BranchOutlet",
             Width = widthMilli, EndWidth = widthMilli,
@@ -452,7 +451,6 @@ public sealed partial class Commands
             End = targetCenter,
             Length = mainWidth
         };
-        port = result;
         return true;
     }
 
@@ -773,7 +771,7 @@ public sealed partial class Commands
     /// <summary>
     /// Prompt keyword lists for the draw, reducer and branch prompts.
     /// </summary>
-    private static readonly string[] AllDrawShortcutKeywords = new string[8] { "Circular", "Rectangular", "Flexible", "Dimensions", "Ypsilon", "Tee", "Lbranch", "Undo" };
-    private static readonly string[] ReducerShortcutKeywords = new string[5] { "Right", "Left", "Symmetric", "Dimensions", "Undo" };
+    private static readonly string[] AllDrawShortcutKeywords = new string[8] { "Circular", "Rectangular", "Flexible", "Dimensions", "Ypsilon", "Tee", "Lbranch", UndoKeyword };
+    private static readonly string[] ReducerShortcutKeywords = new string[5] { "Right", "Left", "Symmetric", "Dimensions", UndoKeyword };
     private static readonly string[] BranchShortcutKeywords = new string[2] { "TeeBranch", "NeckBranch" };
 }

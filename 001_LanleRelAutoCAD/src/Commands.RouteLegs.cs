@@ -40,8 +40,7 @@ public sealed partial class Commands
         // always a plain straight with no elbow.
         if (points.Count == 1)
         {
-            ObjectId[] ids = DuctEntityWriter.WriteStraight(database, dimensions.ToLength(length), segmentStart, next);
-            segmentIds.Add(ids);
+            segmentIds.Add(DuctEntityWriter.WriteStraight(database, dimensions.ToLength(length), segmentStart, next));
             segmentStarts.Add(segmentStart);
             points.Add(next);
             return new RouteWriteResult(1, RouteUndoStep.Regular(1));
@@ -49,9 +48,9 @@ public sealed partial class Commands
 
         // The corner is the last picked vertex, entered from the point before it. The elbow has to
         // cut back the straight already drawn into that vertex.
-        Point3d elbowStart = points[points.Count - 2];
+        Point3d previousCorner = points[points.Count - 2];
         Point3d elbowVertex = points[points.Count - 1];
-        if (DuctEntityWriter.TryCreateElbowGeometry(database, dimensions, elbowStart, elbowVertex, next, out DuctEntityWriter.ElbowGeometry geometry))
+        if (DuctEntityWriter.TryCreateElbowGeometry(database, dimensions, previousCorner, elbowVertex, next, out DuctEntityWriter.ElbowGeometry geometry))
         {
             // The previous straight is erased and drawn again shorter, ending where the elbow
             // begins. Its start and the old vertex go into the undo step so undo can draw it again
@@ -98,8 +97,7 @@ public sealed partial class Commands
 
         // If no elbow geometry fits, for example when the legs are too short for the bend, the leg
         // is drawn as a straight with a sharp corner.
-        ObjectId[] fallbackIds = DuctEntityWriter.WriteStraight(database, dimensions.ToLength(length), segmentStart, next);
-        segmentIds.Add(fallbackIds);
+        segmentIds.Add(DuctEntityWriter.WriteStraight(database, dimensions.ToLength(length), segmentStart, next));
         segmentStarts.Add(segmentStart);
         added++;
         points.Add(next);
@@ -222,12 +220,12 @@ public sealed partial class Commands
 
             // The straight after the elbow sits right after the replaced index, because the elbow
             // leg appended it there, even when it was empty.
-            int replacementIndex = undo.ReplacedSegmentIndex + 1;
-            if (replacementIndex >= 0 && replacementIndex < segmentIds.Count)
+            int followingSegmentIndex = undo.ReplacedSegmentIndex + 1;
+            if (followingSegmentIndex >= 0 && followingSegmentIndex < segmentIds.Count)
             {
-                DuctEntityWriter.EraseObjects(database, segmentIds[replacementIndex]);
-                segmentIds.RemoveAt(replacementIndex);
-                segmentStarts.RemoveAt(replacementIndex);
+                DuctEntityWriter.EraseObjects(database, segmentIds[followingSegmentIndex]);
+                segmentIds.RemoveAt(followingSegmentIndex);
+                segmentStarts.RemoveAt(followingSegmentIndex);
             }
 
             if (undo.Dimensions is not null && undo.ReplacedSegmentIndex >= 0 && undo.ReplacedSegmentIndex < segmentIds.Count)
@@ -341,8 +339,7 @@ public sealed partial class Commands
 
         // Any other pair of shapes, such as one involving oval, gets no fitting. The gap is filled
         // with a straight of the target size and the route goes on from end.
-        double distance = start.DistanceTo(end);
-        DuctEntityWriter.WriteStraight(database, toDimensions.ToLength(distance), start, end);
+        DuctEntityWriter.WriteStraight(database, toDimensions.ToLength(start.DistanceTo(end)), start, end);
         return end;
     }
 
@@ -479,7 +476,7 @@ public sealed partial class Commands
                 }
  
                  if (metadata.ComponentKind != "LBranch"
-                     && TryClassifyDrawStart(metadata, pickedPoint, pickTolerance, out DrawStartKind kind, out Point3d centerPoint, out double distance))
+                     && TryClassifyDrawStart(metadata, pickedPoint, pickTolerance, out DrawStartKind kind, out Point3d snappedPoint, out double distance))
                  {
                      int priority = DrawStartPriority(kind, metadata);
                      if (!found || priority < bestPriority || priority == bestPriority && distance < bestDistance)
@@ -487,7 +484,7 @@ public sealed partial class Commands
                          found = true;
                          bestPriority = priority;
                          bestDistance = distance;
-                         resolution = new DrawStartResolution(kind, sourceId, metadata, centerPoint);
+                         resolution = new DrawStartResolution(kind, sourceId, metadata, snappedPoint);
                      }
                  }
              }
@@ -680,8 +677,8 @@ public sealed partial class Commands
         // A diffuser or grille counts only with a plenum box, since the flexible duct connects to
         // the box.
         return properties.IncludePlenumBox
-            && (string.Equals(properties.Category, "Diffusers", StringComparison.OrdinalIgnoreCase)
-                || string.Equals(properties.Category, "Grilles", StringComparison.OrdinalIgnoreCase));
+            && (string.Equals(properties.Category, ComponentLibrary.DiffusersCategory, StringComparison.OrdinalIgnoreCase)
+                || string.Equals(properties.Category, ComponentLibrary.GrillesCategory, StringComparison.OrdinalIgnoreCase));
     }
 
     private static bool CanFitCircularComponentNeck(
@@ -803,7 +800,7 @@ public sealed partial class Commands
              string block = properties.BlockName.ToUpperInvariant();
              bool circularConnection = !ComponentLibrary.IsDamper(properties)
                  && !properties.IncludePlenumBox
-                 && (ComponentLibrary.NormalizeShape(properties.Shape) == "Circular"
+                 && (ComponentLibrary.NormalizeShape(properties.Shape) == ComponentLibrary.CircularShape
                      || block.Contains("4WAY_DIFFUSER_ROUND")
                      || block.Contains("SWIRL_DIFFUSER")
                      || block.Contains("PV_VALVE"));

@@ -724,8 +724,8 @@ public sealed partial class Commands
                 return 0;
             }
 
-            var neckPoint = next.Value;
-            if (lastPoint.DistanceTo(neckPoint) <= 0.001)
+            var pickedPoint = next.Value;
+            if (lastPoint.DistanceTo(pickedPoint) <= 0.001)
             {
                 CadConsole.WriteLine("Skipping zero length flex segment.");
                 continue;
@@ -735,19 +735,19 @@ public sealed partial class Commands
             // along that direction instead of toward the pick.
             if (preservedFixedStartNeckDirection is { } preservedDirection && points.Count == 1)
             {
-                var directedCircularStart = lastPoint;
-                var directedStart = DuctEntityWriter.WriteFlexibleComponentNeck(
+                var neckSurfacePoint = lastPoint;
+                var neckEnd = DuctEntityWriter.WriteFlexibleComponentNeck(
                     database,
                     DuctDefaults.Service,
                     dimensions.Diameter,
-                    directedCircularStart,
-                    directedCircularStart + preservedDirection);
-                points[0] = directedStart;
-                lastPoint = directedStart;
+                    neckSurfacePoint,
+                    neckSurfacePoint + preservedDirection);
+                points[0] = neckEnd;
+                lastPoint = neckEnd;
                 preservedFixedStartNeckDirection = null;
                 // If the pick is not at least 1.0 beyond the neck's outer end, the neck is kept
                 // but the point is dropped. This stops the flex from folding back over the neck.
-                if (PlanDistance(directedCircularStart, neckPoint) <= PlanDistance(directedCircularStart, directedStart) + 1.0)
+                if (PlanDistance(neckSurfacePoint, pickedPoint) <= PlanDistance(neckSurfacePoint, neckEnd) + 1.0)
                 {
                     CadConsole.WriteLine("Round neck created. Pick the next flex point beyond the neck.");
                     continue;
@@ -756,17 +756,17 @@ public sealed partial class Commands
 
             // The start neck on a parent duct is written only once the first pick is known,
             // because the neck faces toward that pick.
-            if (autoBranchStart is { } autoValue && points.Count == 1)
+            if (autoBranchStart is { } autoBranch && points.Count == 1)
             {
                 // A flex too large for the parent ends the whole command, since the route cannot
                 // start from there.
-                if (!CanFitBranchConnection(autoValue.Metadata, dimensions, out var autoFitError))
+                if (!CanFitBranchConnection(autoBranch.Metadata, dimensions, out var autoFitError))
                 {
                     CadConsole.WriteLine(autoFitError);
                     return 0;
                 }
 
-                var neckStart = DuctEntityWriter.WriteFlexibleStartNeck(database, autoValue.ParentObjectId, autoValue.Metadata, dimensions.Diameter, autoValue.Start, neckPoint);
+                var neckStart = DuctEntityWriter.WriteFlexibleStartNeck(database, autoBranch.ParentObjectId, autoBranch.Metadata, dimensions.Diameter, autoBranch.Start, pickedPoint);
                 // points[0] moves only if the neck actually moved the start. Differences within
                 // 0.001 keep the snapped point.
                 if (neckStart.DistanceTo(lastPoint) > 0.001)
@@ -776,7 +776,7 @@ public sealed partial class Commands
                 }
 
                 autoBranchStart = null;
-                if (PlanDistance(autoValue.Start, neckPoint) <= PlanDistance(autoValue.Start, neckStart) + 1.0)
+                if (PlanDistance(autoBranch.Start, pickedPoint) <= PlanDistance(autoBranch.Start, neckStart) + 1.0)
                 {
                     CadConsole.WriteLine("Saddle neck created. Pick the next flex point beyond the neck.");
                     continue;
@@ -786,13 +786,13 @@ public sealed partial class Commands
             {
                 // The fit check uses the pick, because the neck placement on the component depends
                 // on the direction toward it.
-                if (!CanFitCircularComponentNeck(autoAttachment, dimensions.Diameter, out var componentFitError, neckPoint))
+                if (!CanFitCircularComponentNeck(autoAttachment, dimensions.Diameter, out var componentFitError, pickedPoint))
                 {
                     CadConsole.WriteLine(componentFitError);
                     return 0;
                 }
 
-                var circularComponentNeck = FlexibleComponentNeckPlacement(autoAttachment, neckPoint, dimensions.Diameter);
+                var circularComponentNeck = FlexibleComponentNeckPlacement(autoAttachment, pickedPoint, dimensions.Diameter);
                 var componentStart = DuctEntityWriter.WriteFlexibleComponentNeck(
                     database,
                     autoAttachment.Properties.Service,
@@ -802,7 +802,7 @@ public sealed partial class Commands
                 points[0] = componentStart;
                 lastPoint = componentStart;
                 autoComponentAttachment = null;
-                if (PlanDistance(circularComponentNeck.SurfacePoint, neckPoint) <= PlanDistance(circularComponentNeck.SurfacePoint, componentStart) + 1.0)
+                if (PlanDistance(circularComponentNeck.SurfacePoint, pickedPoint) <= PlanDistance(circularComponentNeck.SurfacePoint, componentStart) + 1.0)
                 {
                     CadConsole.WriteLine("Component neck created. Pick the next flex point beyond the neck.");
                     continue;
@@ -812,7 +812,7 @@ public sealed partial class Commands
             // Each pick is also tested as an end connection. A hit writes a neck back toward the
             // last point and finishes the duct. Being on a different air system, not fitting, or
             // being too close only rejects that pick.
-            if (TryResolveDrawStart(editor, database, neckPoint, out var endResolution))
+            if (TryResolveDrawStart(editor, database, pickedPoint, out var endResolution))
             {
                 // A pick within 1.0 of the start neck on the same parent is treated as a normal
                 // point, so the route does not close onto its own start.
@@ -859,7 +859,7 @@ public sealed partial class Commands
 
             // The component the route started from is excluded, so a route cannot end on its own
             // start component.
-            if (TryResolveFlexibleComponentAttachment(editor, database, neckPoint, out var endAttachment) &&
+            if (TryResolveFlexibleComponentAttachment(editor, database, pickedPoint, out var endAttachment) &&
                 endAttachment.ComponentId != autoComponentId)
             {
                 if (!SameService(endAttachment.Properties.Service, DuctDefaults.Service))
@@ -895,8 +895,8 @@ public sealed partial class Commands
                 return 1;
             }
 
-            points.Add(neckPoint);
-            lastPoint = neckPoint;
+            points.Add(pickedPoint);
+            lastPoint = pickedPoint;
         }
     }
 }

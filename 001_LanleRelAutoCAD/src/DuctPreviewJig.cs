@@ -1,4 +1,5 @@
 using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
@@ -6,23 +7,21 @@ using Autodesk.AutoCAD.GraphicsInterface;
 using Autodesk.AutoCAD.Runtime;
 using LanleRel.Core.Ducts;
 using LanleRel.Core.Geometry;
-using BaseDuctDimensions = LanleRel.Core.Ducts.DuctDimensions;
 using CadApplication = Autodesk.AutoCAD.ApplicationServices.Core.Application;
-using PreviewColor = Autodesk.AutoCAD.Colors.EntityColor;
 
 namespace LanleRel.AutoCAD;
 
 internal sealed class DuctPreviewJig : DrawJig
 {
     private readonly Point3d start;
-    private readonly BaseDuctDimensions dimensions;
-    private readonly BaseDuctDimensions? transitionToDimensions;
+    private readonly DuctDimensions dimensions;
+    private readonly DuctDimensions? transitionToDimensions;
     private readonly DuctReducerType reducerType;
     private readonly Vector3d? constrainedDirection;
     private readonly bool allowReverseConstrainedDirection;
     private readonly string message;
     private readonly string[] keywords;
-    private readonly PreviewColor previewColor;
+    private readonly EntityColor previewColor;
     private readonly double unitScale;
     private Point3d end;
     private bool finishedWithEnter;
@@ -30,10 +29,10 @@ internal sealed class DuctPreviewJig : DrawJig
 
     private DuctPreviewJig(
         Point3d start,
-        BaseDuctDimensions dimensions,
+        DuctDimensions dimensions,
         string message,
         string[] keywords,
-        BaseDuctDimensions? transitionToDimensions = null,
+        DuctDimensions? transitionToDimensions = null,
         DuctReducerType reducerType = DuctReducerType.Symmetric,
         Vector3d? constrainedDirection = null,
         bool allowReverseConstrainedDirection = false)
@@ -58,10 +57,10 @@ internal sealed class DuctPreviewJig : DrawJig
     public static DuctPreviewResult Drag(
         Editor editor,
         Point3d start,
-        BaseDuctDimensions dimensions,
+        DuctDimensions dimensions,
         string message,
         string[]? keywords = null,
-        BaseDuctDimensions? transitionToDimensions = null,
+        DuctDimensions? transitionToDimensions = null,
         DuctReducerType reducerType = DuctReducerType.Symmetric,
         Vector3d? constrainedDirection = null,
         bool allowReverseConstrainedDirection = false)
@@ -164,7 +163,7 @@ internal sealed class DuctPreviewJig : DrawJig
         return true;
     }
 
-    private static void DrawTransitionPreview(WorldDraw draw, Point3d start, Point3d end, BaseDuctDimensions fromDimensions, BaseDuctDimensions toDimensions, DuctReducerType reducerType, double unitScale)
+    private static void DrawTransitionPreview(WorldDraw draw, Point3d start, Point3d end, DuctDimensions fromDimensions, DuctDimensions toDimensions, DuctReducerType reducerType, double unitScale)
     {
         var direction = end - start;
         if (direction.Length <= 0.001)
@@ -219,7 +218,7 @@ internal sealed class DuctPreviewJig : DrawJig
     /// Flanged round sizes are measured by diameter like plain round ones. Every other shape uses
     /// its width.
     /// </summary>
-    private static double PreviewHalfWidth(BaseDuctDimensions dimensions) =>
+    private static double PreviewHalfWidth(DuctDimensions dimensions) =>
         (dimensions.Shape != DuctShape.Circular && dimensions.Shape != DuctShape.Flexible)
             ? dimensions.Width / 2
             : dimensions.Diameter / 2;
@@ -317,25 +316,25 @@ internal static class DuctQuery
             // This is an OR across the registered app names for extended data, covering both the
             // 2DUCT and the CADVENT markers. Flange and label names are added to the same OR only
             // when asked for.
-            var markers = new List<TypedValue> { new(-4, "<OR"), new((int)DxfCode.ExtendedDataRegAppName, "2DUCT_DUCT"), new((int)DxfCode.ExtendedDataRegAppName, "CADVENT_MODERN"), new((int)DxfCode.ExtendedDataRegAppName, "2DUCT_COMPONENT"), new((int)DxfCode.ExtendedDataRegAppName, "CADVENT_COMPONENT") };
+            var markers = new List<TypedValue> { new((int)DxfCode.Operator, "<OR"), new((int)DxfCode.ExtendedDataRegAppName, Metadata.AppName), new((int)DxfCode.ExtendedDataRegAppName, "CADVENT_MODERN"), new((int)DxfCode.ExtendedDataRegAppName, ComponentMetadata.AppName), new((int)DxfCode.ExtendedDataRegAppName, ComponentMetadata.LegacyAppName) };
             if (flanges)
             {
-                markers.Add(new((int)DxfCode.ExtendedDataRegAppName, "2DUCT_FLANGE"));
+                markers.Add(new((int)DxfCode.ExtendedDataRegAppName, DuctDisplayService.FlangeApp));
             }
             if (annotations)
             {
-                foreach (var appName in new[] { "2DUCT_DUCT_LABEL", "2DUCT_COMPONENT_LABEL", "2DUCT_FLOW_LABEL", "2DUCT_COMPONENT_FLOW_LABEL" })
+                foreach (var appName in new[] { AnnotationLabelRegistry.DuctAppName, AnnotationLabelRegistry.ComponentAppName, FlowAnnotationService.DuctAppName, FlowAnnotationService.ComponentAppName })
                 {
                     markers.Add(new((int)DxfCode.ExtendedDataRegAppName, appName));
                 }
                 // Plain lines, arcs and text on 2DUCT_* layers are taken as annotations even when
                 // they carry no extended data.
-                markers.Add(new(-4, "<AND"));
+                markers.Add(new((int)DxfCode.Operator, "<AND"));
                 markers.Add(new((int)DxfCode.Start, "LINE,ARC,TEXT,MTEXT"));
                 markers.Add(new((int)DxfCode.LayerName, "2DUCT_*"));
-                markers.Add(new(-4, "AND>"));
+                markers.Add(new((int)DxfCode.Operator, "AND>"));
             }
-            markers.Add(new(-4, "OR>"));
+            markers.Add(new((int)DxfCode.Operator, "OR>"));
             // This sits outside the OR, so every match is limited to model space.
             markers.Add(new((int)DxfCode.LayoutName, "Model"));
             var selection = document.Editor.SelectAll(new SelectionFilter(markers.ToArray()));
