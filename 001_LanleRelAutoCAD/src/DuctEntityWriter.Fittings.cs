@@ -79,11 +79,11 @@ internal static partial class DuctEntityWriter
         }
         else
         {
-            using Polyline outer = CreateElbowOutline(DrawingUnitConverter.MillimetersToDrawing(database, dimensions.Width), elbow);
-            ApplyDuctStyle(outer);
-            objectIds.Add(modelSpace.AppendEntity(outer));
-            transaction.AddNewlyCreatedDBObject(outer, true);
-            Metadata.Attach(transaction, database, outer, "Elbow", stored, stored, elbow.Start, elbow.End);
+            using Polyline outline = CreateElbowOutline(DrawingUnitConverter.MillimetersToDrawing(database, dimensions.Width), elbow);
+            ApplyDuctStyle(outline);
+            objectIds.Add(modelSpace.AppendEntity(outline));
+            transaction.AddNewlyCreatedDBObject(outline, true);
+            Metadata.Attach(transaction, database, outline, "Elbow", stored, stored, elbow.Start, elbow.End);
         }
 
         transaction.Commit();
@@ -142,9 +142,9 @@ internal static partial class DuctEntityWriter
             firstOutlet.Shape == DuctShape.Circular ? firstWidth : firstOutlet.Height,
             secondWidth,
             secondOutlet.Shape == DuctShape.Circular ? secondWidth : secondOutlet.Height);
-        Point3d originalOutletCenter = World(layout.OutletCenter);
-        Point3d firstOutlet3 = World(layout.FirstOutletPoint);
-        Point3d secondOutlet3 = World(layout.SecondOutletPoint);
+        Point3d outletCenter = World(layout.OutletCenter);
+        Point3d firstOutletPoint = World(layout.FirstOutletPoint);
+        Point3d secondOutletPoint = World(layout.SecondOutletPoint);
 
         using Polyline body = CreateRectangularYBranchOutline(
             Point3d.Origin, forward, parentHalf,
@@ -158,13 +158,13 @@ internal static partial class DuctEntityWriter
         modelSpace.AppendEntity(body);
         transaction.AddNewlyCreatedDBObject(body, true);
 
-        AppendYBranchOutletCarrier(modelSpace, transaction, database, parent.Service, firstOutlet.ToLength(inletPoint.DistanceTo(firstOutlet3)), inletPoint, firstOutlet3, normal);
-        AppendYBranchOutletCarrier(modelSpace, transaction, database, parent.Service, secondOutlet.ToLength(inletPoint.DistanceTo(secondOutlet3)), inletPoint, secondOutlet3, secondNormal);
+        AppendBranchOutletCarrier(modelSpace, transaction, database, parent.Service, firstOutlet.ToLength(inletPoint.DistanceTo(firstOutletPoint)), inletPoint, firstOutletPoint, normal);
+        AppendBranchOutletCarrier(modelSpace, transaction, database, parent.Service, secondOutlet.ToLength(inletPoint.DistanceTo(secondOutletPoint)), inletPoint, secondOutletPoint, secondNormal);
         // The body's metadata records the first outlet as its end point; the second outlet appears
         // only on its own carrier.
         Metadata.Attach(transaction, database, body, parent.Service, "Branch",
-            parent.ToDimensions(DrawingUnitConverter.DrawingToMillimeters(database, inletPoint.DistanceTo(originalOutletCenter))), firstOutlet.ToLength(DrawingUnitConverter.DrawingToMillimeters(database, inletPoint.DistanceTo(firstOutlet3))),
-            inletPoint, firstOutlet3);
+            parent.ToDimensions(DrawingUnitConverter.DrawingToMillimeters(database, inletPoint.DistanceTo(outletCenter))), firstOutlet.ToLength(DrawingUnitConverter.DrawingToMillimeters(database, inletPoint.DistanceTo(firstOutletPoint))),
+            inletPoint, firstOutletPoint);
 
         transaction.Commit();
     }
@@ -189,10 +189,10 @@ internal static partial class DuctEntityWriter
 
         // The junction sits at least 1.25 diameters or 100 mm ahead of the inlet; for a 200 mm
         // duct that is 250 mm.
-        double junctionX = Math.Max(parentDrawingDiameter * 1.25, DrawingUnitConverter.MillimetersToDrawing(database, 100.0));
+        double junctionDistance = Math.Max(parentDrawingDiameter * 1.25, DrawingUnitConverter.MillimetersToDrawing(database, 100.0));
         // Each cross arm reaches at least 1.5 diameters or 150 mm to either side of the junction.
         double crossArmHalf = Math.Max(parentDrawingDiameter * 1.5, DrawingUnitConverter.MillimetersToDrawing(database, 150.0));
-        Point3d outletBase = inletPoint + forward * junctionX;
+        Point3d outletBase = inletPoint + forward * junctionDistance;
         Point3d firstOutlet = outletBase + side * crossArmHalf;
         Point3d secondOutlet = outletBase - side * crossArmHalf;
 
@@ -206,9 +206,9 @@ internal static partial class DuctEntityWriter
         Point3d[] bodyPoints =
         [
             World(-outletRadius, 0), World(outletRadius, 0),
-            World(outletRadius, junctionX - outletRadius), World(crossArmHalf, junctionX - outletRadius),
-            World(crossArmHalf, junctionX + outletRadius), World(-crossArmHalf, junctionX + outletRadius),
-            World(-crossArmHalf, junctionX - outletRadius), World(-outletRadius, junctionX - outletRadius)
+            World(outletRadius, junctionDistance - outletRadius), World(crossArmHalf, junctionDistance - outletRadius),
+            World(crossArmHalf, junctionDistance + outletRadius), World(-crossArmHalf, junctionDistance + outletRadius),
+            World(-crossArmHalf, junctionDistance - outletRadius), World(-outletRadius, junctionDistance - outletRadius)
         ];
         for (int index = 0; index < bodyPoints.Length; index++)
         {
@@ -220,11 +220,11 @@ internal static partial class DuctEntityWriter
 
         // Both outlets share the parent diameter, with the arm half length as their length.
         DuctDimensions outlet = DuctDimensions.Circular(parentDiameter, DrawingUnitConverter.DrawingToMillimeters(database, crossArmHalf));
-        AppendYBranchOutletCarrier(modelSpace, transaction, database, parent.Service, outlet, inletPoint, firstOutlet, side);
-        AppendYBranchOutletCarrier(modelSpace, transaction, database, parent.Service, outlet, inletPoint, secondOutlet, -side);
+        AppendBranchOutletCarrier(modelSpace, transaction, database, parent.Service, outlet, inletPoint, firstOutlet, side);
+        AppendBranchOutletCarrier(modelSpace, transaction, database, parent.Service, outlet, inletPoint, secondOutlet, -side);
         AppendCenterline(modelSpace, transaction, inletPoint, outletBase);
         AppendCenterline(modelSpace, transaction, secondOutlet, firstOutlet);
-        Metadata.Attach(transaction, database, body, parent.Service, "Branch", DuctDimensions.Circular(parentDiameter, DrawingUnitConverter.DrawingToMillimeters(database, junctionX)), outlet, inletPoint, firstOutlet);
+        Metadata.Attach(transaction, database, body, parent.Service, "Branch", DuctDimensions.Circular(parentDiameter, DrawingUnitConverter.DrawingToMillimeters(database, junctionDistance)), outlet, inletPoint, firstOutlet);
 
         transaction.Commit();
     }
@@ -266,12 +266,12 @@ internal static partial class DuctEntityWriter
         Point3d straightPort = World(layout.StraightPort);
         Point3d sidePort = World(layout.SidePort);
         Metadata.Attach(transaction, database, body, parent.Service, "LBranch", parent.ToDimensions(depth), straightDimensions, inlet, straightPort);
-        AppendYBranchOutletCarrier(modelSpace, transaction, database, parent.Service, straightDimensions, inlet, straightPort, forward);
-        AppendYBranchOutletCarrier(modelSpace, transaction, database, parent.Service, sideDimensions, inlet, sidePort, side);
+        AppendBranchOutletCarrier(modelSpace, transaction, database, parent.Service, straightDimensions, inlet, straightPort, forward);
+        AppendBranchOutletCarrier(modelSpace, transaction, database, parent.Service, sideDimensions, inlet, sidePort, side);
         // The centre line sits halfway across the parent minus the width left over, and runs from
         // the inlet to the inner radius.
-        double layingLength = parent.Width / 2.0 - layout.RemainingWidth;
-        using Line center = new Line(World(new LanleRel.Core.Geometry.Point3(layingLength, 0, 0)), World(new LanleRel.Core.Geometry.Point3(layingLength, layout.InnerRadius, 0)));
+        double centerlineOffset = parent.Width / 2.0 - layout.RemainingWidth;
+        using Line center = new Line(World(new LanleRel.Core.Geometry.Point3(centerlineOffset, 0, 0)), World(new LanleRel.Core.Geometry.Point3(centerlineOffset, layout.InnerRadius, 0)));
         ApplyDuctStyle(center, parent.Service);
         modelSpace.AppendEntity(center);
         transaction.AddNewlyCreatedDBObject(center, true);
@@ -336,8 +336,8 @@ internal static partial class DuctEntityWriter
 
         // The outlet is set off by the larger of the branch diameter and the parent size, each at
         // least 1.
-        double parentHalf = Math.Max(branchDiameter, Math.Max(parent.PrimarySize, 1.0));
-        Point3d outletPoint = branchPoint + normal * DrawingUnitConverter.MillimetersToDrawing(database, parentHalf);
+        double outletOffset = Math.Max(branchDiameter, Math.Max(parent.PrimarySize, 1.0));
+        Point3d outletPoint = branchPoint + normal * DrawingUnitConverter.MillimetersToDrawing(database, outletOffset);
         return WriteBranchConnector(
             database,
             parentObjectId,
@@ -420,17 +420,17 @@ internal static partial class DuctEntityWriter
 
         // For any other shape pair a small square marker of at least 40 mm is drawn centred on the
         // branch point, and that same point is returned.
-        double branchDimension = DrawingUnitConverter.MillimetersToDrawing(database, Math.Max(parent.PrimarySize * 0.18, 40.0));
-        using Polyline branch = CreateStraightOutline(
-            branchPoint - Vector3d.XAxis * (branchDimension / 2.0),
-            branchPoint + Vector3d.XAxis * (branchDimension / 2.0),
-            branchDimension / 2.0,
-            branchDimension / 2.0);
-        ApplyDuctStyle(branch);
-        modelSpace.AppendEntity(branch);
-        transaction.AddNewlyCreatedDBObject(branch, true);
-        DuctDimensions markerDimensions = parent.ToDimensions(DrawingUnitConverter.DrawingToMillimeters(database, branchDimension));
-        Metadata.Attach(transaction, database, branch, "Branch", markerDimensions, markerDimensions, branchPoint, branchPoint);
+        double markerSize = DrawingUnitConverter.MillimetersToDrawing(database, Math.Max(parent.PrimarySize * 0.18, 40.0));
+        using Polyline marker = CreateStraightOutline(
+            branchPoint - Vector3d.XAxis * (markerSize / 2.0),
+            branchPoint + Vector3d.XAxis * (markerSize / 2.0),
+            markerSize / 2.0,
+            markerSize / 2.0);
+        ApplyDuctStyle(marker);
+        modelSpace.AppendEntity(marker);
+        transaction.AddNewlyCreatedDBObject(marker, true);
+        DuctDimensions markerDimensions = parent.ToDimensions(DrawingUnitConverter.DrawingToMillimeters(database, markerSize));
+        Metadata.Attach(transaction, database, marker, "Branch", markerDimensions, markerDimensions, branchPoint, branchPoint);
         transaction.Commit();
         return branchPoint;
     }
@@ -442,12 +442,12 @@ internal static partial class DuctEntityWriter
             return branchDimensions;
         }
 
-        double diameter = Math.Max(branchDimensions.Length, 1.0);
+        double length = Math.Max(branchDimensions.Length, 1.0);
         return parent.Shape switch
         {
-            DuctShape.Circular => DuctDimensions.Circular(DuctDefaults.CircularDiameter, diameter),
-            DuctShape.Flexible => DuctDimensions.Flexible(DuctDefaults.CircularDiameter, diameter),
-            _ => DuctDimensions.Rectangular(DuctDefaults.RectangularWidth, DuctDefaults.RectangularHeight, diameter)
+            DuctShape.Circular => DuctDimensions.Circular(DuctDefaults.CircularDiameter, length),
+            DuctShape.Flexible => DuctDimensions.Flexible(DuctDefaults.CircularDiameter, length),
+            _ => DuctDimensions.Rectangular(DuctDefaults.RectangularWidth, DuctDefaults.RectangularHeight, length)
         };
     }
 

@@ -37,9 +37,9 @@ internal static partial class DuctEntityWriter
         // Both outlets measure from one shared length, so the narrower outlet gets the longer
         // junction run; each run is floored at 1 so a wide outlet never gives zero or negative
         // length.
-        var firstLength = innerFilletRadius + Math.Max(firstOutletWidth, secondOutletWidth);
-        var firstJunctionLength = Math.Max(firstLength - firstOutletWidth, 1);
-        var secondJunctionLength = Math.Max(firstLength - secondOutletWidth, 1);
+        var sharedLength = innerFilletRadius + Math.Max(firstOutletWidth, secondOutletWidth);
+        var firstJunctionLength = Math.Max(sharedLength - firstOutletWidth, 1);
+        var secondJunctionLength = Math.Max(sharedLength - secondOutletWidth, 1);
         // Clearance is at least the fillet radius, so the inner fillet always fits between the
         // outlets.
         var junctionClearance = Math.Max(innerFilletRadius, Math.Min(firstOutletWidth, secondOutletWidth));
@@ -47,7 +47,7 @@ internal static partial class DuctEntityWriter
         var secondDepth = Math.Max(junctionClearance + secondHalfWidth, secondJunctionLength);
         var firstInsetDepth = inletHalfWidth + firstDepth;
         var secondInsetDepth = inletHalfWidth + secondDepth;
-        var junctionAxisPoint = inletPoint + inletAxis * firstLength;
+        var junctionAxisPoint = inletPoint + inletAxis * sharedLength;
         var junction = junctionAxisPoint - inletAxis * Math.Max(firstHalfWidth, secondHalfWidth);
         var firstOutlet = junctionAxisPoint - inletAxis * firstHalfWidth + firstAxis * firstInsetDepth;
         var secondOutlet = junctionAxisPoint - inletAxis * secondHalfWidth - firstAxis * secondInsetDepth;
@@ -184,9 +184,9 @@ internal static partial class DuctEntityWriter
 
     private static void TrimSaddleToParentSurface(Solid3d saddle, Metadata.DuctMetadata parent)
     {
-        // Only shape 0 is trimmed against a parent cylinder; other shapes keep the untrimmed
+        // Only circular parents are trimmed against a parent cylinder; other shapes keep the untrimmed
         // saddle.
-        if (parent.Shape != 0)
+        if (parent.Shape != LanleRel.Core.Ducts.DuctShape.Circular)
         {
             return;
         }
@@ -260,7 +260,7 @@ internal static partial class DuctEntityWriter
         var lateral = new Vector3d(-tangent.Y, tangent.X, 0);
         // Ring offsets are defined at a reference diameter and scaled linearly; a duct twice that
         // diameter gets rings twice as thick and wide.
-        var scale = diameter / 30.537069;
+        var scale = diameter / (2 * FlexibleRingReferenceHalfSpan);
         var outerHalfThickness = FlexibleRingReferenceOuterHalfThickness * scale;
         var shoulderHalfThickness = FlexibleRingReferenceShoulderHalfThickness * scale;
         var shoulderHalfSpan = FlexibleRingReferenceShoulderHalfSpan * scale;

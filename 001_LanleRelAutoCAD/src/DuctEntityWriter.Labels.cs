@@ -31,7 +31,7 @@ internal static partial class DuctEntityWriter
 
             // The layer test is exact and case-sensitive here, unlike the label erasers below.
             // Reopening with the last argument true lets entities on locked layers be erased.
-            if (entity.Layer is not (ConnectorLayerName or TextLayerName or ComponentLegendLayerName or "2DUCT_FLOW_TEXT") ||
+            if (entity.Layer is not (ConnectorLayerName or TextLayerName or ComponentLegendLayerName or FlowAnnotationService.LayerName) ||
                 transaction.GetObject(objectId, OpenMode.ForWrite, false, true) is not Entity writableEntity)
             {
                 continue;
@@ -117,7 +117,7 @@ internal static partial class DuctEntityWriter
         // The search radius is the larger of twice the primary size in drawing units and six text
         // heights. For example, a 300 size with 2.5-unit text gives max(600, 15) = 600.
         var existing = new AnnotationLabelRegistry.Index(database, transaction).Find(
-            ductId, "2DUCT_DUCT_LABEL", "2DUCT_FLOW_LABEL", metadata.Label,
+            ductId, AnnotationLabelRegistry.DuctAppName, FlowAnnotationService.DuctAppName, metadata.Label,
             metadata.Midpoint, Math.Max(DrawingUnitConverter.MillimetersToDrawing(database, metadata.PrimarySize) * 2d, textHeight * 6d),
             TextLayerName);
         var components = DuctLabelPlacement.ReadComponents(database, transaction);
@@ -131,7 +131,7 @@ internal static partial class DuctEntityWriter
             return false;
         }
         using var text = CreateAnnotationText(metadata.Label, routeGroup.Anchor, textHeight, LabelRotation(metadata), textStyleId: textStyleId);
-        AnnotationLabelRegistry.Attach(database, transaction, text, ductId, "2DUCT_DUCT_LABEL");
+        AnnotationLabelRegistry.Attach(database, transaction, text, ductId, AnnotationLabelRegistry.DuctAppName);
         // The text must be in the database before AdjustAlignment, so the alignment point can be
         // resolved against the drawing.
         modelSpace.AppendEntity(text);
@@ -180,7 +180,7 @@ internal static partial class DuctEntityWriter
             if (objectId.IsErased ||
                 transaction.GetObject(objectId, OpenMode.ForRead) is not Entity entity ||
                 !Metadata.TryRead(entity, out var metadata) ||
-                IsMetadataCarrier(metadata))
+                IsBranchOutletCarrier(metadata))
             {
                 continue;
             }
@@ -205,7 +205,7 @@ internal static partial class DuctEntityWriter
                 continue;
             }
 
-            var existing = registry.Find(objectId, "2DUCT_DUCT_LABEL", "2DUCT_FLOW_LABEL", metadata.Label,
+            var existing = registry.Find(objectId, AnnotationLabelRegistry.DuctAppName, FlowAnnotationService.DuctAppName, metadata.Label,
                 metadata.Midpoint, Math.Max(DrawingUnitConverter.MillimetersToDrawing(database, metadata.PrimarySize) * 2d, textHeight * 6d),
                 TextLayerName);
             if (!existing.IsNull)
@@ -216,7 +216,7 @@ internal static partial class DuctEntityWriter
             }
 
             using var text = CreateAnnotationText(metadata.Label, group.Anchor, textHeight, LabelRotation(metadata), textStyleId: textStyleId);
-            AnnotationLabelRegistry.Attach(database, transaction, text, objectId, "2DUCT_DUCT_LABEL");
+            AnnotationLabelRegistry.Attach(database, transaction, text, objectId, AnnotationLabelRegistry.DuctAppName);
             modelSpace.AppendEntity(text);
             transaction.AddNewlyCreatedDBObject(text, true);
             text.AdjustAlignment(database);
@@ -224,7 +224,7 @@ internal static partial class DuctEntityWriter
             AnnotationLabelRegistry.EnsureAboveSource(transaction, modelSpace, text.ObjectId, objectId);
             // Registering the new label keeps a later duct with the same label and position from
             // creating a second one in this same pass.
-            registry.Register(text.ObjectId, objectId, "2DUCT_DUCT_LABEL");
+            registry.Register(text.ObjectId, objectId, AnnotationLabelRegistry.DuctAppName);
             count++;
         }
 
@@ -254,7 +254,7 @@ internal static partial class DuctEntityWriter
         var changedLockedLayers = new List<LayerTableRecord>();
         // The flow-text layer is unlocked here but its entities are not matched in the loop below.
         // Flow-label MText is excluded there as well, so flow text keeps its own height.
-        foreach (var layerName in new[] { TextLayerName, "2DUCT_COMPONENT_TEXT", ComponentLegendLayerName, "2DUCT_FLOW_TEXT" })
+        foreach (var layerName in new[] { TextLayerName, ComponentAnnotationWriter.LayerName, ComponentLegendLayerName, FlowAnnotationService.LayerName })
         {
             if (!layerTable.Has(layerName))
             {
@@ -280,7 +280,7 @@ internal static partial class DuctEntityWriter
         {
             if (transaction.GetObject(objectId, OpenMode.ForRead) is not Entity entity ||
                 !(string.Equals(entity.Layer, TextLayerName, StringComparison.OrdinalIgnoreCase) ||
-                  string.Equals(entity.Layer, "2DUCT_COMPONENT_TEXT", StringComparison.OrdinalIgnoreCase) ||
+                  string.Equals(entity.Layer, ComponentAnnotationWriter.LayerName, StringComparison.OrdinalIgnoreCase) ||
                   string.Equals(entity.Layer, ComponentLegendLayerName, StringComparison.OrdinalIgnoreCase)))
             {
                 continue;
@@ -293,7 +293,7 @@ internal static partial class DuctEntityWriter
                 // stays centred on its alignment point.
                 text.Height = textHeight; text.TextStyleId = textStyleId; text.AdjustAlignment(database); count++;
             }
-            else if (entity is MText && AnnotationLabelRegistry.ReadHandle(entity, "2DUCT_FLOW_LABEL") is null && AnnotationLabelRegistry.ReadHandle(entity, "2DUCT_COMPONENT_FLOW_LABEL") is null)
+            else if (entity is MText && AnnotationLabelRegistry.ReadHandle(entity, FlowAnnotationService.DuctAppName) is null && AnnotationLabelRegistry.ReadHandle(entity, FlowAnnotationService.ComponentAppName) is null)
             {
                 var text = (MText)transaction.GetObject(objectId, OpenMode.ForWrite, false, true);
                 text.TextHeight = textHeight; text.TextStyleId = textStyleId; count++;
@@ -559,7 +559,7 @@ internal static partial class DuctEntityWriter
         {
             if (transaction.GetObject(objectId, OpenMode.ForRead) is not Entity entity ||
                 !Metadata.TryRead(entity, out var metadata) ||
-                IsMetadataCarrier(metadata) ||
+                IsBranchOutletCarrier(metadata) ||
                 !seen.Add(MetadataKey(metadata)))
             {
                 continue;
@@ -581,7 +581,7 @@ internal static partial class DuctEntityWriter
         {
             if (transaction.GetObject(objectId, OpenMode.ForRead) is not Entity entity ||
                 !Metadata.TryRead(entity, out var metadata) ||
-                IsMetadataCarrier(metadata))
+                IsBranchOutletCarrier(metadata))
             {
                 continue;
             }
@@ -593,7 +593,7 @@ internal static partial class DuctEntityWriter
         return ducts.ToArray();
     }
 
-    private static bool IsMetadataCarrier(DuctMetadata metadata)
+    private static bool IsBranchOutletCarrier(DuctMetadata metadata)
     {
         return string.Equals(metadata.ComponentKind, "BranchOutlet", StringComparison.OrdinalIgnoreCase);
     }
@@ -616,13 +616,13 @@ internal static partial class DuctEntityWriter
             return false;
         }
 
-        var drawingDimensions = metadata.ToDimensions(DrawingUnitConverter.DrawingToMillimeters(database, length));
-        var modelDimensions = DrawingUnitConverter.ToDrawing(database, drawingDimensions);
+        var storedDimensions = metadata.ToDimensions(DrawingUnitConverter.DrawingToMillimeters(database, length));
+        var drawingDimensions = DrawingUnitConverter.ToDrawing(database, storedDimensions);
         // Both sides of the outline are offset by half the diameter, or half the width for
         // non-round shapes. Rectangular height is not used for the plan outline.
-        var outerHalf = IsRound(modelDimensions.Shape)
-            ? modelDimensions.Diameter / 2d
-            : modelDimensions.Width / 2d;
+        var outerHalf = IsRound(drawingDimensions.Shape)
+            ? drawingDimensions.Diameter / 2d
+            : drawingDimensions.Width / 2d;
 
         using var replacement = CreateStraightOutline(newStart, newEnd, outerHalf, outerHalf);
         // CopyFrom replaces the geometry in place, so the entity keeps its ObjectId and handle.
@@ -635,11 +635,11 @@ internal static partial class DuctEntityWriter
             entity,
             metadata.Service,
             "Straight",
-            drawingDimensions,
-            drawingDimensions,
+            storedDimensions,
+            storedDimensions,
             newStart,
             newEnd);
-        if (drawingDimensions.Shape == DuctShape.Circular)
+        if (storedDimensions.Shape == DuctShape.Circular)
         {
             // This uses the old endpoints from the metadata to find the matching centreline, so it
             // must read metadata before Attach overwrites it.

@@ -346,7 +346,7 @@ internal static partial class DuctEntityWriter
         return lineId;
     }
 
-    private static void AppendYBranchOutletCarrier(
+    private static void AppendBranchOutletCarrier(
         BlockTableRecord modelSpace,
         Transaction transaction,
         Database database,
@@ -368,10 +368,10 @@ internal static partial class DuctEntityWriter
         // The outlet length is three quarters of the outlet diameter with a 50 mm minimum, but
         // never more than 45% of the span. For example a 200 mm outlet on a 1000 mm span gives 150
         // mm.
-        double ferrule = Math.Min(
+        double outletLength = Math.Min(
             span.Length * 0.45,
             Math.Max(outletDiameter * 0.75, DrawingUnitConverter.MillimetersToDrawing(database, 50)));
-        Point3d trunkEnd = end - direction * ferrule;
+        Point3d trunkEnd = end - direction * outletLength;
 
         using Line line = new(trunkEnd, end)
         {
@@ -380,7 +380,7 @@ internal static partial class DuctEntityWriter
         };
         ObjectId lineId = modelSpace.AppendEntity(line);
         transaction.AddNewlyCreatedDBObject(line, true);
-        AttachBranchOutletMetadata(transaction, database, lineId, service, dimensions.ToLength(DrawingUnitConverter.DrawingToMillimeters(database, ferrule)), trunkEnd, end);
+        AttachBranchOutletMetadata(transaction, database, lineId, service, dimensions.ToLength(DrawingUnitConverter.DrawingToMillimeters(database, outletLength)), trunkEnd, end);
     }
 
     private static void AttachBranchOutletMetadata(
@@ -495,9 +495,9 @@ internal static partial class DuctEntityWriter
         AddVertex(polyline, 0, start, BulgeToward(start, end, control, 0.41421356237));
         AddVertex(polyline, 1, end, 0);
         ApplyCenterlineLinetype(polyline);
-        ObjectId lineId = modelSpace.AppendEntity(polyline);
+        ObjectId centerlineId = modelSpace.AppendEntity(polyline);
         transaction.AddNewlyCreatedDBObject(polyline, true);
-        return lineId;
+        return centerlineId;
     }
 
     private static ObjectId[] AppendStraightDuct(
@@ -515,15 +515,15 @@ internal static partial class DuctEntityWriter
             return [];
         }
 
-        // The half width is the diameter for round and oval shapes and the width for rectangular
+        // The half width is the diameter for round and flexible shapes and the width for rectangular
         // ones, converted from millimetres to drawing units.
-        double majorHalf = DrawingUnitConverter.MillimetersToDrawing(
+        double halfWidth = DrawingUnitConverter.MillimetersToDrawing(
             database,
             IsRound(dimensions.Shape) ? dimensions.Diameter : dimensions.Width) / 2;
 
         // The stored length is in millimetres in any drawing unit.
         DuctDimensions stored = dimensions.ToLength(DrawingUnitConverter.DrawingToMillimeters(database, dimensions.Length));
-        using Polyline outline = CreateStraightOutline(start, end, majorHalf, majorHalf);
+        using Polyline outline = CreateStraightOutline(start, end, halfWidth, halfWidth);
         ApplyDuctStyle(outline, source.Service);
         ObjectId outlineId = modelSpace.AppendEntity(outline);
         transaction.AddNewlyCreatedDBObject(outline, true);
@@ -538,7 +538,7 @@ internal static partial class DuctEntityWriter
             start,
             end);
 
-        // Only circular ducts get a centerline; oval ducts, though treated as round for width,
+        // Only circular ducts get a centerline; flexible ducts, though treated as round for width,
         // return just the outline.
         if (dimensions.Shape == DuctShape.Circular)
         {
@@ -569,9 +569,9 @@ internal static partial class DuctEntityWriter
             Color = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByLayer, 256),
         };
         ApplyCenterlineLinetype(arc);
-        ObjectId lineId = modelSpace.AppendEntity(arc);
+        ObjectId arcId = modelSpace.AppendEntity(arc);
         transaction.AddNewlyCreatedDBObject(arc, true);
-        return lineId;
+        return arcId;
     }
 
     /// <summary>

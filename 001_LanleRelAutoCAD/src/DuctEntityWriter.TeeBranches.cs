@@ -49,7 +49,7 @@ internal static partial class DuctEntityWriter
             Entity? newParent = null;
             // One label can carry both app entries, and each entry is rewritten to the same
             // nearest piece.
-            foreach (string appName in new[] { "2DUCT_DUCT_LABEL", "2DUCT_FLOW_LABEL" })
+            foreach (string appName in new[] { AnnotationLabelRegistry.DuctAppName, FlowAnnotationService.DuctAppName })
             {
                 if (!string.Equals(
                     AnnotationLabelRegistry.ReadHandle(label, appName),
@@ -170,7 +170,7 @@ internal static partial class DuctEntityWriter
         double neckLength = branchType == DuctBranchType.Tee
             ? Math.Max(branchHalfWidth * 2.2, parentHalfWidth * 1.15)
             : FittingDefaults.NeckLength * scale;
-        double outletDepth = branchType == DuctBranchType.Tee
+        double desiredHalfLength = branchType == DuctBranchType.Tee
             ? Math.Max(Math.Max(parentHalfWidth, branchHalfWidth) * 2d, parentHalfWidth + branchHalfWidth * 0.75)
             : Math.Max(branchHalfWidth * 0.95, parentHalfWidth * 0.55);
         Point3d surfacePoint = branchPoint + branchAxis * parentHalfWidth;
@@ -180,26 +180,26 @@ internal static partial class DuctEntityWriter
 
         if (branchType == DuctBranchType.Tee)
         {
-            Point3d sleeveStart = parent.Start;
-            double sleeveLength = sleeveStart.DistanceTo(parent.End);
+            Point3d parentStart = parent.Start;
+            double parentLength = parentStart.DistanceTo(parent.End);
             Vector3d offset = branchPoint - parent.Start;
             double along = offset.DotProduct(parentAxis);
             // The sleeve is kept to 85% of the shorter distance from the branch point to either
             // parent end, so the split points stay inside the run. For example, a 2000-long run
             // branched at 300 gives an inset of 255.
-            double sleeveInset = Math.Min(along, sleeveLength - along) * 0.85;
-            double sleeveHalfLength = Math.Min(outletDepth, sleeveInset);
+            double sleeveInset = Math.Min(along, parentLength - along) * 0.85;
+            double sleeveHalfLength = Math.Min(desiredHalfLength, sleeveInset);
             // A branch point at or past a parent end gives an inset of 1 or less, so the sleeve
             // falls back to a fifth of the run length.
             if (sleeveHalfLength <= 1)
             {
-                sleeveHalfLength = Math.Min(outletDepth, sleeveLength * 0.2);
+                sleeveHalfLength = Math.Min(desiredHalfLength, parentLength * 0.2);
             }
-            Point3d split1 = branchPoint - parentAxis * sleeveHalfLength;
-            Point3d split2 = branchPoint + parentAxis * sleeveHalfLength;
+            Point3d sleeveStart = branchPoint - parentAxis * sleeveHalfLength;
+            Point3d sleeveEnd = branchPoint + parentAxis * sleeveHalfLength;
             using var tOutline = CreateTBranchOutline(
-                split1,
-                split2,
+                sleeveStart,
+                sleeveEnd,
                 branchPoint,
                 surfacePoint,
                 branchOutlet,
@@ -217,9 +217,9 @@ internal static partial class DuctEntityWriter
                 Database parentDatabase = parentEntity.Database;
                 var createdParts = new List<ObjectId>();
                 // This reads parent.Start again because the earlier value was only used for the
-                // sleeve length.
-                sleeveStart = parent.Start;
-                double beforeLength = (split1 - sleeveStart).DotProduct(parentAxis);
+                // parent length.
+                parentStart = parent.Start;
+                double beforeLength = (sleeveStart - parentStart).DotProduct(parentAxis);
                 // A stub no longer than one unit of scale is not drawn, so a branch near an end
                 // leaves one piece or none. Lengths are measured along the run, so a split point
                 // past an end gives no piece there.
@@ -232,9 +232,9 @@ internal static partial class DuctEntityWriter
                         parent,
                         parent.ToDimensions(beforeLength),
                         parent.Start,
-                        split1));
+                        sleeveStart));
                 }
-                double afterLength = (parent.End - split2).DotProduct(parentAxis);
+                double afterLength = (parent.End - sleeveEnd).DotProduct(parentAxis);
                 if (afterLength > scale)
                 {
                     createdParts.AddRange(AppendStraightDuct(
@@ -243,7 +243,7 @@ internal static partial class DuctEntityWriter
                         parentDatabase,
                         parent,
                         parent.ToDimensions(afterLength),
-                        split2,
+                        sleeveEnd,
                         parent.End));
                 }
                 // Labels must be rebound before the parent is erased, while its handle still
@@ -266,16 +266,16 @@ internal static partial class DuctEntityWriter
 
             modelSpace.AppendEntity(tOutline);
             transaction.AddNewlyCreatedDBObject(tOutline, true);
-            AppendCenterline(modelSpace, transaction, split1, split2);
+            AppendCenterline(modelSpace, transaction, sleeveStart, sleeveEnd);
             AppendCenterline(modelSpace, transaction, surfacePoint, branchOutlet);
-            // The main size is stored with the sleeve length (split1 to split2) and the branch
+            // The main size is stored with the sleeve length (sleeveStart to sleeveEnd) and the branch
             // size with the neck length.
             Metadata.Attach(
                 transaction,
                 tOutline.Database,
                 tOutline,
                 "Branch",
-                parent.ToDimensions(DrawingUnitConverter.DrawingToMillimeters(database, split1.DistanceTo(split2))),
+                parent.ToDimensions(DrawingUnitConverter.DrawingToMillimeters(database, sleeveStart.DistanceTo(sleeveEnd))),
                 branchDimensions.ToLength(actualNeckLength),
                 surfacePoint,
                 branchOutlet);
@@ -347,8 +347,8 @@ internal static partial class DuctEntityWriter
 
         if (branchType == DuctBranchType.Tee)
         {
-            Point3d sleeveStart = parent.Start;
-            double sleeveLength = sleeveStart.DistanceTo(parent.End);
+            Point3d parentStart = parent.Start;
+            double parentLength = parentStart.DistanceTo(parent.End);
             Vector3d offset = branchPoint - parent.Start;
             double along = offset.DotProduct(parentAxis);
             // The sleeve half-length covers the branch half-width plus a transition margin. For
@@ -356,17 +356,17 @@ internal static partial class DuctEntityWriter
             double desiredHalfLength = Math.Max(
                 branchHalfWidth + Math.Min(parentHalfWidth, branchHalfWidth) * 0.75,
                 parentHalfWidth * 0.95);
-            double sleeveInset = Math.Min(along, sleeveLength - along) * 0.85;
+            double sleeveInset = Math.Min(along, parentLength - along) * 0.85;
             double sleeveHalfLength = Math.Min(desiredHalfLength, sleeveInset);
             if (sleeveHalfLength <= 1)
             {
-                sleeveHalfLength = Math.Min(desiredHalfLength, sleeveLength * 0.2);
+                sleeveHalfLength = Math.Min(desiredHalfLength, parentLength * 0.2);
             }
-            Point3d split1 = branchPoint - parentAxis * sleeveHalfLength;
-            Point3d split2 = branchPoint + parentAxis * sleeveHalfLength;
+            Point3d sleeveStart = branchPoint - parentAxis * sleeveHalfLength;
+            Point3d sleeveEnd = branchPoint + parentAxis * sleeveHalfLength;
             using var tOutline = CreateRectangularTBranchOutline(
-                split1,
-                split2,
+                sleeveStart,
+                sleeveEnd,
                 branchPoint,
                 surfacePoint,
                 branchOutlet,
@@ -381,8 +381,8 @@ internal static partial class DuctEntityWriter
             {
                 Database parentDatabase = parentEntity.Database;
                 var createdParts = new List<ObjectId>();
-                sleeveStart = parent.Start;
-                double beforeLength = (split1 - sleeveStart).DotProduct(parentAxis);
+                parentStart = parent.Start;
+                double beforeLength = (sleeveStart - parentStart).DotProduct(parentAxis);
                 if (beforeLength > scale)
                 {
                     createdParts.AddRange(AppendStraightDuct(
@@ -392,9 +392,9 @@ internal static partial class DuctEntityWriter
                         parent,
                         parent.ToDimensions(beforeLength),
                         parent.Start,
-                        split1));
+                        sleeveStart));
                 }
-                double afterLength = (parent.End - split2).DotProduct(parentAxis);
+                double afterLength = (parent.End - sleeveEnd).DotProduct(parentAxis);
                 if (afterLength > scale)
                 {
                     createdParts.AddRange(AppendStraightDuct(
@@ -403,7 +403,7 @@ internal static partial class DuctEntityWriter
                         parentDatabase,
                         parent,
                         parent.ToDimensions(afterLength),
-                        split2,
+                        sleeveEnd,
                         parent.End));
                 }
                 RebindBranchParentLabels(
@@ -422,7 +422,7 @@ internal static partial class DuctEntityWriter
                 tOutline.Database,
                 tOutline,
                 "Branch",
-                parent.ToDimensions(DrawingUnitConverter.DrawingToMillimeters(database, split1.DistanceTo(split2))),
+                parent.ToDimensions(DrawingUnitConverter.DrawingToMillimeters(database, sleeveStart.DistanceTo(sleeveEnd))),
                 branchDimensions.ToLength(actualNeckLength),
                 surfacePoint,
                 branchOutlet);
@@ -481,11 +481,11 @@ internal static partial class DuctEntityWriter
         Point3d outletRight = branchOutlet - lateral * branchHalfWidth;
         // The inner and outer pairs are swapped so that vertices 3 to 6 run from the sleeve end
         // toward the sleeve start without the outline crossing itself.
-        bool leftNearStart = (branchLeft - Point3d.Origin).DotProduct(parentAxis) >= (branchRight - Point3d.Origin).DotProduct(parentAxis);
-        Point3d leftInner = leftNearStart ? branchLeft : branchRight;
-        Point3d rightInner = leftNearStart ? branchRight : branchLeft;
-        Point3d leftOuter = leftNearStart ? outletLeft : outletRight;
-        Point3d rightOuter = leftNearStart ? outletRight : outletLeft;
+        bool leftNearEnd = (branchLeft - Point3d.Origin).DotProduct(parentAxis) >= (branchRight - Point3d.Origin).DotProduct(parentAxis);
+        Point3d leftInner = leftNearEnd ? branchLeft : branchRight;
+        Point3d rightInner = leftNearEnd ? branchRight : branchLeft;
+        Point3d leftOuter = leftNearEnd ? outletLeft : outletRight;
+        Point3d rightOuter = leftNearEnd ? outletRight : outletLeft;
 
         var outline = new Polyline();
         AddVertex(outline, 0, parentSleeveStart - branchAxis * parentHalfWidth, 0);

@@ -251,21 +251,21 @@ internal static partial class DuctEntityWriter
         var direction = routeVector.GetNormal();
         // The pick is projected onto the stored start-to-end axis, so a click off to the side of
         // the duct still maps to a station along it.
-        var alongPoint = (pickedPoint - metadata.Start).DotProduct(direction);
+        var station = (pickedPoint - metadata.Start).DotProduct(direction);
         var half = drawingTransition / 2.0;
         // The transition is centered on the projected station, so half of it must fit on each side
         // with the 1 mm margin. With a 300 mm transition and a 1000 mm duct, the station must lie
         // strictly between 151 and 849 mm.
-        if (alongPoint <= half + drawingMinimum || alongPoint >= routeVector.Length - half - drawingMinimum)
+        if (station <= half + drawingMinimum || station >= routeVector.Length - half - drawingMinimum)
         {
             throw new InvalidOperationException("Pick farther from the duct end so the transition fits on both sides.");
         }
 
-        var transitionStart = metadata.Start + (direction * (alongPoint - half));
-        var transitionEnd = metadata.Start + (direction * (alongPoint + half));
+        var transitionStart = metadata.Start + (direction * (station - half));
+        var transitionEnd = metadata.Start + (direction * (station + half));
         // The inserted piece keeps the original section at both ends, which is why the same
         // dimensions are passed as both "from" and "to" below.
-        var from = metadata.ToDimensions(transitionLength);
+        var sectionDimensions = metadata.ToDimensions(transitionLength);
         var drawingHalfWidth = DrawingUnitConverter.MillimetersToDrawing(
             database,
             IsRound(metadata.Shape) ? metadata.Diameter / 2.0 : metadata.Width / 2.0);
@@ -281,11 +281,10 @@ internal static partial class DuctEntityWriter
         var modelSpace = OpenModelSpace(database, transaction);
         EnsureStandardLayers(database, transaction);
         var created = new List<ObjectId>();
-        var connectorEnd = transitionEnd;
 
         // The outline may end somewhere other than transitionEnd. The returned connectorEnd is
         // used as the true joint for the centerline, the metadata and the rebuilt back segment.
-        var connector = CreateReducerOutline(transitionStart, transitionEnd, drawingHalfWidth, drawingHalfWidth, DuctReducerType.Symmetric, out connectorEnd);
+        var connector = CreateReducerOutline(transitionStart, transitionEnd, drawingHalfWidth, drawingHalfWidth, DuctReducerType.Symmetric, out var connectorEnd);
         try
         {
             ApplyDuctStyle(connector, metadata.Service);
@@ -303,8 +302,8 @@ internal static partial class DuctEntityWriter
                 connector,
                 metadata.Service,
                 "Transition",
-                from,
-                from,
+                sectionDimensions,
+                sectionDimensions,
                 transitionStart,
                 connectorEnd);
         }
@@ -315,7 +314,7 @@ internal static partial class DuctEntityWriter
 
         // The back segment runs from the actual connector end to the original end. Its length is
         // measured after the outline is built so the metadata matches the drawn geometry.
-        var back = connectorEnd.DistanceTo(metadata.End);
+        var backLength = connectorEnd.DistanceTo(metadata.End);
         using (var segment = CreateStraightOutline(connectorEnd, metadata.End, drawingHalfWidth, drawingHalfWidth))
         {
             ApplyDuctStyle(segment, metadata.Service);
@@ -326,7 +325,7 @@ internal static partial class DuctEntityWriter
             {
                 created.Add(AppendCenterline(modelSpace, transaction, connectorEnd, metadata.End));
             }
-            var backDimensions = metadata.ToDimensions(DrawingUnitConverter.DrawingToMillimeters(database, back));
+            var backDimensions = metadata.ToDimensions(DrawingUnitConverter.DrawingToMillimeters(database, backLength));
             Metadata.Attach(transaction, database, segment, metadata.Service, "Straight", backDimensions, backDimensions, connectorEnd, metadata.End);
         }
         // The display refresh runs inside the same transaction, before the commit, so it sees the
@@ -368,18 +367,17 @@ internal static partial class DuctEntityWriter
         transaction.AddNewlyCreatedDBObject(definition, true);
         FlexibleDimensionEditor.StorePath(transaction, definition, path);
 
-        var diameter = drawingDiameter;
         var stationSpacing = DrawingUnitConverter.MillimetersToDrawing(database, 35.0);
         // Rings are placed at stations about 35 mm apart along the path. Stations that fall off
         // the path, and rings that come out with no vertices, are skipped rather than failing the
         // run.
-        foreach (var station in FlexibleRingStations(length, diameter, stationSpacing))
+        foreach (var station in FlexibleRingStations(length, drawingDiameter, stationSpacing))
         {
             if (!TryPointAndTangentAtDistance(path, station, out var center, out var tangent))
             {
                 continue;
             }
-            using var ring = CreateFlexibleRing(center, tangent, diameter);
+            using var ring = CreateFlexibleRing(center, tangent, drawingDiameter);
             if (ring.NumberOfVertices == 0)
             {
                 continue;
