@@ -184,8 +184,8 @@ internal static partial class DuctEntityWriter
 
     private static void TrimSaddleToParentSurface(Solid3d saddle, Metadata.DuctMetadata parent)
     {
-        // Only circular parents are trimmed against a parent cylinder; other shapes keep the untrimmed
-        // saddle.
+        // Only circular parents are trimmed against a parent cylinder; other shapes keep the
+        // untrimmed saddle.
         if (parent.Shape != LanleRel.Core.Ducts.DuctShape.Circular)
         {
             return;
